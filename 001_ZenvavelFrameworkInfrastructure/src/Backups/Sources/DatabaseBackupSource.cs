@@ -1,0 +1,491 @@
+using System.Globalization;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Zenvavel.Framework.Core.Backups;
+using Zenvavel.Framework.Core.Common;
+using Zenvavel.Framework.Infrastructure.Backups.Database;
+using Zenvavel.Framework.Infrastructure.Data;
+
+namespace Zenvavel.Framework.Infrastructure.Backups.Sources;
+
+/// <summary>
+/// The site's SQL Server database, as a backup source. Capture writes a portable table dump, an SQL
+/// script or a native server backup; restoring reads the format stored with the backup, so it never
+/// depends on a current setting.
+/// </summary>
+public sealed class DatabaseBackupSource : IBackupSource
+{
+    private IConfiguration _configuration;
+    private SqlServerSchemaReader _schemaReader;
+    private SqlServerDatabaseDumper _dumper;
+    private SqlServerDatabaseRestorer _restorer;
+    private LocalBackupStore _store;
+    private IOptions<BackupOptions> _backupOptions;
+    private ILogger<DatabaseBackupSource> _logger;
+    private const string NativeEntry = "database.pbd";
+    private const string ScriptEntry = "database.sql";
+    private const string NativeBackupEntry = "database.bak";
+    private const string FormatKey = "format";
+    private const string EntryKey = "entry";
+    private const string DatabaseKey = "database";
+    private const string SchemaKey = "schema";
+    private const string RowsKey = "rows";
+    private const string TablesKey = "tables";
+    private const string ConsistentKey = "snapshotConsistent";
+    private const string SkippedColumnsKey = "skippedColumns";
+    private const string ExcludedLogsKey = "excludedLogTables";
+    public DatabaseBackupSource(IConfiguration configuration, SqlServerSchemaReader schemaReader, SqlServerDatabaseDumper dumper, SqlServerDatabaseRestorer restorer, LocalBackupStore store, IOptions<BackupOptions> backupOptions, ILogger<DatabaseBackupSource> logger)
+    {
+        _configuration = configuration;
+        _schemaReader = schemaReader;
+        _dumper = dumper;
+        _restorer = restorer;
+        _store = store;
+        _backupOptions = backupOptions;
+        _logger = logger;
+        Descriptor = new BackupSourceDescriptor
+        {
+            Id = DatabaseKey,
+            Title = "پایگاه‌داده",
+            Description = "همهٔ محتوا، کاربران، تنظیمات و گزارش‌های سایت.",
+            Icon = "bi-database",
+            Order = 10,
+            IncludedByDefault = true,
+            IncludedInFull = true,
+            Sensitive = true,
+            RestoreRequiresRestart = true,
+            SupportsItemSelection = true
+        };
+    }
+    public BackupSourceDescriptor Descriptor { get; }
+    /// <summary>
+    /// Read from configuration on every access. A whitespace-only value counts as not configured,
+    /// and every public operation stops early when this is null.
+    /// </summary>
+    private string? ConnectionString
+    {
+        get
+        {
+            string? value = _configuration.GetConnectionString("zenvavel");
+            if (value == null || string.IsNullOrWhiteSpace(value))
+            {
+                return null;
+            }
+            return value;
+        }
+    }
+    private string? CustomSchema => ZenvavelSchema.Normalize(_configuration["Zenvavel:Database:Schema"]);
+    /// <summary>
+    /// Reachability alone: opens a connection and closes it again. Deliberately not a privilege probe.
+    /// </summary>
+    public async Task<Result> CheckAvailabilityAsync(CancellationToken cancellationToken)
+    {
+        string? text = ConnectionString;
+        if (text == null)
+        {
+            return Result.Failure(new Error("backup.source_unavailable", "سایت به پایگاه‌داده متصل نیست."));
+        }
+        try
+        {
+            SqlConnection connection = await SqlServerSchemaReader.OpenAsync(text, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            try
+            {
+                return Result.Success();
+            }
+            finally
+            {
+                if (connection != null)
+                {
+                    await connection.DisposeAsync();
+                }
+            }
+        }
+        catch (Exception value) when (value is SqlException || value is InvalidOperationException)
+        {
+            return Result.Failure(new Error("backup.source_unavailable", "اتصال به پایگاه‌داده برقرار نشد: " + value.Message));
+        }
+    }
+    public async Task<BackupSourceEstimate> EstimateAsync(IReadOnlyDictionary<string, string?> options, CancellationToken cancellationToken)
+    {
+        string? text = ConnectionString;
+        if (text == null)
+        {
+            return BackupSourceEstimate.Unknown;
+        }
+        try
+        {
+            IReadOnlyList<BackupTable> readOnlyList = SqlServerDatabaseDumper.SelectTables(await _schemaReader.ReadAsync(text, cancellationToken).ConfigureAwait(continueOnCapturedContext: false), ReadTables(options), ExcludedTables(options));
+            long num = readOnlyList.Sum((BackupTable table) => table.EstimatedRows);
+            long num2 = readOnlyList.Sum((BackupTable table) => table.EstimatedBytes);
+            string text2 = ((num2 > 0) ? $"{readOnlyList.Count:N0} جدول، حدود {num:N0} ردیف، {FormatSize(num2)}" : $"{readOnlyList.Count:N0} جدول، حدود {num:N0} ردیف");
+            IReadOnlyList<string> readOnlyList2 = ExcludedTables(options);
+            if (readOnlyList2.Count > 0)
+            {
+                text2 += $" (بدون {readOnlyList2.Count:N0} جدول گزارش)";
+            }
+            // When the schema gives no byte size, the estimate assumes 512 bytes per row: 10,000
+            // rows give 5,120,000 bytes.
+            return new BackupSourceEstimate(num, (num2 > 0) ? num2 : (num * 512), text2);
+        }
+        catch (Exception exception) when (exception is SqlException || exception is NotSupportedException)
+        {
+            ILogger<DatabaseBackupSource> logger = _logger;
+            LoggerExtensions.LogWarning(logger, exception, "The database estimate could not be produced.", Array.Empty<object>());
+            return BackupSourceEstimate.Unknown;
+        }
+    }
+    public async Task<IReadOnlyList<BackupSelectableItem>> GetSelectableItemsAsync(CancellationToken cancellationToken)
+    {
+        if (ConnectionString == null)
+        {
+            return Array.Empty<BackupSelectableItem>();
+        }
+        BackupSchemaSnapshot snapshot = await _schemaReader.ReadAsync(ConnectionString, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        // No exclusion list is passed, so the excludeLogs option has no effect on what is offered
+        // here.
+        return [.. SqlServerDatabaseDumper.SelectTables(snapshot, Array.Empty<string>(), null).Select((BackupTable table) => new BackupSelectableItem(table.FullName, table.Name, table.Schema, table.EstimatedRows, true))];
+    }
+    public async Task<Result> CaptureAsync(IBackupWriteContext context, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(context, "context");
+        string? text = ConnectionString;
+        if (text == null)
+        {
+            return Result.Failure(new Error("backup.source_unavailable", "سایت به پایگاه‌داده متصل نیست."));
+        }
+        DatabaseBackupFormat databaseBackupFormat = ReadFormat(context.Options);
+        IReadOnlyList<string> value = ExcludedTables(context.Options);
+        DatabaseDumpOptions databaseDumpOptions = new DatabaseDumpOptions
+        {
+            Tables = ReadTables(context.Options),
+            ExcludedTables = value
+        };
+        // The format is recorded up front because restore and restore planning read it from
+        // metadata, not from options. The schema is written only when a custom schema is set, and
+        // its absence later means dbo.
+        context.SetMetadata("format", databaseBackupFormat.ToString());
+        string? text2 = CustomSchema;
+        if (text2 != null)
+        {
+            context.SetMetadata("schema", text2);
+        }
+        if (value.Count > 0)
+        {
+            context.SetMetadata("excludedLogTables", string.Join(", ", value));
+        }
+        // Native capture ignores the table selection and log exclusions. Only the logical formats
+        // use databaseDumpOptions.
+        Result result = databaseBackupFormat switch
+        {
+            DatabaseBackupFormat.Script => await CaptureLogicalAsync(context, text, databaseDumpOptions, "database.sql", script: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+            DatabaseBackupFormat.Native => await CaptureNativeAsync(context, text, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+            _ => await CaptureLogicalAsync(context, text, databaseDumpOptions, "database.pbd", script: false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+        };
+        return result;
+    }
+    public async Task<Result> RestoreAsync(IBackupReadContext context, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(context, "context");
+        string? text = ConnectionString;
+        if (text == null)
+        {
+            return Result.Failure(new Error("backup.source_unavailable", "سایت به پایگاه‌داده متصل نیست."));
+        }
+        // Format and entry come from the backup's own metadata, so a backup restores the way it
+        // was captured whatever the format option is now. A missing or unparseable format means
+        // the default table dump.
+        DatabaseBackupFormat format = ReadFormat(context.Metadata);
+        string text2 = context.Metadata.GetValueOrDefault("entry") ?? DefaultEntry(format);
+        if (!context.HasEntry(text2))
+        {
+            return Result.Failure(new Error("backup.entry_missing", "دادهٔ پایگاه‌داده در این بستهٔ پشتیبان پیدا نشد."));
+        }
+        switch (format)
+        {
+            // Script backups are never restored here, even when their entry is present.
+            case DatabaseBackupFormat.Script:
+                return Result.Failure(new Error("backup.restore_unsupported", "این پشتیبان به قالب اسکریپت SQL گرفته شده و فقط به‌صورت دستی (با SSMS یا ابزار هاست) قابل بازیابی است. برای بازیابی از پنل، قالب پیش‌فرض را انتخاب کنید."));
+            case DatabaseBackupFormat.Native:
+                return await RestoreNativeAsync(context, text, text2, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            default:
+            {
+                Stream stream = await context.OpenReadAsync(text2, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                try
+                {
+                    // The transaction mode comes from this restore's options, not from the backup.
+                    // A missing or unparseable value means one transaction for the whole restore.
+                    DatabaseRestoreTransactionMode databaseRestoreTransactionMode = ReadTransactionMode(context.Options);
+                    DatabaseRestoreOptions databaseRestoreOptions = new DatabaseRestoreOptions
+                    {
+                        Tables = ReadTables(context.Options),
+                        SchemaMap = BuildSchemaMap(context.Metadata),
+                        UseSingleTransaction = (databaseRestoreTransactionMode == DatabaseRestoreTransactionMode.SingleTransaction)
+                    };
+                    if (databaseRestoreTransactionMode == DatabaseRestoreTransactionMode.PerTable)
+                    {
+                        context.Progress.Log("بازیابی در حالت «هر جدول جداگانه» اجرا می‌شود: فضای لاگ کمتری لازم است، اما شکست وسط کار با برگشت خودکار جبران نمی‌شود.");
+                    }
+                    Result<DatabaseRestoreReport> result = await _restorer.RestoreAsync(stream, text, databaseRestoreOptions, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                    if (result.IsFailure)
+                    {
+                        return Result.Failure(((Result)result).Error);
+                    }
+                    foreach (string warning in result.Value.Warnings)
+                    {
+                        context.Progress.Log("هشدار: " + warning);
+                    }
+                    context.Progress.Log($"{result.Value.TableCount:N0} جدول و {result.Value.RowCount:N0} ردیف بازیابی شد.");
+                    return Result.Success();
+                }
+                finally
+                {
+                    if (stream != null)
+                    {
+                        await stream.DisposeAsync();
+                    }
+                }
+            }
+        }
+    }
+    public async Task<Result<DatabaseRestorePlan>> PlanRestoreAsync(IBackupReadContext context, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(context, "context");
+        string? text = ConnectionString;
+        if (text == null)
+        {
+            return Result.Failure<DatabaseRestorePlan>(new Error("backup.source_unavailable", "سایت به پایگاه‌داده متصل نیست."));
+        }
+        // A plan is offered only for the default table dump. Script and native backups get a
+        // failure.
+        if (ReadFormat(context.Metadata) != DatabaseBackupFormat.SqlCopy)
+        {
+            return Result.Failure<DatabaseRestorePlan>(new Error("backup.plan_unavailable", "پیش‌بررسی فقط برای قالب پیش‌فرض پشتیبان در دسترس است."));
+        }
+        // Matches DefaultEntry for the default format.
+        string entry = context.Metadata.GetValueOrDefault("entry") ?? "database.pbd";
+        Stream stream = await context.OpenReadAsync(entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        try
+        {
+            return await _restorer.PlanAsync(stream, text, new DatabaseRestoreOptions
+            {
+                SchemaMap = BuildSchemaMap(context.Metadata)
+            }, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        }
+        finally
+        {
+            if (stream != null)
+            {
+                await stream.DisposeAsync();
+            }
+        }
+    }
+    private async Task<Result> CaptureLogicalAsync(IBackupWriteContext context, string connectionString, DatabaseDumpOptions options, string entry, bool script, CancellationToken cancellationToken)
+    {
+        Stream stream = await context.OpenWriteAsync(entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        try
+        {
+            Result<DatabaseDumpReport> result = (script ? (await _dumper.DumpScriptAsync(connectionString, stream, options, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)) : (await _dumper.DumpAsync(connectionString, stream, options, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)));
+            if (result.IsFailure)
+            {
+                return Result.Failure(((Result)result).Error);
+            }
+            // Metadata beyond format, schema and exclusions is written only after a successful
+            // dump. Each migration gets its own key, "migration.<name>".
+            DatabaseDumpReport value = result.Value;
+            context.SetItemCount(value.RowCount);
+            context.SetMetadata("entry", entry);
+            context.SetMetadata("database", value.DatabaseName);
+            context.SetMetadata("rows", value.RowCount.ToString(CultureInfo.InvariantCulture));
+            context.SetMetadata("tables", value.TableCount.ToString(CultureInfo.InvariantCulture));
+            context.SetMetadata("snapshotConsistent", value.SnapshotConsistent ? "true" : "false");
+            foreach ((string name, string text) in value.Migrations)
+            {
+                context.SetMetadata("migration." + name, text);
+            }
+            if (!value.SnapshotConsistent)
+            {
+                context.Progress.Log("این پایگاه‌داده از snapshot isolation پشتیبانی نمی‌کند؛ پشتیبان در سطح هر جدول سازگار است اما یک لحظهٔ واحد از کل پایگاه‌داده نیست.");
+            }
+            if (value.UnsupportedColumns.Count > 0)
+            {
+                context.SetMetadata("skippedColumns", string.Join(", ", value.UnsupportedColumns));
+                // Names at most ten columns. With 12 skipped columns the message lists ten and
+                // ends with " و …". The full list goes to the metadata and the logger.
+                context.Progress.Log(string.Concat($"{value.UnsupportedColumns.Count:N0} ستون با نوع دادهٔ غیرقابل‌حمل در بسته ذخیره نشد: ", string.Join("، ", value.UnsupportedColumns.Take(10)), (value.UnsupportedColumns.Count > 10) ? " و …" : string.Empty));
+                ILogger<DatabaseBackupSource> logger = _logger;
+                LoggerExtensions.LogWarning(logger, "The database dump excluded {Count} columns with no portable encoding: {Columns}.", new object[2]
+                {
+                    value.UnsupportedColumns.Count,
+                    string.Join(", ", value.UnsupportedColumns)
+                });
+            }
+            return Result.Success();
+        }
+        finally
+        {
+            if (stream != null)
+            {
+                await stream.DisposeAsync();
+            }
+        }
+    }
+    private async Task<Result> CaptureNativeAsync(IBackupWriteContext context, string connectionString, CancellationToken cancellationToken)
+    {
+        string tempDirectory = Path.Combine(_store.WorkPath, "sqlserver");
+        Result<string> produced = await _dumper.BackupToDiskAsync(connectionString, tempDirectory, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        if (produced.IsFailure)
+        {
+            return Result.Failure(((Result)produced).Error);
+        }
+        // Nothing exists to delete when the backup step fails, because that returns before this
+        // try. From here on, the produced file is removed even if adding it to the package fails
+        // or is cancelled.
+        try
+        {
+            await context.AddFileAsync("database.bak", produced.Value, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            context.SetMetadata("entry", "database.bak");
+            // For a native backup, the recorded database name is the produced file's name without
+            // its extension.
+            context.SetMetadata("database", Path.GetFileNameWithoutExtension(produced.Value));
+            context.SetItemCount(1L);
+            return Result.Success();
+        }
+        finally
+        {
+            // A failed deletion is logged, not thrown, so it never replaces the capture result or
+            // an exception already leaving the try.
+            try
+            {
+                File.Delete(produced.Value);
+            }
+            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+            {
+                ILogger<DatabaseBackupSource> logger = _logger;
+                LoggerExtensions.LogWarning(logger, "The temporary native backup file could not be deleted: {Error}", new object[1] { exception.Message });
+            }
+        }
+    }
+    private async Task<Result> RestoreNativeAsync(IBackupReadContext context, string connectionString, string entry, CancellationToken cancellationToken)
+    {
+        string directory = Path.Combine(_store.WorkPath, "sqlserver-restore");
+        Directory.CreateDirectory(directory);
+        // Each restore stages to a fresh file name, so two restores never share a file. The
+        // finally below deletes it whatever the restorer returns.
+        string target = Path.Combine(directory, $"restore-{Guid.CreateVersion7():N}.bak");
+        try
+        {
+            context.Progress.Report(BackupStage.Uploading, 10, "در حال آماده‌سازی فایل نسخهٔ پشتیبان…");
+            Stream source = await context.OpenReadAsync(entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            try
+            {
+                // Opened exclusively with a 128 KiB buffer. The stream is disposed before the
+                // restorer runs, so the file is complete and no longer held open when the server
+                // reads it.
+                FileStream destination = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None, 131072, useAsync: true);
+                try
+                {
+                    await source.CopyToAsync(destination, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                }
+                finally
+                {
+                    if (destination != null)
+                    {
+                        await destination.DisposeAsync();
+                    }
+                }
+            }
+            finally
+            {
+                if (source != null)
+                {
+                    await source.DisposeAsync();
+                }
+            }
+            return await _restorer.RestoreNativeBackupAsync(connectionString, target, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        }
+        finally
+        {
+            try
+            {
+                File.Delete(target);
+            }
+            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+            {
+                ILogger<DatabaseBackupSource> logger = _logger;
+                LoggerExtensions.LogWarning(logger, "The staged native backup could not be deleted: {Error}", new object[1] { exception.Message });
+            }
+        }
+    }
+    private static string DefaultEntry(DatabaseBackupFormat format) => format switch
+    {
+        DatabaseBackupFormat.Script => "database.sql", 
+        DatabaseBackupFormat.Native => "database.bak", 
+        _ => "database.pbd", 
+    };
+    private static DatabaseBackupFormat ReadFormat(IReadOnlyDictionary<string, string?> values)
+    {
+        if (!values.TryGetValue("format", out var value) || !Enum.TryParse<DatabaseBackupFormat>(value, ignoreCase: true, out var result))
+        {
+            return DatabaseBackupFormat.SqlCopy;
+        }
+        return result;
+    }
+    /// <summary>
+    /// Comma-separated, with entries trimmed and blanks dropped: "a, ,b" gives ["a","b"]. A missing
+    /// or blank value gives an empty list.
+    /// </summary>
+    private static IReadOnlyList<string> ReadTables(IReadOnlyDictionary<string, string?> values)
+    {
+        if (!values.TryGetValue("tables", out var value) || string.IsNullOrWhiteSpace(value))
+        {
+            IReadOnlyList<string> readOnlyList = Array.Empty<string>();
+            return readOnlyList;
+        }
+        IReadOnlyList<string> readOnlyList2 = [.. value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
+        return readOnlyList2;
+    }
+    /// <summary>
+    /// Log tables are excluded only when "excludeLogs" parses as a bool and is true. "True" counts,
+    /// "1" or "yes" do not. A null configured list counts as empty.
+    /// </summary>
+    private IReadOnlyList<string> ExcludedTables(IReadOnlyDictionary<string, string?> values)
+    {
+        if (!values.TryGetValue("excludeLogs", out var value) || !bool.TryParse(value, out var result) || !result)
+        {
+            return Array.Empty<string>();
+        }
+        return _backupOptions.Value.LogTables ?? Array.Empty<string>();
+    }
+    /// <summary>
+    /// Uses binary thresholds and one optional decimal in the current culture. 1,572,864 bytes
+    /// shows as 1.5 MB and 1,073,741,824 as 1 GB. 1023 stays in bytes.
+    /// </summary>
+    private static string FormatSize(long bytes) => ((bytes >= 1048576) ? ((bytes >= 1073741824) ? $"{(double)bytes / 1073741824.0:0.#} گیگابایت" : $"{(double)bytes / 1048576.0:0.#} مگابایت") : ((bytes >= 1024) ? $"{(double)bytes / 1024.0:0.#} کیلوبایت" : $"{bytes} بایت"));
+    private static DatabaseRestoreTransactionMode ReadTransactionMode(IReadOnlyDictionary<string, string?> values)
+    {
+        if (!values.TryGetValue("restoreTransaction", out var value) || !Enum.TryParse<DatabaseRestoreTransactionMode>(value, ignoreCase: true, out var result))
+        {
+            return DatabaseRestoreTransactionMode.SingleTransaction;
+        }
+        return result;
+    }
+    /// <summary>
+    /// Maps the schema the backup was taken from to the schema this site uses now. A backup with no
+    /// "schema" metadata came from a site without a custom schema, so both sides default to dbo. A
+    /// backup from schema "shop" restored into a dbo site gives {"shop" → "dbo"}. Equal names,
+    /// compared ignoring case, give an empty map. Always returns a dictionary, never null.
+    /// </summary>
+    private Dictionary<string, string>? BuildSchemaMap(IReadOnlyDictionary<string, string?> metadata)
+    {
+        Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        string valueOrDefault = metadata.GetValueOrDefault("schema") ?? "dbo";
+        string text = CustomSchema ?? "dbo";
+        if (!string.Equals(valueOrDefault, text, StringComparison.OrdinalIgnoreCase))
+        {
+            dictionary[valueOrDefault] = text;
+        }
+        return dictionary;
+    }
+}

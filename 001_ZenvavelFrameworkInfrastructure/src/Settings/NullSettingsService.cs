@@ -1,0 +1,20 @@
+using Microsoft.Extensions.Logging;
+using Zenvavel.Framework.Core.Settings;
+
+namespace Zenvavel.Framework.Infrastructure.Settings;
+
+/// <summary>
+/// The fallback settings service: answers every request with a new, default instance of the requested settings.
+/// </summary>
+internal sealed class NullSettingsService(ILogger<NullSettingsService> logger) : ISettingsService
+{
+    /// <summary>
+    /// Each call returns a new default instance, so a caller that changes its copy never changes
+    /// what another caller receives.
+    /// </summary>
+    public Task<T> GetAsync<T>(CancellationToken cancellationToken = default)
+        where T : class, ISettings, new()
+    {
+        return Task.FromResult(new T());
+    }
+}

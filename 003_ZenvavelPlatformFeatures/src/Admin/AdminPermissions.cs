@@ -1,0 +1,11 @@
+namespace Zenvavel.Platform.Features.Admin;
+
+/// <summary>Permission keys contributed by the admin feature folder.</summary>
+public static class AdminPermissions
+{
+    /// <summary>Permission category for admin shell and access rules.</summary>
+    public const string Category = "Administration";
+
+    /// <summary>Admin dashboard access.</summary>
+    public const string DashboardAccess = "admin.dashboard.access";
+}

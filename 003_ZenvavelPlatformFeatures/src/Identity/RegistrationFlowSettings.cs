@@ -1,0 +1,17 @@
+using System.ComponentModel.DataAnnotations;
+using Zenvavel.Framework.Core.Settings;
+
+namespace Zenvavel.Platform.Features.Identity;
+
+/// <summary>
+/// Tenant setting that picks which registration experience is offered.
+/// </summary>
+public sealed class RegistrationFlowSettings : ISettings
+{
+    public static string SettingsKey => "platform.auth.registration.flow";
+
+    public static SettingsScope Scope => SettingsScope.Tenant;
+
+    [Display(Name = "روش ثبت\u200cنام")]
+    public RegistrationExperience Experience { get; set; }
+}

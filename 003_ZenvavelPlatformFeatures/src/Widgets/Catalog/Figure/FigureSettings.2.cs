@@ -1,0 +1,41 @@
+using System.ComponentModel.DataAnnotations;
+using Zenvavel.Framework.Core.Widgets;
+
+namespace Zenvavel.Platform.Features.Widgets.Catalog.Figure;
+
+/// <summary>
+/// Settings for the "figure" built-in widget: one image with an optional caption.
+/// </summary>
+public sealed class FigureSettings
+{
+    /// <summary>
+    /// The image to show, picked from the media library.
+    /// </summary>
+    [Display(Name = "تصویر")]
+    [WidgetField(WidgetFieldKind.Media, Order = 10)]
+    public Guid? MediaId { get; set; }
+
+    /// <summary>
+    /// The image's alternative text for screen readers and SEO.
+    /// </summary>
+    [StringLength(300)]
+    [Display(Name = "متن جایگزین تصویر")]
+    [WidgetField(WidgetFieldKind.Text, Order = 20)]
+    public string? AltText { get; set; }
+
+    /// <summary>
+    /// An optional caption shown below the image.
+    /// </summary>
+    [StringLength(300)]
+    [Display(Name = "شرح تصویر")]
+    [WidgetField(WidgetFieldKind.Text, Order = 30)]
+    public string? Caption { get; set; }
+
+    /// <summary>
+    /// An optional link the image points to.
+    /// </summary>
+    [StringLength(2048)]
+    [Display(Name = "پیوند")]
+    [WidgetField(WidgetFieldKind.Url, Order = 40)]
+    public string? Url { get; set; }
+}

@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Zenvavel.Platform.Data;
+
+#nullable disable
+
+namespace Zenvavel.Platform.Data.Migrations
+{
+    [DbContext(typeof(PlatformDbContext))]
+    [Migration("20260723110144_UnifiedContentRevisions")]
+    public partial class UnifiedContentRevisions : Migration
+    {
+    }
+}
