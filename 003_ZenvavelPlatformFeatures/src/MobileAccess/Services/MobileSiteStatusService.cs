@@ -117,7 +117,7 @@ public sealed class MobileSiteStatusService
         // adding their time to the overlap instead of after it.
         var jobs = ReadJobs(issues);
         var fingerprint = ReadFingerprint(issues);
-        var now = _clock.OffsetUtcNow;
+        var now = _clock.UtcNow;
         var ping = await pingTask.ConfigureAwait(false);
         var latest = await latestTask.ConfigureAwait(false);
 

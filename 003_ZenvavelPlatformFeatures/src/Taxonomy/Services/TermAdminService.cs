@@ -140,7 +140,7 @@ public sealed class TermAdminService
             taxonomy.IsHierarchical,
             cultureContext.CurrentLanguage.Code == defaultCulture,
             parentOptions,
-            new PagedResult<TermListItem>(terms, total, query.Page, query.PageSize));
+            new PagedResult<TermListItem>(terms, query.Page, query.PageSize, total));
     }
 
     public async Task<TermEditModel?> GetForEditAsync(
