@@ -19,7 +19,7 @@ public sealed class AccordionItem
     public string? Icon { get; set; }
 
     [Display(Name = "محتوا")]
-    [WidgetField(WidgetFieldKind.Rich, Order = 30, Rows = 5)]
+    [WidgetField(WidgetFieldKind.RichText, Order = 30, Rows = 5)]
     public string Html { get; set; } = string.Empty;
 
     /// <summary>
@@ -37,7 +37,7 @@ public sealed class AccordionItem
         Guid.TryParse(BlockId, out var blockId) && blockId != Guid.Empty ? blockId : null;
 
     [Display(Name = "از ابتدا باز باشد")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool Open { get; set; }
 }
 
@@ -53,16 +53,16 @@ public sealed class AccordionSettings
     /// Order 10 puts Items above the legacy Panels field in the editor.
     /// </summary>
     [Display(Name = "بخش‌ها")]
-    [WidgetField(WidgetFieldKind.RepeatableFields, Order = 10,
+    [WidgetField(WidgetFieldKind.Repeater, Order = 10,
         ItemLabel = "بخش", AddLabel = "افزودن بخش", ItemTitleField = nameof(AccordionItem.Title), MaxItems = 40)]
     public List<AccordionItem> Items { get; set; } = [];
 
     [Display(Name = "باز بودن مورد اول")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 30)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 30)]
     public bool OpenFirst { get; set; } = true;
 
     [Display(Name = "فقط یک مورد باز بماند")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool CloseOthers { get; set; } = true;
 
     [RegularExpression(@"^(bordered|separated|plain|cards)$")]

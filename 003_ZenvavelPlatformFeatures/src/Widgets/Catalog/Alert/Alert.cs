@@ -26,7 +26,7 @@ public sealed class AlertSettings
     /// Has no length limit, unlike Title; it is edited as rich text.
     /// </summary>
     [Display(Name = "متن")]
-    [WidgetField(WidgetFieldKind.Rich, Order = 30, Rows = 4)]
+    [WidgetField(WidgetFieldKind.RichText, Order = 30, Rows = 4)]
     public string DescriptionHtml { get; set; } = string.Empty;
 
     [StringLength(64)]
@@ -35,7 +35,7 @@ public sealed class AlertSettings
     public string? Icon { get; set; }
 
     [Display(Name = "قابل بستن")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 50)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 50)]
     public bool Dismissible { get; set; }
 }
 

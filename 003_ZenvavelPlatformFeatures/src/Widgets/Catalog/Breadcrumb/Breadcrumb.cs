@@ -32,7 +32,7 @@ public sealed class BreadcrumbSettings
     /// At most ten steps can be added in the editor, and each step is titled by its Text.
     /// </summary>
     [Display(Name = "مسیر")]
-    [WidgetField(WidgetFieldKind.RepeatableFields, Order = 10,
+    [WidgetField(WidgetFieldKind.Repeater, Order = 10,
         ItemLabel = "مرحله", AddLabel = "افزودن مرحله", ItemTitleField = nameof(BreadcrumbItem.Text), MaxItems = 10)]
     public List<BreadcrumbItem> Items { get; set; } = [];
 

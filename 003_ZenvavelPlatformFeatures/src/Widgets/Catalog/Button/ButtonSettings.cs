@@ -20,7 +20,7 @@ public sealed class ButtonSettings
     /// </summary>
     [Required, StringLength(2048)]
     [Display(Name = "پیوند")]
-    [WidgetField(WidgetFieldKind.Link, Order = 20)]
+    [WidgetField(WidgetFieldKind.Url, Order = 20)]
     public string Url { get; set; } = "#";
 
     [RegularExpression("^(primary|secondary|accent|neutral|success|danger|warning|info|light|dark)$")]
@@ -71,7 +71,7 @@ public sealed class ButtonSettings
     public string IconPosition { get; set; } = "start";
 
     [Display(Name = "بازشدن در تب جدید")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 70)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
     public bool NewTab { get; set; }
 
     [StringLength(200)]

@@ -32,7 +32,7 @@ public sealed class CallToActionSettings : IWidgetCacheTags
     public string TitleLevel { get; set; } = "h2";
 
     [Display(Name = "متن")]
-    [WidgetField(WidgetFieldKind.Html, Order = 40, Rows = 3)]
+    [WidgetField(WidgetFieldKind.RichText, Order = 40, Rows = 3)]
     public string? TextHtml { get; set; }
 
     [StringLength(120)]
@@ -42,7 +42,7 @@ public sealed class CallToActionSettings : IWidgetCacheTags
 
     [StringLength(2048)]
     [Display(Name = "پیوند دکمهٔ اصلی")]
-    [WidgetField(WidgetFieldKind.Link, Order = 60)]
+    [WidgetField(WidgetFieldKind.Url, Order = 60)]
     public string? PrimaryUrl { get; set; }
 
     [StringLength(120)]
@@ -52,11 +52,11 @@ public sealed class CallToActionSettings : IWidgetCacheTags
 
     [StringLength(2048)]
     [Display(Name = "پیوند دکمهٔ دوم")]
-    [WidgetField(WidgetFieldKind.Link, Order = 80)]
+    [WidgetField(WidgetFieldKind.Url, Order = 80)]
     public string? SecondaryUrl { get; set; }
 
     [Display(Name = "تصویر پس‌زمینه")]
-    [WidgetField(WidgetFieldKind.Media, Order = 90)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 90)]
     public Guid? MediaId { get; set; }
 
     /// <summary>

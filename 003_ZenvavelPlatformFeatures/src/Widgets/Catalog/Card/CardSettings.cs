@@ -24,7 +24,7 @@ public sealed class CardSettings : IWidgetCacheTags
     public string TitleLevel { get; set; } = "h3";
 
     [Display(Name = "تصویر")]
-    [WidgetField(WidgetFieldKind.Media, Order = 10)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 10)]
     public Guid? MediaId { get; set; }
 
     [StringLength(300)]
@@ -62,7 +62,7 @@ public sealed class CardSettings : IWidgetCacheTags
     public string? Eyebrow { get; set; }
 
     [Display(Name = "متن")]
-    [WidgetField(WidgetFieldKind.Html, Order = 60, Rows = 4)]
+    [WidgetField(WidgetFieldKind.RichText, Order = 60, Rows = 4)]
     public string? TextHtml { get; set; }
 
     [StringLength(200)]
@@ -72,11 +72,11 @@ public sealed class CardSettings : IWidgetCacheTags
 
     [StringLength(2048)]
     [Display(Name = "پیوند")]
-    [WidgetField(WidgetFieldKind.Link, Order = 90)]
+    [WidgetField(WidgetFieldKind.Url, Order = 90)]
     public string? Url { get; set; }
 
     [Display(Name = "بازشدن در تب جدید")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 100)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 100)]
     public bool NewTab { get; set; }
 
     [StringLength(120)]
@@ -85,7 +85,7 @@ public sealed class CardSettings : IWidgetCacheTags
     public string? LinkText { get; set; }
 
     [Display(Name = "کل کارت کلیک‌پذیر باشد")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 110)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 110)]
     public bool StretchLink { get; set; } = true;
 
     [RegularExpression("^(plain|bordered|elevated|filled)$")]

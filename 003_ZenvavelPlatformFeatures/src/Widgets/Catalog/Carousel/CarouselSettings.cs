@@ -12,7 +12,7 @@ public sealed class CarouselSlide
 	/// The slide image, picked from the media library.
 	/// </summary>
 	[Display(Name = "تصویر")]
-	[WidgetField(WidgetFieldKind.Media, Order = 10)]
+	[WidgetField(WidgetFieldKind.MediaSelect, Order = 10)]
 	public Guid? MediaId { get; set; }
 
 	/// <summary>
@@ -120,21 +120,21 @@ public sealed class CarouselSettings : IWidgetCacheTags
 	/// Shows previous and next arrows.
 	/// </summary>
 	[Display(Name = "نمایش فلش‌ها")]
-	[WidgetField(WidgetFieldKind.Checkbox, Order = 80)]
+	[WidgetField(WidgetFieldKind.Boolean, Order = 80)]
 	public bool ShowArrows { get; set; } = true;
 
 	/// <summary>
 	/// Shows the dot indicators.
 	/// </summary>
 	[Display(Name = "نمایش نقطه‌ها")]
-	[WidgetField(WidgetFieldKind.Checkbox, Order = 90)]
+	[WidgetField(WidgetFieldKind.Boolean, Order = 90)]
 	public bool ShowDots { get; set; } = true;
 
 	/// <summary>
 	/// Turns slide-by-slide rotation on.
 	/// </summary>
 	[Display(Name = "پخش خودکار")]
-	[WidgetField(WidgetFieldKind.Checkbox, Order = 100)]
+	[WidgetField(WidgetFieldKind.Boolean, Order = 100)]
 	public bool Autoplay { get; set; }
 
 	/// <summary>
@@ -149,7 +149,7 @@ public sealed class CarouselSettings : IWidgetCacheTags
 	/// Stops the autoplay while the pointer is over the carousel.
 	/// </summary>
 	[Display(Name = "توقف هنگام اشاره")]
-	[WidgetField(WidgetFieldKind.Checkbox, Order = 120)]
+	[WidgetField(WidgetFieldKind.Boolean, Order = 120)]
 	public bool PauseOnHover { get; set; } = true;
 
 	/// <summary>

@@ -60,6 +60,6 @@ public sealed class CounterSettings
     /// Renders the number with Persian digits.
     /// </summary>
     [Display(Name = "ارقام فارسی")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 70)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
     public bool PersianDigits { get; set; } = true;
 }

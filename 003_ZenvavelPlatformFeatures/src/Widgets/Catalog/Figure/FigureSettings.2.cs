@@ -12,7 +12,7 @@ public sealed class FigureSettings
     /// The image to show, picked from the media library.
     /// </summary>
     [Display(Name = "تصویر")]
-    [WidgetField(WidgetFieldKind.Media, Order = 10)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 10)]
     public Guid? MediaId { get; set; }
 
     /// <summary>

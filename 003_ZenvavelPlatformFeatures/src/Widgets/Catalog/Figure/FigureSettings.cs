@@ -9,7 +9,7 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.Figure;
 public sealed class FigureSettings : IWidgetCacheTags
 {
     [Display(Name = "تصویر")]
-    [WidgetField(WidgetFieldKind.MediaPicker, Order = 10)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 10)]
     public Guid? MediaId { get; set; }
 
     [StringLength(500)]

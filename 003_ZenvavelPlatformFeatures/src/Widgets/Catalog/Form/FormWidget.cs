@@ -7,7 +7,7 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.Form;
 public sealed class FormSettings : IWidgetCacheTags
 {
     [Display(Name = "شناسهٔ فرم")]
-    [WidgetField(WidgetFieldKind.FormPicker, Order = 10)]
+    [WidgetField(WidgetFieldKind.FormSelect, Order = 10)]
     public Guid? FormId { get; set; }
 
     [StringLength(300)]

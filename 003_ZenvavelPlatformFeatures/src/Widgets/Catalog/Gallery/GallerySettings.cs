@@ -19,7 +19,7 @@ public sealed class GallerySettings : IWidgetCacheTags
     public int Columns { get; set; } = 3;
 
     [Display(Name = "نمایش توضیح تصویر")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 30)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 30)]
     public bool ShowCaptions { get; set; }
 
     /// <summary>

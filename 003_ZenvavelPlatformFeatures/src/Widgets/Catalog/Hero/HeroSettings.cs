@@ -21,7 +21,7 @@ public sealed class HeroSettings : IWidgetCacheTags
     public string TextHtml { get; set; } = string.Empty;
 
     [Display(Name = "تصویر")]
-    [WidgetField(WidgetFieldKind.Media, Order = 40)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 40)]
     public Guid? MediaId { get; set; }
 
     [StringLength(200), Display(Name = "متن دکمه")]
@@ -33,7 +33,7 @@ public sealed class HeroSettings : IWidgetCacheTags
     public string? ButtonUrl { get; set; }
 
     [Display(Name = "نمایش تصویر در سمت آغاز")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 70)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
     public bool ImageFirst { get; set; }
 
     /// <summary>

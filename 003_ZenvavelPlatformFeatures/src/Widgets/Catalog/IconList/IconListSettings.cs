@@ -29,7 +29,7 @@ public sealed class IconListItem
     public string? Url { get; set; }
 
     [Display(Name = "بازشدن در تب جدید")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 50)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 50)]
     public bool NewTab { get; set; }
 
     /// <summary>جهت متن آیتم — برای زبان\u200Cهای راست\u200Cبه\u200Cچپ/چپ\u200Cبه\u200Cراست.</summary>
@@ -73,11 +73,11 @@ public sealed class IconListSettings
     public string IconAlign { get; set; } = "center";
 
     [Display(Name = "نمایش جداکننده")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 70)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
     public bool ShowDivider { get; set; }
 
     [Display(Name = "نمایش فلش انتهای هر مورد")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 80)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 80)]
     public bool ShowArrow { get; set; }
 
     [Display(Name = "موارد (قالب قدیمی: آیکون | متن | پیوند)")]

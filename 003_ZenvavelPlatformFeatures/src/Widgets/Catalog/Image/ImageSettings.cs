@@ -8,7 +8,7 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.Image;
 /// </summary>
 public sealed class ImageSettings : IWidgetCacheTags
 {
-    [WidgetField(WidgetFieldKind.Media, Order = 10)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 10)]
     [Display(Name = "تصویر")]
     public Guid? MediaId { get; set; }
 

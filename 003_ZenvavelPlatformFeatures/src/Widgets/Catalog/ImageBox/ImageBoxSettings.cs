@@ -6,7 +6,7 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.ImageBox;
 /// <summary>تصویر، عنوان و متن یک بلوک.</summary>
 public sealed class ImageBoxSettings : IWidgetCacheTags
 {
-    [WidgetField(WidgetFieldKind.Media, Order = 10)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 10)]
     [Display(Name = "تصویر")]
     public Guid? MediaId { get; set; }
 

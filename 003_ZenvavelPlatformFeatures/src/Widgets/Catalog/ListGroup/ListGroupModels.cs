@@ -77,7 +77,7 @@ public sealed class ListGroupSettings
     /// The editor allows at most 60 rows. ItemTitleField names ListGroupRow.Title by string, so
     /// renaming that property must also change this value.
     /// </summary>
-    [WidgetField(WidgetFieldKind.List, Order = 10, ItemLabel = "ردیف", AddLabel = "افزودن ردیف", ItemTitleField = "Title", MaxItems = 60)]
+    [WidgetField(WidgetFieldKind.Repeater, Order = 10, ItemLabel = "ردیف", AddLabel = "افزودن ردیف", ItemTitleField = "Title", MaxItems = 60)]
     [Display(Name = "ردیف‌ها")]
     public List<ListGroupRow> Rows { get; set; } = [];
 

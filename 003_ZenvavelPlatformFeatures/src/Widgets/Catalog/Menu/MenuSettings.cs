@@ -9,7 +9,7 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.Menu;
 /// </summary>
 public sealed class MenuSettings : IWidgetCacheTags
 {
-    [WidgetField(WidgetFieldKind.Menu, Order = 10)]
+    [WidgetField(WidgetFieldKind.MenuSelect, Order = 10)]
     [Display(Name = "منو")]
     public Guid? MenuId { get; set; }
 

@@ -10,7 +10,7 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.NoticeBar;
 public sealed class NoticeBarSettings
 {
 	/// <summary>متن نمایشی.</summary>
-	[Required, Display(Name = "متن"), WidgetField(WidgetFieldKind.RichTextHtml, Rows = 3, Order = 10)]
+	[Required, Display(Name = "متن"), WidgetField(WidgetFieldKind.RichText, Rows = 3, Order = 10)]
 	public string TextHtml { get; set; } = "متن اطلاع‌رسانی";
 
 	/// <summary>نام کلاس آیکون.</summary>

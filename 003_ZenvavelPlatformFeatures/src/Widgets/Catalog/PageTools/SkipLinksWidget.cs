@@ -21,7 +21,7 @@ public sealed class SkipLinkItem
 public sealed class SkipLinksSettings
 {
 	/// <summary>پیوندهای پرش.</summary>
-	[Display(Name = "پیوندهای پرش"), WidgetField(WidgetFieldKind.List, Order = 10, ItemLabel = "پیوند", AddLabel = "افزودن پیوند", ItemTitleField = "Text", MaxItems = 6)]
+	[Display(Name = "پیوندهای پرش"), WidgetField(WidgetFieldKind.Repeater, Order = 10, ItemLabel = "پیوند", AddLabel = "افزودن پیوند", ItemTitleField = "Text", MaxItems = 6)]
 	public List<SkipLinkItem> Items { get; set; }
 }
 

@@ -46,17 +46,17 @@ public sealed class PostCarouselSettings : IWidgetCacheTags
 
 	/// <summary> گرفتن یا تنظیم شناسه دسته بندی. </summary>
 	/// <value>شناسه دسته بندی.</value>
-	[Display(Name = "دسته"), WidgetField(WidgetFieldKind.Category, Order = 20)]
+	[Display(Name = "دسته"), WidgetField(WidgetFieldKind.CategoryTerm, Order = 20)]
 	public Guid? CategoryId { get; set; }
 
 	/// <summary> گرفتن یا تنظیم شناسه برچسب. </summary>
 	/// <value>شناسه برچسب.</value>
-	[Display(Name = "برچسب"), WidgetField(WidgetFieldKind.Tag, Order = 30)]
+	[Display(Name = "برچسب"), WidgetField(WidgetFieldKind.TagTerm, Order = 30)]
 	public Guid? TagId { get; set; }
 
 	/// <summary> گرفتن یا تنظیم شناسه نویسنده. </summary>
 	/// <value>شناسه نویسنده.</value>
-	[Display(Name = "نویسنده"), WidgetField(WidgetFieldKind.Author, Order = 40)]
+	[Display(Name = "نویسنده"), WidgetField(WidgetFieldKind.PostAuthor, Order = 40)]
 	public Guid? AuthorId { get; set; }
 
 	/// <summary> گرفتن یا تنظیم ترتیب مرتب‌سازی. </summary>

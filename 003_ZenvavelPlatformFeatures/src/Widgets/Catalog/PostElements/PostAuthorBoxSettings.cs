@@ -13,7 +13,7 @@ public sealed class PostAuthorBoxSettings : SelectedPostSettings
     public const bool Default_LinkArchive = true;
 
     [Display(Name = "نمایش عنوان")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 20)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 20)]
     public bool ShowHeading { get; set; } = Default_ShowHeading;
 
     [StringLength(120)]
@@ -22,6 +22,6 @@ public sealed class PostAuthorBoxSettings : SelectedPostSettings
     public string Heading { get; set; } = Default_Heading;
 
     [Display(Name = "پیوند آرشیو نویسنده")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool LinkArchive { get; set; } = Default_LinkArchive;
 }

@@ -37,16 +37,16 @@ public sealed class PostTitleSettings : SelectedPostSettings
 
     [RegularExpression("^(h1|h2|h3|h4|h5|h6|div|span|p)$")]
     [Display(Name = "تگ HTML")]
-    [WidgetField(WidgetFieldKind.SelectList, Order = 40, Options = "h1:H1|h2:H2|h3:H3|h4:H4|h5:H5|h6:H6|div:DIV|span:SPAN|p:P")]
+    [WidgetField(WidgetFieldKind.Select, Order = 40, Options = "h1:H1|h2:H2|h3:H3|h4:H4|h5:H5|h6:H6|div:DIV|span:SPAN|p:P")]
     public string HtmlTag { get; set; } = "h2";
 
     [Display(Name = "پیوند به مطلب")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 50)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 50)]
     public bool Link { get; set; }
 
     [RegularExpression("^(start|center|end)$")]
     [Display(Name = "چیدمان")]
-    [WidgetField(WidgetFieldKind.SelectList, Order = 60, Options = "start:راست|center:وسط|end:چپ")]
+    [WidgetField(WidgetFieldKind.Select, Order = 60, Options = "start:راست|center:وسط|end:چپ")]
     public string Alignment { get; set; } = "start";
 }
 
@@ -61,7 +61,7 @@ public sealed class PostExcerptSettings : SelectedPostSettings
     public int MaxWords { get; set; } = 40;
 
     [Display(Name = "ادامه مطلب")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 30)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 30)]
     public bool ShowReadMore { get; set; }
 
     [StringLength(80)]

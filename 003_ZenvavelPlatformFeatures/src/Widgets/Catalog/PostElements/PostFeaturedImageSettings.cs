@@ -13,7 +13,7 @@ public sealed class PostFeaturedImageSettings : SelectedPostSettings
     public const bool Default_HighPriority = false;
 
     [Display(Name = "پیوند به مطلب")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 20)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 20)]
     public bool Link { get; set; } = Default_Link;
 
     /// <summary>
@@ -25,6 +25,6 @@ public sealed class PostFeaturedImageSettings : SelectedPostSettings
     public string Ratio { get; set; } = Default_Ratio;
 
     [Display(Name = "بارگذاری با اولویت بالا")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool HighPriority { get; set; }
 }

@@ -15,23 +15,23 @@ public sealed class PostInfoSettings : SelectedPostSettings
     public const string Default_Layout = "horizontal";
 
     [Display(Name = "نمایش نویسنده")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 20)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 20)]
     public bool ShowAuthor { get; set; } = Default_ShowAuthor;
 
     [Display(Name = "نمایش تاریخ")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 30)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 30)]
     public bool ShowDate { get; set; } = Default_ShowDate;
 
     [Display(Name = "نمایش دیدگاه‌ها")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool ShowComments { get; set; } = Default_ShowComments;
 
     [Display(Name = "نمایش دسته‌ها")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 50)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 50)]
     public bool ShowCategories { get; set; }
 
     [Display(Name = "نمایش برچسب‌ها")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 60)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 60)]
     public bool ShowTags { get; set; }
 
     /// <summary>

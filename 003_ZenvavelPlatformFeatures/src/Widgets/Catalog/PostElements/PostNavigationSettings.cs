@@ -23,7 +23,7 @@ public sealed class PostNavigationSettings : SelectedPostSettings
     public string NextLabel { get; set; } = Default_NextLabel;
 
     [Display(Name = "نمایش عنوان مطالب")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool ShowTitles { get; set; } = Default_ShowTitles;
 
     /// <summary>

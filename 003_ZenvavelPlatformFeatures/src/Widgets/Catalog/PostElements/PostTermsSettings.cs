@@ -26,7 +26,7 @@ public sealed class PostTermsSettings : SelectedPostSettings
     public string Separator { get; set; } = Default_Separator;
 
     [Display(Name = "پیوند به آرشیو")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool Link { get; set; } = Default_Link;
 
     /// <summary>

@@ -23,11 +23,11 @@ public sealed class SinglePostSettings : SelectedPostSettings
     public const bool Default_ShowComments = false;
 
     [Display(Name = "عنوان")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 20)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 20)]
     public bool ShowTitle { get; set; } = Default_ShowTitle;
 
     [Display(Name = "اطلاعات مطلب")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 30)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 30)]
     public bool ShowMeta { get; set; } = Default_ShowMeta;
 
     /// <summary>
@@ -35,30 +35,30 @@ public sealed class SinglePostSettings : SelectedPostSettings
     /// declared before it.
     /// </summary>
     [Display(Name = "خلاصه")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 50)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 50)]
     public bool ShowExcerpt { get; set; } = Default_ShowExcerpt;
 
     [Display(Name = "تصویر شاخص")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool ShowImage { get; set; } = Default_ShowImage;
 
     [Display(Name = "محتوا")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 60)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 60)]
     public bool ShowContent { get; set; } = Default_ShowContent;
 
     [Display(Name = "دسته‌ها و برچسب‌ها")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 70)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
     public bool ShowTerms { get; set; } = Default_ShowTerms;
 
     [Display(Name = "باکس نویسنده")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 80)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 80)]
     public bool ShowAuthorBox { get; set; } = Default_ShowAuthorBox;
 
     [Display(Name = "ناوبری قبلی/بعدی")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 90)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 90)]
     public bool ShowNavigation { get; set; } = Default_ShowNavigation;
 
     [Display(Name = "دیدگاه‌ها")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 100)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 100)]
     public bool ShowComments { get; set; } = Default_ShowComments;
 }

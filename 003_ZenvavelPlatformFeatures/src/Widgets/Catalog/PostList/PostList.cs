@@ -34,20 +34,20 @@ public class PostListSettings : IWidgetCacheTags, IWidgetCacheVaryBy
 
     [RegularExpression("^(published|modified|title|comments)$")]
     [Display(Name = "مرتب‌سازی بر اساس")]
-    [WidgetField(WidgetFieldKind.SelectList, Order = 70, Options = "published:تاریخ انتشار|modified:آخرین تغییر|title:عنوان|comments:تعداد دیدگاه")]
+    [WidgetField(WidgetFieldKind.Select, Order = 70, Options = "published:تاریخ انتشار|modified:آخرین تغییر|title:عنوان|comments:تعداد دیدگاه")]
     public string OrderBy { get; set; } = "published";
 
     [Display(Name = "ترتیب نزولی")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 80)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 80)]
     public bool Descending { get; set; } = true;
 
     [Display(Name = "مطالب سنجاق‌شده در ابتدا")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 90)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 90)]
     public bool StickyFirst { get; set; } = true;
 
     [RegularExpression("^(cards|classic|minimal)$")]
     [Display(Name = "پوسته")]
-    [WidgetField(WidgetFieldKind.SelectList, Order = 100, Options = "cards:کارت|classic:کلاسیک|minimal:فهرست مینیمال")]
+    [WidgetField(WidgetFieldKind.Select, Order = 100, Options = "cards:کارت|classic:کلاسیک|minimal:فهرست مینیمال")]
     public string Skin { get; set; } = "cards";
 
     [Range(1, 6)]
@@ -57,16 +57,16 @@ public class PostListSettings : IWidgetCacheTags, IWidgetCacheVaryBy
 
     [RegularExpression("^(top|start|end|none)$")]
     [Display(Name = "جایگاه تصویر")]
-    [WidgetField(WidgetFieldKind.SelectList, Order = 120, Options = "top:بالا|start:راست|end:چپ|none:بدون تصویر")]
+    [WidgetField(WidgetFieldKind.Select, Order = 120, Options = "top:بالا|start:راست|end:چپ|none:بدون تصویر")]
     public string ImagePosition { get; set; } = "top";
 
     [RegularExpression("^(16x9|4x3|1x1|auto)$")]
     [Display(Name = "نسبت تصویر")]
-    [WidgetField(WidgetFieldKind.SelectList, Order = 130, Options = "16x9:۱۶:۹|4x3:۴:۳|1x1:۱:۱|auto:خودکار")]
+    [WidgetField(WidgetFieldKind.Select, Order = 130, Options = "16x9:۱۶:۹|4x3:۴:۳|1x1:۱:۱|auto:خودکار")]
     public string ImageRatio { get; set; } = "16x9";
 
     [Display(Name = "نمایش خلاصه")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 140)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 140)]
     public bool ShowExcerpt { get; set; } = true;
 
     /// <summary>
@@ -78,27 +78,27 @@ public class PostListSettings : IWidgetCacheTags, IWidgetCacheVaryBy
     public int ExcerptWords { get; set; } = 24;
 
     [Display(Name = "نمایش نویسنده")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 160)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 160)]
     public bool ShowAuthor { get; set; } = true;
 
     [Display(Name = "نمایش تاریخ")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 170)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 170)]
     public bool ShowDate { get; set; } = true;
 
     [Display(Name = "نمایش تعداد دیدگاه")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 180)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 180)]
     public bool ShowComments { get; set; }
 
     [Display(Name = "نمایش دسته‌ها")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 190)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 190)]
     public bool ShowCategories { get; set; } = true;
 
     [Display(Name = "نمایش برچسب‌ها")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 200)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 200)]
     public bool ShowTags { get; set; }
 
     [Display(Name = "نمایش ادامه مطلب")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 210)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 210)]
     public bool ShowReadMore { get; set; } = true;
 
     [StringLength(80)]
@@ -116,7 +116,7 @@ public class PostListSettings : IWidgetCacheTags, IWidgetCacheVaryBy
     public int Offset { get; set; }
 
     [Display(Name = "صفحه‌بندی")]
-    [WidgetField(WidgetFieldKind.Checkbox, Order = 230)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 230)]
     public bool Pagination { get; set; }
 
     /// <summary>

@@ -31,7 +31,7 @@ public sealed class QuoteSettings : IWidgetCacheTags
     /// Optional speaker image; setting it adds a cache tag.
     /// </summary>
     [Display(Name = "تصویر گوینده")]
-    [WidgetField(WidgetFieldKind.Image, Order = 40)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 40)]
     public Guid? MediaId { get; set; }
 
     [RegularExpression("^(line|quote-mark|card|plain)$")]

@@ -36,6 +36,6 @@ public sealed class RatingSettings
     public string Alignment { get; set; } = "start";
 
     [Display(Name = "نمایش عدد امتیاز")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 50)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 50)]
     public bool ShowValue { get; set; } = true;
 }

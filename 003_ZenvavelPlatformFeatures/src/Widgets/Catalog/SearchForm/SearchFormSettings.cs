@@ -69,7 +69,7 @@ public sealed class SearchFormSettings
     /// Only toggles the display of the Ctrl+K hint.
     /// </summary>
     [Display(Name = "نمایش کلید میان‌بر (Ctrl+K)")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 90)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 90)]
     public bool ShowShortcut { get; set; }
 
     [StringLength(200)]

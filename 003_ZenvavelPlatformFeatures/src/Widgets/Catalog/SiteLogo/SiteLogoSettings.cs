@@ -12,7 +12,7 @@ public sealed class SiteLogoSettings : IWidgetCacheTags
     /// An image chosen from the media library.
     /// </summary>
     [Display(Name = "تصویر نشان")]
-    [WidgetField(WidgetFieldKind.Image, Order = 10)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 10)]
     public Guid? MediaId { get; set; }
 
     /// <summary>

@@ -35,6 +35,6 @@ public sealed class SocialIconItem
     public string Url { get; set; } = "#";
 
     [Display(Name = "نمایش نام کنار آیکون")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool ShowLabel { get; set; }
 }

@@ -13,7 +13,7 @@ public sealed class SocialIconsSettings
     /// each entry by its Label value.
     /// </summary>
     [Display(Name = "شبکه‌ها")]
-    [WidgetField(WidgetFieldKind.AddItem, Order = 10, ItemLabel = "شبکه", AddLabel = "افزودن شبکه", ItemTitleField = "Label", MaxItems = 20)]
+    [WidgetField(WidgetFieldKind.Repeater, Order = 10, ItemLabel = "شبکه", AddLabel = "افزودن شبکه", ItemTitleField = "Label", MaxItems = 20)]
     public List<SocialIconItem> Items { get; set; } = new();
 
     /// <summary>

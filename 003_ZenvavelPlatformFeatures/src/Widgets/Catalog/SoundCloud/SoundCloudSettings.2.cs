@@ -17,19 +17,19 @@ public sealed class SoundCloudSettings
         = "https://soundcloud.com/forss/flickermood";
 
     [Display(Name = "نوار رنگی بالای ساندکلاد را بردار")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 20)] public bool HideRelated { get; set; } = true;
+    [WidgetField(WidgetFieldKind.Boolean, Order = 20)] public bool HideRelated { get; set; } = true;
 
     [Display(Name = "نظرات ساندکلاد را نشان نده")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 30)] public bool ShowComments { get; set; }
+    [WidgetField(WidgetFieldKind.Boolean, Order = 30)] public bool ShowComments { get; set; }
 
     [Display(Name = "پخشگر ساندکلاد را ندار")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 40)] public bool HideCover { get; set; } = true;
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)] public bool HideCover { get; set; } = true;
 
     [Display(Name = "نام هنرمند/نام آهنگ را نشان نده")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 50)] public bool HideUser { get; set; } = true;
+    [WidgetField(WidgetFieldKind.Boolean, Order = 50)] public bool HideUser { get; set; } = true;
 
     [Display(Name = "همراه با جزئیات رکورد سی پی/ آلبومی که آهنگ به آن تعلق دارد نشان نده")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 60)] public bool HideTrack { get; set; } = true;
+    [WidgetField(WidgetFieldKind.Boolean, Order = 60)] public bool HideTrack { get; set; } = true;
 
     /// <summary>
     /// Every number range is inclusive; 0 adds no space below the player.

@@ -26,12 +26,12 @@ public sealed class TabItem
     public string? Icon { get; set; }
 
     [Display(Name = "محتوا")]
-    [WidgetField(WidgetFieldKind.Html, Order = 40, Rows = 6)]
+    [WidgetField(WidgetFieldKind.RichText, Order = 40, Rows = 6)]
     public string Html { get; set; } = string.Empty;
 
     [StringLength(64)]
     [Display(Name = "یا: بلوک آماده")]
-    [WidgetField(WidgetFieldKind.Block, Order = 50, Source = "platform.block")]
+    [WidgetField(WidgetFieldKind.EntityPicker, Order = 50, Source = "platform.block")]
     public string? BlockId { get; set; }
 
     /// <summary>
@@ -44,14 +44,14 @@ public sealed class TabItem
 public sealed class TabsSettings
 {
     [Display(Name = "تب‌ها")]
-    [WidgetField(WidgetFieldKind.List, Order = 10, ItemLabel = "تب", AddLabel = "افزودن تب", ItemTitleField = nameof(TabItem.Title), MaxItems = 24)]
+    [WidgetField(WidgetFieldKind.Repeater, Order = 10, ItemLabel = "تب", AddLabel = "افزودن تب", ItemTitleField = nameof(TabItem.Title), MaxItems = 24)]
     public List<TabItem> Items { get; set; } = [];
 
     /// <summary>
     /// Legacy free-text panels separated by "---" are read only when Items holds no titled entry.
     /// </summary>
     [Display(Name = "تب‌ها (قالب قدیمی: جداکنندهٔ ---)")]
-    [WidgetField(WidgetFieldKind.TextArea, Order = 20, Rows = 5)]
+    [WidgetField(WidgetFieldKind.MultilineText, Order = 20, Rows = 5)]
     public string? Panels { get; set; }
     
     [RegularExpression("^(tabs|pills|underline|cards)$")]

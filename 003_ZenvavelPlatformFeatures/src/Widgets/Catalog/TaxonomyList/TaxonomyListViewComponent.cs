@@ -13,21 +13,21 @@ public sealed class TaxonomyListSettings : IWidgetCacheTags
     /// </summary>
     [RegularExpression("^(category|tag)$")]
     [Display(Name = "طبقه‌بندی")]
-    [WidgetField(WidgetFieldKind.Choice, Order = 10, Options = "category:دسته‌ها|tag:برچسب‌ها")]
+    [WidgetField(WidgetFieldKind.Select, Order = 10, Options = "category:دسته‌ها|tag:برچسب‌ها")]
     public string Taxonomy { get; set; } = "category";
 
     [RegularExpression("^(list|chips|cloud|tree)$")]
     [Display(Name = "نمایش")]
-    [WidgetField(WidgetFieldKind.Choice, Order = 20, Options = "list:فهرست|chips:نشان‌ها|cloud:ابر برچسب|tree:درختی")]
+    [WidgetField(WidgetFieldKind.Select, Order = 20, Options = "list:فهرست|chips:نشان‌ها|cloud:ابر برچسب|tree:درختی")]
     public string Layout { get; set; } = "list";
 
     [RegularExpression("^(name|count)$")]
     [Display(Name = "مرتب‌سازی")]
-    [WidgetField(WidgetFieldKind.Choice, Order = 30, Options = "name:نام|count:تعداد مطلب")]
+    [WidgetField(WidgetFieldKind.Select, Order = 30, Options = "name:نام|count:تعداد مطلب")]
     public string OrderBy { get; set; } = "name";
 
     [Display(Name = "ترتیب نزولی")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 40)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
     public bool Descending { get; set; }
 
     /// <summary>
@@ -39,11 +39,11 @@ public sealed class TaxonomyListSettings : IWidgetCacheTags
     public int Count { get; set; } = 30;
 
     [Display(Name = "پنهان‌کردن موارد خالی")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 60)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 60)]
     public bool HideEmpty { get; set; } = true;
 
     [Display(Name = "نمایش تعداد مطالب")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 70)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
     public bool ShowCount { get; set; } = true;
 
     /// <summary>

@@ -24,7 +24,7 @@ public sealed class TestimonialItem
     public string? Role { get; set; }
 
     [Display(Name = "تصویر")]
-    [WidgetField(WidgetFieldKind.Media, Order = 40)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 40)]
     public Guid? MediaId { get; set; }
 
     /// <summary>
@@ -40,7 +40,7 @@ public sealed class TestimonialItem
 public sealed class TestimonialsSettings : IWidgetCacheTags
 {
     [Display(Name = "نظرها")]
-    [WidgetField(WidgetFieldKind.Array, Order = 10, ItemLabel = "نظر", AddLabel = "افزودن نظر", ItemTitleField = nameof(TestimonialItem.Name), MaxItems = 30)]
+    [WidgetField(WidgetFieldKind.Repeater, Order = 10, ItemLabel = "نظر", AddLabel = "افزودن نظر", ItemTitleField = nameof(TestimonialItem.Name), MaxItems = 30)]
     public List<TestimonialItem> Items { get; set; } = [];
 
     /// <summary>
@@ -49,7 +49,7 @@ public sealed class TestimonialsSettings : IWidgetCacheTags
     /// </summary>
     [RegularExpression("^(grid|carousel)$")]
     [Display(Name = "چیدمان")]
-    [WidgetField(WidgetFieldKind.Choice, Order = 20, Options = "grid:شبکه‌ای|carousel:کاروسل")]
+    [WidgetField(WidgetFieldKind.Select, Order = 20, Options = "grid:شبکه‌ای|carousel:کاروسل")]
     public string Layout { get; set; } = "grid";
 
     /// <summary>
@@ -62,28 +62,28 @@ public sealed class TestimonialsSettings : IWidgetCacheTags
 
     [RegularExpression("^(card|bubble|plain|bordered)$")]
     [Display(Name = "ظاهر")]
-    [WidgetField(WidgetFieldKind.Choice, Order = 40, Options = "card:کارتی|bubble:حبابی|plain:ساده|bordered:کادردار")]
+    [WidgetField(WidgetFieldKind.Select, Order = 40, Options = "card:کارتی|bubble:حبابی|plain:ساده|bordered:کادردار")]
     public string Variant { get; set; } = "card";
 
     [RegularExpression("^(top|bottom)$")]
     [Display(Name = "جای مشخصات گوینده")]
-    [WidgetField(WidgetFieldKind.Choice, Order = 50, Options = "top:بالای متن|bottom:زیر متن")]
+    [WidgetField(WidgetFieldKind.Select, Order = 50, Options = "top:بالای متن|bottom:زیر متن")]
     public string AuthorPosition { get; set; } = "bottom";
 
     [RegularExpression("^(start|center)$")]
     [Display(Name = "تراز")]
-    [WidgetField(WidgetFieldKind.Choice, Order = 60, Options = "start:راست|center:وسط")]
+    [WidgetField(WidgetFieldKind.Select, Order = 60, Options = "start:راست|center:وسط")]
     public string Alignment { get; set; } = "start";
 
     [Display(Name = "نمایش نشان گیومه")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 70)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
     public bool ShowQuoteMark { get; set; } = true;
 
     /// <summary>
     /// Only meaningful with the carousel layout; ignored for grid.
     /// </summary>
     [Display(Name = "پخش خودکار (در حالت کاروسل)")]
-    [WidgetField(WidgetFieldKind.Toggle, Order = 80)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 80)]
     public bool Autoplay { get; set; }
 
     /// <summary>

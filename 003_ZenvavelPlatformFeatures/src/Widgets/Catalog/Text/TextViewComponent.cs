@@ -16,7 +16,7 @@ public sealed class TextSettings
     /// rendered, so this value must not be trusted as safe HTML on its own.
     /// </summary>
     [Display(Name = "متن")]
-    [WidgetField(WidgetFieldKind.Html, Order = 10, Rows = 8)]
+    [WidgetField(WidgetFieldKind.RichText, Order = 10, Rows = 8)]
     public string Html { get; set; } = string.Empty;
 }
 

@@ -12,7 +12,7 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.Video;
 public sealed class VideoSettings
 {
     [Display(Name = "منبع")]
-    [WidgetField(WidgetFieldKind.Selection, Order = 10,
+    [WidgetField(WidgetFieldKind.Select, Order = 10,
         Options = "media:کتابخانهٔ رسانه|file:نشانی مستقیم|youtube:یوتیوب|vimeo:ویمئو|aparat:آپارات")]
     public string Source { get; set; } = "media";
 
@@ -20,7 +20,7 @@ public sealed class VideoSettings
     /// ویدیو از کتابخانهٔ رسانه — فایل یا مانیفست HLS/DASH.
     /// </summary>
     [Display(Name = "ویدیو از کتابخانهٔ رسانه", Description = "فایل‌های ویدیویی و مانیفست‌های HLS/DASH کتابخانه.")]
-    [WidgetField(WidgetFieldKind.File, Order = 20, Source = "platform.media.video")]
+    [WidgetField(WidgetFieldKind.EntityPicker, Order = 20, Source = "platform.media.video")]
     public string? MediaVideo { get; set; }
 
     /// <summary>
@@ -33,7 +33,7 @@ public sealed class VideoSettings
     public string VideoId { get; set; } = string.Empty;
 
     [Display(Name = "تصویر پوستر", Description = "خالی یعنی قاب اول ویدیو.")]
-    [WidgetField(WidgetFieldKind.Image, Order = 40)]
+    [WidgetField(WidgetFieldKind.MediaSelect, Order = 40)]
     public Guid? Poster { get; set; }
 
     [StringLength(200)]
@@ -42,23 +42,23 @@ public sealed class VideoSettings
     public string? Title { get; set; }
 
     [Display(Name = "نسبت تصویر")]
-    [WidgetField(WidgetFieldKind.Selection, Order = 60, Options = "inherit:از تنظیمات سایت|16x9:عریض ۱۶:۹|4x3:کلاسیک ۴:۳|1x1:مربع ۱:۱|9x16:عمودی ۹:۱۶|21x9:سینمایی ۲۱:۹")]
+    [WidgetField(WidgetFieldKind.Select, Order = 60, Options = "inherit:از تنظیمات سایت|16x9:عریض ۱۶:۹|4x3:کلاسیک ۴:۳|1x1:مربع ۱:۱|9x16:عمودی ۹:۱۶|21x9:سینمایی ۲۱:۹")]
     public string AspectRatio { get; set; } = "16x9";
 
     [Display(Name = "پخش خودکار", Description = "مرورگرها پخش خودکارِ باصدا را مسدود می‌کنند؛ پلیر خودکار به بی‌صدا برمی‌گردد.")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 70)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
     public bool Autoplay { get; set; }
 
     [Display(Name = "شروع بی‌صدا")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 80)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 80)]
     public bool Muted { get; set; }
 
     [Display(Name = "پخش حلقه‌ای")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 90)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 90)]
     public bool Loop { get; set; }
 
     [Display(Name = "نمایش کنترل‌های سرویس بیرونی")]
-    [WidgetField(WidgetFieldKind.Bool, Order = 100)]
+    [WidgetField(WidgetFieldKind.Boolean, Order = 100)]
     public bool Controls { get; set; } = true;
 
     /// <summary>
