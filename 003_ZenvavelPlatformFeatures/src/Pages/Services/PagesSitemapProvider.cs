@@ -149,7 +149,7 @@ internal sealed class PagesSitemapProvider : ISitemapProvider
         var nodes = new List<SitemapNode>();
         nodes.AddRange(
             rows.Select(row => new SitemapNode(
-                Url: cultureContext.BuildContentPath(row.Culture, row.Slug),
+                Path: cultureContext.BuildContentPath(row.Culture, row.Slug),
                 LastModifiedUtc: row.ModifiedOnUtc ?? row.PublishedOnUtc,
                 ChangeFrequency: row.SitemapChangeFrequency
                     ?? SitemapChangeFrequency.Weekly,

@@ -21,8 +21,8 @@ internal sealed class CoreSitemapProvider : ISitemapProvider
         return new[]
         {
             new SitemapNode(
-                Loc: "/",
-                LastModified: null,
+                Path: "/",
+                LastModifiedUtc: null,
                 ChangeFrequency: SitemapChangeFrequency.Weekly,
                 Priority: 1.0)
         };

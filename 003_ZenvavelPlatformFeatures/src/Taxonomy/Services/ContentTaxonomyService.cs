@@ -542,11 +542,7 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
                 translation.Name,
                 translation.Slug,
                 translation.Description,
-                new SeoMetadata(
-                    translation.MetaTitle,
-                    translation.MetaDescription,
-                    translation.CanonicalUrl,
-                    translation.Robots)))
+                translation.Seo))
             .FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
         if (found is null)
