@@ -5,10 +5,10 @@ namespace Zenvavel.Framework.Core.Widgets;
 /// widget's <see cref="WidgetDescriptor"/>.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-public sealed class WidgetAttribute(string name) : Attribute
+public sealed class WidgetAttribute(string type) : Attribute
 {
-    /// <summary>The stable widget key stored in page documents.</summary>
-    public string Name { get; } = name;
+    /// <summary>The stable widget key (its type) stored in page documents.</summary>
+    public string Name { get; } = type;
 
     /// <summary>The name shown in the builder; null falls back to <see cref="Name"/>.</summary>
     public string? DisplayName { get; set; }
