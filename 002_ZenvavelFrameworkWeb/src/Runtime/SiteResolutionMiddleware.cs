@@ -38,7 +38,7 @@ internal sealed class SiteResolutionMiddleware
         }
 
         // Only path-matched sites carry a prefix; host-matched sites keep their path unchanged.
-        if (resolution.Match == SiteMatch.Path)
+        if (resolution.Match == SiteMatch.PathPrefix)
         {
             // Strip the short tenant segment so routing and static files see a clean path.
             if (request.Path.StartsWithSegments(

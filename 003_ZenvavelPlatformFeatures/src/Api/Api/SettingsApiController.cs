@@ -135,9 +135,9 @@ public sealed class SettingsApiController : ZenvavelApiControllerBase
         // the values.
         await activityLogger.LogAsync(
             "settings.updated",
-            subjectType: "Settings",
-            subjectId: descriptor.Key,
-            details: "via=api");
+            targetType: "Settings",
+            targetId: descriptor.Key,
+            comment: "via=api");
 
         // The section is read again after the write so the response reflects what was actually
         // stored, not the payload as sent.

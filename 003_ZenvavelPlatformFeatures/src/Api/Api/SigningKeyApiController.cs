@@ -55,7 +55,7 @@ public sealed class SigningKeyApiController : ZenvavelApiControllerBase
             return ApiValidation(rotated.Error.Message);
         }
         // The subject id is a fixed label, so every rotation is recorded against the same subject.
-        await activityLogger.LogAsync("api.signing_key.rotated", subjectType: "Settings", subjectId: "Api:SigningKey");
+        await activityLogger.LogAsync("api.signing_key.rotated", targetType: "Settings", targetId: "Api:SigningKey");
 
         // The status is read again after rotation so the returned RotatedOnUtc and
         // AcceptsPreviousKey show the new state.

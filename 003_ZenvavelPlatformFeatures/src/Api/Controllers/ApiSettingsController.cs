@@ -96,7 +96,7 @@ public sealed class ApiSettingsController : Controller
 
         // Republish the live security snapshot so the saved lists take effect.
         await _securityPolicy.RefreshAsync(cancellationToken);
-        await _activityLogger.LogAsync("api.settings.updated", subjectType: "Settings", subjectId: ApiSettings.SettingsKey);
+        await _activityLogger.LogAsync("api.settings.updated", targetType: "Settings", targetId: ApiSettings.SettingsKey);
 
         TempData["Success"] = "تنظیمات سرویس‌ها ذخیره شد.";
 
@@ -122,8 +122,8 @@ public sealed class ApiSettingsController : Controller
             return RedirectToAction(nameof(Index));
         }
 
-        await _activityLogger.LogAsync("api.signing_key.rotated", subjectType: "Settings",
-            subjectId: "Api:SigningKey");
+        await _activityLogger.LogAsync("api.signing_key.rotated", targetType: "Settings",
+            targetId: "Api:SigningKey");
 
         // The message tells the operator that tokens signed earlier keep working until they
         // expire.

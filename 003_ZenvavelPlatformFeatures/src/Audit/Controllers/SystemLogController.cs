@@ -135,7 +135,7 @@ public sealed class SystemLogController : Controller
 
         // CancellationToken.None keeps the audit entry from being lost if the request is cancelled
         // after rows are already deleted.
-        await _activityLogger.LogAsync("logs.purged", "SystemLog", details: $"Removed={removed}", cancellationToken: CancellationToken.None).ConfigureAwait(false);
+        await _activityLogger.LogAsync("logs.purged", "SystemLog", comment: $"Removed={removed}", cancellationToken: CancellationToken.None).ConfigureAwait(false);
 
         TempData["Success"] = $"{removed.ToString().ToPersianDigits()} رکورد قدیمی حذف شد.";
 
@@ -150,7 +150,7 @@ public sealed class SystemLogController : Controller
         // A cutoff of now removes every stored record, not only those beyond retention.
         var removed = await _writer.PurgeAsync(DateTimeOffset.UtcNow, cancellationToken).ConfigureAwait(false);
 
-        await _activityLogger.LogAsync("logs.cleared", "SystemLog", details: $"Removed={removed}", cancellationToken: CancellationToken.None).ConfigureAwait(false);
+        await _activityLogger.LogAsync("logs.cleared", "SystemLog", comment: $"Removed={removed}", cancellationToken: CancellationToken.None).ConfigureAwait(false);
 
         TempData["Success"] = $"{removed.ToString().ToPersianDigits()} رکورد لاگ حذف شد.";
 

@@ -473,7 +473,7 @@ public sealed partial class RegistrationConfirmationService
             action: "user.registration.confirmed",
             targetType: "User",
             targetId: user.Id.ToString(),
-            details: reason,
+            comment: reason,
             cancellationToken: default).ConfigureAwait(false);
         return Result.Success();
     }
@@ -640,7 +640,7 @@ public sealed partial class RegistrationConfirmationService
             action: purpose == ConfirmationPurpose.Registration ? isResend ? "user.registration.confirmation_resent" : "user.registration.confirmation_sent" : "user.contact.verification_sent",
             targetType: "User",
             targetId: user.Id.ToString(),
-            details: $"purpose={purpose};channel={channel.Key}",
+            comment: $"purpose={purpose};channel={channel.Key}",
             cancellationToken: default).ConfigureAwait(false);
 
         return Result.Success(Describe(confirmation, options, now));
@@ -724,7 +724,7 @@ public sealed partial class RegistrationConfirmationService
             action: confirmation.Purpose == ConfirmationPurpose.Registration ? "user.registration.confirmed" : "user.contact.verified",
             targetType: "User",
             targetId: user.Id.ToString(),
-            details: $"purpose={confirmation.Purpose};channel={confirmation.Channel}",
+            comment: $"purpose={confirmation.Purpose};channel={confirmation.Channel}",
             cancellationToken: default).ConfigureAwait(false);
 
         return Result.Success(new ConfirmedContact(user.Id, confirmation.Purpose));

@@ -124,7 +124,7 @@ public sealed class InstallerController : Controller
             valid = value.Valid,
             edition = DescribeEdition(value.Edition),
             licenseDays = value.LicenseDays,
-            expiresAt = value.ExpiresAtUtc is { } expiresAt ? PersianDate.Format(expiresAt, showTime: true) : null,
+            expiresAt = value.ExpiresAtUtc is { } expiresAt ? PersianDate.Format(expiresAt, withTime: true) : null,
             remainingActivations = value.RemainingActivations,
             freeAvailable = value.FreeAvailable,
             freeLicenseDays = value.FreeLicenseDays,

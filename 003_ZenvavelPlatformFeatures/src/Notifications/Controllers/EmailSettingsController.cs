@@ -53,8 +53,8 @@ public sealed class EmailSettingsController : Controller
 
         await _activityLogger.LogAsync(
             "settings.updated",
-            subjectType: "Settings",
-            subjectId: EmailSettings.SettingsKey);
+            targetType: "Settings",
+            targetId: EmailSettings.SettingsKey);
 
         // Redirecting after a successful post keeps a browser refresh from resubmitting the form;
         // the message travels through TempData to the next GET.

@@ -132,7 +132,7 @@ public sealed class PageBuilderEditorController : Controller
                 version.Id,
                 version.VersionNumber,
                 status = version.Status,
-                date = PersianDate.Format(version.CreatedOnUtc, includeTime: true),
+                date = PersianDate.Format(version.CreatedOnUtc, withTime: true),
                 isDraft = version.IsCurrentDraft,
                 isPublished = version.IsCurrentPublished
             })
@@ -508,7 +508,7 @@ public sealed class PageBuilderEditorController : Controller
             item.Id,
             item.Name,
             item.Kind,
-            updated = PersianDate.Format(item.ModifiedOnUtc, includeTime: true)
+            updated = PersianDate.Format(item.ModifiedOnUtc, withTime: true)
         }));
     }
 

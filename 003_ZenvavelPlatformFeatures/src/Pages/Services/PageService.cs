@@ -134,7 +134,7 @@ public sealed class PageService(
             ModifiedOnUtc = page.ModifiedOnUtc,
             PublishedOnUtc = page.PublishedOnUtc,
             ScheduledForUtc = page.ScheduledForUtc,
-            ScheduledAtLocal = PersianDate.Format(page.ScheduledForUtc, includeTime: true)
+            ScheduledAtLocal = PersianDate.Format(page.ScheduledForUtc, withTime: true)
         };
         return await PrepareAsync(model, refreshConcurrencyToken: false, cancellationToken).ConfigureAwait(false);
     }
@@ -210,7 +210,7 @@ public sealed class PageService(
             model.ScheduledForUtc = current.ScheduledForUtc;
             if (string.IsNullOrWhiteSpace(model.ScheduledAtLocal))
             {
-                model.ScheduledAtLocal = PersianDate.Format(current.ScheduledForUtc, includeTime: true);
+                model.ScheduledAtLocal = PersianDate.Format(current.ScheduledForUtc, withTime: true);
             }
             // An out-of-range posted enum value falls back to the stored status instead of flowing
             // into the form.

@@ -279,7 +279,7 @@ public sealed class PostsController : Controller
             // The activity name is built from the posted action, so each bulk action type is
             // logged under its own name.
             await _activityLogger.LogAsync("post.bulk_" + input.Action, "Post", cancellationToken: CancellationToken.None,
-                details: $"Count={result.Value}");
+                comment: $"Count={result.Value}");
             TempData["Success"] = $"عملیات روی {result.Value} مطلب انجام شد.";
         }
         else
@@ -313,7 +313,7 @@ public sealed class PostsController : Controller
         if (result.IsSuccess)
         {
             await _activityLogger.LogAsync("post.trash_emptied", "Post", cancellationToken: CancellationToken.None,
-                details: $"Count={result.Value};PostType={postType ?? "all"}");
+                comment: $"Count={result.Value};PostType={postType ?? "all"}");
             TempData["Success"] = $"زباله‌دان خالی شد؛ {result.Value} مطلب حذف شد.";
         }
         else

@@ -1,0 +1,5 @@
+namespace Zenvavel.Framework.Core.Auditing;
+
+/// <summary>Records that a property changed without recording its values.</summary>
+[AttributeUsage(AttributeTargets.Property)]
+public sealed class AuditMaskAttribute : Attribute;

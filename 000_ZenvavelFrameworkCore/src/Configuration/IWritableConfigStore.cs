@@ -1,0 +1,8 @@
+namespace Zenvavel.Framework.Core.Configuration;
+
+/// <summary>Writes configuration values where the running configuration picks them up.</summary>
+public interface IWritableConfigStore
+{
+    /// <summary>Sets each key (colon-separated path) to its value; a null value removes the key.</summary>
+    Task SetAsync(IReadOnlyDictionary<string, string?> values, CancellationToken cancellationToken = default);
+}

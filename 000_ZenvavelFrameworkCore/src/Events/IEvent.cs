@@ -1,0 +1,4 @@
+namespace Zenvavel.Framework.Core.Events;
+
+/// <summary>Marks a message that is published to the event handlers.</summary>
+public interface IEvent;
