@@ -21,7 +21,7 @@ internal sealed class SurfacePermissionProvider : IPermissionProvider
         yield return new PermissionDefinition(
             "admin.surface.manage",
             "مدیریت سطح سرویس‌دهی سایت",
-            group: "API و سرویس‌ها");
+            category: "API و سرویس‌ها");
     }
 }
 
