@@ -1,3 +1,4 @@
+using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Platform.Features.Identity.Domain;
 
 namespace Zenvavel.Platform.Features.Identity.Services;

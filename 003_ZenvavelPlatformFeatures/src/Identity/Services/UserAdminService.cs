@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Security;
 using Zenvavel.Framework.Core.Security.ExternalAuth;
+using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Identity.Domain;
 using Zenvavel.Platform.Features.Identity.Models;

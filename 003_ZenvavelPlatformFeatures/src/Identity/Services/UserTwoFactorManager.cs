@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Zenvavel.Platform.Data;
+using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Platform.Features.Identity.Domain;
 
 namespace Zenvavel.Platform.Features.Identity.Services;
