@@ -30,7 +30,7 @@ public static class ThemeStaticAssets
 
         // Only usable themes are mounted; a theme with no asset module or directory is passed over
         // silently.
-        foreach (var theme in registry.All.Where(theme => theme.State == ThemeState.Usable))
+        foreach (var theme in registry.All.Where(theme => theme.State == ThemeState.Loaded))
         {
             if (!string.IsNullOrEmpty(theme.AssetModule) && !string.IsNullOrEmpty(theme.Directory))
             {
