@@ -108,7 +108,7 @@ public sealed class PageAdminQueryService(
         return new PageIndexModel
         {
             Pages = new PagedResult<PageListItem>(items, query.Page, query.PageSize, total),
-            FrontPageId = dir.FrontPage.Mode == FrontPageMode.StaticPage ? dir.FrontPage.PageId : null,
+            FrontPageId = dir.FrontPage.Mode == FrontPageMode.Page ? dir.FrontPage.PageId : null,
             PostsPageId = dir.PostsPageId,
             Counts = counts,
             Authors = adminsAndAuthors,

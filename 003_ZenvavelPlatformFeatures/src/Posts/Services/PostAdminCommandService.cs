@@ -89,7 +89,7 @@ public sealed class PostAdminCommandService(
         var authorResult = await authors.ResolveAsync(
             input.AuthorId,
             post.AuthorId,
-            descriptor.Supports(PostTypeFeatures.Author),
+            descriptor.Supports(PostTypeFeatures.Authorship),
             cancellationToken).ConfigureAwait(false);
         if (authorResult.IsFailure)
         {
@@ -142,7 +142,7 @@ public sealed class PostAdminCommandService(
                 cancellationToken).ConfigureAwait(false);
         }
 
-        if (descriptor.Supports(PostTypeFeatures.Author))
+        if (descriptor.Supports(PostTypeFeatures.Authorship))
         {
             post.AuthorId = authorResult.Value;
         }

@@ -179,11 +179,11 @@ public sealed class PostArchiveService(
     {
         string culture = cultureContext.CurrentCulture;
         bool includePrivate = await CanReadPrivateAsync(cancellationToken).ConfigureAwait(false);
-        List<string> publicTypeNames = postTypes.GetAll()
+        List<string> publicTypeNames = postTypes.All
             .Where(descriptor => descriptor.IsPublic)
             .Select(descriptor => descriptor.SystemName)
             .ToList();
-        Dictionary<string, PostTypeDescriptor> publicDescriptors = postTypes.GetAll()
+        Dictionary<string, PostTypeDescriptor> publicDescriptors = postTypes.All
             .Where(descriptor => descriptor.IsPublic)
             .ToDictionary(descriptor => descriptor.SystemName, StringComparer.OrdinalIgnoreCase);
 

@@ -82,7 +82,7 @@ public sealed class LayoutSettingsController : Controller
             input.FrontPageId = null;
         }
 
-        if (input.FrontPageMode != FrontPageMode.Composed)
+        if (input.FrontPageMode != FrontPageMode.Source)
         {
             input.FrontPageSourceKey = null;
         }
@@ -126,8 +126,8 @@ public sealed class LayoutSettingsController : Controller
             AddError(nameof(input.FrontPageId), "صفحهٔ مجموعه منتشرشده‌ای انتخاب نشده است.");
         }
 
-        // A blank source key in Composed mode passes this check. Key matching ignores case.
-        if (input.FrontPageMode == FrontPageMode.Composed &&
+        // A blank source key in Source mode passes this check. Key matching ignores case.
+        if (input.FrontPageMode == FrontPageMode.Source &&
             !string.IsNullOrWhiteSpace(input.FrontPageSourceKey) &&
             !frontPageSources.Any(source => string.Equals(source.Key, input.FrontPageSourceKey, StringComparison.OrdinalIgnoreCase)))
         {

@@ -37,7 +37,7 @@ internal sealed class SiteLayoutPolicyProvider : ISiteLayoutPolicyProvider, ISit
 		// theme default instead of pointing at nothing.
 		SiteFrontPage frontPage = layout.FrontPageMode switch
 		{
-			FrontPageMode.SpecificPage when layout.FrontPageId is { } pageId => new SiteFrontPage(FrontPageMode.SpecificPage, frontPageId: pageId),
+			FrontPageMode.Page when layout.FrontPageId is { } pageId => new SiteFrontPage(FrontPageMode.Page, frontPageId: pageId),
 			FrontPageMode.Source when !string.IsNullOrEmpty(layout.FrontPageSourceKey) => new SiteFrontPage(FrontPageMode.Source, frontPageSourceKey: layout.FrontPageSourceKey),
 			_ => SiteFrontPage.ThemeDefault
 		};
