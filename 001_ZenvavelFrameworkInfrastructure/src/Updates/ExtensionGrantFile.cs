@@ -130,10 +130,10 @@ public static class ExtensionGrantFile
         if (parsed.IssuedAtUtc > utcNow.AddHours(6)) return null;
 
         // Only "theme" in any letter case maps to Theme. Any other value, including null, becomes
-        // Design.
+        // Plugin.
         var grant = new ExtensionGrant(
             string.Equals(parsed.Kind, "theme", StringComparison.OrdinalIgnoreCase)
-                ? ExtensionKind.Theme : ExtensionKind.Design,
+                ? ExtensionKind.Theme : ExtensionKind.Plugin,
             parsed.PackageId.Trim().ToLowerInvariant(),
             parsed.Source,
             parsed.Serial,

@@ -161,11 +161,11 @@ public sealed class SiteLeaseStore(
         // The checkpoint is taken before the file is written. A fresh online checkpoint is
         // demanded only for the first online acceptance in this process.
         var checkpoint = clockGuard.CheckpointLease(incoming, requireFreshOnline && !_freshOnlineValidation);
-        if (checkpoint == SiteCheckpointResult.ClockRollback)
+        if (checkpoint == SiteCheckpointResult.Rejected)
         {
             return null;
         }
-        if (checkpoint == SiteCheckpointResult.IntegrityFailure)
+        if (checkpoint == SiteCheckpointResult.Unavailable)
         {
             // Stays set until a later lease persists successfully.
             _runtimeIntegrityFailure = true;
@@ -234,7 +234,7 @@ public sealed class SiteLeaseStore(
             // Only leases with a binding generation are checked against the clock guard's
             // checkpoint.
             if (lease.BindingGeneration > 0
-                && clockGuard.ValidateLease(lease) is not SiteIntegrityStatus.Trusted)
+                && clockGuard.ValidateLease(lease) is not SiteIntegrityStatus.Valid)
             {
                 logger.LogWarning("Stored site lease did not match its authenticated anti-rollback checkpoint.");
                 return SiteLeaseResult.Invalid;

@@ -53,7 +53,7 @@ internal sealed class ThemeStartupLogger : IHostedService
         // Only usable developer builds are warned about; skipped developer builds are reported by
         // the loop at the end.
         foreach (var theme in _registry.All.Where(theme =>
-                     theme.State == ThemeState.Usable && theme.Distribution == ModuleDistribution.Developer))
+                     theme.State == ThemeState.Usable && theme.Distribution == ModuleDistribution.DeveloperBuilt))
         {
             _logger.LogWarning(
                 "Theme '{Id}' v{Version} is a DEVELOPER BUILD, signed by key {Fingerprint} rather than by the version-control service. " +

@@ -66,10 +66,10 @@ public sealed record PluginListItem
     public ModuleLicenseTier LicenseTier { get; init; }
 
     /// <summary>True when this plugin won't load without a license.</summary>
-    public bool RequiresLicense => LicenseTier == ModuleLicenseTier.Paid;
+    public bool RequiresLicense => LicenseTier == ModuleLicenseTier.LicenseRequired;
 
     /// <summary>Who builds/ships this plugin.</summary>
-    public ModuleDistribution Distribution { get; init; } = ModuleDistribution.First;
+    public ModuleDistribution Distribution { get; init; } = ModuleDistribution.Official;
 
     /// <summary>True when a license covering this plugin is verified.</summary>
     /// <remarks>

@@ -60,15 +60,14 @@ public sealed class SystemUpdateController(
     private static string DescribeLicense(SiteLockReason reason) => reason switch
     {
         SiteLockReason.None => "فعال",
-        SiteLockReason.Activating => "در حال فعال‌سازی",
-        SiteLockReason.Banned => "مسدود",
-        SiteLockReason.Expired => "منقضی‌شده",
-        SiteLockReason.NotRegistered => "ثبت‌نشده",
+        SiteLockReason.LeaseMissing => "در حال فعال‌سازی",
+        SiteLockReason.LicenseExpired => "منقضی‌شده",
+        SiteLockReason.Unregistered => "ثبت‌نشده",
         SiteLockReason.DomainMismatch => "عدم تطابق دامنه",
-        SiteLockReason.ServerFingerprintMismatch => "عدم تطابق سرور",
-        SiteLockReason.InstallationIdMismatch => "عدم تطابق آی‌پی",
+        SiteLockReason.ServerMismatch => "عدم تطابق سرور",
+        SiteLockReason.IpMismatch => "عدم تطابق آی‌پی",
         SiteLockReason.InvalidSignature => "اتصال لایسنس نامعتبر",
-        SiteLockReason.DevelopmentLicenseOnProduction => "لایسنس توسعه روی محیط عملیاتی",
+        SiteLockReason.DevelopmentLicenseOutsideDevelopment => "لایسنس توسعه روی محیط عملیاتی",
         _ => "نامعتبر",
     };
 

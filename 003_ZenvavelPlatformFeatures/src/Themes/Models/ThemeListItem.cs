@@ -30,7 +30,7 @@ namespace Zenvavel.Platform.Features.Themes.Models;
 /// Reason the entitlement check refused this row, or <see langword="null"/> when licensed or free.
 /// </param>
 /// <param name="Distribution">
-/// Catalogue's distribution for this theme. Defaults to <see cref="ModuleDistribution.ServiceBound"/>.
+/// Catalogue's distribution for this theme. Defaults to <see cref="ModuleDistribution.Official"/>.
 /// </param>
 public sealed record ThemeListItem(
 	string Id,
@@ -50,13 +50,13 @@ public sealed record ThemeListItem(
 	ModuleLicenseTier LicenseTier = ModuleLicenseTier.Free,
 	bool IsLicensed = true,
 	string? LicenseRefusal = null,
-	ModuleDistribution Distribution = ModuleDistribution.ServiceBound)
+	ModuleDistribution Distribution = ModuleDistribution.Official)
 {
 	/// <summary>
-	/// Whether this row is gated behind a paid entitlement — a <see cref="ModuleLicenseTier.Pro"/>
+	/// Whether this row is gated behind a paid entitlement — a <see cref="ModuleLicenseTier.LicenseRequired"/>
 	/// theme.
 	/// </summary>
-	public bool RequiresLicense => LicenseTier == ModuleLicenseTier.Pro;
+	public bool RequiresLicense => LicenseTier == ModuleLicenseTier.LicenseRequired;
 
 	/// <summary>
 	/// <c>true</c> when this row is gated AND no valid entitlement is present — a paid theme

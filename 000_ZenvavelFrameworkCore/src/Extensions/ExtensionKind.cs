@@ -1,0 +1,7 @@
+namespace Zenvavel.Framework.Core.Extensions;
+
+public enum ExtensionKind
+{
+    Plugin,
+    Theme,
+}

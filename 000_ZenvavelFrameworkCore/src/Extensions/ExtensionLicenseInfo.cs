@@ -1,0 +1,21 @@
+namespace Zenvavel.Framework.Core.Extensions;
+
+public sealed record ExtensionLicenseInfo(
+    bool Licensed,
+    string Status,
+    string Message,
+    bool RequiresLicense,
+    string? PackageName,
+    string? CodeHint,
+    string? GrantMode,
+    DateTime? ActivatedAtUtc,
+    DateTime? ExpiresAtUtc,
+    int? RemainingDays,
+    DateTime? UpdatesUntilUtc,
+    int? RemainingUpdateDays,
+    bool UpdatesIncluded,
+    DateTime? LastValidatedAtUtc,
+    long ValidationCount)
+{
+    public string GrantModeLabel => ExtensionGrantSources.Label(GrantMode);
+}

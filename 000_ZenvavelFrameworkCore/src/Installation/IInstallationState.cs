@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Installation;
+
+public interface IInstallationState
+{
+    bool IsInstalled { get; }
+}

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Updates;
+
+public interface ISiteLicenseBypass
+{
+    bool IsEnabled { get; }
+}

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Updates;
+
+public interface ISystemVersionProvider
+{
+    string CurrentVersion { get; }
+}

@@ -1,0 +1,45 @@
+namespace Zenvavel.Framework.Core.Updates;
+
+/// <summary>
+/// Section <c>Zenvavel:Updates</c>: the site identity issued by the update service and where that
+/// service lives. The identity fields are written only from the service's registration answer.
+/// </summary>
+public sealed class UpdateOptions
+{
+    /// <summary>The update service origin; no address is assumed when it is blank.</summary>
+    public string? ServiceUrl { get; set; }
+
+    public string? SiteId { get; set; }
+
+    /// <summary>Base64 of the 32-byte HMAC key issued with <see cref="SiteId"/>.</summary>
+    public string? SiteKey { get; set; }
+
+    public string? SiteDomain { get; set; }
+
+    public string? SigningPublicKey { get; set; }
+
+    public string? ProductCode { get; set; }
+
+    public string? Channel { get; set; }
+
+    /// <summary>How long startup waits for the service's lease before serving locked.</summary>
+    public TimeSpan StartupLicenseTimeout { get; set; } = TimeSpan.FromSeconds(30);
+
+    public bool IsConfigured => Uri.TryCreate(ServiceUrl, UriKind.Absolute, out _);
+
+    /// <summary>
+    /// True once the service has issued this site an identity: a site id and a 32-byte site key.
+    /// It is computed, never assigned.
+    /// </summary>
+    public bool IsRegistered => Guid.TryParse(SiteId, out var id) && id != Guid.Empty && HasSiteKey();
+
+    private bool HasSiteKey()
+    {
+        if (string.IsNullOrWhiteSpace(SiteKey))
+        {
+            return false;
+        }
+        Span<byte> buffer = stackalloc byte[64];
+        return Convert.TryFromBase64String(SiteKey, buffer, out var written) && written == 32;
+    }
+}
