@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Admin;
+
+public interface IAdminMenuProvider
+{
+    IEnumerable<AdminMenuItem> GetMenuItems();
+}

@@ -1,0 +1,7 @@
+namespace Zenvavel.Framework.Core.Extensibility;
+
+/// <summary>The slots every provider declares.</summary>
+public interface ISlotCatalog
+{
+    IReadOnlyList<SlotDefinition> All { get; }
+}

@@ -1,0 +1,7 @@
+namespace Zenvavel.Framework.Core.Extensibility;
+
+/// <summary>Declares slots.</summary>
+public interface ISlotProvider
+{
+    IEnumerable<SlotDefinition> GetSlots();
+}

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Extensibility;
+
+/// <summary>The render a slot contribution is asked for.</summary>
+public sealed class SlotRenderContext
+{
+}

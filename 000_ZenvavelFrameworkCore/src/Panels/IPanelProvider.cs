@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Panels;
+
+public interface IPanelProvider
+{
+    IEnumerable<PanelDescriptor> GetPanels();
+}
