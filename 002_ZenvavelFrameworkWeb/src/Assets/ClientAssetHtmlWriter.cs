@@ -85,11 +85,11 @@ internal static class ClientAssetHtmlWriter
     }
 
     /// <summary>
-    /// Every kind other than Style is written as a script. Preload is never set on this route.
+    /// Every kind other than Stylesheet is written as a script. Preload is never set on this route.
     /// </summary>
     public static void Append(StringBuilder builder, ResolvedClientAsset asset, string url)
     {
-        if (asset.File.Kind == ClientAssetKind.Style)
+        if (asset.File.Kind == ClientAssetKind.Stylesheet)
         {
             AppendStyle(builder, url, asset.PackageName, asset.File.Media);
             return;

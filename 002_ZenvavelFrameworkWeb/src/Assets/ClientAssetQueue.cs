@@ -55,7 +55,7 @@ internal sealed class ClientAssetQueue : IClientAssetQueue
         ArgumentException.ThrowIfNullOrWhiteSpace(id);
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
 
-        if (!_ids.Add(Key(ClientAssetKind.Style, id)))
+        if (!_ids.Add(Key(ClientAssetKind.Stylesheet, id)))
         {
             return;
         }
@@ -64,7 +64,7 @@ internal sealed class ClientAssetQueue : IClientAssetQueue
         {
             Id = id,
             Path = path,
-            Kind = ClientAssetKind.Style,
+            Kind = ClientAssetKind.Stylesheet,
             Position = position,
             Order = order,
             Media = media,
@@ -84,7 +84,7 @@ internal sealed class ClientAssetQueue : IClientAssetQueue
         ArgumentException.ThrowIfNullOrWhiteSpace(id);
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
 
-        if (!_ids.Add(Key(ClientAssetKind.Script, id)))
+        if (!_ids.Add(Key(ClientAssetKind.Javascript, id)))
         {
             return;
         }
@@ -93,7 +93,7 @@ internal sealed class ClientAssetQueue : IClientAssetQueue
         {
             Id = id,
             Path = path,
-            Kind = ClientAssetKind.Script,
+            Kind = ClientAssetKind.Javascript,
             Position = position,
             Order = order,
             Defer = defer,
@@ -103,10 +103,10 @@ internal sealed class ClientAssetQueue : IClientAssetQueue
     }
 
     public void AddInlineStyle(string id, string css, ClientAssetPosition position = ClientAssetPosition.Head, int order = 0)
-        => this.AddInline(id, css, ClientAssetKind.Style, position, order);
+        => this.AddInline(id, css, ClientAssetKind.Stylesheet, position, order);
 
     public void AddInlineScript(string id, string javascript, ClientAssetPosition position = ClientAssetPosition.BodyStart, int order = 0)
-        => this.AddInline(id, javascript, ClientAssetKind.Script, position, order);
+        => this.AddInline(id, javascript, ClientAssetKind.Javascript, position, order);
 
     /// <summary>
     /// Packages are copied whole on every call and never drained, but files and inline entries are

@@ -97,7 +97,7 @@ internal sealed partial class ClientAssetRegistry : IClientAssetRegistry
             throw new ArgumentOutOfRangeException(nameof(kind));
         }
 
-        // Files with Direction None go out for either direction; Ltr or Rtl files go out only when
+        // Files with Direction Any go out for either direction; Ltr or Rtl files go out only when
         // they match the requested one.
         return
         [
@@ -105,7 +105,7 @@ internal sealed partial class ClientAssetRegistry : IClientAssetRegistry
                 .SelectMany(descriptor => descriptor.Files
                     .Where(file =>
                         file.Kind == kind &&
-                        (file.Direction == ClientAssetDirection.None || file.Direction == direction))
+                        (file.Direction == ClientAssetDirection.Any || file.Direction == direction))
                     .Select(file => new ResolvedClientAsset(descriptor.Name, descriptor.Version, file)))
                 .DistinctBy(static asset => asset.File.Path, StringComparer.OrdinalIgnoreCase)
         ];

@@ -62,9 +62,9 @@ public sealed class ClientAssetsTagHelper : TagHelper
         // With "all", styles are written before scripts.
         var kinds = Kind.Trim().ToLowerInvariant() switch
         {
-            "styles" or "style" => new[] { ClientAssetKind.Style },
-            "scripts" or "script" => new[] { ClientAssetKind.Script },
-            "all" => new[] { ClientAssetKind.Style, ClientAssetKind.Script },
+            "styles" or "style" => new[] { ClientAssetKind.Stylesheet },
+            "scripts" or "script" => new[] { ClientAssetKind.Javascript },
+            "all" => new[] { ClientAssetKind.Stylesheet, ClientAssetKind.Javascript },
             _ => throw new InvalidOperationException($"Unsupported zenvavel-assets kind '{Kind}'.")
         };
         var direction = Direction.Trim().ToLowerInvariant() switch

@@ -49,7 +49,7 @@ internal sealed class ManifestClientAssetProvider : IClientAssetProvider
                 .Select(file => new ClientAssetFile
                 {
                     Path = file.PublicPath,
-                    Kind = file.Kind == "style" ? ClientAssetKind.Style : ClientAssetKind.Script,
+                    Kind = file.Kind == "style" ? ClientAssetKind.Stylesheet : ClientAssetKind.Javascript,
                     Direction = file.Direction switch
                     {
                         "ltr" => ClientAssetDirection.Ltr,

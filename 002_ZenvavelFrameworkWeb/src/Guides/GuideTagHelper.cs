@@ -39,7 +39,7 @@ public sealed class GuideTagHelper : TagHelper
         // that show a button.
         if (!await guides.IsAvailableAsync(audience, key, token).ConfigureAwait(false)) return;
         // The fixed ids let many buttons on one page share a single stylesheet and script entry.
-        assets.AddStyle(StyleId, "framework:css/zenvavel-guide.css"); assets.AddScript(ScriptId, "framework:js/zenvavel-guide.js", ClientAssetPosition.Footer, 0, true, false, false);
+        assets.AddStyle(StyleId, "framework:css/zenvavel-guide.css"); assets.AddScript(ScriptId, "framework:js/zenvavel-guide.js", ClientAssetPosition.BeforeClosingBody, 0, true, false, false);
         var audienceName = GuideAudiences.Name(audience);
         var screen = topics.Find(audience, key)?.Title ?? string.Empty;
         // A blank or whitespace label falls back to the default text; a given label is trimmed.

@@ -21,7 +21,7 @@ internal sealed class NullRealtimePublisher : IRealtimePublisher
         // realtime is off.
         ArgumentException.ThrowIfNullOrWhiteSpace(eventName);
 
-        if (!RealtimeChannel.IsValid(channel))
+        if (!RealtimeChannelName.IsValid(channel))
         {
             throw new ArgumentException($"'{channel}' is not a legal realtime channel name.", nameof(channel));
         }

@@ -51,7 +51,7 @@ internal sealed class RealtimeAuthorizerValidator : IHostedService
 
         // Prefix validity is checked before duplicates so that an illegal prefix is reported even
         // when it also clashes.
-        var empty = authorizers.FirstOrDefault(a => !RealtimeChannel.IsValidPrefix(a.Prefix));
+        var empty = authorizers.FirstOrDefault(a => !RealtimeChannelName.IsValidPrefix(a.Prefix));
         if (empty is not null)
         {
             throw new InvalidOperationException(

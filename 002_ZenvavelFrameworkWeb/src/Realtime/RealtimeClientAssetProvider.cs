@@ -25,7 +25,7 @@ internal sealed class RealtimeClientAssetProvider : IClientAssetProvider
                 // This path has to match where the framework serves
                 // wwwroot/js/zenvavel-realtime.js, or the page requests a missing file.
                 Path = "/_content/Framework.Web/js/zenvavel-realtime.js",
-                Kind = ClientAssetKind.Script,
+                Kind = ClientAssetKind.Javascript,
                 Defer = true,
             }],
         };

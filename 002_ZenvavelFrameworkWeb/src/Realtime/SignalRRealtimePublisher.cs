@@ -31,7 +31,7 @@ internal sealed class SignalRRealtimePublisher : IRealtimePublisher
 
         // The channel string is also the SignalR group name, so an invalid name is rejected before
         // any send.
-        if (!RealtimeChannel.IsValid(channel))
+        if (!RealtimeChannelName.IsValid(channel))
         {
             // A publisher that could not name its target would silently reach nobody; refuse the call
             // at the edge instead.

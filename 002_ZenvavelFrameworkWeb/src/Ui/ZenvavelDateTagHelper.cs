@@ -114,7 +114,7 @@ public sealed class ZenvavelDateTagHelper : TagHelper
             _assets.AddScript(
                 "zenvavel-datepicker-js",
                 "Framework.Web:js/zenvavel-datepicker.js",
-                ClientAssetPosition.Footer);
+                ClientAssetPosition.BeforeClosingBody);
         }
 
         output.TagName = "div";

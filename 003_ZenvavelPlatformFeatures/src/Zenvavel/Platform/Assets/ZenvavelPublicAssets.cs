@@ -28,7 +28,7 @@ public static class ZenvavelPublicAssets
         // Module scripts are deferred by default. Placing it before the end of body means it runs
         // after the widget markup exists.
         assets.AddScript("zenvavel-widgets-script", "platform:js/zenvavel-widgets.js",
-            ClientAssetPosition.BeforeBodyEnd, module: true);
+            ClientAssetPosition.BeforeClosingBody, isModule: true);
     }
 
     /// <summary>Adds renderer-produced site tokens after the baseline stylesheet.</summary>

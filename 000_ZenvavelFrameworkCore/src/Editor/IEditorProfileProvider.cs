@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Editor;
+
+public interface IEditorProfileProvider
+{
+    IEnumerable<EditorProfileDescriptor> GetProfiles();
+}

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Forms;
+
+public interface IProvisionedFormProvider
+{
+    IEnumerable<ProvisionedFormDescriptor> GetForms();
+}

@@ -1,0 +1,10 @@
+namespace Zenvavel.Framework.Core.Geography;
+
+/// <summary>The level of a region in the geography tree, from the top down.</summary>
+public enum GeographicRegionType
+{
+    Continent,
+    Country,
+    Province,
+    City
+}

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Navigation;
+
+public interface INavMenuLocationProvider
+{
+    IEnumerable<NavMenuLocation> GetLocations();
+}
