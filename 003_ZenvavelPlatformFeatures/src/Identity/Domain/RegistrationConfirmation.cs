@@ -1,5 +1,4 @@
 using Zenvavel.Framework.Core.Domain;
-using Zenvavel.Framework.Core.Messaging.Outbound;
 using Zenvavel.Framework.Core.Security.Registration;
 
 namespace Zenvavel.Platform.Features.Identity.Domain;

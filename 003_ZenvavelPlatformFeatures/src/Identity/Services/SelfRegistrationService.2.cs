@@ -526,7 +526,7 @@ public sealed class SelfRegistrationService
             _jobs.Enqueue<SendEmailJob, SendEmailJobArgs>(SendEmailJobArgs.From(new EmailMessage(
                 To: [existing.Email],
                 Subject: $"تلاش برای ثبت‌نام با مشخصات شما در {name}",
-                Body: $"<div dir=\"rtl\"><p>کسی تلاش کرده است با مشخصات شما در {heading} حساب جدیدی بسازد.</p>"
+                HtmlBody: $"<div dir=\"rtl\"><p>کسی تلاش کرده است با مشخصات شما در {heading} حساب جدیدی بسازد.</p>"
                     + "<p>حساب شما از قبل وجود دارد و تغییری نکرده است. اگر خودتان بوده‌اید، به‌جای ثبت‌نام وارد شوید یا گذرواژه‌تان را بازیابی کنید.</p>"
                     + "<p>اگر شما نبوده‌اید، کاری لازم نیست؛ این پیام فقط برای اطلاع شماست.</p></div>")));
         }

@@ -113,7 +113,7 @@ internal sealed class SmsSettingsApiSection : SettingsApiSection<SmsSettings>
             {
                 Recipients = [recipient],
                 Text = text,
-                Priority = SmsPriority.Standard,
+                Priority = SmsPriority.Normal,
                 BypassSuppression = true,
             },
             cancellationToken).ConfigureAwait(false);

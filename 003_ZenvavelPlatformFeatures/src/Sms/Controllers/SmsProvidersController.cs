@@ -74,7 +74,7 @@ public sealed class SmsProvidersController : Controller
                         LastTestError = config.LastTestError,
                         LastCredit = config.LastCredit,
                         LastCreditUtc = config.LastCreditUtc,
-                        SupportsCredit = descriptor?.Supports(SmsProviderCapabilities.Credit) ?? false
+                        SupportsCredit = descriptor?.Supports(SmsProviderCapabilities.CreditLookup) ?? false
                     };
                 })
             ],

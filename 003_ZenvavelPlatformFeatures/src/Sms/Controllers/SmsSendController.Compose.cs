@@ -147,7 +147,7 @@ public sealed partial class SmsSendController
             preview = value.Rows.Select(row => new
             {
                 recipient = row.Recipient,
-                parameters = row.Parameters.Select(parameter => new { name = parameter.Name, value = parameter.Value })
+                parameters = row.Parameters.Select(parameter => new { name = parameter.Name, value = parameter.Text })
             }),
             sample = value.Rows.Take(5).Select(row => new
             {

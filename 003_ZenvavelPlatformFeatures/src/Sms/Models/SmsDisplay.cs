@@ -89,11 +89,11 @@ public static class SmsDisplay
         ? "متن آزاد (ارسال گروهی)" : "قالبی (ارسال سریع)";
 
     /// <summary>
-    /// Every priority other than Urgent and Bulk, the normal one included, is labelled "عادی".
+    /// Every priority other than Critical and Bulk, the normal one included, is labelled "عادی".
     /// </summary>
     public static string Label(SmsPriority priority) => priority switch
     {
-        SmsPriority.Urgent => "فوری",
+        SmsPriority.Critical => "فوری",
         SmsPriority.Bulk => "انبوه",
         _ => "عادی"
     };
@@ -102,9 +102,9 @@ public static class SmsDisplay
     {
         SmsDeliveryState.Delivered => "رسیده به گوشی",
         SmsDeliveryState.Undelivered => "نرسیده به گوشی",
-        SmsDeliveryState.Relayed => "تحویل اپراتور",
-        SmsDeliveryState.Enqueued => "در انتظار گزارش",
-        SmsDeliveryState.OperatorError => "خطای اپراتور",
+        SmsDeliveryState.Submitted => "تحویل اپراتور",
+        SmsDeliveryState.Pending => "در انتظار گزارش",
+        SmsDeliveryState.Failed => "خطای اپراتور",
         SmsDeliveryState.Blocked => "شمارهٔ مسدود",
         _ => "نامشخص"
     };

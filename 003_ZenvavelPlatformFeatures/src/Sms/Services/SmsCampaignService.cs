@@ -167,7 +167,7 @@ public sealed class SmsCampaignService(
         var missing = descriptor.Parameters
             .Where(parameter => parameter.Required
                 && !request.Parameters.Any(value => string.Equals(value.Name, parameter.Name, StringComparison.OrdinalIgnoreCase)
-                    && !string.IsNullOrWhiteSpace(value.Value)))
+                    && !string.IsNullOrWhiteSpace(value.Text)))
             .Select(parameter => parameter.Label)
             .ToList();
 
@@ -415,7 +415,7 @@ public sealed class SmsCampaignService(
                     ? SmsProviderConfigService.Truncate(BuildPreview(descriptor?.SampleText, parameters) ?? string.Empty, 1000)
                     : preview,
             Priority = campaign.Priority,
-            Status = campaign.ScheduledForUtc is null ? SmsMessageStatus.Queued : SmsMessageStatus.Scheduled,
+            Status = campaign.ScheduledForUtc is null ? SmsMessageStatus.Pending : SmsMessageStatus.Scheduled,
             ScheduledForUtc = campaign.ScheduledForUtc,
             CreatedOnUtc = clock.UtcNow,
             CampaignId = campaign.Id,
@@ -524,9 +524,9 @@ public sealed class SmsCampaignService(
             .ToDictionaryAsync(entry => entry.Key, entry => entry.Count, cancellationToken)
             .ConfigureAwait(false);
 
-        // Queued, Scheduled and Sending all count as pending; Failed and Undelivered together
+        // Pending, Scheduled and Sending all count as pending; Failed and Undelivered together
         // count as failed.
-        var queued = rows.GetValueOrDefault(SmsMessageStatus.Queued)
+        var queued = rows.GetValueOrDefault(SmsMessageStatus.Pending)
             + rows.GetValueOrDefault(SmsMessageStatus.Scheduled)
             + rows.GetValueOrDefault(SmsMessageStatus.Sending);
         var sent = rows.GetValueOrDefault(SmsMessageStatus.Sent);
@@ -593,7 +593,7 @@ public sealed class SmsCampaignService(
         // are not touched, and jobs that were already queued remain in the queue.
         var stopped = await dbContext.Set<SmsMessage>()
             .Where(message => message.CampaignId == id
-                && (message.Status == SmsMessageStatus.Queued
+                && (message.Status == SmsMessageStatus.Pending
                     || message.Status == SmsMessageStatus.Scheduled))
             .ExecuteUpdateAsync(setters => setters.SetProperty(message => message.Status, SmsMessageStatus.Canceled), cancellationToken)
             .ConfigureAwait(false);

@@ -117,7 +117,7 @@ public sealed class SmsDeliveryPollJob(
                     foreach (Domain.SmsMessage message in recipients)
                     {
                         updated += Apply(message, report) ? 1 : 0;
-                        if (report.State == SmsDeliveryState.Blacklisted)
+                        if (report.State == SmsDeliveryState.Blocked)
                         {
                             // A blacklisted report records the recipient even when Apply made no
                             // change to the row.

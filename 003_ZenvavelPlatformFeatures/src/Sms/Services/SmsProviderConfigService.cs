@@ -155,7 +155,7 @@ public sealed class SmsProviderConfigService(
 			return Result.Failure<decimal>(resolved.Error);
 		}
 		ResolvedSmsGateway gateway = resolved.Value!;
-		if (!gateway.Provider.Descriptor.Supports(SmsProviderCapabilities.Credit))
+		if (!gateway.Provider.Descriptor.Supports(SmsProviderCapabilities.CreditLookup))
 		{
 			return Result.Failure<decimal>(SmsErrors.NotSupported("گزارش اعتبار"));
 		}

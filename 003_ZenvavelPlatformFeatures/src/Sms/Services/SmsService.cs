@@ -84,7 +84,7 @@ internal sealed partial class SmsService : ISmsService
 		});
 	}
 
-	public async Task<Result<SmsReceipt>> SendToUserAsync(Guid userId, string templateCode, object? parameters = null, SmsPriority priority = SmsPriority.Transactional, CancellationToken cancellationToken = default(CancellationToken))
+	public async Task<Result<SmsReceipt>> SendToUserAsync(Guid userId, string templateCode, object? parameters = null, SmsPriority priority = SmsPriority.High, CancellationToken cancellationToken = default(CancellationToken))
 	{
 		return await SendAsync(new SmsSendRequest
 		{
@@ -143,11 +143,11 @@ internal sealed partial class SmsService : ISmsService
 		SmsMessageStatus status = message.Status;
 		// Only messages not yet picked up can be cancelled; any queued job still runs and is
 		// expected to see the Cancelled status.
-		if (status != SmsMessageStatus.Queued && status != SmsMessageStatus.Scheduled)
+		if (status != SmsMessageStatus.Pending && status != SmsMessageStatus.Scheduled)
 		{
 			return Result.Failure(new Error("sms.not_cancellable", "این پیامک ارسال شده است و دیگر قابل لغو نیست."));
 		}
-		message.Status = SmsMessageStatus.Cancelled;
+		message.Status = SmsMessageStatus.Canceled;
 		await dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		return Result.Success();
 	}
@@ -189,7 +189,7 @@ internal sealed partial class SmsService : ISmsService
 				ParametersJson = ((content.Value.Parameters.Count == 0) ? null : Truncate(JsonSerializer.Serialize(content.Value.Parameters, Json), 2000)),
 				Text = ((content.Value.Preview == null) ? null : Truncate(content.Value.Preview, 1000)),
 				Priority = request.Priority,
-				Status = ((!sendAt.HasValue) ? SmsMessageStatus.Queued : SmsMessageStatus.Scheduled),
+				Status = ((!sendAt.HasValue) ? SmsMessageStatus.Pending : SmsMessageStatus.Scheduled),
 				ScheduledForUtc = sendAt,
 				CreatedOnUtc = clock.UtcNow,
 				UserId = request.UserId,
@@ -254,7 +254,7 @@ internal sealed partial class SmsService : ISmsService
 		// when absent or empty, matched by name ignoring case.
 		IReadOnlyList<SmsParameterValue> parameters = SmsParameters.Order(request.Parameters, smsTemplateDescriptor);
 		List<string> list = (from declared in smsTemplateDescriptor.Parameters.Where((SmsTemplateParameter declared) => declared.Required)
-			where string.IsNullOrEmpty(parameters.FirstOrDefault((SmsParameterValue value) => string.Equals(value.Name, declared.Name, StringComparison.OrdinalIgnoreCase))?.Value)
+			where string.IsNullOrEmpty(parameters.FirstOrDefault((SmsParameterValue value) => string.Equals(value.Name, declared.Name, StringComparison.OrdinalIgnoreCase))?.Text)
 			select declared.Label).ToList();
 		if (list.Count > 0)
 		{
