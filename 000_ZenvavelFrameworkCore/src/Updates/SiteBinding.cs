@@ -1,61 +1,50 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
+using Zenvavel.Framework.Core.Hosting;
 
 namespace Zenvavel.Framework.Core.Updates;
 
-/// <summary>The normal forms of the host and IP scope a lease binds a site to.</summary>
+/// <summary>
+/// The canonical forms of what a licence binds a site to: its host (lower-case Unicode name, no
+/// trailing dot, with the port when one is given) and its allowed IP scope (addresses or CIDR
+/// ranges in canonical text, comma-separated).
+/// </summary>
 public static class SiteBinding
 {
-    private static readonly IdnMapping Idn = new();
-
     /// <summary>
-    /// Lower-case Unicode host name (or IP literal), no trailing dot, with an optional port.
-    /// Anything else (scheme, path, user info, bad port, invalid name) fails.
+    /// The canonical form of a host, or false when it is not a bare <c>name[:port]</c> (no scheme,
+    /// path, user info or spaces) with a valid name.
     /// </summary>
-    public static bool TryNormalizeHost(string? host, [NotNullWhen(true)] out string? normalized)
+    public static bool TryNormalizeHost(string? host, out string normalized)
     {
-        normalized = null;
-        if (string.IsNullOrWhiteSpace(host) || !TrySplit(host.Trim(), out var name, out var port))
+        normalized = string.Empty;
+        var text = host?.Trim();
+        if (string.IsNullOrEmpty(text) || text.IndexOfAny(['/', '\\', '@', '?', '#', ' ', '\t']) >= 0)
         {
             return false;
         }
-        string canonical;
-        if (name.StartsWith('['))
+
+        if (!SiteAuthority.TrySplit(text, out var name, out var port) || !SiteAuthority.TryAsciiName(name, out var ascii))
         {
-            if (!name.EndsWith(']') || !IPAddress.TryParse(name[1..^1], out var v6)
-                || v6.AddressFamily != AddressFamily.InterNetworkV6)
-            {
-                return false;
-            }
-            canonical = "[" + v6 + "]";
+            return false;
         }
-        else if (IPAddress.TryParse(name, out var v4) && v4.AddressFamily == AddressFamily.InterNetwork)
-        {
-            canonical = v4.ToString();
-        }
-        else
-        {
-            name = name.TrimEnd('.');
-            if (name.Length == 0 || name.Any(c => char.IsWhiteSpace(c) || c is '/' or '\\' or '@' or '?' or '#' or ':' or '[' or ']'))
-            {
-                return false;
-            }
-            try
-            {
-                canonical = Idn.GetUnicode(Idn.GetAscii(name.ToLowerInvariant())).ToLowerInvariant();
-            }
-            catch (ArgumentException)
-            {
-                return false;
-            }
-        }
-        normalized = port is null ? canonical : canonical + ":" + port.Value.ToString(CultureInfo.InvariantCulture);
+
+        var unicode = SiteAuthority.UnicodeName(ascii);
+        var display = unicode.Contains(':') ? $"[{unicode}]" : unicode;
+        normalized = port is { } value ? string.Create(CultureInfo.InvariantCulture, $"{display}:{value}") : display;
         return true;
     }
 
-    /// <summary>A blank scope is valid and normalizes to null; otherwise an IP address or CIDR block.</summary>
+    /// <summary>The canonical form of a host; throws <see cref="ArgumentException"/> when it has none.</summary>
+    public static string NormalizeHost(string? host) =>
+        TryNormalizeHost(host, out var normalized)
+            ? normalized
+            : throw new ArgumentException($"'{host}' is not a valid site host.", nameof(host));
+
+    /// <summary>
+    /// The canonical form of an IP scope: null for a blank scope; otherwise each comma-separated
+    /// address or CIDR range in canonical text. False when any entry is malformed.
+    /// </summary>
     public static bool TryNormalizeIpScope(string? scope, out string? normalized)
     {
         normalized = null;
@@ -63,81 +52,58 @@ public static class SiteBinding
         {
             return true;
         }
-        var parts = scope.Trim().Split('/');
-        if (parts.Length > 2 || !IPAddress.TryParse(parts[0], out var address))
-        {
-            return false;
-        }
-        if (parts.Length == 1)
-        {
-            normalized = address.ToString();
-            return true;
-        }
-        var maxPrefix = address.AddressFamily == AddressFamily.InterNetworkV6 ? 128 : 32;
-        if (!int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var prefix) || prefix > maxPrefix)
-        {
-            return false;
-        }
-        normalized = address + "/" + prefix.ToString(CultureInfo.InvariantCulture);
-        return true;
-    }
 
-    /// <summary>The licensed host as written and, for an internationalized name, its punycode form.</summary>
-    public static (string Bare, string? Punycode) LicensedHostAliases(string licensedDomain)
-    {
-        ArgumentNullException.ThrowIfNull(licensedDomain);
-        if (!TrySplit(licensedDomain, out var name, out var port) || name.StartsWith('['))
+        var entries = new List<string>();
+        foreach (var raw in scope.Split(',', StringSplitOptions.TrimEntries))
         {
-            return (licensedDomain, null);
-        }
-        string ascii;
-        try
-        {
-            ascii = Idn.GetAscii(name);
-        }
-        catch (ArgumentException)
-        {
-            return (licensedDomain, null);
-        }
-        var punycode = port is null ? ascii : ascii + ":" + port.Value.ToString(CultureInfo.InvariantCulture);
-        return (licensedDomain, string.Equals(punycode, licensedDomain, StringComparison.OrdinalIgnoreCase) ? null : punycode);
-    }
-
-    /// <summary>True when the request host, once normalized, names the licensed domain.</summary>
-    public static bool IsLicensedHost(string licensedDomain, string? requestHost)
-    {
-        if (string.IsNullOrEmpty(licensedDomain) || !TryNormalizeHost(requestHost, out var host))
-        {
-            return false;
-        }
-        if (string.Equals(host, licensedDomain, StringComparison.OrdinalIgnoreCase))
-        {
-            return true;
-        }
-        var (_, punycode) = LicensedHostAliases(licensedDomain);
-        return punycode is not null && string.Equals(LicensedHostAliases(host).Punycode ?? host, punycode, StringComparison.OrdinalIgnoreCase);
-    }
-
-    private static bool TrySplit(string authority, out string name, out int? port)
-    {
-        name = authority;
-        port = null;
-        var colon = authority.LastIndexOf(':');
-        // A bare IPv6 literal has several colons and no brackets; it is not a host here.
-        if (colon >= 0 && authority.IndexOf(':') != colon && !authority.StartsWith('['))
-        {
-            return false;
-        }
-        if (colon > 0 && (!authority.StartsWith('[') || authority[colon - 1] == ']'))
-        {
-            if (!int.TryParse(authority[(colon + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var value)
-                || value is < 1 or > 65535)
+            var slash = raw.IndexOf('/');
+            var addressText = slash < 0 ? raw : raw[..slash];
+            if (!IPAddress.TryParse(addressText, out var address))
             {
                 return false;
             }
-            name = authority[..colon];
-            port = value;
+
+            var maximum = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 32 : 128;
+            if (slash < 0)
+            {
+                entries.Add(address.ToString());
+                continue;
+            }
+
+            if (!int.TryParse(raw[(slash + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var prefix)
+                || prefix > maximum)
+            {
+                return false;
+            }
+
+            entries.Add(string.Create(CultureInfo.InvariantCulture, $"{address}/{prefix}"));
         }
-        return name.Length > 0;
+
+        normalized = string.Join(",", entries);
+        return true;
     }
+
+    /// <summary>
+    /// The two wire forms of a licensed domain: as written (its canonical Unicode form) and, when
+    /// it differs, its punycode form.
+    /// </summary>
+    public static (string Bare, string? Punycode) LicensedHostAliases(string domain)
+    {
+        ArgumentNullException.ThrowIfNull(domain);
+        if (!SiteAuthority.TrySplit(domain, out var name, out var port) || !SiteAuthority.TryAsciiName(name, out var ascii)
+            || string.Equals(ascii, name.TrimEnd('.'), StringComparison.Ordinal))
+        {
+            return (domain, null);
+        }
+
+        var punycode = port is { } value ? string.Create(CultureInfo.InvariantCulture, $"{ascii}:{value}") : ascii;
+        return (domain, punycode);
+    }
+
+    /// <summary>
+    /// Whether a request for <paramref name="host"/> is for the licensed <paramref name="domain"/>:
+    /// the same name in either wire form, case-insensitively, on the same port.
+    /// </summary>
+    public static bool IsLicensedHost(string? domain, string? host) =>
+        TryNormalizeHost(host, out var normalized) && SiteAuthority.AreEquivalent(normalized, domain);
 }
