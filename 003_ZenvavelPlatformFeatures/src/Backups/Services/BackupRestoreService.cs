@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Zenvavel.Framework.Core.Auditing;
 using Zenvavel.Framework.Core.Backups;
-using Zenvavel.Framework.Core.Caching;
 using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Jobs;
 using Zenvavel.Framework.Core.Menus;

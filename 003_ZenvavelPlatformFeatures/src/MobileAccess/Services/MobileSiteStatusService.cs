@@ -9,7 +9,6 @@ using Zenvavel.Framework.Core.Extensions;
 using Zenvavel.Framework.Core.Jobs;
 using Zenvavel.Framework.Core.Maintenance;
 using Zenvavel.Framework.Core.Plugins;
-using Zenvavel.Framework.Core.Site;
 using Zenvavel.Framework.Core.Surface;
 using Zenvavel.Framework.Core.Theming;
 using Zenvavel.Framework.Core.Updates;

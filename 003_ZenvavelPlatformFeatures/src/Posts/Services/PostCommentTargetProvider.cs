@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Zenvavel.Framework.Core.Content;
 using Zenvavel.Framework.Core.Localization;
-using Zenvavel.Framework.Core.ValueObjects;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Posts.Domain;
 
