@@ -318,7 +318,7 @@ public sealed class PostArchiveService(
         List<Guid> postIds = projections.Select(item => item.Id).ToList();
         IReadOnlyDictionary<Guid, IReadOnlyList<ContentTermInfo>> terms = _taxonomy is null
             ? new Dictionary<Guid, IReadOnlyList<ContentTermInfo>>()
-            : await _taxonomy.GetPublishedAssignmentsAsync(Post.PostEntityKind, Post.PostEntityType, postIds, culture, cancellationToken).ConfigureAwait(false);
+            : await _taxonomy.GetEntityTermsAsync("post", postIds, culture, cancellationToken).ConfigureAwait(false);
 
         PostArchiveItemViewModel[] viewItems = projections.Select(row =>
         {
