@@ -111,7 +111,7 @@ public sealed class ChunkedUploadController(
         {
             // 409 carries the authoritative next offset in the body, which is
             // what lets a client resume instead of restarting the upload.
-            return result.Error.Code == ChunkedUploadErrors.OffsetMismatch.Code
+            return result.Error.Code == ChunkedUploadErrors.OffsetMismatch(0).Code
                 ? Conflict(new { success = false, code = result.Error.Code, message = result.Error.Message })
                 : Failed(result.Error);
         }

@@ -400,7 +400,7 @@ public sealed class BackupsController : Controller
                 }
 
                 // Format cannot decide this for SQL Server: its backup includes the transaction log by definition.
-                if (model.ExcludeLogTables && model.Format is not DatabaseBackupFormat.SqlServerNative)
+                if (model.ExcludeLogTables && model.Format is not DatabaseBackupFormat.Native)
                 {
                     options["excludeLogs"] = "true";
                 }
@@ -412,7 +412,7 @@ public sealed class BackupsController : Controller
         // A remote destination without a chosen target falls back to local storage, so the package
         // is still written somewhere instead of the run having nowhere to go. RemoteTargetId is
         // then passed only when the destination really is remote.
-        var destination = model.Destination is BackupDestinationKind.Remote && model.RemoteTargetId is null
+        var destination = model.Destination is BackupDestinationKind.RemoteTarget && model.RemoteTargetId is null
             ? BackupDestinationKind.Local
             : model.Destination;
 
@@ -424,7 +424,7 @@ public sealed class BackupsController : Controller
             Passphrase = string.IsNullOrWhiteSpace(model.Passphrase) ? null : model.Passphrase,
             Compression = model.Compression,
             Destinations = new[] { destination },
-            RemoteTargetId = destination is BackupDestinationKind.Remote ? model.RemoteTargetId : null,
+            RemoteTargetId = destination is BackupDestinationKind.RemoteTarget ? model.RemoteTargetId : null,
         };
     }
 }

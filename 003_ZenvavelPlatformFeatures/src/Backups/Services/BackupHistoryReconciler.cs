@@ -139,7 +139,7 @@ public sealed class BackupHistoryReconciler
         Note = manifest.Note,
         ProductVersion = manifest.Product.Version,
         ManifestJson = JsonSerializer.Serialize(manifest, ManifestJson),
-        Destination = BackupDestinationKind.LocalDisk,
+        Destination = BackupDestinationKind.Local,
         StartedBy = manifest.CreatedBy,
         StartedOnUtc = manifest.CreatedAtUtc,
         CompletedOnUtc = manifest.CreatedAtUtc

@@ -231,7 +231,7 @@ public sealed class BackupRestoreService
                 }
                 // This warning is shown only for table-per-transaction mode, where earlier tables
                 // stay changed if a later one fails.
-                if (request.TransactionMode == DatabaseRestoreTransactionMode.TablePerTransaction)
+                if (request.TransactionMode == DatabaseRestoreTransactionMode.PerTable)
                 {
                     warnings.Add("بازیابی در حالت «هر جدول جداگانه» اجرا می‌شود: فضای لاگ تراکنش کمتری لازم دارد، اما اگر وسط کار شکست بخورد تغییرات جدول‌های قبلی برگردانده نمی‌شوند و راه برگشت، بازیابی پشتیبان ایمنی است.");
                 }

@@ -229,8 +229,8 @@ public sealed class BackupScheduleService(
                     options["tables"] = string.Join(',', schedule.TableNames);
                 }
 
-                // The log-table exclusion is never passed for the Sqlite format.
-                if (schedule.ExcludeLogTables && schedule.Format != DatabaseBackupFormat.Sqlite)
+                // The log-table exclusion is never passed for the native format, which always copies the whole database.
+                if (schedule.ExcludeLogTables && schedule.Format != DatabaseBackupFormat.Native)
                 {
                     options["excludeLogs"] = "true";
                 }
@@ -249,7 +249,7 @@ public sealed class BackupScheduleService(
                 : null,
 
             // Scheduled backups land on the server's own disk.
-            Destinations = [BackupDestinationKind.ServerDisk],
+            Destinations = [BackupDestinationKind.Local],
             Passphrase = string.IsNullOrWhiteSpace(schedule.ProtectedPassphrase)
                 ? null
                 : secretProtector.Unprotect(schedule.ProtectedPassphrase),

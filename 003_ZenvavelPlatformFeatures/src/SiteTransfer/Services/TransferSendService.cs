@@ -274,7 +274,7 @@ public sealed class TransferSendService
         }
         // A non-succeeded record fails the transfer with the engine's own error message when it
         // has one.
-        return record.Status == BackupRunStatus.Succeeded
+        return record.Status == BackupRunStatus.Completed
             ? Result.Success(record.FileName)
             : Result.Failure<string>(new Error("transfer.capture_failed", record.ErrorMessage ?? "ساخت بستهٔ انتقال ناموفق بود."));
     }

@@ -1,0 +1,5 @@
+namespace Zenvavel.Framework.Core.Autosave;
+
+public sealed class ContentAutosaveRequest
+{
+}

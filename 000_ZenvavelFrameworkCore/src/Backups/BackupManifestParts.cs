@@ -1,0 +1,19 @@
+namespace Zenvavel.Framework.Core.Backups;
+
+/// <summary>The product that wrote an archive.</summary>
+public sealed record BackupProductInfo
+{
+    public string Code { get; init; } = string.Empty;
+
+    public string Version { get; init; } = string.Empty;
+
+    public int ArchiveSchemaVersion { get; init; }
+}
+
+/// <summary>The site an archive was taken from.</summary>
+public sealed record BackupSiteInfo
+{
+    public string? Title { get; init; }
+
+    public string? Culture { get; init; }
+}

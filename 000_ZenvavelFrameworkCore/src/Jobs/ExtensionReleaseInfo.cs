@@ -1,0 +1,5 @@
+namespace Zenvavel.Framework.Core.Jobs;
+
+public sealed class ExtensionReleaseInfo
+{
+}

@@ -1,0 +1,5 @@
+namespace Zenvavel.Framework.Core.Maintenance;
+
+public enum MaintenanceMode
+{
+}

@@ -1,0 +1,5 @@
+namespace Zenvavel.Framework.Core.Portability;
+
+public interface IWidgetIconProvider
+{
+}

@@ -1,0 +1,5 @@
+namespace Zenvavel.Framework.Core.Revisions;
+
+public sealed class RevisionTypeStat
+{
+}
