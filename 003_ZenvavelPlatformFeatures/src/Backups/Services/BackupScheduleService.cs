@@ -274,7 +274,7 @@ public sealed class BackupScheduleService(
         // Only successful backups from this schedule count towards the limit, so failed runs never
         // push out good ones. With keep = 5 and 8 successes, the 3 oldest are returned.
         var mine = await dbContext.Set<BackupRecord>()
-            .Where(record => record.ScheduleId == schedule.Id && record.Status == BackupRecordStatus.Succeeded)
+            .Where(record => record.ScheduleId == schedule.Id && record.Status == BackupRunStatus.Completed)
             .OrderByDescending(record => record.StartedOnUtc)
             .Skip(keep)
             .ToListAsync(cancellationToken)

@@ -125,11 +125,11 @@ namespace Zenvavel.Platform.Features.Maintenance.Services
         }
 
         /// <summary>
-        /// Any mode other than Repair or ComingSoon, including Off, is shown as available.
+        /// Any mode other than Maintenance or ComingSoon, including Off, is shown as available.
         /// </summary>
         private static string Label(MaintenanceMode mode) => mode switch
         {
-            MaintenanceMode.Repair => "در حال تعمیر",
+            MaintenanceMode.Maintenance => "در حال تعمیر",
             MaintenanceMode.ComingSoon => "به\u200cزودی",
             _ => "در دسترس",
         };
