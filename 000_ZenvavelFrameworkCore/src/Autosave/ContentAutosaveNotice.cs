@@ -1,5 +1,0 @@
-namespace Zenvavel.Framework.Core.Autosave;
-
-public sealed class ContentAutosaveNotice
-{
-}

@@ -1,5 +1,0 @@
-namespace Zenvavel.Framework.Core.Jobs;
-
-public sealed class LatestVersionInfo
-{
-}

@@ -1,5 +1,0 @@
-namespace Zenvavel.Framework.Core.Maintenance;
-
-public sealed class MaintenanceOptions
-{
-}

@@ -1,5 +1,0 @@
-namespace Zenvavel.Framework.Core.Portability;
-
-public interface IPortabilityService
-{
-}

@@ -1,5 +1,0 @@
-namespace Zenvavel.Framework.Core.Revisions;
-
-public sealed class RevisionEntry
-{
-}
