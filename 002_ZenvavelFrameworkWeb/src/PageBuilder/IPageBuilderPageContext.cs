@@ -1,5 +1,4 @@
 using Zenvavel.Framework.Core.Common;
-using Zenvavel.Framework.Core.PageBuilder;
 
 namespace Zenvavel.Framework.Web.PageBuilder;
 

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Mobile;
+
+public interface IMobileNotificationSourceProvider
+{
+    IEnumerable<IMobileNotificationSource> GetSources();
+}

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Mobile;
+
+public sealed record MobileThreadQuery
+{
+    public int Page { get; init; } = 1;
+}

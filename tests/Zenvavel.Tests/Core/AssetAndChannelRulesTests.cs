@@ -1,0 +1,96 @@
+using Zenvavel.Framework.Core.Assets;
+using Zenvavel.Framework.Core.Extensibility;
+using Zenvavel.Framework.Core.Mobile;
+using Zenvavel.Framework.Core.Realtime;
+
+namespace Zenvavel.Tests.Core;
+
+public sealed class AssetAndChannelRulesTests
+{
+    [Theory]
+    [InlineData("platform:css/zenvavel-widgets.css", "/_content/Platform/css/zenvavel-widgets.css")]
+    [InlineData("Platform:tinymce", "/_content/Platform/tinymce")]
+    [InlineData("framework:js/zenvavel-guide.js", "/_content/Framework.Web/js/zenvavel-guide.js")]
+    [InlineData("My.Plugin:img/a.png", "/_content/My.Plugin/img/a.png")]
+    [InlineData("~/css/site.css", "/css/site.css")]
+    [InlineData("/media/42/logo.png", "/media/42/logo.png")]
+    public void Logical_asset_paths_resolve_to_root_relative_paths(string logical, string expected)
+    {
+        Assert.True(ModuleAssets.TryResolve(logical, out var resolved));
+        Assert.Equal(expected, resolved);
+    }
+
+    [Theory]
+    [InlineData("theme:css/site.css")]
+    [InlineData("https://cdn.example/a.js")]
+    [InlineData("//cdn.example/a.js")]
+    [InlineData("platform:../secret.txt")]
+    [InlineData("platform:css/a.css?v=1")]
+    [InlineData("platform:")]
+    [InlineData("plain.css")]
+    public void Unsafe_or_unresolvable_asset_paths_are_refused(string logical)
+    {
+        Assert.False(ModuleAssets.TryResolve(logical, out _));
+    }
+
+    [Fact]
+    public void Theme_paths_keep_their_relative_part_and_bad_module_names_throw()
+    {
+        Assert.True(ModuleAssets.IsThemeScheme("Theme:js/controls.js"));
+        Assert.Equal("js/controls.js", ModuleAssets.RelativeOf("theme:js/controls.js"));
+        Assert.Throws<ArgumentException>(() => ModuleAssets.BasePath("../x"));
+    }
+
+    [Fact]
+    public void Channel_names_need_a_lowercase_realm_and_split_at_the_first_dot()
+    {
+        Assert.True(RealtimeChannelName.IsValid("orders.42.Status"));
+        Assert.True(RealtimeChannelName.IsValid("orders"));
+        Assert.False(RealtimeChannelName.IsValid("Orders.42"));
+        Assert.False(RealtimeChannelName.IsValid("orders..42"));
+        Assert.False(RealtimeChannelName.IsValid("orders.4 2"));
+        Assert.False(RealtimeChannelName.IsValid("orders.42", maxLength: 5));
+        Assert.False(RealtimeChannelName.IsValidPrefix("9orders"));
+
+        Assert.True(RealtimeChannelName.TrySplit("orders.42.status", out var realm, out var rest));
+        Assert.Equal(("orders", "42.status"), (realm, rest));
+        Assert.False(RealtimeChannelName.TrySplit("orders", out _, out _));
+    }
+
+    [Theory]
+    [InlineData(1, 2, true)]
+    [InlineData(1440, 720, true)]
+    [InlineData(0, 240, false)]
+    [InlineData(1441, 240, false)]
+    [InlineData(15, 1, false)]
+    [InlineData(15, 721, false)]
+    public void Dashboard_windows_are_bounded(int minutes, int maxPoints, bool valid)
+    {
+        Assert.Equal(valid, new MobileDashboardQuery(minutes, maxPoints, true).IsValid);
+    }
+
+    [Fact]
+    public async Task A_value_filter_returns_what_the_handlers_left()
+    {
+        var filter = new ContentTitleFilter("title", "post", Guid.NewGuid(), "fa");
+
+        var value = await new UppercasePipeline().ApplyValueAsync(filter);
+
+        Assert.Equal("TITLE", value);
+        Assert.Equal(EventFailureMode.LogAndContinue, filter.FailureMode);
+    }
+
+    private sealed class UppercasePipeline : IFilterPipeline
+    {
+        public ValueTask<TFilter> ApplyAsync<TFilter>(TFilter filter, CancellationToken cancellationToken = default)
+            where TFilter : class, IFilter
+        {
+            if (filter is ContentTitleFilter title)
+            {
+                title.Value = title.Value.ToUpperInvariant();
+            }
+
+            return ValueTask.FromResult(filter);
+        }
+    }
+}
