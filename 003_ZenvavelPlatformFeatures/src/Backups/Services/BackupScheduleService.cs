@@ -229,8 +229,8 @@ public sealed class BackupScheduleService(
                     options["tables"] = string.Join(',', schedule.TableNames);
                 }
 
-                // The log-table exclusion is never passed for the Sqlite format.
-                if (schedule.ExcludeLogTables && schedule.Format != DatabaseBackupFormat.Sqlite)
+                // The log-table exclusion is never passed for the native format, which always copies the whole database.
+                if (schedule.ExcludeLogTables && schedule.Format != DatabaseBackupFormat.Native)
                 {
                     options["excludeLogs"] = "true";
                 }
@@ -249,7 +249,7 @@ public sealed class BackupScheduleService(
                 : null,
 
             // Scheduled backups land on the server's own disk.
-            Destinations = [BackupDestinationKind.ServerDisk],
+            Destinations = [BackupDestinationKind.Local],
             Passphrase = string.IsNullOrWhiteSpace(schedule.ProtectedPassphrase)
                 ? null
                 : secretProtector.Unprotect(schedule.ProtectedPassphrase),
@@ -274,7 +274,7 @@ public sealed class BackupScheduleService(
         // Only successful backups from this schedule count towards the limit, so failed runs never
         // push out good ones. With keep = 5 and 8 successes, the 3 oldest are returned.
         var mine = await dbContext.Set<BackupRecord>()
-            .Where(record => record.ScheduleId == schedule.Id && record.Status == BackupRecordStatus.Succeeded)
+            .Where(record => record.ScheduleId == schedule.Id && record.Status == BackupRunStatus.Completed)
             .OrderByDescending(record => record.StartedOnUtc)
             .Skip(keep)
             .ToListAsync(cancellationToken)
