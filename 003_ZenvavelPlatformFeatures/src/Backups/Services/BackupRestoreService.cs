@@ -5,7 +5,6 @@ using Zenvavel.Framework.Core.Auditing;
 using Zenvavel.Framework.Core.Backups;
 using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Jobs;
-using Zenvavel.Framework.Core.Search;
 using Zenvavel.Framework.Core.Updates;
 using Zenvavel.Framework.Infrastructure.Backups;
 using Zenvavel.Framework.Infrastructure.Backups.Database;

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
-using Zenvavel.Framework.Core.CookieConsent;
 using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Platform.Features.Identity.Domain;
 using Zenvavel.Platform.Features.Identity.Models;

@@ -1,5 +1,4 @@
 using Zenvavel.Framework.Core.Content;
-using Zenvavel.Framework.Core.Services.Content;
 using Zenvavel.Framework.Web.Content;
 
 namespace Zenvavel.Platform.Features.Posts.Services;

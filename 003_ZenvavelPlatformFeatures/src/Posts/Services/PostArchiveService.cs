@@ -370,7 +370,7 @@ public sealed class PostArchiveService(
             ?? Array.Empty<SeoAlternateLink>();
         SiteSeoSettingsSnapshot? siteSeoSettings = _seoSettings is null
             ? null
-            : await _seoSettings.GetCurrentAsync(cancellationToken).ConfigureAwait(false);
+            : await _seoSettings.GetAsync(cancellationToken).ConfigureAwait(false);
         return new PostArchiveViewModel
         {
             Kind = request.Kind,
@@ -382,7 +382,6 @@ public sealed class PostArchiveService(
             CanonicalPath = request.CanonicalPath,
             Metadata = request.Metadata,
             BreadcrumbTitle = request.BreadcrumbTitle,
-            SeoContext = seoContext.Current,
             SiteSeoSettings = siteSeoSettings,
             Items = viewItems,
             Page = pagination.CurrentPage,

@@ -67,9 +67,9 @@ public sealed class SurfaceApiController : ZenvavelApiControllerBase
                 new Dictionary<string, string[]>(StringComparer.Ordinal) { ["Mode"] = Enum.GetNames<SiteSurfaceMode>() });
         }
 
-        // Choosing ApiOnly while the API is disabled would leave the deployment serving nothing at
+        // Choosing HeadlessOnly while the API is disabled would leave the deployment serving nothing at
         // all.
-        if (request.Mode == SiteSurfaceMode.ApiOnly
+        if (request.Mode == SiteSurfaceMode.HeadlessOnly
             && await _apiAvailability.IsApiEnabledAsync(cancellationToken) is false)
         {
             return ApiValidation(

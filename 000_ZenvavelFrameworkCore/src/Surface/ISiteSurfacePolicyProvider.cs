@@ -1,0 +1,7 @@
+namespace Zenvavel.Framework.Core.Surface;
+
+/// <summary>Reads the deployment's current surface policy.</summary>
+public interface ISiteSurfacePolicyProvider
+{
+    ValueTask<SiteSurfacePolicy> GetPolicyAsync(CancellationToken cancellationToken = default);
+}
