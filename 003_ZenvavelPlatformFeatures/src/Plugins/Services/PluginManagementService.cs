@@ -98,7 +98,7 @@ public sealed class PluginManagementService
         }
 
         // A tampered package must not be switched on, whatever else it satisfies.
-        if (PluginIntegrityVerifier.Verify(descriptor) == PluginIntegrity.Mismatch)
+        if (PluginIntegrityVerifier.Verify(descriptor) == PluginIntegrity.Invalid)
         {
             await _activityLogger.LogAsync("plugin.enable.blocked", "Plugin", pluginId, "SHA-256 mismatch")
                 .ConfigureAwait(false);

@@ -1,0 +1,44 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+
+namespace Zenvavel.Framework.Core.Guides;
+
+/// <summary>Who a guide is written for.</summary>
+public enum GuideAudience
+{
+    Public,
+    Member,
+    Admin,
+}
+
+public static class GuideAudiences
+{
+    /// <summary>The lower-case name used in guide URLs and service paths.</summary>
+    public static string Name(GuideAudience audience) => audience switch
+    {
+        GuideAudience.Admin => "admin",
+        GuideAudience.Member => "member",
+        _ => "public",
+    };
+
+    public static bool TryParse(string? value, out GuideAudience audience)
+    {
+        foreach (var candidate in Enum.GetValues<GuideAudience>())
+        {
+            if (string.Equals(Name(candidate), value?.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                audience = candidate;
+                return true;
+            }
+        }
+        audience = default;
+        return false;
+    }
+}
+
+public static class GuideCultures
+{
+    /// <summary>Admin guides are written in Persian, like the admin screens; others follow the request's UI language.</summary>
+    public static string For(GuideAudience audience) =>
+        audience == GuideAudience.Admin ? "fa" : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+}

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Guides;
+
+public interface IGuideTopicProvider
+{
+    IEnumerable<GuideTopic> GetTopics();
+}

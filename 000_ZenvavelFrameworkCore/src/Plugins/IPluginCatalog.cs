@@ -1,0 +1,8 @@
+namespace Zenvavel.Framework.Core.Plugins;
+
+public interface IPluginCatalog
+{
+    IReadOnlyList<PluginDescriptor> Plugins { get; }
+
+    PluginDescriptor? Find(string id);
+}
