@@ -46,12 +46,12 @@ public sealed class ProfileController(
     [HttpPost("verify-email")]
     [EnableRateLimiting("zenvavel-registration-confirmation")]
     public Task<IActionResult> VerifyEmail()
-        => SendVerificationAsync(ConfirmationPurpose.EmailVerification, "پیوند تأیید به ایمیل شما فرستاده شد. پوشه هرزنامه را هم بررسی کنید.");
+        => SendVerificationAsync(ConfirmationPurpose.EmailChange, "پیوند تأیید به ایمیل شما فرستاده شد. پوشه هرزنامه را هم بررسی کنید.");
 
     [HttpPost("verify-mobile")]
     [EnableRateLimiting("zenvavel-registration-confirmation")]
     public Task<IActionResult> VerifyMobile()
-        => SendVerificationAsync(ConfirmationPurpose.MobileVerification, null);
+        => SendVerificationAsync(ConfirmationPurpose.SmsChange, null);
 
     [HttpGet("confirm-mobile")]
     public async Task<IActionResult> ConfirmMobile(Guid confirmationId)
@@ -66,7 +66,7 @@ public sealed class ProfileController(
         // Only an active confirmation of the mobile purpose is accepted. Any other id, including
         // one for e-mail, is treated as expired.
         var state = await confirmations.FindActiveAsync(
-            confirmationId, ConfirmationPurpose.MobileVerification, HttpContext.RequestAborted);
+            confirmationId, ConfirmationPurpose.SmsChange, HttpContext.RequestAborted);
         if (state is null)
         {
             TempData["Error"] = "مهلت این کد تمام شده است. دوباره درخواست دهید.";
@@ -101,7 +101,7 @@ public sealed class ProfileController(
         // «کد واردشده درست نیست» را با «مهلت تمام شده» نباید مخلوط کرد.
         var confirmed = await confirmations.ConfirmByCodeAsync(
             input.ConfirmationId, input.Code,
-            ConfirmationPurpose.MobileVerification, HttpContext.RequestAborted);
+            ConfirmationPurpose.SmsChange, HttpContext.RequestAborted);
 
         // A successful confirmation counts only when it belongs to the signed-in user. A valid
         // code issued for another account falls through to the error path below.
@@ -115,7 +115,7 @@ public sealed class ProfileController(
         // confirmation sends the user back to the profile page, while a still-active one keeps
         // them on the code form.
         var state = await confirmations.FindActiveAsync(
-            input.ConfirmationId, ConfirmationPurpose.MobileVerification, HttpContext.RequestAborted);
+            input.ConfirmationId, ConfirmationPurpose.SmsChange, HttpContext.RequestAborted);
         if (state is null)
         {
             TempData["Error"] = "مهلت این کد تمام شده است. دوباره درخواست دهید.";

@@ -702,7 +702,7 @@ public sealed partial class RegistrationConfirmationService
                 {
                     user.EmailConfirmed = true;
                 }
-                else if (contact?.Contact == RegistrationContactChannel.Sms)
+                else if (contact?.Contact == RegistrationContactChannel.Mobile)
                 {
                     user.PhoneNumberConfirmed = true;
                 }
@@ -784,7 +784,7 @@ public sealed partial class RegistrationConfirmationService
     {
         var channel = _channels.Find(confirmation.Channel);
         // Any channel the catalog no longer knows is masked as an email address.
-        return channel?.Contact == RegistrationContactChannel.Sms
+        return channel?.Contact == RegistrationContactChannel.Mobile
             ? SmsPhoneNumbers.Mask(confirmation.Destination)
             : MaskEmail(confirmation.Destination);
     }
