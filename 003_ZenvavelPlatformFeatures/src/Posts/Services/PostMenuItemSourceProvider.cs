@@ -131,7 +131,7 @@ internal sealed class PostMenuItemSourceProvider : IMenuItemSourceProvider
             targets[route.EntityId] = new MenuLinkTarget(
                 titles.GetValueOrDefault(route.EntityId) ?? string.Empty,
                 _cultureContext.BuildContentPath(culture, route.Slug),
-                IsActive: true);
+                IsAvailable: true);
         }
 
         return targets;
