@@ -70,7 +70,7 @@ public sealed class SmsSettingsController(
         var now = _clock.UtcNow;
         var removed = await _purge.PurgeAsync(
                 now.AddDays(-options.RetentionDays),
-                now.AddDays(-options.RetentionDaysFor(true)),
+                now.AddDays(-options.RetentionDaysFor(false)),
                 cancellationToken)
             .ConfigureAwait(false);
 

@@ -60,7 +60,7 @@ public sealed partial class SmsHistoryPurgeJob(
 
         var removedMessages = await PurgeAsync(
             now.AddDays(-options.RetentionDays),
-            now.AddDays(-options.RetentionDaysFor(success: true)),
+            now.AddDays(-options.RetentionDaysFor(success: false)),
             cancellationToken).ConfigureAwait(false);
 
         if (removedMessages > 0)
