@@ -3,10 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Zenvavel.Framework.Core.Auditing;
 using Zenvavel.Framework.Core.Backups;
-using Zenvavel.Framework.Core.Caching;
 using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Jobs;
-using Zenvavel.Framework.Core.Menus;
 using Zenvavel.Framework.Core.Search;
 using Zenvavel.Framework.Core.Updates;
 using Zenvavel.Framework.Infrastructure.Backups;
@@ -231,7 +229,7 @@ public sealed class BackupRestoreService
                 }
                 // This warning is shown only for table-per-transaction mode, where earlier tables
                 // stay changed if a later one fails.
-                if (request.TransactionMode == DatabaseRestoreTransactionMode.TablePerTransaction)
+                if (request.TransactionMode == DatabaseRestoreTransactionMode.PerTable)
                 {
                     warnings.Add("بازیابی در حالت «هر جدول جداگانه» اجرا می‌شود: فضای لاگ تراکنش کمتری لازم دارد، اما اگر وسط کار شکست بخورد تغییرات جدول‌های قبلی برگردانده نمی‌شوند و راه برگشت، بازیابی پشتیبان ایمنی است.");
                 }
