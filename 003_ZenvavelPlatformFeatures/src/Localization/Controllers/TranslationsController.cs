@@ -138,7 +138,7 @@ public sealed class TranslationsController : Controller
             model.Json,
             new PortableImportOptions
             {
-                Mode = model.Overwrite ? PortableImportMode.Replace : PortableImportMode.Append,
+                Mode = model.Overwrite ? PortableImportMode.Replace : PortableImportMode.SkipIfPresent,
                 Arguments = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
                     ["culture"] = model.Culture
@@ -150,9 +150,9 @@ public sealed class TranslationsController : Controller
                 ? this.AjaxFailure(result.Error.Message, StatusCodes.Status422UnprocessableEntity)
                 : Redirect(BackUrl());
 
-        var message = $"{result.Value.Count} ترجمه وارد شد.";
+        var message = $"{result.Value.ApproximateElementCount} ترجمه وارد شد.";
         return Request.IsAjaxRequest()
-            ? this.AjaxSuccess(message, new { imported = result.Value.Count })
+            ? this.AjaxSuccess(message, new { imported = result.Value.ApproximateElementCount })
             : SaveAndRedirect(message);
     }
 
