@@ -51,4 +51,7 @@ public sealed class Result<T> : Result
 
     public static new Result<T> Failure(Error error) =>
         new(false, default!, error ?? throw new ArgumentNullException(nameof(error)));
+
+    /// <summary>A value returned where its result is expected is a success.</summary>
+    public static implicit operator Result<T>(T value) => Success(value);
 }

@@ -27,4 +27,13 @@ public sealed class ErrorPageModel
     public string HomeUrl { get; init; } = "/";
 
     public string? HomeLabel { get; init; }
+
+    /// <summary>Whether the exception details below are shown to this visitor.</summary>
+    public bool ShowDetails { get; init; }
+
+    public string? ExceptionType { get; init; }
+
+    public string? ExceptionMessage { get; init; }
+
+    public string? ExceptionDetail { get; init; }
 }

@@ -99,7 +99,7 @@ public sealed class RegistrationConfirmationPurgeJob : IJob
             await _activityLogger.LogAsync(
                 "user.registration.unconfirmed_purged",
                 "User",
-                detail: $"count={removed}").ConfigureAwait(false);
+                comment: $"count={removed}").ConfigureAwait(false);
         }
     }
 }

@@ -78,7 +78,7 @@ public sealed class RevisionsController : Controller
         }, cancellationToken);
 
         await this.activityLogger.LogAsync(
-            "revisions.purged", "Revisions", detail: $"Removed={removed}");
+            "revisions.purged", "Revisions", comment: $"Removed={removed}");
 
         TempData["Success"] = removed > 0
             ? $"{removed.ToString().ToPersianDigits()} نسخه طبق سیاست حذف شد."
@@ -114,7 +114,7 @@ public sealed class RevisionsController : Controller
         // A null type asks the store to delete across every entity type, not none.
         var removed = await this.revisions.DeleteAllAsync(null, cancellationToken);
         await this.activityLogger.LogAsync(
-            "revisions.deleted_all", "Revisions", detail: $"Removed={removed}");
+            "revisions.deleted_all", "Revisions", comment: $"Removed={removed}");
 
         TempData["Success"] = $"{removed.ToString().ToPersianDigits()} نسخه حذف شد " +
             "(نسخه\u200Cهای زندهٔ درحال\u200Cاستفاده حفظ شدند).";

@@ -72,7 +72,7 @@ internal sealed partial class SettingsService : ISettingsService
 
 		if (violations.Count > 0)
 		{
-			return Result.Failure(ErrorInfo.Validation("SETTINGS_INVALID", string.Join(" ", violations.Select(result => result.ErrorMessage))));
+			return Result.Failure(new Error("SETTINGS_INVALID", string.Join(" ", violations.Select(result => result.ErrorMessage))));
 		}
 
 		string key = SettingKey(typeof(T).Name);
@@ -92,7 +92,7 @@ internal sealed partial class SettingsService : ISettingsService
 
 			if (setting.Version >= expectedVersion)
 			{
-				return Result.Failure(ErrorInfo.Conflict("SETTINGS_CONCURRENCY", "این تنظیمات هم‌زمان در جای دیگر تغییر کرده است. لطفاً صفحه را تازه‌سازی و دوباره تلاش کنید."));
+				return Result.Failure(new Error("SETTINGS_CONCURRENCY", "این تنظیمات هم‌زمان در جای دیگر تغییر کرده است. لطفاً صفحه را تازه‌سازی و دوباره تلاش کنید."));
 			}
 
 			setting.Version = expectedVersion + 1;
@@ -110,6 +110,6 @@ internal sealed partial class SettingsService : ISettingsService
 		// readers keep the old cached document.
 		await cache.RemoveAsync(key, cancellationToken).ConfigureAwait(false);
 
-		return Result.Success;
+		return Result.Success();
 	}
 }
