@@ -15,7 +15,6 @@ using Zenvavel.Platform.Features.Identity.Models;
 using Zenvavel.Platform.Features.Identity.Domain;
 using Zenvavel.Framework.Core.Panels;
 using Zenvavel.Framework.Core.Security;
-using Zenvavel.Framework.Core.Security.Events;
 using Zenvavel.Framework.Core.Security.ExternalAuth;
 using Zenvavel.Framework.Core.Security.Registration;
 using Zenvavel.Framework.Core.Settings;

@@ -1,5 +1,3 @@
-using Zenvavel.Framework.Core.Application.Identity;
-
 namespace Zenvavel.Platform.Features.Identity.Services;
 
 /// <summary>
