@@ -313,7 +313,7 @@ public sealed class PostArchiveService(
             .ToList();
         IReadOnlyDictionary<Guid, WidgetMediaAsset> media = _media is null
             ? new Dictionary<Guid, WidgetMediaAsset>()
-            : await _media.GetByIdsAsync(mediaIds, cancellationToken).ConfigureAwait(false);
+            : await _media.FindManyAsync(mediaIds, cancellationToken).ConfigureAwait(false);
 
         List<Guid> postIds = projections.Select(item => item.Id).ToList();
         IReadOnlyDictionary<Guid, IReadOnlyList<ContentTermInfo>> terms = _taxonomy is null

@@ -206,7 +206,7 @@ public sealed class TermAdminService
             Slug = translation?.Slug ?? fallbackTranslation?.Slug ?? string.Empty,
             Description = translation?.Description,
             UpdateSeo = translation?.Seo != null,
-            Seo = translation?.Seo ?? new SeoMetadata(),
+            Seo = Zenvavel.Framework.Web.Seo.SeoEditorModel.From(translation?.Seo),
             CanChangeParent = taxonomy.IsHierarchical,
             ParentOptions = parents,
             EditCulture = culture,
