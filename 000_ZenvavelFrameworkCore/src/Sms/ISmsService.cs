@@ -23,7 +23,4 @@ public interface ISmsService
 public interface ISmsDispatcher
 {
     Task<Result> DispatchAsync(Guid messageId, CancellationToken cancellationToken = default);
-
-    /// <summary>Delivers several stored messages in one gateway call.</summary>
-    Task<Result> DispatchBatchAsync(IReadOnlyList<Guid> messageIds, CancellationToken cancellationToken = default);
 }

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Options;
 using Zenvavel.Framework.Core.Abstractions;
 using Zenvavel.Framework.Core.Jobs;
 using Zenvavel.Framework.Core.Settings;
+using Zenvavel.Framework.Core.Sms;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Sms.Domain;
 
