@@ -15,7 +15,7 @@ public sealed record VideoPlayerSourceRef
 public sealed record VideoPlayerLiveOptions
 {
     /// <summary>How many seconds behind the live edge still count as live.</summary>
-    public double EdgeTolerance { get; init; }
+    public int EdgeTolerance { get; init; }
 
     /// <summary>How many times a dropped live stream is reconnected.</summary>
     public int ReconnectMax { get; init; }
