@@ -8,7 +8,6 @@ public sealed record SmsReceipt
     /// <summary>The accepted numbers, in their international form.</summary>
     public IReadOnlyList<string> Accepted { get; init; } = [];
 
-    // HOLD-REJECTED
     public DateTimeOffset? ScheduledForUtc { get; init; }
 }
 
