@@ -313,12 +313,12 @@ public sealed class PostArchiveService(
             .ToList();
         IReadOnlyDictionary<Guid, WidgetMediaAsset> media = _media is null
             ? new Dictionary<Guid, WidgetMediaAsset>()
-            : await _media.GetByIdsAsync(mediaIds, cancellationToken).ConfigureAwait(false);
+            : await _media.FindManyAsync(mediaIds, cancellationToken).ConfigureAwait(false);
 
         List<Guid> postIds = projections.Select(item => item.Id).ToList();
         IReadOnlyDictionary<Guid, IReadOnlyList<ContentTermInfo>> terms = _taxonomy is null
             ? new Dictionary<Guid, IReadOnlyList<ContentTermInfo>>()
-            : await _taxonomy.GetPublishedAssignmentsAsync(Post.PostEntityKind, Post.PostEntityType, postIds, culture, cancellationToken).ConfigureAwait(false);
+            : await _taxonomy.GetEntityTermsAsync("post", postIds, culture, cancellationToken).ConfigureAwait(false);
 
         PostArchiveItemViewModel[] viewItems = projections.Select(row =>
         {
@@ -370,7 +370,7 @@ public sealed class PostArchiveService(
             ?? Array.Empty<SeoAlternateLink>();
         SiteSeoSettingsSnapshot? siteSeoSettings = _seoSettings is null
             ? null
-            : await _seoSettings.GetCurrentAsync(cancellationToken).ConfigureAwait(false);
+            : await _seoSettings.GetAsync(cancellationToken).ConfigureAwait(false);
         return new PostArchiveViewModel
         {
             Kind = request.Kind,
@@ -382,7 +382,6 @@ public sealed class PostArchiveService(
             CanonicalPath = request.CanonicalPath,
             Metadata = request.Metadata,
             BreadcrumbTitle = request.BreadcrumbTitle,
-            SeoContext = seoContext.Current,
             SiteSeoSettings = siteSeoSettings,
             Items = viewItems,
             Page = pagination.CurrentPage,
