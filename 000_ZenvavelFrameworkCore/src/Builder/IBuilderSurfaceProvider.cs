@@ -1,4 +1,5 @@
 using Zenvavel.Framework.Core.Common;
+using Zenvavel.Framework.Core.Security;
 
 namespace Zenvavel.Framework.Core.Builder;
 
@@ -8,6 +9,9 @@ public interface IBuilderSurfaceProvider
     BuilderSurfaceDescriptor Descriptor { get; }
 
     Task<IReadOnlyList<BuilderSurfaceEntry>> ListAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>The document under the key; null when the surface has no such key.</summary>
+    Task<BuilderSurfaceDocument?> LoadAsync(string key, CancellationToken cancellationToken = default);
 
     /// <summary>Saves the normalized document JSON under the key.</summary>
     Task<Result> SaveAsync(string key, string documentJson, CancellationToken cancellationToken = default);
