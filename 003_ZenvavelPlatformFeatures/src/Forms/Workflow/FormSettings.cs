@@ -11,7 +11,7 @@ namespace Zenvavel.Platform.Features.Forms.Workflow;
 public sealed class FormSettings
 {
     [Display(Name = "فرم")]
-    [WorkflowField(WorkflowFieldKind.Form, Order = 10, Help = "فرمی که در فرم‌ساز ساخته‌اید.")]
+    [WorkflowField(WorkflowFieldKind.FormPicker, Order = 10, Help = "فرمی که در فرم‌ساز ساخته‌اید.")]
     [Required]
     public Guid FormId { get; set; }
 

@@ -23,12 +23,12 @@ public sealed class OtpSettings
     public string Recipient { get; set; } = "{{form.mobile}}";
 
     [Display(Name = "متغیر نتیجه")]
-    [WorkflowField(WorkflowFieldKind.Variable, Order = 30, Help = "شمارهٔ تأییدشده زیر این نام ذخیره می\u200cشود.")]
+    [WorkflowField(WorkflowFieldKind.VariableName, Order = 30, Help = "شمارهٔ تأییدشده زیر این نام ذخیره می\u200cشود.")]
     [StringLength(128)]
     public string ResultVariable { get; set; } = "verifiedMobile";
 
     [Display(Name = "اجازهٔ تغییر شماره")]
-    [WorkflowField(WorkflowFieldKind.Checkbox, Order = 40, Help = "دکمهٔ «تغییر شماره» نشان داده می\u200cشود و خروجی «بازگشت» را می\u200cگیرد.")]
+    [WorkflowField(WorkflowFieldKind.Boolean, Order = 40, Help = "دکمهٔ «تغییر شماره» نشان داده می\u200cشود و خروجی «بازگشت» را می\u200cگیرد.")]
     public bool AllowChangeNumber { get; set; } = true;
 }
 

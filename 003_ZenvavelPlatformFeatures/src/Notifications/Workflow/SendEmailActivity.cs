@@ -28,7 +28,7 @@ public sealed class SendEmailSettings
     public string? Tokens { get; set; }
 
     [Display(Name = "توقف اجرا در صورت خطا")]
-    [WorkflowField(WorkflowFieldKind.Checkbox,
+    [WorkflowField(WorkflowFieldKind.Boolean,
         Order = 40,
         Help = "خاموش: اجرا از خروجی «ناموفق» ادامه می\u200Cیابد.")]
     public bool FailRun { get; set; }

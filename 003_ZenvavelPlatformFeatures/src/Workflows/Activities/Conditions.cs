@@ -18,7 +18,7 @@ public sealed class ConditionSettings
     public string Left { get; set; } = string.Empty;
 
     [Display(Name = "شرط")]
-    [WorkflowField(WorkflowFieldKind.Choice, Order = 20, Options =
+    [WorkflowField(WorkflowFieldKind.Enum, Order = 20, Options =
         "Equals:برابر است با|NotEquals:برابر نیست با|Contains:شامل است|IsEmpty:خالی است|IsNotEmpty:خالی نیست|IsTrue:درست است|IsFalse:نادرست است|GreaterThan:بزرگ‌تر از|GreaterOrEqual:بزرگ‌تر یا مساوی|LessThan:کوچک‌تر از|LessOrEqual:کوچک‌تر یا مساوی")]
     public WorkflowComparison Comparison { get; set; } = WorkflowComparison.Equals;
 
@@ -63,7 +63,7 @@ public sealed class SwitchSettings : IWorkflowPortSource
     public string Cases { get; set; } = "yes|بله\nno|خیر";
 
     [Display(Name = "نادیده‌گرفتن بزرگی و کوچکی حروف")]
-    [WorkflowField(WorkflowFieldKind.Bool, Order = 30)]
+    [WorkflowField(WorkflowFieldKind.Boolean, Order = 30)]
     public bool IgnoreCase { get; set; } = true;
 
     /// <inheritdoc />

@@ -22,7 +22,7 @@ public sealed class LookupSettings
     public string Value { get; set; } = string.Empty;
 
     [Display(Name = "متغیر نتیجه")]
-    [WorkflowField(WorkflowFieldKind.Name, Order = 30,
+    [WorkflowField(WorkflowFieldKind.VariableName, Order = 30,
         Help = "نتیجه به شکل {نام، شناسه} زیر این نام ذخیره می‌شود.")]
     [Required]
     [StringLength(128)]

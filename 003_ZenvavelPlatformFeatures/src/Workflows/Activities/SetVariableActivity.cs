@@ -9,7 +9,7 @@ namespace Zenvavel.Platform.Features.Workflows.Activities;
 public sealed class SetVariableSettings
 {
     [Display(Name = "نام متغیر")]
-    [WorkflowField(WorkflowFieldKind.Name, Order = 10)]
+    [WorkflowField(WorkflowFieldKind.VariableName, Order = 10)]
     [Required]
     [StringLength(128)]
     public string Name { get; set; } = string.Empty;
@@ -20,7 +20,7 @@ public sealed class SetVariableSettings
     public string? Value { get; set; }
 
     [Display(Name = "مقدار حساس است")]
-    [WorkflowField(WorkflowFieldKind.Bool, Order = 30,
+    [WorkflowField(WorkflowFieldKind.Boolean, Order = 30,
         Help = "رمزنگاری در پایگاه داده و حذف از تاریخچهٔ اجرا. یک‌طرفه است و بعداً قابل برداشتن نیست.")]
     public bool IsSensitive { get; set; }
 }
@@ -52,7 +52,7 @@ public sealed class SetVariableActivity : WorkflowActivity<SetVariableSettings>
 public sealed class RemoveVariableSettings
 {
     [Display(Name = "نام متغیر")]
-    [WorkflowField(WorkflowFieldKind.Name, Order = 10,
+    [WorkflowField(WorkflowFieldKind.VariableName, Order = 10,
         Help = "مقدار این مسیر از اجرای جاری پاک می‌شود؛ علامت حساس‌بودن آن برای ایمنی حفظ می‌شود.")]
     [Required]
     [StringLength(128)]

@@ -15,7 +15,7 @@ public sealed class WaitSettings
     public string Reason { get; set; } = "approval";
 
     [Display(Name = "نام متغیر پاسخ")]
-    [WorkflowField(WorkflowFieldKind.Name, Order = 20, Help = "پاسخ دریافتی زیر این نام در اجرا ذخیره می‌شود.")]
+    [WorkflowField(WorkflowFieldKind.VariableName, Order = 20, Help = "پاسخ دریافتی زیر این نام در اجرا ذخیره می‌شود.")]
     [StringLength(128)]
     public string? ResultVariable { get; set; }
 }

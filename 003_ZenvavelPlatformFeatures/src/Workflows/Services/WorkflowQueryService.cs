@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Zenvavel.Framework.Core.Workflows;
-using Zenvavel.Framework.Core.Workflows.Graphs;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Workflows.Domain;
 using Zenvavel.Platform.Features.Workflows.Models;

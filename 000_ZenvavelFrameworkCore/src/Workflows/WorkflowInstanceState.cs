@@ -1,0 +1,93 @@
+namespace Zenvavel.Framework.Core.Workflows;
+
+public enum WorkflowInstanceStatus
+{
+    Running,
+    Suspended,
+    Finished,
+    Faulted,
+}
+
+/// <summary>A run as stored between steps.</summary>
+public sealed class WorkflowInstanceState
+{
+    public Guid Id { get; set; }
+
+    public Guid DefinitionId { get; set; }
+
+    public string DefinitionKey { get; set; } = string.Empty;
+
+    public int DefinitionVersion { get; set; }
+
+    public WorkflowInstanceStatus Status { get; set; }
+
+    public string? CurrentNodeId { get; set; }
+
+    /// <summary>What a suspended run waits for.</summary>
+    public string? WaitingFor { get; set; }
+
+    /// <summary>The run's variables as (protected) JSON.</summary>
+    public string VariablesJson { get; set; } = "{}";
+
+    public string? Outcome { get; set; }
+
+    public string? FaultCode { get; set; }
+
+    public string? FaultMessage { get; set; }
+
+    public Guid? UserId { get; set; }
+
+    public string? CorrelationKey { get; set; }
+
+    public string? IpHash { get; set; }
+
+    public DateTimeOffset StartedOnUtc { get; set; }
+
+    public DateTimeOffset? UpdatedOnUtc { get; set; }
+
+    public DateTimeOffset? CompletedOnUtc { get; set; }
+
+    public DateTimeOffset? ExpiresOnUtc { get; set; }
+
+    public int TotalSteps { get; set; }
+
+    /// <summary>The concurrency token read with the run.</summary>
+    public byte[]? RowVersion { get; set; }
+
+    public Guid? ExecutionLeaseId { get; set; }
+
+    public DateTimeOffset? ExecutionLeaseExpiresOnUtc { get; set; }
+}
+
+/// <summary>One line of a run's journal.</summary>
+public sealed record WorkflowJournalEntry(
+    string NodeId,
+    string Code,
+    string Message,
+    DateTimeOffset OccurredOnUtc,
+    int? ElapsedMilliseconds);
+
+public interface IWorkflowInstanceStore
+{
+    Task<WorkflowInstanceState?> FindAsync(Guid instanceId, CancellationToken cancellationToken = default);
+
+    Task<WorkflowInstanceState?> FindActiveByCorrelationAsync(string definitionKey, string correlationKey, CancellationToken cancellationToken = default);
+
+    Task<WorkflowInstanceState> CreateAsync(WorkflowInstanceState instance, CancellationToken cancellationToken = default);
+
+    /// <summary>Saves the run; null when another writer changed it first.</summary>
+    Task<WorkflowInstanceState?> UpdateAsync(WorkflowInstanceState instance, CancellationToken cancellationToken = default);
+
+    Task AppendJournalAsync(Guid instanceId, IReadOnlyList<WorkflowJournalEntry> entries, CancellationToken cancellationToken = default);
+
+    /// <summary>Deletes runs completed before one cut-off and abandoned runs expired before the other; returns how many.</summary>
+    Task<int> PurgeAsync(DateTimeOffset completedBefore, DateTimeOffset expiredBefore, int batchSize, CancellationToken cancellationToken = default);
+}
+
+/// <summary>Protects a run's sensitive variables at rest.</summary>
+public interface IWorkflowStateProtector
+{
+    string Protect(string variablesJson, IReadOnlyCollection<string> sensitiveNames);
+
+    string Unprotect(string variablesJson);
+}
