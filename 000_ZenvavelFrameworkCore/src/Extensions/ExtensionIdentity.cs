@@ -25,13 +25,13 @@ public static class ExtensionIdentity
         return previous is not ('.' or '-' or '_');
     }
 
-    /// <summary>Two to four numeric parts, e.g. <c>1.2</c> or <c>1.2.3</c>; a leading <c>v</c> is not accepted.</summary>
+    /// <summary>One to four numeric parts, e.g. <c>2</c>, <c>1.2</c> or <c>1.2.3</c>; a leading <c>v</c> is not accepted.</summary>
     public static bool TryParseVersion(string? value, [NotNullWhen(true)] out Version? version)
     {
         version = null;
         return !string.IsNullOrWhiteSpace(value)
             && value.All(c => char.IsAsciiDigit(c) || c == '.')
-            && Version.TryParse(value, out version);
+            && Version.TryParse(value.Contains('.') ? value : value + ".0", out version);
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -65,13 +64,11 @@ public sealed class WorkflowVariables
         return node;
     }
 
-    /// <summary>A text value as is; a number or boolean in invariant form; an object or array as JSON.</summary>
+    /// <summary>A text value as is; anything else (number, boolean, object, array) as its JSON text.</summary>
     public string? GetString(string? path) => Get(path) switch
     {
         null => null,
         JsonValue value when value.TryGetValue<string>(out var text) => text,
-        JsonValue value when value.GetValueKind() is JsonValueKind.True or JsonValueKind.False => value.GetValue<bool>() ? "true" : "false",
-        JsonValue value when value.GetValueKind() == JsonValueKind.Number => Convert.ToString(value.GetValue<JsonElement>().GetDecimal(), CultureInfo.InvariantCulture),
         var node => node.ToJsonString(),
     };
 
@@ -118,14 +115,12 @@ public sealed class WorkflowVariables
     /// <summary>Removes the value at a path; the sensitive mark stays. A missing or blank path is ignored.</summary>
     public void Remove(string? path)
     {
-        if (TrySplit(path, out var segments) && Get(string.Join('.', segments[..^1])) is JsonObject parent)
+        if (!TrySplit(path, out var segments))
         {
-            parent.Remove(segments[^1]);
+            return;
         }
-        else if (segments.Length == 1)
-        {
-            _root.Remove(segments[0]);
-        }
+        var parent = segments.Length == 1 ? _root : Get(string.Join('.', segments[..^1])) as JsonObject;
+        parent?.Remove(segments[^1]);
     }
 
     public string ToJson() => _root.ToJsonString();
