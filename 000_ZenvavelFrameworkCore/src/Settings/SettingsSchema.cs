@@ -41,7 +41,7 @@ public sealed record SettingsSchema(string Revision, IReadOnlyList<SettingsField
                     ?? property.GetCustomAttribute<MaxLengthAttribute>()?.Length,
                 Placeholder = display?.GetPrompt(),
                 Help = field?.Help ?? display?.GetDescription(),
-                Default = defaultValue is null or IEnumerable and not string ? null : Convert.ToString(defaultValue, System.Globalization.CultureInfo.InvariantCulture),
+                Default = DefaultText(defaultValue),
                 Options = valueType.IsEnum ? EnumChoices(valueType) : null
             });
         }
@@ -79,6 +79,13 @@ public sealed record SettingsSchema(string Revision, IReadOnlyList<SettingsField
             _ => "text"
         };
     }
+
+    private static string? DefaultText(object? value) => value switch
+    {
+        null or (IEnumerable and not string) => null,
+        bool flag => flag ? "true" : "false",
+        _ => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)
+    };
 
     private static IReadOnlyList<SettingsChoice> EnumChoices(Type enumType) =>
         [.. enumType.GetFields(BindingFlags.Public | BindingFlags.Static).Select(member =>

@@ -1,13 +1,11 @@
 namespace Zenvavel.Framework.Core.Settings;
 
-/// <summary>Where a settings document applies: to one site, or to the whole installation.</summary>
+/// <summary>Where a settings document applies.</summary>
 public enum SettingsScope
 {
+    /// <summary>Each site keeps its own document.</summary>
     Site,
-    Tenant,
-    Application,
-    Platform,
-    Framework,
-    System,
+
+    /// <summary>One document for the whole installation.</summary>
     Global
 }

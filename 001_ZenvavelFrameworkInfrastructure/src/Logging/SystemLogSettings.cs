@@ -16,7 +16,7 @@ public sealed class SystemLogSettings : ISettings
     public static string SettingsKey => "platform.logging";
 
     /// <summary>Logs are global, not per-tenant — see <see cref="SettingsKey"/>.</summary>
-    public static SettingsScope Scope => SettingsScope.Framework;
+    public static SettingsScope Scope => SettingsScope.Global;
 
     [Display(Name = "ثبت لاگ در پایگاه‌داده")]
     public bool Enabled { get; set; }

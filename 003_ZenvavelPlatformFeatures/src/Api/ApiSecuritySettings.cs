@@ -20,7 +20,7 @@ public sealed class ApiSecuritySettings : ISettings, IValidatableObject
 {
     public static string SettingsKey => "platform.api.security";
 
-    public static SettingsScope Scope => SettingsScope.Application;
+    public static SettingsScope Scope => SettingsScope.Global;
 
     [Display(Name = "اجازهٔ فراخوانی از مبدأهای دیگر (CORS)")]
     public bool CorsEnabled { get; set; }

@@ -13,7 +13,7 @@ public sealed class ApiSettings : ISettings, IValidatableObject
     /// </summary>
     public static string SettingsKey => "platform.api";
 
-    public static SettingsScope Scope => SettingsScope.Application;
+    public static SettingsScope Scope => SettingsScope.Global;
 
     [Display(Name = "فعال بودن API")]
     public bool Enabled { get; set; } = true;

@@ -13,7 +13,7 @@ public sealed class ExternalAuthSettings : ISettings
 {
     public static string SettingsKey => "platform.auth.external";
 
-    public static SettingsScope Scope => SettingsScope.System;
+    public static SettingsScope Scope => SettingsScope.Global;
 
     public List<ExternalProviderCredentials> Providers { get; set; } = [];
 

@@ -7,7 +7,7 @@ namespace Zenvavel.Platform.Features.Identity;
 public sealed class OtpSettings : ISettings
 {
     public static string SettingsKey => "platform.otp";
-    public static SettingsScope Scope => SettingsScope.Application;
+    public static SettingsScope Scope => SettingsScope.Global;
 
     [Display(Name = "ورود با پیامک فعال باشد")]
     public bool IsEnabled { get; set; }

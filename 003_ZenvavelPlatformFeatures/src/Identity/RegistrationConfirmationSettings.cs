@@ -15,7 +15,7 @@ public sealed class RegistrationConfirmationSettings : ISettings
     /// </summary>
     public static string SettingsKey => "platform.auth.registration";
 
-    public static SettingsScope Scope => SettingsScope.Tenant;
+    public static SettingsScope Scope => SettingsScope.Site;
 
     /// <summary>What a registration does once the form is submitted.</summary>
     [Display(Name = "حالت تأیید ثبت\u200cنام")]

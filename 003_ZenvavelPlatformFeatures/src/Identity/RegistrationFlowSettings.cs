@@ -10,7 +10,7 @@ public sealed class RegistrationFlowSettings : ISettings
 {
     public static string SettingsKey => "platform.auth.registration.flow";
 
-    public static SettingsScope Scope => SettingsScope.Tenant;
+    public static SettingsScope Scope => SettingsScope.Site;
 
     [Display(Name = "روش ثبت\u200cنام")]
     public RegistrationExperience Experience { get; set; }

@@ -11,7 +11,7 @@ public sealed class TwoFactorSettings : ISettings
     /// </summary>
     public static string SettingsKey => "identity.two-factor";
 
-    public static SettingsScope Scope => SettingsScope.Tenant;
+    public static SettingsScope Scope => SettingsScope.Site;
 
     [EnumDataType(typeof(TwoFactorPolicyMode))]
     [Display(Name = "سیاست ورود دومرحله\u200cای")]

@@ -18,7 +18,7 @@ public sealed class EmailSettings : ISettings
     /// </summary>
     public static string SettingsKey => "platform.email";
 
-    public static SettingsScope Scope => SettingsScope.Platform;
+    public static SettingsScope Scope => SettingsScope.Global;
 
     [Display(Name = "میزبان SMTP")]
     [StringLength(256)]
