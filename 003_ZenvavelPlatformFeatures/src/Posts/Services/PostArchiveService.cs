@@ -300,7 +300,7 @@ public sealed class PostArchiveService(
         List<Guid> authorIds = projections.Select(item => item.AuthorId).Distinct().ToList();
         IReadOnlyDictionary<Guid, UserDirectoryEntry> authors = _users is null
             ? new Dictionary<Guid, UserDirectoryEntry>()
-            : await _users.GetByIdsAsync(authorIds, cancellationToken).ConfigureAwait(false);
+            : await _users.FindManyAsync(authorIds, cancellationToken).ConfigureAwait(false);
 
         // Password-protected posts never request their featured image, so the media lookup only
         // covers images that can actually be shown on the page.

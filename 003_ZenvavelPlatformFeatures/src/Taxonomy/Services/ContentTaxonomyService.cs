@@ -772,7 +772,7 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
             return;
         }
 
-        var defaultCulture = _cultureContext.CurrentLanguage.DefaultCulture;
+        var defaultCulture = _cultureContext.DefaultLanguage.Code;
         var rows = await _dbContext.Set<Term>()
             .AsNoTracking()
             .Where(term => definitionIds.Contains(term.TaxonomyId) && missing.Contains(term.Id))

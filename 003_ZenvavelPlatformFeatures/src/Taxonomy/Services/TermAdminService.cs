@@ -138,7 +138,7 @@ public sealed class TermAdminService
             taxonomy.SystemName,
             taxonomy.Name,
             taxonomy.IsHierarchical,
-            cultureContext.CurrentLanguage.Code == defaultCulture,
+            cultureContext.CurrentCulture == defaultCulture,
             parentOptions,
             new PagedResult<TermListItem>(terms, query.Page, query.PageSize, total));
     }

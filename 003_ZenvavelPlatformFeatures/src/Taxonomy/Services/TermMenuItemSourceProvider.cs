@@ -65,7 +65,7 @@ internal sealed class TermMenuItemSourceProvider : IMenuItemSourceProvider
     {
         // Name falls back to the requested culture first, then any translation, then a
         // placeholder, so a term with no translations still lists.
-        var culture = _cultureContext.FrontendCulture;
+        var culture = _cultureContext.CurrentCulture;
         var query = _dbContext.Terms
             .Where(t => _dbContext.Set<TaxonomyDefinition>()
                 .Any(taxonomy => taxonomy.Id == t.TaxonomyId && taxonomy.SystemName == _taxonomySystemName))
