@@ -1,4 +1,5 @@
 using Zenvavel.Framework.Core.Api;
+using Zenvavel.Framework.Core.Revisions;
 using Zenvavel.Framework.Infrastructure.Revisions;
 
 namespace Zenvavel.Platform.Features.Settings.Api;

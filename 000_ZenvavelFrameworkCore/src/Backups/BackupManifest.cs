@@ -1,0 +1,31 @@
+using Zenvavel.Framework.Core.Updates;
+
+namespace Zenvavel.Framework.Core.Backups;
+
+/// <summary>What an archive says about itself: who wrote it, when, from where, and which segments it holds.</summary>
+public sealed record BackupManifest
+{
+    public Guid Id { get; init; }
+
+    public BackupKind Kind { get; init; }
+
+    public DateTime CreatedAtUtc { get; init; }
+
+    public string? CreatedBy { get; init; }
+
+    public string? Note { get; init; }
+
+    public BackupProductInfo Product { get; init; } = new();
+
+    public BackupSiteInfo Site { get; init; } = new();
+
+    public IReadOnlyList<BackupSegmentInfo> Segments { get; init; } = [];
+
+    /// <summary>Whether any segment is encrypted, so a passphrase is needed to restore.</summary>
+    public bool IsEncrypted { get; init; }
+
+    /// <summary>Logical path of a nested payload archive, if any.</summary>
+    public string? NestedPayload { get; init; }
+
+    public bool? NestedPayloadEncrypted { get; init; }
+}
