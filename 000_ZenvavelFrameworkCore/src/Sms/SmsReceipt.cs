@@ -1,3 +1,5 @@
+using Zenvavel.Framework.Core.Jobs;
+
 namespace Zenvavel.Framework.Core.Sms;
 
 /// <summary>What a send request left queued: one message per accepted number, and the refusals.</summary>
@@ -7,6 +9,8 @@ public sealed record SmsReceipt
 
     /// <summary>The accepted numbers, in their international form.</summary>
     public IReadOnlyList<string> Accepted { get; init; } = [];
+
+    public IReadOnlyList<SmsRejectedRecipient> Rejected { get; init; } = [];
 
     public DateTimeOffset? ScheduledForUtc { get; init; }
 }
