@@ -14,6 +14,11 @@ internal sealed class RealtimeConnectionState
     public HashSet<string> Channels { get; } =
         new(StringComparer.Ordinal);
 
+    /// <summary>The principal pinned by the first authenticated subscription.</summary>
+    public System.Security.Claims.ClaimsPrincipal? Subject { get; set; }
+
+    public bool HasChannel(string channel) => Channels.Contains(channel);
+
     /// <summary>How many channel requests this connection has been refused.</summary>
     public int DeniedCount { get; private set; }
 

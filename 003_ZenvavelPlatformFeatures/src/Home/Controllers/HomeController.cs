@@ -62,7 +62,7 @@ public sealed class HomeController : Controller
             return View();
         }
 
-        ConfigureOutputCache(result.Cache);
+        ConfigureOutputCache(result.CacheProfile);
         return View(result.ViewName, result.Model);
     }
 
