@@ -1,6 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Globalization;
-
 namespace Zenvavel.Framework.Core.Guides;
 
 /// <summary>Who a guide is written for.</summary>
@@ -34,11 +31,4 @@ public static class GuideAudiences
         audience = default;
         return false;
     }
-}
-
-public static class GuideCultures
-{
-    /// <summary>Admin guides are written in Persian, like the admin screens; others follow the request's UI language.</summary>
-    public static string For(GuideAudience audience) =>
-        audience == GuideAudience.Admin ? "fa" : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
 }

@@ -16,17 +16,3 @@ public interface IWorkflowDataSource
 
     Task<WorkflowDataItem?> FindAsync(string value, CancellationToken cancellationToken = default);
 }
-
-public sealed record WorkflowDataItem(string Value, string Label, string? ParentValue = null);
-
-public sealed record WorkflowDataSourceInfo(string Key, string DisplayName, string Description, bool IsHierarchical);
-
-public interface IWorkflowDataSourceRegistry
-{
-    IReadOnlyCollection<string> Keys { get; }
-
-    IReadOnlyCollection<WorkflowDataSourceInfo> All { get; }
-
-    /// <summary>The source for a key from the given services, or null when none is registered.</summary>
-    IWorkflowDataSource? Resolve(IServiceProvider services, string key);
-}

@@ -57,17 +57,3 @@ public sealed class WorkflowActivityContext
             $"{Run.IdempotencyKey}:{Node.Id}:{_effects.Count}"));
     }
 }
-
-/// <summary>The run a step belongs to. IdempotencyKey is the same each time this step is retried.</summary>
-public sealed record WorkflowRunInfo(Guid InstanceId, string IdempotencyKey, string? IpAddress, string? Culture);
-
-/// <summary>An effect recorded with the run's state and carried out afterwards, at most once per key.</summary>
-public sealed record WorkflowDeferredEffect(string Kind, string PayloadJson, string IdempotencyKey);
-
-public interface IWorkflowDeferredEffectHandler
-{
-    /// <summary>The effect kind handled, e.g. <c>email.send</c>.</summary>
-    string Kind { get; }
-
-    Task<Zenvavel.Framework.Core.Common.Result> HandleAsync(WorkflowDeferredEffect effect, CancellationToken cancellationToken = default);
-}

@@ -40,17 +40,3 @@ public sealed class WorkflowActivityDescriptor
     /// <summary>The variables the step writes for later steps.</summary>
     public IReadOnlyList<WorkflowVariableDeclaration> Produces { get; init; } = [];
 }
-
-public interface IWorkflowActivityProvider
-{
-    IEnumerable<WorkflowActivityDescriptor> GetActivities();
-}
-
-public interface IWorkflowActivityRegistry
-{
-    IReadOnlyCollection<WorkflowActivityDescriptor> All { get; }
-
-    WorkflowActivityDescriptor? Find(string name);
-
-    IReadOnlyList<WorkflowActivityDescriptor> InCategory(string category);
-}

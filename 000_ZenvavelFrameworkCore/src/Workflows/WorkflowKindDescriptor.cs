@@ -28,19 +28,3 @@ public sealed class WorkflowKindDescriptor
     /// <summary>The variables a run of this kind starts with.</summary>
     public IReadOnlyList<WorkflowVariableDeclaration> Provides { get; init; } = [];
 }
-
-/// <summary>An outcome a run of a kind can end with, e.g. <c>registered</c>.</summary>
-public sealed record WorkflowOutcomeDescriptor(string Name, string DisplayName, string? Description = null);
-
-public interface IWorkflowKindProvider
-{
-    IEnumerable<WorkflowKindDescriptor> GetKinds();
-}
-
-public interface IWorkflowKindRegistry
-{
-    IReadOnlyCollection<WorkflowKindDescriptor> All { get; }
-
-    /// <summary>By key, else by slug; case-insensitive.</summary>
-    WorkflowKindDescriptor? Find(string key);
-}

@@ -10,9 +10,3 @@ public sealed record WorkflowPort(string Name, string DisplayName, string Descri
 
     public static WorkflowPort False { get; } = new("false", "خیر");
 }
-
-/// <summary>Settings that compute their step's ports from what the administrator entered.</summary>
-public interface IWorkflowPortSource
-{
-    IReadOnlyList<WorkflowPort> GetPorts();
-}

@@ -1,0 +1,6 @@
+namespace Zenvavel.Framework.Core.Workflows;
+
+public interface IWorkflowKindProvider
+{
+    IEnumerable<WorkflowKindDescriptor> GetKinds();
+}
