@@ -17,5 +17,14 @@ public sealed record ExtensionLicenseInfo(
     DateTime? LastValidatedAtUtc,
     long ValidationCount)
 {
+    public string StatusLabel => Status switch
+    {
+        "active" => "فعال",
+        "expired" => "منقضی‌شده",
+        "revoked" => "لغوشده",
+        "none" => "بدون لایسنس",
+        _ => Status,
+    };
+
     public string GrantModeLabel => ExtensionGrantSources.Label(GrantMode);
 }

@@ -7,4 +7,5 @@ public sealed record SiteRegistration(
     string SigningPublicKeyPem,
     SignedLease? Lease,
     string? Edition,
-    DateTime? LicenseExpiresAtUtc);
+    DateTime? LicenseExpiresAtUtc,
+    string? LicenseSource);

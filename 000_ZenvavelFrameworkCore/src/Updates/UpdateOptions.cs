@@ -20,7 +20,11 @@ public sealed class UpdateOptions
 
     public string? ProductCode { get; set; }
 
-    public string? Channel { get; set; }
+    /// <summary>The release channel this site follows.</summary>
+    public string Channel { get; set; } = "stable";
+
+    /// <summary>The external updater program, absolute or relative to the content root.</summary>
+    public string UpdaterPath { get; set; } = "Zenvavel.Updater.exe";
 
     /// <summary>How long startup waits for the service's lease before serving locked.</summary>
     public TimeSpan StartupLicenseTimeout { get; set; } = TimeSpan.FromSeconds(30);

@@ -104,4 +104,20 @@ public sealed class LicenceRulesTests
     {
         Assert.Equal(satisfied, ExtensionIdentity.SatisfiesVersionRange(range, version));
     }
+
+    [Theory]
+    [InlineData("2.1.0", "2.0.9", false, true)]
+    [InlineData("2.1.0", "2.1.0-rc.2", false, true)]
+    [InlineData("2.1.0-rc.10", "2.1.0-rc.9", false, true)]
+    [InlineData("2.1.0-rc.1", "2.1.0", true, false)]
+    [InlineData("2.1.0", "2.1.0", true, false)]
+    [InlineData("2.1.0", "dev-build", true, true)]
+    [InlineData("2.1.0", "dev-build", false, false)]
+    [InlineData("../2.1.0", "1.0.0", true, false)]
+    [InlineData("02.1.0", "1.0.0", true, false)]
+    public void Update_versions_compare_by_number_and_only_canonical_ones_count(string candidate, string current, bool serviceSaysNewer, bool newer)
+    {
+        Assert.Equal(newer, SystemVersionNumber.IsNewer(candidate, current, serviceSaysNewer));
+        Assert.False(SystemVersionNumber.IsCanonical("2.1.0/.."));
+    }
 }
