@@ -7,4 +7,4 @@ public sealed record UserDirectoryEntry(
     string UserName,
     string? Email,
     bool IsActive,
-    string? Mobile);
+    string? Mobile = null);

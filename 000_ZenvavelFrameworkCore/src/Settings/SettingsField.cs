@@ -23,6 +23,9 @@ public sealed class SettingsField
 
     public int? MaxLength { get; init; }
 
+    /// <summary>The visible lines of a multi-line text input.</summary>
+    public int? Rows { get; init; }
+
     public string? Placeholder { get; init; }
 
     public string? Help { get; init; }

@@ -130,7 +130,7 @@ public sealed class MobileSiteStatusService
         // injected clock captured earlier as now.
         return new MobileSiteStatusModel(
             DateTimeOffset.UtcNow,
-            new MobileSiteStatus(metadata.Name, metadata.TagLine, metadata.SourceType.ToString().ToLowerInvariant(), origin, isHttps, _clock.UtcNow),
+            new MobileSiteStatus(metadata.Name, metadata.Tagline, metadata.SourceType.ToString().ToLowerInvariant(), origin, isHttps, _clock.UtcNow),
             BuildLicense(options, fingerprint),
             surface,
             maintenance,
