@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Settings;
@@ -14,7 +15,11 @@ namespace Zenvavel.Framework.Core.Api;
 public abstract class SettingsApiSection<TOptions> : IApiSettingsSection
     where TOptions : class, ISettings, new()
 {
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    /// <summary>Enum values travel by name, matching the choice values of the schema.</summary>
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter() }
+    };
 
     private static readonly Lazy<SettingsSchema> SchemaOfOptions = new(() => SettingsSchema.For(typeof(TOptions)));
 
@@ -34,7 +39,8 @@ public abstract class SettingsApiSection<TOptions> : IApiSettingsSection
         {
             if (property.GetCustomAttribute<SettingsFieldAttribute>()?.Sensitive != true)
             {
-                values[JsonOptions.PropertyNamingPolicy!.ConvertName(property.Name)] = property.GetValue(current);
+                object? value = property.GetValue(current);
+                values[JsonOptions.PropertyNamingPolicy!.ConvertName(property.Name)] = value is Enum choice ? choice.ToString() : value;
             }
         }
 

@@ -92,13 +92,14 @@ public sealed class SecurityAndSettingsRulesTests
         using var services = new ServiceCollection().AddSingleton<ISettingsService>(store).BuildServiceProvider();
         var section = new SampleSection();
 
-        var written = await section.WriteAsync(services, Json("""{"name":"new","secret":"x","stamp":"x","count":2}"""));
+        var written = await section.WriteAsync(services, Json("""{"name":"new","secret":"x","stamp":"x","count":2,"day":"Friday"}"""));
         Assert.True(written.IsSuccess);
         Assert.Equal(("new", "s3cret", "kept", 2), (store.Stored.Name, store.Stored.Secret, store.Stored.Stamp, store.Stored.Count));
 
         var values = (IReadOnlyDictionary<string, object?>)await section.ReadAsync(services);
         Assert.False(values.ContainsKey("secret"));
         Assert.Equal("new", values["name"]);
+        Assert.Equal("Friday", values["day"]);
 
         var invalid = await section.WriteAsync(services, Json("""{"count":99}"""));
         Assert.True(invalid.IsFailure);
@@ -112,7 +113,9 @@ public sealed class SecurityAndSettingsRulesTests
     {
         SettingsSchema schema = SettingsSchema.For(typeof(SampleSettings));
 
-        Assert.Equal(["name", "secret", "stamp", "count"], schema.Fields.Select(field => field.Name));
+        Assert.Equal(["name", "secret", "stamp", "count", "day"], schema.Fields.Select(field => field.Name));
+        Assert.Equal("choice", schema.Fields[4].Kind);
+        Assert.Contains(schema.Fields[4].Options!, option => option.Value == "Friday");
         Assert.Equal("text", schema.Fields[0].Kind);
         Assert.Equal("number", schema.Fields[3].Kind);
         Assert.True(schema.Fields[1].Sensitive);
@@ -135,6 +138,9 @@ public sealed class SecurityAndSettingsRulesTests
 
         [Range(0, 10), SettingsField(Order = 3)]
         public int Count { get; set; }
+
+        [SettingsField(Order = 4)]
+        public DayOfWeek Day { get; set; }
     }
 
     private sealed class SampleSection : SettingsApiSection<SampleSettings>
@@ -156,7 +162,7 @@ public sealed class SecurityAndSettingsRulesTests
             where T : class, ISettings, new() =>
             Task.FromResult((T)(object)new SampleSettings
             {
-                Name = Stored.Name, Secret = Stored.Secret, Stamp = Stored.Stamp, Count = Stored.Count
+                Name = Stored.Name, Secret = Stored.Secret, Stamp = Stored.Stamp, Count = Stored.Count, Day = Stored.Day
             });
 
         public Task<Result> SaveAsync<T>(T settings, CancellationToken cancellationToken = default)
