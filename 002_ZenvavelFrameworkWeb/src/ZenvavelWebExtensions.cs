@@ -12,6 +12,7 @@ using Zenvavel.Framework.Core.Abstractions;
 using Zenvavel.Framework.Core.Admin;
 using Zenvavel.Framework.Core.Assets;
 using Zenvavel.Framework.Core.Extensibility;
+using Zenvavel.Framework.Core.Extensions;
 using Zenvavel.Framework.Core.Guides;
 using Zenvavel.Framework.Core.Installation;
 using Zenvavel.Framework.Core.Localization;

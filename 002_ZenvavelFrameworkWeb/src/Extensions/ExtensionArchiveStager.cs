@@ -17,6 +17,68 @@ internal static class ExtensionArchiveStager
         ? StringComparison.OrdinalIgnoreCase
         : StringComparison.Ordinal;
 
+    /// <summary>
+    /// Checks a downloaded or uploaded package archive (size, entries, paths, manifest) and extracts it
+    /// into <paramref name="stagingPath"/> with the manifest at the root; a single wrapper folder is
+    /// unwrapped. An empty expected id or version is not compared.
+    /// </summary>
+    public static Result<StagedExtensionPackage> InspectAndExtract(
+        string archivePath, string stagingPath, ExtensionKind kind, string? expectedPackageId, string? expectedVersion)
+    {
+        try
+        {
+            var info = new FileInfo(archivePath);
+            if (!info.Exists || info.Length == 0 || info.Length > MaxArchiveBytes)
+                return Fail("حجم بسته معتبر نیست.");
+            using var archive = ZipFile.OpenRead(archivePath);
+            if (archive.Entries.Count > MaxEntries)
+                return Fail("تعداد فایل‌های بسته بیش از حد مجاز است.");
+            var entries = ValidateEntries(archive);
+            var manifestName = kind == ExtensionKind.Plugin ? "plugin.json" : "theme.json";
+            var prefix = string.Empty;
+            if (!entries.TryGetValue(manifestName, out var rootManifest) || rootManifest.IsDirectory
+                || !rootManifest.Path.Equals(manifestName, StringComparison.Ordinal))
+            {
+                var wrapped = entries.Values.Where(entry => !entry.IsDirectory && IsSingleWrapperManifest(entry.Path, manifestName)).ToList();
+                if (wrapped.Count != 1)
+                    return Fail("بسته باید یک " + manifestName + " در ریشه یا در تنها پوشهٔ خود داشته باشد.");
+                prefix = wrapped[0].Path[..^manifestName.Length];
+                if (entries.Values.Any(entry => !entry.Path.StartsWith(prefix, StringComparison.Ordinal) && entry.Path != prefix))
+                    return Fail("همهٔ فایل‌های بسته باید درون پوشهٔ آن باشند.");
+            }
+
+            Result<StagedExtensionPackage> validated;
+            using (var manifest = ReadManifest(entries[prefix + manifestName].Entry))
+            {
+                validated = ValidateManifest(manifest.RootElement, entries, prefix, kind, expectedPackageId ?? string.Empty, expectedVersion ?? string.Empty);
+            }
+
+            if (validated.IsFailure)
+                return validated;
+
+            if (Directory.Exists(stagingPath))
+                Directory.Delete(stagingPath, recursive: true);
+            var root = Path.GetFullPath(stagingPath);
+            Directory.CreateDirectory(root);
+            foreach (var entry in entries.Values.Where(entry => !entry.IsDirectory))
+            {
+                var target = Path.GetFullPath(Path.Combine(root, entry.Path[prefix.Length..]));
+                // Paths were normalised above; this keeps every file inside the staging folder regardless.
+                if (!target.StartsWith(root + Path.DirectorySeparatorChar, PathComparison))
+                    throw new InvalidDataException("مسیر خارج از پوشهٔ staging: " + entry.Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                entry.Entry.ExtractToFile(target, overwrite: false);
+            }
+
+            return Result.Success(validated.Value with { Files = BuildInventory(root) });
+        }
+        catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException
+            or System.Text.Json.JsonException or OverflowException)
+        {
+            return Fail("بستهٔ افزونه/قالب معتبر نیست: " + exception.Message);
+        }
+    }
+
     private static Dictionary<string, ValidatedEntry> ValidateEntries(ZipArchive archive)
     {
         // Keys compare case-insensitively on every OS, so "A.dll" and "a.dll" count as a
