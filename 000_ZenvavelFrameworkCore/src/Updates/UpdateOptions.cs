@@ -29,13 +29,17 @@ public sealed class UpdateOptions
     /// <summary>How long startup waits for the service's lease before serving locked.</summary>
     public TimeSpan StartupLicenseTimeout { get; set; } = TimeSpan.FromSeconds(30);
 
-    public bool IsConfigured => Uri.TryCreate(ServiceUrl, UriKind.Absolute, out _);
+    /// <summary>A service address is set to an absolute http(s) URL.</summary>
+    public bool IsConfigured =>
+        Uri.TryCreate(ServiceUrl?.Trim(), UriKind.Absolute, out var uri)
+        && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp);
 
     /// <summary>
-    /// True once the service has issued this site an identity: a site id and a 32-byte site key.
-    /// It is computed, never assigned.
+    /// True once the service has issued this site an identity: a site id, a 32-byte site key and the
+    /// service's signing key. It is computed, never assigned.
     /// </summary>
-    public bool IsRegistered => Guid.TryParse(SiteId, out var id) && id != Guid.Empty && HasSiteKey();
+    public bool IsRegistered =>
+        Guid.TryParse(SiteId, out var id) && id != Guid.Empty && HasSiteKey() && !string.IsNullOrWhiteSpace(SigningPublicKey);
 
     private bool HasSiteKey()
     {

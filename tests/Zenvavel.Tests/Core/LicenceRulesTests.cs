@@ -14,11 +14,13 @@ public sealed class LicenceRulesTests
     [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", null)]
     [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", "c2hvcnQ=")]
     [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", "not base64!")]
-    public void A_site_is_registered_only_with_an_issued_id_and_a_32_byte_key(string? siteId, string? siteKey)
+    public void A_site_is_registered_only_with_an_issued_id_key_and_signing_key(string? siteId, string? siteKey)
     {
+        const string Pem = "-----BEGIN PUBLIC KEY-----";
         var key = siteKey == "key32" ? Key32 : siteKey;
-        Assert.False(new UpdateOptions { SiteId = siteId, SiteKey = key }.IsRegistered);
-        Assert.True(new UpdateOptions { SiteId = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", SiteKey = Key32 }.IsRegistered);
+        Assert.False(new UpdateOptions { SiteId = siteId, SiteKey = key, SigningPublicKey = Pem }.IsRegistered);
+        Assert.False(new UpdateOptions { SiteId = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", SiteKey = Key32 }.IsRegistered);
+        Assert.True(new UpdateOptions { SiteId = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", SiteKey = Key32, SigningPublicKey = Pem }.IsRegistered);
     }
 
     [Fact]
