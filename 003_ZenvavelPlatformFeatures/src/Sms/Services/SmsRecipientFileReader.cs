@@ -8,12 +8,6 @@ using Zenvavel.Framework.Core.Sms;
 
 namespace Zenvavel.Platform.Features.Sms.Services;
 
-/// <summary>گیرندهٔ یک ردیف از فایل: شماره همراه و مقدارهای سایر ستون‌ها که متن یا الگوی او را پر می‌کنند.</summary>
-public sealed record SmsFileRecipient(string Mobile, IReadOnlyList<SmsParameterValue> Tokens);
-
-/// <summary>نتیجهٔ خواندن فایل: گیرنده‌های ردیف‌های دارای شماره و نام ستون‌های پارامتر.</summary>
-public sealed record SmsRecipientFile(IReadOnlyList<SmsFileRecipient> Recipients, IReadOnlyList<string> ParameterNames, IReadOnlyList<string> Warnings);
-
 /// <summary>
 /// خواندن فایل‌های CSV و XLSX گیرندگان پیامک: یک ستون شماره همراه (به‌صورت خودکار شناسایی می‌شود)
 /// و بقیهٔ ستون‌ها به‌عنوان پارامتر الگوها و متن‌های ارسالی به همان گیرنده.
