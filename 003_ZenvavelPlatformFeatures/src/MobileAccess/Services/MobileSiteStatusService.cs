@@ -130,15 +130,17 @@ public sealed class MobileSiteStatusService
         // injected clock captured earlier as now.
         return new MobileSiteStatusModel(
             DateTimeOffset.UtcNow,
-            new MobileSiteStatus(metadata.Name, metadata.Tagline, metadata.SourceType.ToString().ToLowerInvariant(), origin, isHttps, _clock.UtcNow),
+            new MobileSiteIdentityStatus(metadata.Name, metadata.Tagline ?? string.Empty, metadata.LogoUrl ?? string.Empty,
+                metadata.DefaultCulture, origin, isHttps, _versionProvider.CurrentVersion,
+                surface.Mode.ToString().ToLowerInvariant(), surface.IsPublicSiteEnabled, surface.ArePanelsEnabled,
+                new MobileMaintenanceStatus(maintenance.Mode.ToString().ToLowerInvariant(),
+                    maintenance.EffectiveModeAt(now.UtcDateTime).ToString().ToLowerInvariant(),
+                    maintenance.IsHoldingAt(now.UtcDateTime), maintenance.StartsAtUtc, maintenance.EndsAtUtc)),
             BuildLicense(options, fingerprint),
-            surface,
-            maintenance,
             BuildControlPlane(ping, latest, options, now),
-            BuildModules(),
             BuildServer(now, issues),
-            jobs,
-            new MobileHealthStatus(health.State, health.Checks),
+            new MobileHealthStatus(health.State, health.Checks, jobs),
+            BuildModules(),
             [.. issues.OrderBy(issue => issue.Component, StringComparer.OrdinalIgnoreCase).ThenBy(issue => issue.Code, StringComparer.OrdinalIgnoreCase)]);
     }
 
@@ -165,18 +167,18 @@ public sealed class MobileSiteStatusService
 
         return new MobileLicenseStatus(
             State: state,
-            StateLabel: label,
+            Label: label,
             IsLocked: _lockState.IsLocked,
-            IsDevelopmentLicense: _lockState.IsDevelopmentLicense,
-            CanWriteInLockedMode: _licenseBypass.IsEnabled,
-            SiteId: Guid.TryParse(options.SiteId, out var siteId) ? siteId.ToString("D") : null,
+            IsDevelopment: _lockState.IsDevelopmentLicense,
+            IsDevelopmentBypass: _licenseBypass.IsEnabled,
+            InstallationId: Guid.TryParse(options.SiteId, out var siteId) ? siteId.ToString("D") : null,
             LicensedDomain: _lockState.LicensedDomain,
-            LicenseExpiresAtUtc: _lockState.LicenseExpiresAtUtc,
+            ExpiresAtUtc: _lockState.LicenseExpiresAtUtc,
             LastVerifiedAtUtc: _lockState.LastVerifiedAtUtc,
             Serial: _lockState.Serial,
             BindingGeneration: _lockState.BindingGeneration,
-            CurrentServerFingerprint: MaskFingerprint(currentFingerprint),
-            StoredServerFingerprintMatches: storedMatches,
+            ServerFingerprint: MaskFingerprint(currentFingerprint),
+            ServerIdentityMatches: storedMatches,
             Capabilities: [.. SiteLeaseEntitlements.All.Select(capability => new MobileLicenseCapability(
                 capability,
                 SiteEntitlementKeys.Label(capability),
@@ -211,15 +213,15 @@ public sealed class MobileSiteStatusService
             IsRegistered: _updateClient.IsRegistered,
             IsReachable: anySuccess,
             State: state,
-            ResponseTimeMilliseconds: ping.IsSuccess ? ping.ElapsedMilliseconds : latest.IsSuccess ? latest.ElapsedMilliseconds : null,
+            LatencyMilliseconds: ping.IsSuccess ? ping.ElapsedMilliseconds : latest.IsSuccess ? latest.ElapsedMilliseconds : null,
             ServerTimeUtc: serverTime?.ServerTimeUtc,
-            ClockOffsetSeconds: serverTime is null ? null : (long)Math.Round((serverTime.ServerTimeUtc - now.UtcDateTime).TotalSeconds),
-            ReportedDomain: serverTime?.Domain,
+            ClockSkewSeconds: serverTime is null ? null : (long)Math.Round((serverTime.ServerTimeUtc - now.UtcDateTime).TotalSeconds),
+            RegisteredDomain: serverTime?.Domain,
             ErrorCode: ping.IsSuccess ? null : ping.ErrorCode,
             ErrorMessage: ping.IsSuccess ? null : ping.ErrorMessage,
             Update: new MobileUpdateStatus(
-                Completed: latest.Completed,
-                Available: release?.Available == true,
+                WasChecked: latest.Completed,
+                IsAvailable: release?.Available == true,
                 IsNewer: available,
                 CurrentVersion: _versionProvider.CurrentVersion,
                 LatestVersion: release?.Version,
@@ -252,19 +254,19 @@ public sealed class MobileSiteStatusService
         }
 
         return new MobileServerStatus(
-            DomainName: _fingerprintProvider.ServerInfo,
+            Description: _fingerprintProvider.ServerInfo,
             OperatingSystem: RuntimeInformation.OSDescription,
-            OperatingSystemArchitecture: RuntimeInformation.OSArchitecture.ToString(),
+            OsArchitecture: RuntimeInformation.OSArchitecture.ToString(),
             ProcessArchitecture: RuntimeInformation.ProcessArchitecture.ToString(),
-            Runtime: RuntimeInformation.FrameworkDescription,
-            EnvironmentName: _environment.EnvironmentName,
-            DisplayTimeZone: TimeZoneInfo.Local.Id,
+            Framework: RuntimeInformation.FrameworkDescription,
+            Environment: _environment.EnvironmentName,
+            TimeZone: TimeZoneInfo.Local.Id,
             ProcessorCount: Environment.ProcessorCount,
-            ProcessStartedAtUtc: ProcessStartedAtUtc,
+            StartedAtUtc: ProcessStartedAtUtc,
             UptimeSeconds: Math.Max(0, (long)(now - ProcessStartedAtUtc).TotalSeconds),
-            ProcessWorkingSetBytes: workingSet,
-            ManagedMemoryBytes: GC.GetTotalMemory(forceFullCollection: false),
-            SystemMemoryBytes: systemMemory,
+            WorkingSetBytes: workingSet,
+            ManagedHeapBytes: GC.GetTotalMemory(forceFullCollection: false),
+            AvailableMemoryBytes: systemMemory,
             Storage: ReadStorage(issues));
     }
 
@@ -351,9 +353,9 @@ public sealed class MobileSiteStatusService
         var plugins = _plugins.Plugins
             .OrderBy(plugin => plugin.Id, StringComparer.OrdinalIgnoreCase)
             .Select(plugin => new MobileModuleItem(
-                Type: "plugin",
+                Kind: "plugin",
                 Id: plugin.Id,
-                DisplayName: plugin.DisplayName,
+                Name: plugin.DisplayName,
                 Version: plugin.Version,
                 State: plugin.State.ToString().ToLowerInvariant(),
                 LicenseTier: plugin.LicenseTier.ToString().ToLowerInvariant(),
@@ -363,9 +365,9 @@ public sealed class MobileSiteStatusService
         var themes = _themes.All
             .OrderBy(theme => theme.Id, StringComparer.OrdinalIgnoreCase)
             .Select(theme => new MobileModuleItem(
-                Type: "theme",
+                Kind: "theme",
                 Id: theme.Id,
-                DisplayName: theme.DisplayName,
+                Name: theme.DisplayName,
                 Version: theme.Version,
                 State: theme.State.ToString().ToLowerInvariant(),
                 LicenseTier: theme.LicenseTier.ToString().ToLowerInvariant(),

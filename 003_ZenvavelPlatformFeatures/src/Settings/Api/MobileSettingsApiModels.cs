@@ -10,7 +10,7 @@ namespace Zenvavel.Platform.Features.Settings.Api;
 /// <param name="CanWrite">Whether the caller may save or run actions in the section.</param>
 /// <param name="Revision">Schema revision; the value handed out also carries the
 /// stamp, and the app can use it to detect a section that changed shape.</param>
-public sealed record MobileSettingsSectionItem(
+public sealed partial record MobileSettingsSectionItem(
     string Key,
     string Title,
     string? Description,

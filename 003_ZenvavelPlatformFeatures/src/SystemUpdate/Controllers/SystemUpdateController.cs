@@ -77,7 +77,7 @@ public sealed class SystemUpdateController(
         var result = await updateService.CheckAsync(cancellationToken).ConfigureAwait(false);
         if (result.IsFailure)
         {
-            return AjaxFailure(result.Error.Message);
+            return this.AjaxFailure(result.Error.Message);
         }
 
         var info = result.Value;
@@ -87,7 +87,7 @@ public sealed class SystemUpdateController(
         {
             // The control server knows a newer version but its package is gone — say that
             // plainly instead of round-tripping a doomed download.
-            return AjaxFailure(info.UnavailableVersion is { Length: > 0 } missing
+            return this.AjaxFailure(info.UnavailableVersion is { Length: > 0 } missing
                 ? $"نسخه {missing} روی سرویس کنترل نسخه ثبت شده اما فایل بستهٔ آن در دسترس نیست. تا انتشار مجدد این نسخه، بروزرسانی ممکن نیست."
                 : "آخرین نسخهٔ منتشرشده روی سرویس کنترل نسخه فایل بسته ندارد. تا انتشار مجدد آن، بروزرسانی ممکن نیست.");
         }
@@ -96,7 +96,7 @@ public sealed class SystemUpdateController(
         // as well; the success message needs both this and Available, otherwise it reports the
         // site as up to date.
         var newer = SystemVersionNumber.IsNewer(info.Version, systemVersion.CurrentVersion, info.IsNewer);
-        return AjaxSuccess(
+        return this.AjaxSuccess(
             newer && info.Available ? $"نسخه جدید {info.Version} در دسترس است." : "سیستم بروز است.",
             new
             {
@@ -119,7 +119,7 @@ public sealed class SystemUpdateController(
         var code = licenseCode?.Trim();
         if (string.IsNullOrWhiteSpace(code) || code.Length > 128)
         {
-            return AjaxFailure("کد لایسنس را وارد کنید.");
+            return this.AjaxFailure("کد لایسنس را وارد کنید.");
         }
 
         // A missing host becomes an empty string so the activation call and the audit entry always
@@ -134,7 +134,7 @@ public sealed class SystemUpdateController(
 
         if (result.IsFailure)
         {
-            return AjaxFailure(result.Error.Message);
+            return this.AjaxFailure(result.Error.Message);
         }
 
         // The activity logger is resolved optionally; when none is registered the licence is still
@@ -151,7 +151,7 @@ public sealed class SystemUpdateController(
                 cancellationToken: cancellationToken).ConfigureAwait(false);
         }
 
-        return AjaxSuccess(result.Value.Message, new
+        return this.AjaxSuccess(result.Value.Message, new
         {
             pending = result.Value.TransferPending,
             expires = result.Value.LicenseExpiresAtUtc is { } expiry
@@ -166,8 +166,8 @@ public sealed class SystemUpdateController(
     {
         var result = await client.PingAsync(cancellationToken).ConfigureAwait(false);
         return result.IsSuccess
-            ? AjaxSuccess("اتصال برقرار است. دامنه ثبت‌شده: " + result.Value.Domain)
-            : AjaxFailure(result.Error.Message);
+            ? this.AjaxSuccess("اتصال برقرار است. دامنه ثبت‌شده: " + result.Value.Domain)
+            : this.AjaxFailure(result.Error.Message);
     }
 
     [HttpPost("start")]
@@ -175,13 +175,13 @@ public sealed class SystemUpdateController(
     {
         if (string.IsNullOrWhiteSpace(version))
         {
-            return AjaxFailure("نسخه هدف مشخص نیست.");
+            return this.AjaxFailure("نسخه هدف مشخص نیست.");
         }
 
         // The version is trimmed here so the service gets the same value the check reported,
         // without stray whitespace from the form.
         var result = await updateService.StartUpdateAsync(version.Trim(), cancellationToken).ConfigureAwait(false);
-        return result.IsSuccess ? AjaxSuccess("بروزرسانی آغاز شد.") : AjaxFailure(result.Error.Message);
+        return result.IsSuccess ? this.AjaxSuccess("بروزرسانی آغاز شد.") : this.AjaxFailure(result.Error.Message);
     }
 
     [HttpPost("restart")]
@@ -192,7 +192,7 @@ public sealed class SystemUpdateController(
         var result = updateService.StartRestart($"admin '{User.Identity?.Name}'");
         if (result.IsFailure)
         {
-            return AjaxFailure(result.Error.Message);
+            return this.AjaxFailure(result.Error.Message);
         }
 
         // The audit write happens only after StartRestart succeeds, so a refused restart leaves no
@@ -204,7 +204,7 @@ public sealed class SystemUpdateController(
                 .ConfigureAwait(false);
         }
 
-        return AjaxSuccess("سایت در حال راه‌اندازی مجدد است…");
+        return this.AjaxSuccess("سایت در حال راه‌اندازی مجدد است…");
     }
 
     /// <summary>
