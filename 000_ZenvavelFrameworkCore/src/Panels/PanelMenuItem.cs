@@ -22,7 +22,7 @@ public sealed record PanelMenuItem
 
     public IReadOnlyList<PanelMenuAction> Actions { get; init; } = [];
 
-    public IReadOnlyList<PanelMenuItem> Children { get; init; } = [];
+    public IReadOnlyList<PanelMenuItem> Children { get; set; } = [];
 
     /// <summary>The plugin that contributed the item, stamped by the registry.</summary>
     public string? OwnerPluginId { get; init; }

@@ -40,7 +40,7 @@ public sealed record SessionListItem
 public sealed record SiteTransferViewModel
 {
     public IReadOnlyList<GrantListItem> Grants { get; init; } = Array.Empty<GrantListItem>();
-    public IReadOnlyList<SessionListItem> Sessions { get; init; } = Array.Empty<SessionListItem>();
+    public IReadOnlyList<SessionListItem> Sessions { get; set; } = Array.Empty<SessionListItem>();
     public IReadOnlyList<TransferSegmentOption> Segments { get; init; } = Array.Empty<TransferSegmentOption>();
 
     /// <summary>Newly issued code, shown once right after it is generated.</summary>

@@ -99,7 +99,7 @@ public sealed class SmsProvidersController : Controller
             Provider = descriptor,
             Name = descriptor.Title,
             Values = descriptor.Fields.ToDictionary(field => field.Key, field => field.DefaultValue, StringComparer.OrdinalIgnoreCase),
-            SecretsPresent = new(StringComparer.OrdinalIgnoreCase)
+            SecretsPresent = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         });
     }
 

@@ -32,8 +32,8 @@ namespace Zenvavel.Platform.Features.Sms.Models
         public string? ErrorMessage { get; init; }
 
         /// <summary>Whether the campaign is in a state where a worker can still act on it.</summary>
-        public bool IsRunning => Status is SmsCampaignStatus.Pending
-            or SmsCampaignStatus.Running or SmsCampaignStatus.Throttled;
+        public bool IsRunning => Status is SmsCampaignStatus.Preparing or SmsCampaignStatus.Queued
+            or SmsCampaignStatus.Running;
     }
 
     /// <summary>Model for the send-campaigns list page.</summary>

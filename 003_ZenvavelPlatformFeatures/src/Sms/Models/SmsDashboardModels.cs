@@ -26,7 +26,7 @@ public sealed record SmsDashboardModel
     public required SmsDashboardStats Stats { get; init; }
 
     /// <summary>Configured and discovered gateway rows.</summary>
-    public required IReadOnlyList<SmsGatewayCredit> Gateways { get; init; }
+    public IReadOnlyList<SmsGatewayCredit> Gateways { get; set; } = [];
 
     /// <summary>Recent outbound SMS rows for the global hub.</summary>
     public required IReadOnlyList<SmsHistoryListItem> Recent { get; init; }
@@ -35,7 +35,7 @@ public sealed record SmsDashboardModel
     public required IReadOnlyDictionary<Guid, string> GatewayNames { get; init; }
 
     /// <summary>Advisory setup warnings.</summary>
-    public required IReadOnlyList<SmsSetupWarning> Warnings { get; init; }
+    public IReadOnlyList<SmsSetupWarning> Warnings { get; set; } = [];
 
     /// <summary>Entity templates declared by loaded modules.</summary>
     public required int DeclaredTemplateCount { get; init; }

@@ -21,6 +21,6 @@ public sealed record SmsCampaignProgress(
     /// finished shows 100 too.
     /// </summary>
     public int Percent => Total == 0 ? 100 : (int)Math.Round(Finished * 100d / Total);
-    public bool IsRunning => Status is SmsCampaignStatus.Queued or SmsCampaignStatus.Sending
-                              or SmsCampaignStatus.Paused;
+    public bool IsRunning => Status is SmsCampaignStatus.Preparing or SmsCampaignStatus.Queued
+                              or SmsCampaignStatus.Running;
 }

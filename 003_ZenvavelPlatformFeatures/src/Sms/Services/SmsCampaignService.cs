@@ -538,13 +538,13 @@ public sealed class SmsCampaignService(
         // While a campaign is still active its status follows its messages: pending work
         // with some progress is processing, pending work without any is queued, and
         // nothing pending means the campaign is complete.
-        if (campaign.Status is SmsCampaignStatus.Preparing or SmsCampaignStatus.Queued or SmsCampaignStatus.Processing)
+        if (campaign.Status is SmsCampaignStatus.Preparing or SmsCampaignStatus.Queued or SmsCampaignStatus.Running)
         {
-            // Pending work with any outcome gives Processing, and pending work with none gives
+            // Pending work with any outcome gives Running, and pending work with none gives
             // Queued. No pending work at all gives Completed, including a campaign still in
             // Preparing that has no messages yet.
             var derived = queued > 0
-                ? sent + failed + delivered > 0 ? SmsCampaignStatus.Processing : SmsCampaignStatus.Queued
+                ? sent + failed + delivered > 0 ? SmsCampaignStatus.Running : SmsCampaignStatus.Queued
                 : SmsCampaignStatus.Completed;
             if (derived != campaign.Status)
             {

@@ -15,13 +15,13 @@ public sealed class WorkflowIndexModel
     /// The selectable workflow kinds (built-ins plus the registered custom builders),
     /// used to render the "create a new definition" picker.
     /// </summary>
-    public IReadOnlyList<WorkflowKindOption> Kinds { get; init; } = [];
+    public IReadOnlyList<WorkflowKindOption> Kinds { get; set; } = [];
 
     /// <summary>
     /// False unless set at construction; managing and publishing are gated by separate flags, and
     /// neither implies the other.
     /// </summary>
-    public bool CanManage { get; init; }
+    public bool CanManage { get; set; }
 
-    public bool CanPublish { get; init; }
+    public bool CanPublish { get; set; }
 }
