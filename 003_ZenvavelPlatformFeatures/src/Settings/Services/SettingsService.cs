@@ -81,16 +81,16 @@ internal sealed partial class SettingsService : ISettingsService
 
 		// On first save the row is created at version 1 with an empty payload, which is filled in
 		// below before saving.
-		if (setting.IsNull())
+		if (setting is null)
 		{
-			setting = new Setting { Key = key, Owner = settings.Owner, Version = 1, Payload = string.Empty };
-			dbContext.Settings.Add(setting);
+			setting = new Setting { Key = key, Owner = typeof(T).Assembly.GetName().Name ?? string.Empty, Version = 1, Payload = string.Empty };
+			dbContext.Set<Setting>().Add(setting);
 		}
 		else
 		{
 			int expectedVersion = await GetVersionInternalAsync(key, cancellationToken).ConfigureAwait(false);
 
-			if (setting.Version >= expectedVersion)
+			if (setting.Version != expectedVersion)
 			{
 				return Result.Failure(new Error("SETTINGS_CONCURRENCY", "این تنظیمات هم‌زمان در جای دیگر تغییر کرده است. لطفاً صفحه را تازه‌سازی و دوباره تلاش کنید."));
 			}
@@ -98,7 +98,7 @@ internal sealed partial class SettingsService : ISettingsService
 			setting.Version = expectedVersion + 1;
 		}
 
-		using IDisposable writeScope = dbContext.BypassSiteQueryFilters();
+		using IDisposable writeScope = siteQueryScope.WriteTo(siteContext.SiteId);
 
 		// Serialized with the same web-default options (camelCase) that GetAsync uses to read it
 		// back.
