@@ -13,7 +13,6 @@ using Zenvavel.Framework.Core.Surface;
 using Zenvavel.Framework.Core.Theming;
 using Zenvavel.Framework.Core.Updates;
 using Zenvavel.Platform.Features.MobileAccess.Models;
-using Zenvavel.Platform.Infrastructure.Domain;
 
 namespace Zenvavel.Platform.Features.MobileAccess.Services;
 

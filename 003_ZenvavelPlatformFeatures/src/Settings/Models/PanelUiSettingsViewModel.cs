@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Zenvavel.Platform.Features.Panel.Services;
 
 namespace Zenvavel.Platform.Features.Settings.Models;
 
