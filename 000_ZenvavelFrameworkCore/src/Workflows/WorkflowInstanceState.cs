@@ -9,7 +9,7 @@ public enum WorkflowInstanceStatus
 }
 
 /// <summary>A run as stored between steps.</summary>
-public sealed class WorkflowInstanceState
+public sealed record WorkflowInstanceState
 {
     public Guid Id { get; set; }
 

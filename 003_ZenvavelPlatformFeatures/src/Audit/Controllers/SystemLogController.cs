@@ -70,8 +70,8 @@ public sealed class SystemLogController : Controller
             Level: level is >= (int)LogLevel.Trace and <= (int)LogLevel.Critical ? (LogLevel)level.Value : null,
             Search: Trim(search, MaxSearchLength),
             Category: Trim(category, 256),
-            From: ParseJalali(from),
-            To: ParseJalali(to));
+            FromUtc: ParseJalali(from),
+            ToUtc: ParseJalali(to));
 
         var counts = await _logs.GetLevelCountsAsync(query, cancellationToken).ConfigureAwait(false);
         // Total comes from the per-level counts, so one query serves both the level badges and

@@ -194,7 +194,7 @@ public sealed class BackupDestinationsController(
             return RedirectToAction(nameof(Browse), new { id });
         }
 
-        await activityLogger.LogAsync("system.backup.imported_remote", nameof(Domain.Backup), imported.Value.ToString(), reference, cancellationToken).ConfigureAwait(false);
+        await activityLogger.LogAsync("system.backup.imported_remote", "Backup", imported.Value.ToString(), reference, cancellationToken).ConfigureAwait(false);
         TempData["Success"] = "بسته از مقصد راه‌دور دریافت شد و آمادهٔ بازیابی است.";
         return Redirect("/admin/backups");
     }

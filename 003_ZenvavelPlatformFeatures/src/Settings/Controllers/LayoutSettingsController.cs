@@ -111,14 +111,14 @@ public sealed class LayoutSettingsController : Controller
     /// </summary>
     private async Task ValidateAsync(LayoutSettings input, CancellationToken cancellationToken)
     {
-        if (!await IsPartAsync(input.HeaderId, SiteLayoutPartKind.Header, cancellationToken))
+        if (!await IsPartAsync(input.HeaderPartId, SiteLayoutPartKind.Header, cancellationToken))
         {
-            AddError(nameof(input.HeaderId), "هدر انتخاب‌شده قابل استفاده نیست.");
+            AddError(nameof(input.HeaderPartId), "هدر انتخاب‌شده قابل استفاده نیست.");
         }
 
-        if (!await IsPartAsync(input.FooterId, SiteLayoutPartKind.Footer, cancellationToken))
+        if (!await IsPartAsync(input.FooterPartId, SiteLayoutPartKind.Footer, cancellationToken))
         {
-            AddError(nameof(input.FooterId), "فوتر انتخاب‌شده قابل استفاده نیست.");
+            AddError(nameof(input.FooterPartId), "فوتر انتخاب‌شده قابل استفاده نیست.");
         }
 
         if (input.FrontPageMode == FrontPageMode.Page && !await IsPublishedPageAsync(input.FrontPageId, cancellationToken))
@@ -137,7 +137,7 @@ public sealed class LayoutSettingsController : Controller
 
     /// <summary>
     /// Errors are keyed with the "Settings." prefix so they line up with the fields bound under
-    /// Bind(Prefix = SettingsPrefix). For example, HeaderId becomes "Settings.HeaderId".
+    /// Bind(Prefix = SettingsPrefix). For example, HeaderPartId becomes "Settings.HeaderPartId".
     /// </summary>
     private void AddError(string property, string message)
         => ModelState.AddModelError(SettingsPrefix + "." + property, message);

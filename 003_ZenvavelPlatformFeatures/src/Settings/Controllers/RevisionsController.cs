@@ -6,6 +6,7 @@ using Zenvavel.Framework.Core.Globalization;
 using Zenvavel.Framework.Infrastructure.Revisions;
 using Microsoft.AspNetCore.Mvc;
 using Zenvavel.Framework.Web.Security.Authorization;
+using Zenvavel.Platform.Features.Admin;
 using Zenvavel.Platform.Features.Settings.Models;
 
 namespace Zenvavel.Platform.Features.Settings.Controllers;

@@ -5,6 +5,7 @@ using Zenvavel.Framework.Web.Caching;
 using Microsoft.AspNetCore.Mvc;
 using Zenvavel.Framework.Web.Guides;
 using Zenvavel.Framework.Web.Security.Authorization;
+using Zenvavel.Platform.Features.Admin;
 
 namespace Zenvavel.Platform.Features.Settings.Controllers;
 

@@ -325,7 +325,7 @@ public sealed class TransferReceiveService(
             fileName,
             manifest,
             new FileInfo(final.Value).Length,
-            source: string.IsNullOrEmpty(session.RemoteHost) ? "انتقال از سایت دیگر" : "انتقال از " + session.RemoteHost,
+            importedBy: string.IsNullOrEmpty(session.RemoteHost) ? "انتقال از سایت دیگر" : "انتقال از " + session.RemoteHost,
             cancellationToken).ConfigureAwait(false);
 
         session.Status = TransferStatus.Completed;

@@ -243,7 +243,7 @@ public sealed class TransferSendService
             })
             .ToList();
 
-        // bypassBusyGuard lets the capture run even when the engine is busy; only the Local
+        // runInline finishes the capture before its record is read below; only the Local
         // destination is used because delivery reads the file from the local store.
         Result<Guid> started = await engine.StartAsync(new BackupRequest
             {
@@ -255,7 +255,7 @@ public sealed class TransferSendService
             },
             "site-transfer",
             cancellationToken,
-            bypassBusyGuard: true).ConfigureAwait(false);
+            runInline: true).ConfigureAwait(false);
         if (started.IsFailure)
         {
             return Result.Failure<string>(started.Error);

@@ -1,3 +1,4 @@
+using Zenvavel.Framework.Core.Jobs;
 using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Framework.Core.Sms;
 

@@ -82,7 +82,7 @@ public sealed class WorkflowRunController(WorkflowRunHost host, IWorkflowKindReg
     /// </summary>
     private IActionResult Render(WorkflowKindDescriptor descriptor, WorkflowHostResult result) => result.Action switch
     {
-        WorkflowHostAction.NotFound => NotFound(),
+        WorkflowHostAction.NotAvailable => NotFound(),
         WorkflowHostAction.Redirect => Redirect(SiteLink.EnsureUnderSite(Request, result.RedirectUrl)),
         WorkflowHostAction.Step => View("Flow", result.Step),
         _ => View(result.Finished.IsFaulted ? "FlowExpired" : "FlowFinished", result.Finished)
