@@ -52,6 +52,7 @@ using Zenvavel.Framework.Infrastructure.Providers;
 using Zenvavel.Framework.Infrastructure.Security;
 using Zenvavel.Framework.Infrastructure.Settings;
 using Zenvavel.Framework.Infrastructure.Storage;
+using Zenvavel.Framework.Infrastructure.Tenancy;
 using Zenvavel.Framework.Core.Abstractions;
 using Zenvavel.Framework.Infrastructure.Data;
 using Zenvavel.Framework.Infrastructure.Data.Interceptors;

@@ -23,4 +23,7 @@ public interface ISmsService
 public interface ISmsDispatcher
 {
     Task<Result> DispatchAsync(Guid messageId, CancellationToken cancellationToken = default);
+
+    /// <summary>Delivers several stored messages together, in one gateway call where the gateway allows.</summary>
+    Task<Result> DispatchBatchAsync(IReadOnlyList<Guid> messageIds, CancellationToken cancellationToken = default);
 }

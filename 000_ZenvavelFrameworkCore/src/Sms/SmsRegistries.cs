@@ -23,4 +23,7 @@ public interface ISmsProviderRegistry
 }
 
 /// <summary>Adds gateway kinds to the <see cref="ISmsProviderRegistry"/>.</summary>
-public interface ISmsProviderRegistrar;
+public interface ISmsProviderRegistrar
+{
+    IEnumerable<ISmsProvider> GetProviders();
+}

@@ -1,3 +1,4 @@
+using System.Collections.Frozen;
 using Zenvavel.Framework.Core.Extensibility;
 
 namespace Zenvavel.Framework.Infrastructure.Extensibility;

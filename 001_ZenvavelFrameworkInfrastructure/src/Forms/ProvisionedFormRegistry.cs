@@ -1,3 +1,4 @@
+using System.Collections.Frozen;
 using Zenvavel.Framework.Core.Forms;
 
 namespace Zenvavel.Framework.Infrastructure.Forms;

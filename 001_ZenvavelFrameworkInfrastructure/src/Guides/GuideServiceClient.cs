@@ -187,7 +187,7 @@ public sealed class GuideServiceClient(
     private HttpRequestMessage CreateSignedGet(string relativePath)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, endpoint.Resolve(relativePath));
-        requestSigner.Sign(request);
+        requestSigner.Sign(request, ReadOnlySpan<byte>.Empty);
         return request;
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.Frozen;
 using Zenvavel.Framework.Core.Guides;
 
 namespace Zenvavel.Framework.Infrastructure.Guides;

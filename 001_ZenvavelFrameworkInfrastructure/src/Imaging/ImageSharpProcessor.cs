@@ -41,7 +41,7 @@ internal sealed class ImageSharpProcessor : IImageProcessor
         {
             Rewind(source);
 
-            ImageInfo info = Describe(await Image.IdentifyAsync(source, cancellationToken).ConfigureAwait(false))!;
+            ImageInfo info = Describe(await Image.IdentifyWithFormatAsync(source, cancellationToken).ConfigureAwait(false));
             // Only header dimensions are compared here, so an oversized image is refused without
             // decoding pixels.
             return info.PixelCount > MaxPixels ? Result.Failure<ImageInfo>(ImagingErrors.TooLarge) : Result.Success(info);
@@ -143,7 +143,7 @@ internal sealed class ImageSharpProcessor : IImageProcessor
         {
             Rewind(source);
 
-            ImageInfo probe = Describe(await Image.IdentifyAsync(source, cancellationToken).ConfigureAwait(false))!;
+            ImageInfo probe = Describe(await Image.IdentifyWithFormatAsync(source, cancellationToken).ConfigureAwait(false));
             if (probe.PixelCount > MaxPixels)
             {
                 return Result.Failure<ImageInfo>(ImagingErrors.TooLarge);
@@ -152,7 +152,8 @@ internal sealed class ImageSharpProcessor : IImageProcessor
             // Identify has consumed the header, so the stream is rewound again before the full
             // decode. A non-seekable stream is left where it is.
             Rewind(source);
-            using Image<Rgba32> image = await Image.LoadAsync<Rgba32>(source, cancellationToken).ConfigureAwait(false);
+            (Image<Rgba32> image, IImageFormat decodedFormat) = await Image.LoadWithFormatAsync<Rgba32>(source, cancellationToken).ConfigureAwait(false);
+            using var owned = image;
 
             // Frame sanitization: at most one frame is ever kept, so an animated (GIF) input can't
             // route a multi-frame buffer into the encoder and emit animation. First frame wins.
@@ -183,7 +184,7 @@ internal sealed class ImageSharpProcessor : IImageProcessor
             }
 
             // An explicit write.Format picks that encoder; otherwise the decoded format is kept where supported.
-            IImageEncoder? encoder = ResolveEncoder(write, image.Metadata.DecodedImageFormat);
+            IImageEncoder? encoder = ResolveEncoder(write, decodedFormat);
             if (encoder is null)
             {
                 return Result.Failure<ImageInfo>(ImagingErrors.UnsupportedFormat);
@@ -306,14 +307,12 @@ internal sealed class ImageSharpProcessor : IImageProcessor
     private static bool HasAlpha(IImageEncoder encoder)
         => encoder is PngEncoder or WebpEncoder;
 
-    private static ImageInfo Describe(SixLabors.ImageSharp.ImageInfo? info)
+    private static ImageInfo Describe((IImageInfo? Info, IImageFormat? Format) identified)
     {
-        if (info is null)
-        {
-            return default!;
-        }
+        // ImageSharp 2 answers an unrecognized stream with null rather than an exception.
+        var info = identified.Info ?? throw new UnknownImageFormatException("Image format not recognized.");
 
-        ImageFormat format = info.Metadata.DecodedImageFormat switch
+        ImageFormat format = identified.Format switch
         {
             JpegFormat => ImageFormat.Jpeg,
             PngFormat => ImageFormat.Png,

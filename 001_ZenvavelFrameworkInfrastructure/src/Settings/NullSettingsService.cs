@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Settings;
 
 namespace Zenvavel.Framework.Infrastructure.Settings;
@@ -16,5 +17,13 @@ internal sealed class NullSettingsService(ILogger<NullSettingsService> logger) :
         where T : class, ISettings, new()
     {
         return Task.FromResult(new T());
+    }
+
+    /// <summary>There is no store behind this service, so a save is refused and logged rather than lost silently.</summary>
+    public Task<Result> SaveAsync<T>(T settings, CancellationToken cancellationToken = default)
+        where T : class, ISettings, new()
+    {
+        logger.LogWarning("No settings store is registered; {Settings} was not saved.", typeof(T).Name);
+        return Task.FromResult(Result.Failure(new Error("settings.unavailable", "تنظیمات ذخیره نشد؛ محل ذخیرهٔ تنظیمات در دسترس نیست.")));
     }
 }

@@ -22,4 +22,12 @@ internal sealed class NullSmsDispatcher(ILogger<NullSmsDispatcher> logger) : ISm
         // as it is.
         return Task.FromResult(Result.Failure(SmsErrors.NoProvider));
     }
+
+    public Task<Result> DispatchBatchAsync(IReadOnlyList<Guid> messageIds, CancellationToken cancellationToken = default)
+    {
+        logger.LogWarning(
+            "A batch of {Count} SMS was not dispatched: no SMS gateway is configured on this site.",
+            messageIds.Count);
+        return Task.FromResult(Result.Failure(SmsErrors.NoProvider));
+    }
 }

@@ -17,7 +17,7 @@ public sealed record BackupColumn(
     /// Computed columns, timestamp/rowversion columns and columns of unknown value type are
     /// excluded from the inserted column list. An identity column is inserted explicitly.
     /// </summary>
-    public bool IsInsertable => !IsComputed && !IsRowVersion && ValueType != DumpValueType.Unknown;
+    public bool IsInsertable => !IsComputed && !IsRowVersion && ValueType != DumpValueType.Unsupported;
 
     /// <summary>
     /// A not-null column with no default, no identity and no computed expression.

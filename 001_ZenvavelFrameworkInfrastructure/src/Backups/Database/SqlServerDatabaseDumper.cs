@@ -100,7 +100,7 @@ public sealed class SqlServerDatabaseDumper
                         var label = $"جدول {table.FullName}";
                         var written = await writer.WriteNextTableAsync(
                             read.Reader,
-                            reportItem: count => progress.ReportItem(count, estimated, label),
+                            progress: count => progress.ReportItem(count, estimated, label),
                             cancellationToken).ConfigureAwait(false);
 
                         totalRows += written;

@@ -67,7 +67,7 @@ public sealed class SqlServerDatabaseRestorer(
                 connection,
                 $"ALTER DATABASE {quoted} SET SINGLE_USER WITH ROLLBACK IMMEDIATE;",
                 transaction: null,
-                commandTimeoutSeconds: 60,
+                timeoutSeconds: 60,
                 cancellationToken).ConfigureAwait(false);
             // Set only after the ALTER succeeds, so the finally block reverts to MULTI_USER only
             // when this call changed the access mode.
@@ -115,7 +115,7 @@ public sealed class SqlServerDatabaseRestorer(
                             connection,
                             $"ALTER DATABASE {quoted} SET MULTI_USER;",
                             transaction: null,
-                            commandTimeoutSeconds: 60,
+                            timeoutSeconds: 60,
                             CancellationToken.None).ConfigureAwait(false);
                     }
                     catch (SqlException exception)
@@ -258,27 +258,22 @@ public sealed class SqlServerDatabaseRestorer(
             // zero counts and the plan's warnings.
             if (selected.Count == 0)
             {
-                return Result.Success(new DatabaseRestoreReport(
-                    new TableRestoreStats(0, 0, 0),
-                    plan.Warnings,
-                    plan.SourceLabel));
+                return Result.Success(new DatabaseRestoreReport(0, 0, plan.Warnings) { SkippedTables = plan.SkippedTables });
             }
 
             List<BackupTable> targets = selected.Select(static step => step.Target).ToList();
-            // Cascade targets must be cleared before their principals, and receive data after them.
+            // Constraints and triggers are off while tables are cleared and loaded, so tables are
+            // cleared in plan order and loaded in the dump's own (strictly sequential) order.
             Dictionary<string, DatabaseRestoreStep> stepsByTable = selected.ToDictionary(step => step.Source.FullName);
-            List<BackupTable> clearOrder = snapshot.OrderTables(targets, includeAllTables: false);
-            // This is a copy, so reversing it leaves the clear order untouched.
-            List<BackupTable> insertOrder = [.. clearOrder];
-            insertOrder.Reverse();
+            List<BackupTable> clearOrder = targets;
 
             // Assigned before the connection opens so the failure paths know which tables to
             // recover, while constraintsDisabled still gates any recovery.
             constrainedTables = targets;
             connection = await SqlServerSchemaReader.OpenAsync(connectionString, cancellationToken).ConfigureAwait(false);
-            // Only AllOrNothing wraps the work in a transaction. Otherwise each TRUNCATE, DELETE
+            // Only a single-transaction restore wraps the work in a transaction. Otherwise each TRUNCATE, DELETE
             // and bulk batch commits as it runs, and a failure leaves the tables partly restored.
-            transaction = options.Strategy == DatabaseRestoreStrategy.AllOrNothing
+            transaction = options.UseSingleTransaction
                 ? (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, cancellationToken).ConfigureAwait(false)
                 : null;
 
@@ -288,12 +283,8 @@ public sealed class SqlServerDatabaseRestorer(
             // whether constraints need re-enabling.
             constraintsDisabled = true;
 
-            long totalRows = selected.Sum(static step => step.RowCount);
+            // The dump declares each table's row count only after its rows, so progress runs by table.
             long restored = 0;
-            TableRestoreStats totals = new(
-                selected.Count,
-                selected.Sum(static step => step.RowCount),
-                selected.Sum(static step => step.CopyableColumns.Count));
 
             int tableIndex = 0;
             foreach (BackupTable table in clearOrder)
@@ -304,40 +295,32 @@ public sealed class SqlServerDatabaseRestorer(
             }
 
             int copied = 0;
-            foreach (BackupTable table in insertOrder)
+            while (reader.MoveNextTable() is { } data)
             {
-                DatabaseRestoreStep step = stepsByTable[table.FullName];
+                // A table left out of the selection is skipped; the next MoveNextTable drains it.
+                if (!stepsByTable.TryGetValue(data.Table.FullName, out DatabaseRestoreStep? step))
+                {
+                    continue;
+                }
+
                 copied++;
                 // The counter is bumped before reporting, so the first table reports 12 percent
                 // and the last starts just under 92.
-                ReportFraction(0.12 + ProgressFraction(copied - 1, insertOrder.Count, 0.8),
-                    $"در حال بارگذاری جدول {table.FullName} ({step.RowCount:N0} ردیف)…");
+                ReportFraction(0.12 + ProgressFraction(copied - 1, selected.Count, 0.8),
+                    $"در حال بارگذاری جدول {step.Target.FullName}…");
 
-                DumpTableDataReader data = reader.OpenTable(step.Source, step.CopyableColumns);
-                await using (data.ConfigureAwait(false))
+                using (data)
                 {
                     long rows = await CopyTableAsync(connection, transaction, step, data, options, progress, cancellationToken)
                         .ConfigureAwait(false);
                     restored += rows;
-                    // 80L keeps the product in long arithmetic, and Math.Max avoids dividing by
-                    // zero when every table is empty. For example, 500 of 2,000 rows reports 12 +
-                    // 20 = 32 percent.
-                    progress.Report(BackupStage.Restoring, 12 + (int)(80L * restored / Math.Max(totalRows, 1)), string.Empty, restored, totalRows);
+                    progress.Report(BackupStage.Restoring, 12 + (int)(80L * copied / selected.Count), string.Empty, copied, selected.Count);
                 }
-            }
-
-            // Schema scripts run after all data is loaded and before constraints are re-enabled,
-            // inside the same transaction when there is one.
-            if (plan.ContainsSchemaDefinition)
-            {
-                progress.Report(BackupStage.Restoring, 96, "در حال بازسازی وابستگی‌های SQL قابل بازسازی…");
-                await SqlSchemaScriptRestorer.Restore(connection, transaction, reader, options.CommandTimeoutSeconds, cancellationToken)
-                    .ConfigureAwait(false);
             }
 
             progress.Report(BackupStage.Restoring, -1, "در حال اعتبارسنجی محدودیت‌ها…");
             // WITH CHECK revalidates every existing row, so data that breaks a foreign key or
-            // check constraint surfaces here as a SqlException. Under AllOrNothing that rolls the
+            // check constraint surfaces here as a SqlException. In a single transaction that rolls the
             // whole restore back.
             await SetConstraintsAsync(connection, transaction, constrainedTables, enable: true, options, cancellationToken).ConfigureAwait(false);
             constraintsDisabled = false;
@@ -350,8 +333,8 @@ public sealed class SqlServerDatabaseRestorer(
             }
 
             progress.Report(BackupStage.Restoring, 100, "بازیابی پایگاه‌داده با موفقیت پایان یافت.",
-                restored, totalRows);
-            return Result.Success(new DatabaseRestoreReport(totals, plan.Warnings, plan.SourceLabel));
+                copied, selected.Count);
+            return Result.Success(new DatabaseRestoreReport(copied, restored, plan.Warnings) { SkippedTables = plan.SkippedTables });
         }
         catch (OperationCanceledException)
         {
@@ -366,7 +349,7 @@ public sealed class SqlServerDatabaseRestorer(
         catch (SqlException exception)
         {
             await RollbackAsync(transaction).ConfigureAwait(false);
-            // Has an effect only without a transaction. Under AllOrNothing the rollback already
+            // Has an effect only without a transaction. In a single transaction the rollback already
             // undoes the NOCHECK and DISABLE statements.
             await RecoverConstraintsAsync(connection, transaction, constrainedTables, constraintsDisabled, options, progress).ConfigureAwait(false);
             logger.LogError(exception, "The database restore failed and was rolled back.");
@@ -389,7 +372,7 @@ public sealed class SqlServerDatabaseRestorer(
 
             if (connection is not null)
             {
-                if (constraintsDisabled && options.Strategy == DatabaseRestoreStrategy.AllOrNothing)
+                if (constraintsDisabled && options.UseSingleTransaction)
                 {
                     // The rollback restored the constraints that were present before the restore.
                     SqlConnection.ClearPool(connection);
@@ -453,7 +436,7 @@ public sealed class SqlServerDatabaseRestorer(
             // Row-version columns are exempt because the server fills them.
             foreach (BackupColumn column in target.Columns)
             {
-                if (column.ValueType == CellValueType.Unknown && !column.IsRowVersion && column.IsRequired)
+                if (column.ValueType == DumpValueType.Unsupported && !column.IsRowVersion && column.IsRequired)
                 {
                     unfillable.Add($"{target.FullName}.{column.Name} ({column.SqlType})");
                 }

@@ -88,8 +88,8 @@ public sealed class ZenvavelDumpReader : IDisposable
                     var columnName = reader.ReadString();
                     var type = (DumpValueType)reader.ReadByte();
                     // Nulls travel as a per-value flag byte, so a column must declare a concrete
-                    // type. Null, or a byte outside the enum, marks the file as damaged.
-                    if (!Enum.IsDefined(type) || type == DumpValueType.Null)
+                    // type. Unsupported (0), or a byte outside the enum, marks the file as damaged.
+                    if (!Enum.IsDefined(type) || type == DumpValueType.Unsupported)
                     {
                         throw new InvalidDataException($"نوع دادهٔ ناشناخته برای ستون «{schema}.{name}.{columnName}».");
                     }

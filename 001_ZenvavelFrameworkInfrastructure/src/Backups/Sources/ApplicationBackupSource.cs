@@ -117,10 +117,10 @@ public sealed class ApplicationBackupSource : FileSetBackupSource
         return
         [
             new BackupRootSet(
-                RelativePath: string.Empty,
-                SourcePath: Path.GetFullPath(_environment.ContentRootPath),
-                ExcludedRelativeDirectories: excluded,
-                ExcludedPatterns:
+                Name: string.Empty,
+                Root: Path.GetFullPath(_environment.ContentRootPath),
+                ExcludedDirectories: excluded,
+                ExcludedNamePatterns:
                 [
                     // Debug symbols, logs and build leftovers are not needed to run the site.
                     "*.pdb",

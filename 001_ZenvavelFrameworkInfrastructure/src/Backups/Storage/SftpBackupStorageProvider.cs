@@ -156,7 +156,7 @@ internal sealed class SftpBackupStorageProvider : IBackupStorageProvider
             method = new PasswordAuthenticationMethod(user, password ?? string.Empty);
         }
 
-        return new SftpClient(new ConnectionInfo(host, port, user, method)) { OperationTimeout = TimeSpan.FromMinutes(10) };
+        return new SftpClient(new Renci.SshNet.ConnectionInfo(host, port, user, method)) { OperationTimeout = TimeSpan.FromMinutes(10) };
     }
 
     private static void EnsureDirectory(SftpClient client, string folder)
