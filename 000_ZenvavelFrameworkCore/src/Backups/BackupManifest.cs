@@ -28,4 +28,17 @@ public sealed record BackupManifest
     public string? NestedPayload { get; init; }
 
     public bool? NestedPayloadEncrypted { get; init; }
+
+    /// <summary>Every payload entry the archive holds.</summary>
+    public IReadOnlyList<BackupManifestEntry> Entries { get; init; } = [];
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool HasNestedPayload => !string.IsNullOrEmpty(NestedPayload);
+
+    public bool HasSegment(string id) => Segments.Any(segment => string.Equals(segment.Id, id, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The segment with <paramref name="id"/>; throws when the archive has none.</summary>
+    public BackupSegmentInfo Segment(string id) =>
+        Segments.FirstOrDefault(segment => string.Equals(segment.Id, id, StringComparison.OrdinalIgnoreCase))
+        ?? throw new KeyNotFoundException($"The archive has no '{id}' segment.");
 }

@@ -17,3 +17,6 @@ public sealed record BackupSiteInfo
 
     public string? Culture { get; init; }
 }
+
+/// <summary>One payload entry of an archive: its path, the segment it belongs to, its plain size and the SHA-256 of its stored bytes.</summary>
+public sealed record BackupManifestEntry(string Path, string Segment, long Size, string Sha256, bool Encrypted);

@@ -8,4 +8,7 @@ public static class AdminPermissions
 
     /// <summary>Admin dashboard access.</summary>
     public const string DashboardAccess = "admin.dashboard.access";
+
+    /// <summary>Site settings management.</summary>
+    public const string SettingsManage = "admin.settings.manage";
 }
