@@ -157,8 +157,8 @@ public sealed class AuthApiController : ZenvavelApiControllerBase
                         StatusCodes.Status423Locked,
                         "two_factor_locked",
                         "ورود دومرحله‌ای این حساب موقتاً قفل شده است.");
-                case TotpVerificationResult.Unavailable:
-                case TotpVerificationResult.NotConfigured:
+                case TotpVerificationResult.SecretUnavailable:
+                case TotpVerificationResult.NotEnabled:
                     return AuthenticationFailure(
                         StatusCodes.Status503ServiceUnavailable,
                         "two_factor_unavailable",
@@ -191,7 +191,7 @@ public sealed class AuthApiController : ZenvavelApiControllerBase
         }
 
         // Success is recorded only after a token exists.
-        await _loginSuccess.RecordAsync(user, "api-token", isExternal: false, cancellationToken)
+        await _loginSuccess.RecordAsync(user, "api-token", rememberMe: false, cancellationToken)
             .ConfigureAwait(false);
         return ApiOk(token);
     }

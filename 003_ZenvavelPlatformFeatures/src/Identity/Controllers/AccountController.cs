@@ -348,8 +348,8 @@ public sealed class AccountController : Controller
 
         switch (result.Outcome)
         {
-            case SelfRegistrationOutcome.RegisteredAwaitingConfirmation:
-            case SelfRegistrationOutcome.Pending:
+            case SelfRegistrationOutcome.AwaitingConfirmation:
+            case SelfRegistrationOutcome.Masked:
                 // Identity already exists. Never reuse the primary CAPTCHA as an
                 // unthrottled confirmation sender or replay a password-bearing POST.
                 return RedirectToAction(
@@ -377,7 +377,7 @@ public sealed class AccountController : Controller
         // A self-registered user signs in with a session cookie only, never a persistent one.
         var outcome = await _twoFactorSignIns.SignInAfterPrimaryAsync(
             user,
-            isPersistent: false,
+            rememberMe: false,
             "registration",
             returnUrl,
             cancellationToken: HttpContext.RequestAborted);
@@ -565,7 +565,7 @@ public sealed class AccountController : Controller
         var destination = await SignInDestinationAsync(user, returnUrl);
         var outcome = await _twoFactorSignIns.SignInAfterPrimaryAsync(
             user,
-            isPersistent: false,
+            rememberMe: false,
             "registration",
             destination,
             cancellationToken: HttpContext.RequestAborted);
@@ -658,13 +658,13 @@ public sealed class AccountController : Controller
                 input,
                 HttpContext.RequestAborted);
 
-        // NotHandled, Render and Redirect return here. Any other action is treated as finished, so
+        // NotAvailable, Step and Redirect return here. Any other action is treated as finished, so
         // Finished must be set for it.
         switch (result.Action)
         {
-            case WorkflowHostAction.NotHandled:
+            case WorkflowHostAction.NotAvailable:
                 return null;
-            case WorkflowHostAction.Render:
+            case WorkflowHostAction.Step:
                 await SetAlternativeSignInsAsync();
                 return View("RegisterFlow", result.Step);
             case WorkflowHostAction.Redirect:
@@ -910,7 +910,7 @@ public sealed class AccountController : Controller
         var returnUrl = await SignInDestinationAsync(user, input.ReturnUrl);
         var outcome = await _twoFactorSignIns.SignInAfterPrimaryAsync(
             user,
-            isPersistent: false,
+            rememberMe: false,
             "one-time-code",
             returnUrl,
             "one-time-code",
@@ -1167,14 +1167,14 @@ public sealed class AccountController : Controller
     {
         switch (outcome)
         {
-            case CoordinatedSignInOutcome.Completed:
+            case CoordinatedSignInOutcome.SignedIn:
                 // Recorded only now that the account's own second-step policy
                 // has been settled.
                 await _loginSuccesses.RecordAsync(user, channel, rememberMe, HttpContext.RequestAborted);
                 return LocalRedirect(returnUrl);
 
-            case CoordinatedSignInOutcome.TwoFactorRequired:
-            case CoordinatedSignInOutcome.TwoFactorSetupRequired:
+            case CoordinatedSignInOutcome.RequiresTwoFactor:
+            case CoordinatedSignInOutcome.RequiresEnrollment:
                 // Password was correct — this redirect reveals nothing a denial
                 // would have hidden, and the page only ever shows the signed-in
                 // user their own methods.

@@ -200,7 +200,7 @@ public sealed class ProfileSecurityController : Controller {
 
       // The cookie is reissued so the current session reflects the newly enabled factor. Without
       // this, the existing session would not match the account's new state.
-      await signInCoordinator.ReissueCurrentSessionAsync(user, rememberMe: true).ConfigureAwait(false);
+      await signInCoordinator.ReissueCurrentSessionAsync(user, multiFactor: true).ConfigureAwait(false);
       await activityLogger.LogAsync("user.two_factor.enabled", "User", user.Id.ToString()).ConfigureAwait(false);
 
       SetBreadcrumb("کدهای بازیابی");
@@ -309,7 +309,7 @@ public sealed class ProfileSecurityController : Controller {
       var verification = await twoFactor.VerifyForStepUpAsync(
             user, input.Code, input.UseRecoveryCode, HttpContext.RequestAborted)
          .ConfigureAwait(false);
-      if (verification != TotpVerificationResult.Succeeded) {
+      if (verification != TotpVerificationResult.Accepted) {
          ModelState.AddModelError(string.Empty, VerificationError(verification));
          input.Code = string.Empty;
          return View("Challenge", input);
@@ -352,7 +352,7 @@ public sealed class ProfileSecurityController : Controller {
             }
 
             // The session is reissued without "remember me" once the factor has been removed.
-            await signInCoordinator.ReissueCurrentSessionAsync(user, rememberMe: false).ConfigureAwait(false);
+            await signInCoordinator.ReissueCurrentSessionAsync(user, multiFactor: false).ConfigureAwait(false);
             await activityLogger.LogAsync("user.two_factor.disabled", "User", user.Id.ToString()).ConfigureAwait(false);
             TempData["Success"] = "ورود دومرحله\u200Cای غیرفعال شد و همهٔ کدهای بازیابی آن باطل شدند.";
             return RedirectToAction(nameof(Index));

@@ -108,7 +108,7 @@ public sealed class TwoFactorController : Controller
             input.UseRecoveryCode,
             HttpContext.RequestAborted).ConfigureAwait(false);
 
-        if (result is not TotpVerificationResult.Success)
+        if (result is not TotpVerificationResult.Accepted)
         {
             ModelState.AddModelError(string.Empty, VerificationError(result));
             input.Code = string.Empty;
@@ -313,7 +313,7 @@ public sealed class TwoFactorController : Controller
             HttpContext.RequestAborted).ConfigureAwait(false);
         // Primary sign-in may still call for another step. In that case the user goes back through
         // Index, and no success is recorded.
-        if (completion != TwoFactorSignInCompletion.SignedIn)
+        if (completion != CoordinatedSignInOutcome.SignedIn)
             return RedirectToAction(nameof(Index));
 
         await _loginSuccess.RecordAsync(

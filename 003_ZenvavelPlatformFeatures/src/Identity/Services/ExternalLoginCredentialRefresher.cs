@@ -106,8 +106,8 @@ public sealed class ExternalLoginCredentialRefresher
                 scheme,
                 clientId!,
                 clientSecret!,
-                enabled: entered?.Enabled ?? false,
-                fromConfiguration: false);
+                Enabled: entered?.Enabled ?? false,
+                FromConfiguration: false);
         }
 
         // 2. Non-secret client identifier from configuration plus the secret from the secret provider.
@@ -121,8 +121,8 @@ public sealed class ExternalLoginCredentialRefresher
                 scheme,
                 configuredClientId!,
                 configuredClientSecret!,
-                enabled: entered?.Enabled ?? true,
-                fromConfiguration: true);
+                Enabled: entered?.Enabled ?? true,
+                FromConfiguration: true);
         }
 
         // No credential: an empty, disabled entry.
@@ -130,7 +130,7 @@ public sealed class ExternalLoginCredentialRefresher
             scheme,
             string.Empty,
             string.Empty,
-            enabled: false,
-            fromConfiguration: false);
+            Enabled: false,
+            FromConfiguration: false);
     }
 }

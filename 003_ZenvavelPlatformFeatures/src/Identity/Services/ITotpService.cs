@@ -13,10 +13,3 @@ internal sealed record TotpConfirmation(TotpConfirmationFailure Failure, IReadOn
     /// </summary>
     public static TotpConfirmation Failed(TotpConfirmationFailure failure) => new(failure, Array.Empty<string>());
 }
-
-internal enum TotpConfirmationFailure
-{
-    None,
-    RecordNotFound,
-    AlreadyConfirmed,
-}

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Zenvavel.Framework.Infrastructure.Data;
+using Zenvavel.Framework.Infrastructure.Tenancy;
 using Zenvavel.Platform.Data;
 
 namespace Zenvavel.Platform.Features.Identity.Services;

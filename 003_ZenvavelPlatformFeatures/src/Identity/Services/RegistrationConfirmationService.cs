@@ -646,6 +646,29 @@ public sealed partial class RegistrationConfirmationService
         return Result.Success(Describe(confirmation, options, now));
     }
 
+    /// <summary>
+    /// A spent confirmation answers "already confirmed" only while its account still holds what it proved;
+    /// a decoy, a vanished account or a contact changed since answer as unknown.
+    /// </summary>
+    private async Task<Result<ConfirmedContact>> AlreadyConfirmedAsync(RegistrationConfirmation confirmation, CancellationToken cancellationToken)
+    {
+        var user = confirmation.UserId == Guid.Empty
+            ? null
+            : await _dbContext.Set<AppUser>()
+                .AsNoTracking()
+                .FirstOrDefaultAsync(candidate => candidate.Id == confirmation.UserId, cancellationToken)
+                .ConfigureAwait(false);
+        var holds = user is not null && confirmation.Purpose switch
+        {
+            ConfirmationPurpose.EmailChange => user.EmailConfirmed,
+            ConfirmationPurpose.SmsChange => user.PhoneNumberConfirmed,
+            _ => user.RegistrationConfirmedOnUtc is not null,
+        };
+        return Result.Failure<ConfirmedContact>(holds
+            ? RegistrationConfirmationErrors.AlreadyConfirmed
+            : RegistrationConfirmationErrors.NotFound);
+    }
+
     private async Task<Result<ConfirmedContact>> ConsumeAsync(RegistrationConfirmation confirmation, CancellationToken cancellationToken)
     {
         // Every read of RegistrationConfirmation in this class is untracked, so the row changes

@@ -48,10 +48,10 @@ public sealed class RolePanelAccessService(
             RoleIsSuperAdmin = role.IsSuperAdmin,
             PanelId = panel.Id,
             PanelDisplayName = panel.DisplayName,
-            Roles = roles
+            Roles = roles,
+            Panels = [.. panels.All.Select(item => new PanelAccessPanelOption(item.Id, item.DisplayName))],
+            Items = Project(menus.GetItems(panel.Id), granted, 0)
         };
-        model.Panels = [.. panels.All.Select(item => new PanelAccessPanelOption(item.Id, item.DisplayName))];
-        model.Items = Project(menus.GetItems(panel.Id), granted, 0);
         return model;
     }
 

@@ -285,12 +285,12 @@ internal sealed class TotpCredentialStore(
                 .ConfigureAwait(false);
             // Zero rows means another request won the race or the state changed. The code was
             // valid, so it is reported as invalid without recording a failure.
-            return rowsAffected == 1 ? TotpVerificationResult.Accepted : TotpVerificationResult.InvalidCode;
+            return rowsAffected == 1 ? TotpVerificationResult.Accepted : TotpVerificationResult.Invalid;
         }
 
         return await this.RecordFailureAsync(userId, now, cancellationToken).ConfigureAwait(false)
             ? TotpVerificationResult.Locked
-            : TotpVerificationResult.InvalidCode;
+            : TotpVerificationResult.Invalid;
     }
 
     public async Task<TotpVerificationResult> VerifyRecoveryCodeAsync(
@@ -355,7 +355,7 @@ internal sealed class TotpCredentialStore(
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
             return await this.RecordFailureAsync(userId, now, cancellationToken).ConfigureAwait(false)
                 ? TotpVerificationResult.Locked
-                : TotpVerificationResult.InvalidCode;
+                : TotpVerificationResult.Invalid;
         }
         finally
         {

@@ -63,7 +63,7 @@ internal sealed class TwoFactorSignInCoordinator : ITwoFactorSignInCoordinator
         ArgumentException.ThrowIfNullOrWhiteSpace(returnUrl);
         // An active authenticator is checked first, so a user who has one is always asked for a
         // code, whatever the site policy.
-        TotpCredentialStatus credential = await _credentials.GetStatusAsync(user.Id, cancellationToken).ConfigureAwait(false);
+        TotpAccountStatus credential = await _credentials.GetStatusAsync(user.Id, cancellationToken).ConfigureAwait(false);
         if (credential.IsEnabled)
         {
             await StorePendingAsync(user, rememberMe, loginChannel, returnUrl, authenticationMethod, false)

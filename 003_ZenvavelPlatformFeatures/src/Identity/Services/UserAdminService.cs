@@ -78,11 +78,15 @@ public sealed class UserAdminService
 
         // Skip is computed as (Page - 1) * PageSize on the normalized query. With Page 3 and
         // PageSize 50, it skips 100 rows and takes rows 101 to 150.
-        List<UserListItem> items = await users
+        var page = await users
             .Skip((query.Page - 1) * query.PageSize)
             .Take(query.PageSize)
-            .Select(user => new UserListItem(user.Id, user.UserName!, user.Email, user.DisplayName, user.IsActive, user.RegistrationSource, user.ProfileCompletedOnUtc))
+            .Select(user => new { user.Id, user.UserName, user.Email, user.DisplayName, user.IsActive, user.RegistrationSource, user.ProfileCompletedOnUtc })
             .ToListAsync(cancellationToken).ConfigureAwait(false);
+        List<UserListItem> items = page
+            .Select(user => new UserListItem(user.Id, user.UserName!, user.Email, user.DisplayName, user.IsActive, false, Array.Empty<string>(),
+                _registrationSources.Resolve(user.RegistrationSource), user.ProfileCompletedOnUtc is not null))
+            .ToList();
 
         // Roles are loaded only for the ids on this page, in one joined query. This avoids asking
         // for the roles of each user separately.
@@ -103,7 +107,7 @@ public sealed class UserAdminService
             // SuperAdmin is placed first in each user's role list, and the other roles keep the
             // order the join returned them in. The name match is ordinal, so a role named with
             // different casing is not moved to the front.
-            return user with { Roles = roles.Where(role => string.Equals(role.Name, "SuperAdmin", StringComparison.Ordinal)).Select(role => role.Name!).Concat(roles
+            return user with { IsSuperAdmin = roles.Any(role => string.Equals(role.Name, "SuperAdmin", StringComparison.Ordinal)), Roles = roles.Where(role => string.Equals(role.Name, "SuperAdmin", StringComparison.Ordinal)).Select(role => role.Name!).Concat(roles
                 .Where(role => !string.Equals(role.Name, "SuperAdmin", StringComparison.Ordinal))
                 .Select(role => role.Name!))
                 .ToArray() };

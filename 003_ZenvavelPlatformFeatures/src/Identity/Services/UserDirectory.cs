@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Zenvavel.Framework.Core.Security;
 using Zenvavel.Platform.Data;
@@ -126,14 +127,14 @@ internal sealed class UserDirectory : IUserDirectory
         // The super-admin role counts as holding every permission that exists in the Permission
         // table. A name with no Permission row has already returned empty above, so super-admins
         // are not listed for it.
-        var roleUserIds = dbContext.Set<Domain.AppUserRole>()
+        var roleUserIds = dbContext.Set<IdentityUserRole<Guid>>()
             .AsNoTracking()
             .Where(item => dbContext.Set<Domain.RolePermission>()
                                .Any(rolePermission => rolePermission.RoleId == item.RoleId && rolePermission.PermissionId == permissionId.Value) ||
                            (superAdminRoleId.HasValue && item.RoleId == superAdminRoleId.Value))
             .Select(item => item.UserId);
 
-        var claimUserIds = dbContext.Set<Domain.AppUserClaim>()
+        var claimUserIds = dbContext.Set<IdentityUserClaim<Guid>>()
             .AsNoTracking()
             .Where(item => item.ClaimType == AuthorizationPermissions.ClaimType && item.ClaimValue == permission)
             .Select(item => item.UserId);
@@ -168,7 +169,7 @@ internal sealed class UserDirectory : IUserDirectory
         var roleId = await dbContext.Set<Domain.RolePermission>()
             .AsNoTracking()
             .Where(item => item.Permission!.SystemName == permission &&
-                           dbContext.Set<Domain.AppUserRole>()
+                           dbContext.Set<IdentityUserRole<Guid>>()
                                .Any(userRole => userRole.UserId == userId && userRole.RoleId == item.RoleId))
             .Select(item => item.RoleId)
             .AnyAsync(cancellationToken)
@@ -179,7 +180,7 @@ internal sealed class UserDirectory : IUserDirectory
             return true;
         }
 
-        var claimMatch = await dbContext.Set<Domain.AppUserClaim>()
+        var claimMatch = await dbContext.Set<IdentityUserClaim<Guid>>()
             .AsNoTracking()
             .AnyAsync(
                 item => item.UserId == userId &&
@@ -201,7 +202,7 @@ internal sealed class UserDirectory : IUserDirectory
             return false;
         }
 
-        return await dbContext.Set<Domain.AppUserRole>()
+        return await dbContext.Set<IdentityUserRole<Guid>>()
             .AsNoTracking()
             .AnyAsync(item => item.UserId == userId && item.RoleId == superAdminRoleId.Value, cancellationToken)
             .ConfigureAwait(false);

@@ -100,7 +100,7 @@ internal sealed class UserTwoFactorManager : IUserTwoFactorManager
             ? await credentials.VerifyRecoveryCodeAsync(user.Id, code, cancellationToken).ConfigureAwait(false)
             : await credentials.VerifyAuthenticatorAsync(user.Id, code, cancellationToken).ConfigureAwait(false);
 
-        if (result == TotpVerificationResult.Valid)
+        if (result == TotpVerificationResult.Accepted)
         {
             await userManager.ResetAccessFailedCountAsync(user).ConfigureAwait(false);
         }

@@ -129,7 +129,7 @@ public sealed class RegisterActivity : WorkflowActivity<RegisterSettings>
             {
                 // Both outcomes lead to pending; the confirmation id is stored only when the
                 // service returns one.
-                case SelfRegistrationOutcome.PendingConfirmation or SelfRegistrationOutcome.AlreadyPending:
+                case SelfRegistrationOutcome.AwaitingConfirmation or SelfRegistrationOutcome.Masked:
 
                     if (result.Confirmation?.ConfirmationId is { } id)
                         context.Variables.Set("confirmationId", id);
