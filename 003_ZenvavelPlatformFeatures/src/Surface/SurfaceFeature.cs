@@ -21,7 +21,7 @@ internal sealed class SurfacePermissionProvider : IPermissionProvider
         yield return new PermissionDefinition(
             "admin.surface.manage",
             "مدیریت سطح سرویس‌دهی سایت",
-            category: "API و سرویس‌ها");
+            Category: "API و سرویس‌ها");
     }
 }
 

@@ -105,7 +105,7 @@ public sealed class InstallerController : Controller
         // Mirrors InstallRequest.EffectiveLicenseCode; Free sends a null code so the service can
         // report free-tier availability and entitlements.
         var code = mode == InstallLicenseMode.Free ? null : licenseKey?.Trim();
-        if (mode == InstallLicenseMode.Enter && string.IsNullOrWhiteSpace(code))
+        if (mode == InstallLicenseMode.Key && string.IsNullOrWhiteSpace(code))
         {
             return this.AjaxFailure("کد لایسنس را وارد کنید.");
         }

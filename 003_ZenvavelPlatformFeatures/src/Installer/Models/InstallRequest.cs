@@ -141,7 +141,7 @@ public sealed class InstallRequest : IValidatableObject
 
         // Free mode needs no code; EffectiveLicenseCode also yields null then, so a leftover key
         // in the field is never sent.
-        if (LicenseMode == InstallLicenseMode.Enter && string.IsNullOrWhiteSpace(LicenseKey))
+        if (LicenseMode == InstallLicenseMode.Key && string.IsNullOrWhiteSpace(LicenseKey))
         {
             yield return new ValidationResult(
                 "کد لایسنس را وارد کنید، یا گزینه «نسخه رایگان» را انتخاب کنید.",

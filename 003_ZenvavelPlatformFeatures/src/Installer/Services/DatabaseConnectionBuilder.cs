@@ -47,7 +47,7 @@ public sealed class DatabaseConnectionBuilder
 
         // Any mode other than Windows falls through to SQL login. A missing user name or password
         // becomes an empty string rather than being left unset.
-        if (info.AuthMode == DatabaseAuthenticationMode.Windows)
+        if (info.AuthMode == DatabaseAuthMode.Windows)
         {
             builder.IntegratedSecurity = true;
         }

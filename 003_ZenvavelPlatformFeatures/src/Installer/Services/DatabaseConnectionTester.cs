@@ -26,7 +26,7 @@ public sealed class DatabaseConnectionTester : IDatabaseConnectionTester
 
         // Eight-second connect timeout keeps the form responsive when the server address is wrong
         // or unreachable.
-        var connectionString = _connectionBuilder.BuildForMaster(info, connectTimeout: 8);
+        var connectionString = _connectionBuilder.BuildForMaster(info, connectTimeoutSeconds: 8);
 
         try
         {

@@ -118,7 +118,7 @@ internal sealed class ContentRouteService : IContentRouteService
         if (IsReserved(slug)) return false;
         return !await _dbContext.Set<ContentRoute>().AsNoTracking()
             .AnyAsync(route => route.IsActive && route.Culture == culture && route.Slug == slug
-                && (excludingEntityId is null || route.EntityId != excludingEntityId), cancellationToken)
+                && (excludingEntityId == null || route.EntityId != excludingEntityId), cancellationToken)
             .ConfigureAwait(false);
     }
 
