@@ -13,6 +13,7 @@ using Zenvavel.Framework.Infrastructure.Revisions;
 using Zenvavel.Framework.Web.Composition;
 using Zenvavel.Framework.Web.Content;
 using Zenvavel.Framework.Web.Plugins;
+using Zenvavel.Framework.Web.Runtime;
 using Zenvavel.Framework.Web.Theming;
 using Zenvavel.Platform.Composition;
 using Zenvavel.Platform.Composition.Installation;
@@ -95,6 +96,9 @@ public static class ZenvavelPlatformExtensions
         s.TryAddEnumerable(ServiceDescriptor.Singleton<IGuideTopicProvider, PlatformGuideTopicProvider>());
 
         s.AddScoped<IInstallOrchestrator, InstallOrchestrator>();
+
+        // Site scopes for revision retention and per-site jobs; site restarts for theme activation.
+        s.AddZenvavelSiteScopes();
 
         var enabledPlugins = InstalledPluginStateReader.ReadEnabledIds(connectionString, databaseSchema);
         zenvavel.AddPlugins(enabledPlugins);
