@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Features_Sms_Views_SmsSend_Campaign), @"mvc.1.0.view", @"/Features/Sms/Views/SmsSend/Campaign.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {

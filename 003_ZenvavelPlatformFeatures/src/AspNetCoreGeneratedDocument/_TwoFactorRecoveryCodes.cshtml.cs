@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Features_Identity_Views_Shared__TwoFactorRecoveryCodes), @"mvc.1.0.view", @"/Features/Identity/Views/Shared/_TwoFactorRecoveryCodes.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {
@@ -21,7 +22,7 @@ using Microsoft.AspNetCore.Mvc.TagHelpers;
 #line hidden
 #nullable disable
 #nullable restore
-using Zenvavel.Framework.Web.Ui.TagHelpers;
+using Zenvavel.Framework.Web.Ui;
 
 #line default
 #line hidden
