@@ -87,7 +87,7 @@ public sealed class ContentController : Controller
             return NotFound();
         }
 
-        var result = await handler.BuildAsync(resolved.EntityId, isEditing: false, cancellationToken);
+        var result = await handler.BuildAsync(resolved.EntityId, preview: false, cancellationToken);
         if (result is null)
         {
             // The route row can briefly outlive the content it pointed at (the entity was unpublished

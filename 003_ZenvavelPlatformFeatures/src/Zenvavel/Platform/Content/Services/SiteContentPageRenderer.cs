@@ -90,7 +90,7 @@ public sealed class SiteContentPageRenderer(
 
         return handler is null
             ? null
-            : await handler.BuildAsync(pageId, previewMode: false, cancellationToken).ConfigureAwait(false);
+            : await handler.BuildAsync(pageId, preview: false, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<ContentRenderResult?> BuildSourceAsync(

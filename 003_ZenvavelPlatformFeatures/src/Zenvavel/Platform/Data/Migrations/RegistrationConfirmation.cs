@@ -22,11 +22,4 @@ public partial class RegistrationConfirmation : Migration
 		// Must run after the backfill, since any remaining NULL would make this ALTER fail.
 		migrationBuilder.Sql("ALTER TABLE [dbo].[Users] ALTER COLUMN [EmailConfirmationResendAllowed] [bit] NOT NULL");
 	}
-
-	/// <summary>
-	/// Left empty, so rolling back keeps the column.
-	/// </summary>
-	protected override void Down(MigrationBuilder migrationBuilder)
-	{
-	}
 }

@@ -14,10 +14,5 @@ namespace Zenvavel.Platform.Data.Migrations
         protected override void Up(MigrationBuilder migrationBuilder)
         {
         }
-
-        /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-        }
     }
 }
