@@ -20,18 +20,26 @@ public sealed class UpdateOptions
 
     public string? ProductCode { get; set; }
 
-    public string? Channel { get; set; }
+    /// <summary>The release channel this site follows.</summary>
+    public string Channel { get; set; } = "stable";
+
+    /// <summary>The external updater program, absolute or relative to the content root.</summary>
+    public string UpdaterPath { get; set; } = "Zenvavel.Updater.exe";
 
     /// <summary>How long startup waits for the service's lease before serving locked.</summary>
     public TimeSpan StartupLicenseTimeout { get; set; } = TimeSpan.FromSeconds(30);
 
-    public bool IsConfigured => Uri.TryCreate(ServiceUrl, UriKind.Absolute, out _);
+    /// <summary>A service address is set to an absolute http(s) URL.</summary>
+    public bool IsConfigured =>
+        Uri.TryCreate(ServiceUrl?.Trim(), UriKind.Absolute, out var uri)
+        && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp);
 
     /// <summary>
-    /// True once the service has issued this site an identity: a site id and a 32-byte site key.
-    /// It is computed, never assigned.
+    /// True once the service has issued this site an identity: a site id, a 32-byte site key and the
+    /// service's signing key. It is computed, never assigned.
     /// </summary>
-    public bool IsRegistered => Guid.TryParse(SiteId, out var id) && id != Guid.Empty && HasSiteKey();
+    public bool IsRegistered =>
+        Guid.TryParse(SiteId, out var id) && id != Guid.Empty && HasSiteKey() && !string.IsNullOrWhiteSpace(SigningPublicKey);
 
     private bool HasSiteKey()
     {

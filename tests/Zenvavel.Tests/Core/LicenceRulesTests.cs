@@ -14,11 +14,13 @@ public sealed class LicenceRulesTests
     [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", null)]
     [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", "c2hvcnQ=")]
     [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", "not base64!")]
-    public void A_site_is_registered_only_with_an_issued_id_and_a_32_byte_key(string? siteId, string? siteKey)
+    public void A_site_is_registered_only_with_an_issued_id_key_and_signing_key(string? siteId, string? siteKey)
     {
+        const string Pem = "-----BEGIN PUBLIC KEY-----";
         var key = siteKey == "key32" ? Key32 : siteKey;
-        Assert.False(new UpdateOptions { SiteId = siteId, SiteKey = key }.IsRegistered);
-        Assert.True(new UpdateOptions { SiteId = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", SiteKey = Key32 }.IsRegistered);
+        Assert.False(new UpdateOptions { SiteId = siteId, SiteKey = key, SigningPublicKey = Pem }.IsRegistered);
+        Assert.False(new UpdateOptions { SiteId = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", SiteKey = Key32 }.IsRegistered);
+        Assert.True(new UpdateOptions { SiteId = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", SiteKey = Key32, SigningPublicKey = Pem }.IsRegistered);
     }
 
     [Fact]
@@ -103,5 +105,21 @@ public sealed class LicenceRulesTests
     public void Version_ranges_compare_numerically(string range, string version, bool satisfied)
     {
         Assert.Equal(satisfied, ExtensionIdentity.SatisfiesVersionRange(range, version));
+    }
+
+    [Theory]
+    [InlineData("2.1.0", "2.0.9", false, true)]
+    [InlineData("2.1.0", "2.1.0-rc.2", false, true)]
+    [InlineData("2.1.0-rc.10", "2.1.0-rc.9", false, true)]
+    [InlineData("2.1.0-rc.1", "2.1.0", true, false)]
+    [InlineData("2.1.0", "2.1.0", true, false)]
+    [InlineData("2.1.0", "dev-build", true, true)]
+    [InlineData("2.1.0", "dev-build", false, false)]
+    [InlineData("../2.1.0", "1.0.0", true, false)]
+    [InlineData("02.1.0", "1.0.0", true, false)]
+    public void Update_versions_compare_by_number_and_only_canonical_ones_count(string candidate, string current, bool serviceSaysNewer, bool newer)
+    {
+        Assert.Equal(newer, SystemVersionNumber.IsNewer(candidate, current, serviceSaysNewer));
+        Assert.False(SystemVersionNumber.IsCanonical("2.1.0/.."));
     }
 }
