@@ -1,3 +1,6 @@
+using System.Text.Json;
+using Zenvavel.Framework.Core.Common;
+
 namespace Zenvavel.Framework.Core.Mobile;
 
 /// <summary>
@@ -9,4 +12,8 @@ public interface IMobileScreen
     MobileScreenDescriptor Descriptor { get; }
 
     IReadOnlyList<MobileScreenAction> Actions { get; }
+
+    /// <summary>Runs the declared action <paramref name="actionId"/> on the selected rows with the app's input.</summary>
+    Task<Result<MobileActionOutcome>> ExecuteAsync(IServiceProvider services, string actionId, IReadOnlyList<string> ids,
+        JsonElement input, CancellationToken cancellationToken = default);
 }

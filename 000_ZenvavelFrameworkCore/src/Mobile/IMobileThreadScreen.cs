@@ -12,4 +12,7 @@ public interface IMobileThreadScreen : IMobileScreen
         CancellationToken cancellationToken = default);
 
     Task<Result> MarkThreadReadAsync(IServiceProvider services, string id, CancellationToken cancellationToken = default);
+
+    Task<Result<MobileThreadMessage>> SendAsync(IServiceProvider services, string id, MobileThreadSend message,
+        CancellationToken cancellationToken = default);
 }

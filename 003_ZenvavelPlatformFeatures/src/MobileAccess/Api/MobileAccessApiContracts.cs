@@ -48,3 +48,14 @@ public sealed record MobileRecordView(
     MobileRecordSchema Schema,
     IReadOnlyDictionary<string, object> Values,
     IReadOnlyDictionary<string, string> Labels);
+
+/// <summary>A screen as the app's screen list shows it; Kinds names the kind interfaces it implements.</summary>
+public sealed record MobileScreenListItem(
+    string Key,
+    string Title,
+    string Description,
+    string Icon,
+    MobileScreenSectionView Section,
+    int MenuOrder,
+    bool CanWrite,
+    IReadOnlyList<string> Kinds);
