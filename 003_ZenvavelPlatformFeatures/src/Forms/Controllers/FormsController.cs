@@ -259,7 +259,7 @@ public sealed class FormsController(
         // nosniff together with octet-stream keeps the browser from rendering an uploaded file
         // inline as HTML or script.
         Response.Headers.XContentTypeOptions = "nosniff";
-        return File(upload.Value.Content, "application/octet-stream", upload.Value.Upload.FileName);
+        return File(upload.Value.Stream, "application/octet-stream", upload.Value.Upload.FileName);
     }
 
     [HttpGet("{id:guid}/submissions/export")]
@@ -273,7 +273,7 @@ public sealed class FormsController(
         }
 
         await _activityLogger.LogAsync("form.submissions_exported", "Form", id.ToString());
-        return File(export.Value.Bytes, "text/csv", export.Value.FileName);
+        return File(export.Value.Content, "text/csv", export.Value.FileName);
     }
 
     /// <summary>

@@ -267,7 +267,7 @@ public sealed partial class FormSchemaValidator
             Min = range.Value.Min,
             Max = range.Value.Max,
             Increment = NormalizeIncrement(field, type),
-            Rows = type == FormFieldTypes.Textarea ? Clamp(field.Rows ?? 4, 2, 20) : null,
+            Rows = type == FormFieldTypes.TextArea ? Clamp(field.Rows ?? 4, 2, 20) : null,
             ConfirmFor = confirmFor.Value,
             Validation = validation.Value,
             Icon = NormalizeIcon(field.Icon),

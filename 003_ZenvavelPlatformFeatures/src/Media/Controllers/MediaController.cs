@@ -106,15 +106,15 @@ public sealed class MediaController : Controller
 
         // The width is appended because each width is a different body built from the same source,
         // so two widths must never share an ETag.
-        var etag = $"\"{opened.Value.Etag}-{width}\"";
+        var etag = $"\"{opened.Value.Version}-{width}\"";
         if (Request.Headers.IfNoneMatch.Contains(etag))
         {
-            await opened.Value.Stream.DisposeAsync();
+            await opened.Value.Content.DisposeAsync();
             return StatusCode(StatusCodes.Status304NotModified);
         }
 
         Response.Headers.ETag = etag;
         Response.Headers["X-Content-Type-Options"] = "nosniff";
-        return File(opened.Value.Stream, opened.Value.ContentType, enableRangeProcessing: true);
+        return File(opened.Value.Content, opened.Value.ContentType, enableRangeProcessing: true);
     }
 }

@@ -46,7 +46,7 @@ public sealed partial class MediaLibrarySynchronizer
     }
 
     /// <summary>Path of the current site's configured media root.</summary>
-    public string RootPath => RootPathOf(_dbContext.CurrentSiteId());
+    public string RootPath => RootPathOf(SiteDataScope.CurrentSiteId(_dbContext));
 
     /// <summary>The media root for one owning site.</summary>
     public string RootPathOf(int ownerSiteId) => Path.GetFullPath(Path.Combine(
@@ -120,7 +120,7 @@ public sealed partial class MediaLibrarySynchronizer
     /// Returns <c>null</c> when nothing needs overriding.
     /// </summary>
     private IDisposable WritingFor(LibraryRoot library) =>
-        library.OwnerSiteId != _dbContext.CurrentSiteId() ? _siteQueryScope.WriteTo(library.OwnerSiteId) : null;
+        library.OwnerSiteId != SiteDataScope.CurrentSiteId(_dbContext) ? _siteQueryScope.WriteTo(library.OwnerSiteId) : null;
 
     /// <summary>
     /// Rewrites stored names into the folder layout of the owning site root.

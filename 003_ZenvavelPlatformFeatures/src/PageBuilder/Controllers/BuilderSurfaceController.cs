@@ -143,9 +143,9 @@ public sealed class BuilderSurfaceController : Controller
         var provider = resolved.Provider!;
         var descriptor = provider.Descriptor;
 
-        // Defaults of widget parameters are written into the stored document, and block references
-        // are allowed only where the surface descriptor says so.
-        var parsed = await _validator.ParseAndNormalizeAsync(documentJson, persistWidgetParameterDefaults: true,
+        // Widget settings are normalized with permissions enforced, and block references are
+        // allowed only where the surface descriptor says so.
+        var parsed = await _validator.ParseAndNormalizeAsync(documentJson, enforcePermissions: true,
             allowBlockReferences: descriptor.AllowsBlockReferences, cancellationToken);
         if (parsed.IsFailure)
         {

@@ -31,6 +31,6 @@ public sealed class LayoutPartPreviewController : Controller
         var layoutPart = await _reader.GetAsync(id, cancellationToken);
         return layoutPart is null
             ? NotFound()
-            : View("LayoutPartCanvas", new LayoutPartCanvasViewModel(id, layoutPart.Name, layoutPart.Kind, layoutPart.Nodes, BuilderMode: builder));
+            : View("LayoutPartCanvas", new LayoutPartCanvasViewModel(id, layoutPart.Name, layoutPart.Kind, layoutPart.Nodes, EditMode: builder));
     }
 }

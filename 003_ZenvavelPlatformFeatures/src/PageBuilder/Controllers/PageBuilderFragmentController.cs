@@ -25,9 +25,9 @@ public sealed class PageBuilderFragmentController(PageDocumentValidator validato
             return BadRequest(new { error = "بدنهٔ درخواست، سند صفحه را ندارد." });
         }
 
-        // Unknown properties are stripped and localized styles completed, so the preview renders
-        // the same normalized shape a saved document would have.
-        var normalized = await validator.ParseAndNormalizeAsync(json!, removeUnknown: true, completeLocalizedStyles: true, cancellationToken);
+        // Normalized like a saved document, so the preview renders the same shape a save would
+        // keep.
+        var normalized = await validator.ParseAndNormalizeAsync(json!, enforcePermissions: true, allowBlockReferences: true, cancellationToken);
         if (normalized.IsFailure)
         {
             return BadRequest(new { error = normalized.Error.Message });
@@ -38,7 +38,7 @@ public sealed class PageBuilderFragmentController(PageDocumentValidator validato
         // surface is unknown, or the provider returns null.
         await using var host = await EnterSurfaceScopeAsync(surface, key, cancellationToken);
         // Fragments are always rendered as preview in edit mode, whatever the query says.
-        var context = new PageBuilderRenderContext(Preview: true, EditMode: true);
+        var context = new PageBuilderRenderContext(IsPreview: true, IsEditMode: true);
         return View("Fragment", new PageDocumentRenderModel(normalized.Value, context));
     }
 

@@ -25,7 +25,7 @@ public sealed class PageVersionsController(PageBuilderService pageBuilder, IActi
     public async Task<IActionResult> SaveDraft(Guid pageId, Guid translationId, string documentJson, CancellationToken cancellationToken)
     {
         // An explicit save always asks for a new version entry.
-        var result = await pageBuilder.SaveDraftAsync(pageId, translationId, documentJson, createVersion: true, cancellationToken);
+        var result = await pageBuilder.SaveDraftAsync(pageId, translationId, documentJson, enforcePermissions: true, cancellationToken);
         if (result.IsSuccess)
         {
             // Logged only after a successful save; a failure goes to TempData instead.

@@ -228,13 +228,13 @@ public sealed class LayoutPartService
         => _cacheInvalidator.EvictAsync([CacheTag(partId), CatalogCacheTag], cancellationToken).AsTask();
 
     /// <summary>
-    /// Empty documents are accepted, and node ids are regenerated rather than preserved. Only the
-    /// node list is stored, serialized through the source-generated context.
+    /// Permissions are enforced and block references refused. Only the node list is stored,
+    /// serialized through the source-generated context.
     /// </summary>
     private async Task<Result<string>> NormalizeNodesAsync(string? documentJson, CancellationToken cancellationToken)
     {
         Result<PageBuilderDocument> parsed = await _validator
-            .ParseAndNormalizeAsync(documentJson, allowEmpty: true, preserveIds: false, cancellationToken)
+            .ParseAndNormalizeAsync(documentJson ?? string.Empty, enforcePermissions: true, allowBlockReferences: false, cancellationToken)
             .ConfigureAwait(false);
         return parsed.IsFailure
             ? Result.Failure<string>(parsed.Error)

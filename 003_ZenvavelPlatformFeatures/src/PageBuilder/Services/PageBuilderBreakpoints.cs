@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Html;
-using Zenvavel.Platform.Features.ContentBlocks.Services;
 using System;
 
 namespace Zenvavel.Platform.Features.PageBuilder.Services

@@ -78,7 +78,7 @@ public sealed class PageBuilderService(
         }
 
         var parsed = await validator
-            .ParseAndNormalizeAsync(json, enforcePermissions, requireResolvableReferences: true, cancellationToken)
+            .ParseAndNormalizeAsync(json, enforcePermissions, allowBlockReferences: true, cancellationToken)
             .ConfigureAwait(false);
         if (parsed.IsFailure)
         {

@@ -133,7 +133,7 @@ public sealed class PluginsController : ExtensionRepositoryController
         // An empty upload is refused before any operation is started, so no progress record is
         // created for it.
         if (file is null || file.Length == 0)
-            return AjaxFailure("فایلی انتخاب نشد.");
+            return this.AjaxFailure("فایلی انتخاب نشد.");
 
         await using var source = file.OpenReadStream();
         var operation = await Extensions.StartUploadOperationAsync(
@@ -143,7 +143,7 @@ public sealed class PluginsController : ExtensionRepositoryController
             cancellationToken);
         if (operation.IsFailure)
         {
-            return AjaxFailure(operation.Error.Message);
+            return this.AjaxFailure(operation.Error.Message);
         }
 
         // The log is written with no cancellation token, so a client disconnect after the
@@ -155,7 +155,7 @@ public sealed class PluginsController : ExtensionRepositoryController
             cancellationToken: default);
         // The client polls the Operation endpoint with this id to follow inspection and install
         // progress.
-        return AjaxSuccess(
+        return this.AjaxSuccess(
             "فایل دریافت شد؛ بازرسی و نصب امن آغاز شد.",
             new { operationId = operation.Value });
     }
@@ -166,8 +166,8 @@ public sealed class PluginsController : ExtensionRepositoryController
     {
         var plan = await Extensions.PlanAsync(Zenvavel.Framework.Core.Extensions.ExtensionKind.Plugin, id, version, cancellationToken);
         return plan.IsSuccess
-            ? AjaxSuccess("برنامهٔ نصب آماده است.", plan.Value)
-            : AjaxFailure(plan.Error.Message);
+            ? this.AjaxSuccess("برنامهٔ نصب آماده است.", plan.Value)
+            : this.AjaxFailure(plan.Error.Message);
     }
 
     [HttpPost("repository/install")]
@@ -181,7 +181,7 @@ public sealed class PluginsController : ExtensionRepositoryController
             cancellationToken);
         if (operation.IsFailure)
         {
-            return AjaxFailure(operation.Error.Message);
+            return this.AjaxFailure(operation.Error.Message);
         }
 
         await _activityLogger.LogAsync(
@@ -190,7 +190,7 @@ public sealed class PluginsController : ExtensionRepositoryController
             id,
             "Target version: " + version,
             cancellationToken);
-        return AjaxSuccess(
+        return this.AjaxSuccess(
             "نصب امن از مخزن آغاز شد.",
             new { operationId = operation.Value });
     }

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Zenvavel.Framework.Core.Plugins;
 using Zenvavel.Framework.Infrastructure.Data;
+using Zenvavel.Framework.Infrastructure.Tenancy;
 
 namespace Zenvavel.Platform.Features.Plugins.Services;
 

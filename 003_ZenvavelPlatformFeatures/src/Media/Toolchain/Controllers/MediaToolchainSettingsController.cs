@@ -171,10 +171,10 @@ public sealed class MediaToolchainSettingsController : Controller
             Settings = current,
             Info = await _toolchain.DescribeAsync(cancellationToken),
             Origin = !string.IsNullOrWhiteSpace(current.FfmpegPath)
-                ? MediaToolchainPathOrigin.Settings
+                ? MediaToolchainPathOrigin.Panel
                 : !string.IsNullOrWhiteSpace(options.FfmpegPath)
                     ? MediaToolchainPathOrigin.Configuration
-                    : MediaToolchainPathOrigin.Path,
+                    : MediaToolchainPathOrigin.Detected,
             ConfiguredFfmpegPath = options.FfmpegPath,
             DisabledByConfiguration = options.Disabled,
             AllowedRoots = [.. options.AllowedRoots]

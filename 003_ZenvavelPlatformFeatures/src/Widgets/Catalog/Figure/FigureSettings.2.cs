@@ -6,7 +6,7 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.Figure;
 /// <summary>
 /// Settings for the "figure" built-in widget: one image with an optional caption.
 /// </summary>
-public sealed class FigureSettings
+public sealed partial class FigureSettings
 {
     /// <summary>
     /// The image to show, picked from the media library.
@@ -18,8 +18,8 @@ public sealed class FigureSettings
     /// <summary>
     /// The image's alternative text for screen readers and SEO.
     /// </summary>
-    [StringLength(300)]
-    [Display(Name = "متن جایگزین تصویر")]
+    [StringLength(500)]
+    [Display(Name = "متن جایگزین")]
     [WidgetField(WidgetFieldKind.Text, Order = 20)]
     public string? AltText { get; set; }
 
@@ -27,8 +27,8 @@ public sealed class FigureSettings
     /// An optional caption shown below the image.
     /// </summary>
     [StringLength(300)]
-    [Display(Name = "شرح تصویر")]
-    [WidgetField(WidgetFieldKind.Text, Order = 30)]
+    [Display(Name = "زیرنویس")]
+    [WidgetField(WidgetFieldKind.Text, Order = 50)]
     public string? Caption { get; set; }
 
     /// <summary>
@@ -36,6 +36,6 @@ public sealed class FigureSettings
     /// </summary>
     [StringLength(2048)]
     [Display(Name = "پیوند")]
-    [WidgetField(WidgetFieldKind.Url, Order = 40)]
+    [WidgetField(WidgetFieldKind.Url, Order = 120)]
     public string? Url { get; set; }
 }

@@ -6,17 +6,8 @@ namespace Zenvavel.Platform.Features.Widgets.Catalog.Figure;
 /// <summary>
 /// تنظیمات سفارشی ابزارک تصویر محتوا (فیگور). همین کلاس به‌عنوان «شمای فرم مدیریت» استفاده می‌شود.
 /// </summary>
-public sealed class FigureSettings : IWidgetCacheTags
+public sealed partial class FigureSettings : IWidgetCacheTags
 {
-    [Display(Name = "تصویر")]
-    [WidgetField(WidgetFieldKind.MediaSelect, Order = 10)]
-    public Guid? MediaId { get; set; }
-
-    [StringLength(500)]
-    [Display(Name = "متن جایگزین")]
-    [WidgetField(WidgetFieldKind.Text, Order = 20)]
-    public string? AltText { get; set; }
-
     [StringLength(300)]
     [Display(Name = "عنوان")]
     [WidgetField(WidgetFieldKind.Text, Order = 30)]
@@ -30,11 +21,6 @@ public sealed class FigureSettings : IWidgetCacheTags
     [WidgetField(WidgetFieldKind.Select, Order = 40,
         Options = "h2:H2|h3:H3|h4:H4|h5:H5|h6:H6")]
     public string TitleLevel { get; set; } = "h3";
-
-    [StringLength(300)]
-    [Display(Name = "زیرنویس")]
-    [WidgetField(WidgetFieldKind.Text, Order = 50)]
-    public string? Caption { get; set; }
 
     [StringLength(64)]
     [Display(Name = "برچسب گوشه (مثلاً سال)")]
@@ -83,11 +69,6 @@ public sealed class FigureSettings : IWidgetCacheTags
     [Display(Name = "گردی گوشه (px)")]
     [WidgetField(WidgetFieldKind.Number, Order = 110)]
     public int Radius { get; set; } = 12;
-
-    [StringLength(2048)]
-    [Display(Name = "پیوند")]
-    [WidgetField(WidgetFieldKind.Url, Order = 120)]
-    public string? Url { get; set; }
 
     public IReadOnlyList<string> GetCacheTags()
     {

@@ -3,7 +3,7 @@ using Zenvavel.Framework.Core.Widgets;
 
 namespace Zenvavel.Platform.Features.Widgets.Catalog.SoundCloud;
 
-public sealed class SoundCloudSettings
+public sealed partial class SoundCloudSettings
 {
     /// <summary>
     /// Defaults to a public track so a newly placed widget plays something; [Url] accepts only
