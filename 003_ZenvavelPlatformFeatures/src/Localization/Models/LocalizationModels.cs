@@ -79,7 +79,7 @@ public sealed record TranslationRow(
         : Value!;
 }
 
-public sealed record TranslationIndexModel(
+public sealed partial record TranslationIndexModel(
     PagedResult<TranslationRow> Rows,
     IReadOnlyList<LanguageInfo> Languages,
     IReadOnlyList<string> Groups,

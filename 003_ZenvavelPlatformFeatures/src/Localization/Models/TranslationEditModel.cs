@@ -6,7 +6,7 @@ namespace Zenvavel.Platform.Features.Localization.Models;
 /// Form for editing one translation; Culture is capped at 16 characters, the same limit the Culture
 /// column has.
 /// </summary>
-public sealed record TranslationEditModel
+public sealed partial record TranslationEditModel
 {
     [Required]
     public Guid Id { get; init; }
@@ -16,5 +16,6 @@ public sealed record TranslationEditModel
     public string Culture { get; init; } = string.Empty;
 
     [StringLength(4000)]
+    [Display(Name = "ترجمه")]
     public string? Value { get; init; }
 }

@@ -3,12 +3,16 @@ using System.ComponentModel.DataAnnotations;
 
 namespace Zenvavel.Platform.Features.Localization.Models;
 
-public sealed record TranslationIndexModel(
-    PagedResult<TranslationListItem> Page,
-    IReadOnlyList<string> Groups,
-    string? Culture,
-    int TotalEntries,
-    int MissingEntries);
+/// <summary>
+/// The index model is built in LocalizationModels.cs; this part adds the entry totals under their
+/// older names.
+/// </summary>
+public sealed partial record TranslationIndexModel
+{
+    public int TotalEntries => TotalStrings;
+
+    public int MissingEntries => UntranslatedCount;
+}
 
 public sealed record TranslationListItem(
     Guid Id,
@@ -22,35 +26,14 @@ public sealed record TranslationListItem(
     string StatusText,
     int UsageCount);
 
-public sealed class TranslationEditModel
-{
-    /// <summary>
-    /// Required does not reject an empty Guid, so an all-zero Id passes validation.
-    /// </summary>
-    [Required]
-    public Guid Id { get; set; }
-
-    [Required]
-    public string Culture { get; set; } = string.Empty;
-
-    [Display(Name = "ترجمه")]
-    public string? Value { get; set; }
-}
+/// <summary>
+/// Built in TranslationEditModel.cs, which carries this copy's display name too.
+/// </summary>
+public sealed partial record TranslationEditModel;
 
 /// <summary>
 /// Json holds the file content as text, not an uploaded file. The import sends it unchanged along
-/// with Culture as an argument.
+/// with Culture as an argument. Built in TranslationImportModel.cs, which carries this copy's
+/// display names too.
 /// </summary>
-public sealed class TranslationImportModel
-{
-    [Required]
-    [Display(Name = "فرهنگ مقصد")]
-    public string Culture { get; set; } = string.Empty;
-
-    [Required]
-    [Display(Name = "فایل ترجمه")]
-    public string Json { get; set; } = string.Empty;
-
-    [Display(Name = "جایگزینی ترجمه‌های موجود")]
-    public bool Overwrite { get; set; }
-}
+public sealed partial record TranslationImportModel;

@@ -10,9 +10,9 @@ namespace Zenvavel.Platform.Features.Pages.Api;
 [Route("api/core/pages")]
 public sealed class PagesApiController : ZenvavelApiControllerBase
 {
-	private readonly Data.PlatformDbContext _dbContext;
+	private readonly Zenvavel.Platform.Data.PlatformDbContext _dbContext;
 
-	public PagesApiController(Data.PlatformDbContext dbContext)
+	public PagesApiController(Zenvavel.Platform.Data.PlatformDbContext dbContext)
 	{
 		_dbContext = dbContext;
 	}

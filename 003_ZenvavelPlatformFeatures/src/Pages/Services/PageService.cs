@@ -12,7 +12,6 @@ using Zenvavel.Framework.Core.Seo;
 using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Framework.Core.Theming;
 using Zenvavel.Framework.Core.Widgets;
-using Zenvavel.Framework.Infrastructure.Persistence;
 using Zenvavel.Framework.Web.Caching;
 using Zenvavel.Framework.Web.Content;
 using Zenvavel.Framework.Web.PageBuilder;

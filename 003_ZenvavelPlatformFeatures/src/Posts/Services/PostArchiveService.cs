@@ -6,8 +6,10 @@ using Zenvavel.Framework.Core.Seo;
 using Zenvavel.Framework.Core.Security;
 using Zenvavel.Framework.Core.Widgets;
 using Zenvavel.Framework.Web.Seo;
+using Zenvavel.Platform.Content.Domain;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Posts.Domain;
+using Zenvavel.Platform.Features.Taxonomy.Domain;
 
 namespace Zenvavel.Platform.Features.Posts.Services;
 
@@ -187,16 +189,15 @@ public sealed class PostArchiveService(
             .Where(descriptor => descriptor.IsPublic)
             .ToDictionary(descriptor => descriptor.SystemName, StringComparer.OrdinalIgnoreCase);
 
-        // The culture is lowercased because translation language codes are compared to it with
-        // exact equality inside the query.
-        string normalizedLanguage = culture.ToLowerInvariant();
-        IQueryable<Post> query = dbContext.Posts
+        // Translation cultures are compared to it with exact equality inside the query.
+        string normalizedLanguage = culture;
+        IQueryable<Post> query = dbContext.Set<Post>()
             .AsNoTracking()
             .Include(post => post.Translations)
             .Where(post =>
                 post.PublishedOnUtc != null &&
                 post.PublishedOnUtc <= DateTimeOffset.UtcNow &&
-                post.Translations.Any(translation => translation.LanguageCode == normalizedLanguage))
+                post.Translations.Any(translation => translation.Culture == normalizedLanguage))
             .Where(post => includePrivate || post.Visibility != PostVisibility.Private);
         const string FeaturedOrder = "featured_then_recent";
 
@@ -228,34 +229,31 @@ public sealed class PostArchiveService(
             // A post matches when it carries any one of the term ids, so the filter is an OR
             // across the set. The ids are copied to a list first so the provider can translate the
             // Contains call into the query.
-            query = query.Where(post => dbContext.ContentTermRelationships.Any(relation =>
-                relation.OwnerId == post.Id &&
-                relation.OwnerKind == Post.PostEntityKind &&
-                relation.OwnerType == Post.PostEntityType &&
+            query = query.Where(post => dbContext.Set<ContentTermRelation>().Any(relation =>
+                relation.EntityId == post.Id &&
+                relation.EntityType == Post.RouteEntityType &&
                 termIds.Contains(relation.TermId)));
         }
 
         // A post matches when its translation in the current language contains the term in its
-        // title, slug, excerpt, body or plain text, or when one of its terms in that language
+        // title, slug, excerpt or body, or when one of its terms in that language
         // contains it in its name or description. The slug is compared without lowering its case.
         if (!string.IsNullOrWhiteSpace(search))
         {
             query = query.Where(post =>
                 post.Translations.Any(translation =>
-                    translation.LanguageCode == normalizedLanguage &&
+                    translation.Culture == normalizedLanguage &&
                     ((translation.Title.ToLower().Contains(search) ||
                       translation.Slug.Contains(search) ||
-                      translation.ExcerptHtml.ToLower().Contains(search) ||
-                      translation.ContentHtml.ToLower().Contains(search) ||
-                      (translation.PlainText != null && translation.PlainText.ToLower().Contains(search)))
-                        || dbContext.ContentTermRelationships.Any(relation =>
-                            relation.OwnerId == post.Id &&
-                            relation.OwnerKind == Post.PostEntityKind &&
-                            relation.OwnerType == Post.PostEntityType &&
-                            dbContext.ContentTerms.Any(term =>
+                      (translation.Excerpt != null && translation.Excerpt.ToLower().Contains(search)) ||
+                      (translation.Body != null && translation.Body.ToLower().Contains(search)))
+                        || dbContext.Set<ContentTermRelation>().Any(relation =>
+                            relation.EntityId == post.Id &&
+                            relation.EntityType == Post.RouteEntityType &&
+                            dbContext.Set<Term>().Any(term =>
                                 term.Id == relation.TermId &&
                                 term.Translations.Any(termTranslation =>
-                                    termTranslation.LanguageCode == normalizedLanguage &&
+                                    termTranslation.Culture == normalizedLanguage &&
                                     (termTranslation.Name.ToLower().Contains(search) ||
                                      (termTranslation.Description != null && termTranslation.Description.ToLower().Contains(search)))))))));
         }
@@ -268,9 +266,9 @@ public sealed class PostArchiveService(
             post.FeaturedMediaId,
             post.IsSticky,
             post.PublishedOnUtc,
-            post.Translations.Where(translation => translation.LanguageCode == normalizedLanguage).Select(translation => translation.Title).FirstOrDefault()!,
-            post.Translations.Where(translation => translation.LanguageCode == normalizedLanguage).Select(translation => translation.Slug).FirstOrDefault()!,
-            post.Translations.Where(translation => translation.LanguageCode == normalizedLanguage).Select(translation => translation.ExcerptHtml).FirstOrDefault()!));
+            post.Translations.Where(translation => translation.Culture == normalizedLanguage).Select(translation => translation.Title).FirstOrDefault()!,
+            post.Translations.Where(translation => translation.Culture == normalizedLanguage).Select(translation => translation.Slug).FirstOrDefault()!,
+            post.Translations.Where(translation => translation.Culture == normalizedLanguage).Select(translation => translation.Excerpt).FirstOrDefault()!));
 
         // Counting runs before paging, so the calculator can clamp the requested page using the
         // real total. Pages are limited to MaxPage, and the skip is (CurrentPage - 1) * 12. For

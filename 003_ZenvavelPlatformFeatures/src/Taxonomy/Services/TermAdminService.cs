@@ -3,7 +3,6 @@ using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Content;
 using Zenvavel.Framework.Core.Localization;
 using Zenvavel.Framework.Core.Seo;
-using Zenvavel.Framework.Infrastructure.Localization;
 using Zenvavel.Framework.Web.Caching;
 using Zenvavel.Platform.Content.Domain;
 using Zenvavel.Platform.Data;
