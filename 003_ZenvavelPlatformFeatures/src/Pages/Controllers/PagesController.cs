@@ -93,7 +93,7 @@ public sealed class PagesController : Controller
         if (result.IsFailure)
         {
             ModelState.AddModelError(string.Empty, result.Error.Message);
-            if (Request.IsAjaxRequest()) return this.AjaxFailure(result.Error.Message, status: StatusCodes.Status422UnprocessableEntity);
+            if (Request.IsAjaxRequest()) return this.AjaxFailure(result.Error.Message, statusCode: StatusCodes.Status422UnprocessableEntity);
             return await PreparedViewAsync(input, false, cancellationToken);
         }
 
@@ -167,8 +167,8 @@ public sealed class PagesController : Controller
     {
         var summary = await _pages.GetBuilderContentAsync(id, translationId, cancellationToken);
         return summary is null
-            ? this.AjaxFailure("این برگه محتوای صفحه‌ساز ندارد.", status: StatusCodes.Status404NotFound)
-            : this.AjaxSuccess(data: new
+            ? this.AjaxFailure("این برگه محتوای صفحه‌ساز ندارد.", statusCode: StatusCodes.Status404NotFound)
+            : this.AjaxSuccess(string.Empty, new
             {
                 plainText = summary.PlainText,
                 headings = summary.Headings,
@@ -315,7 +315,7 @@ public sealed class PagesController : Controller
     {
         var model = await _pages.GetForEditAsync(id, culture, cancellationToken);
         if (model is null)
-            return this.AjaxFailure("برگه ذخیره شد، اما دریافت وضعیت تازه آن ممکن نشد.", status: StatusCodes.Status500InternalServerError);
+            return this.AjaxFailure("برگه ذخیره شد، اما دریافت وضعیت تازه آن ممکن نشد.", statusCode: StatusCodes.Status500InternalServerError);
 
         var lang = QueryLang(model.EditCulture);
         // The default language is left out of the query string, matching QueryLang.

@@ -9,9 +9,11 @@ internal sealed class PageConfiguration : IEntityTypeConfiguration<Page>
 {
     public void Configure(EntityTypeBuilder<Page> builder)
     {
-        builder.ToTable("Pages", table => table
-            .HasCheckConstraint("CK_Pages_ScheduledForUtc", "[Status] <> 3 OR [ScheduledForUtc] IS NOT NULL")
-            .HasCheckConstraint("CK_Pages_PasswordHash", "[Visibility] <> 'PasswordProtected' OR [PasswordHash] IS NOT NULL"));
+        builder.ToTable("Pages", table =>
+        {
+            table.HasCheckConstraint("CK_Pages_ScheduledForUtc", "[Status] <> 3 OR [ScheduledForUtc] IS NOT NULL");
+            table.HasCheckConstraint("CK_Pages_PasswordHash", "[Visibility] <> 'PasswordProtected' OR [PasswordHash] IS NOT NULL");
+        });
 
         builder.Property(page => page.Visibility).HasConversion<string>().HasMaxLength(32);
         builder.Property(page => page.TemplateKey).HasMaxLength(128);

@@ -88,9 +88,9 @@ internal sealed class PageBuilderPageContext : IPageBuilderPageContext
         var normalizer = services.GetRequiredService<ContentLayoutChoiceNormalizer>();
         var settings = new PageBuilderPageSettings(row.Title, row.UseBlankCanvas, row.CustomCss, row.CustomJs, row.IsPublished, canEditJs, SeoEditorModel.From(row.Seo))
         {
-            HeaderMode = row.HeaderMode, HeaderPartId = row.HeaderPartId, FooterMode = row.FooterMode, FooterPartId = row.FooterPartId
+            HeaderMode = row.HeaderMode, HeaderPartId = row.HeaderPartId, FooterMode = row.FooterMode, FooterPartId = row.FooterPartId,
+            LayoutParts = await normalizer.GetOptionsAsync(cancellationToken).ConfigureAwait(false)
         };
-        settings.LayoutParts = await normalizer.GetOptionsAsync(cancellationToken).ConfigureAwait(false);
         return settings;
     }
 

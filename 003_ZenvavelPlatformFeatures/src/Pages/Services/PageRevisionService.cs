@@ -64,7 +64,7 @@ public sealed class PageRevisionService(
         => revisions.DeleteEntityHistoriesAsync(RevisionEntityType, translationIds, cancellationToken);
 
     public async Task<PageRevisionsModel?> GetModelAsync(Guid pageId, Guid translationId,
-        Guid? fromId, Guid? toId, CancellationToken cancellationToken = default)
+        Guid? fromId = null, Guid? toId = null, CancellationToken cancellationToken = default)
     {
         var page = await dbContext.Set<Page>().AsNoTracking()
             .Where(item => item.Id == pageId)

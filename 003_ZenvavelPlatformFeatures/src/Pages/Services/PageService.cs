@@ -248,7 +248,7 @@ public sealed class PageService(
                 model.UsesBuilder = await pageBuilderContent.ResolveAsync(
                     model.Id,
                     model.TranslationId,
-                    includeDeleted: true,
+                    preview: true,
                     cancellationToken).ConfigureAwait(false) is not null;
             }
         }
@@ -305,7 +305,7 @@ public sealed class PageService(
             ? await builderSummarizer.SummarizeAsync(
                 pageId,
                 translationId,
-                isCurrentRevision: true,
+                preview: true,
                 cancellationToken)
                 .ConfigureAwait(false)
             : null;
@@ -334,7 +334,7 @@ public sealed class PageService(
         {
             return Result.Failure<Guid>(statusResult.Error);
         }
-        var scheduleResult = publication.ResolveSchedule(statusResult.Value, input.ScheduledAtLocal, currentUtc: null);
+        var scheduleResult = publication.ResolveSchedule(statusResult.Value, input.ScheduledAtLocal, existingSchedule: null);
         if (scheduleResult.IsFailure)
         {
             return Result.Failure<Guid>(scheduleResult.Error);
@@ -365,7 +365,7 @@ public sealed class PageService(
             LanguageId = LanguageIdFor(editCulture),
             Culture = editCulture,
             Title = normalized.Title,
-            Slug = await slugs.CreateUniqueAsync(editCulture, normalized.SlugBase, pageIdToExclude: null, cancellationToken).ConfigureAwait(false),
+            Slug = await slugs.CreateUniqueAsync(editCulture, normalized.SlugBase, excludingPageId: null, cancellationToken).ConfigureAwait(false),
             Body = normalized.Body,
             Seo = normalized.Seo
         };

@@ -33,7 +33,7 @@ public sealed class PostsApiController(PlatformDbContext dbContext) : ZenvavelAp
         // Both values are clamped before use, so a zero, negative or oversized request still
         // returns a valid page, capped at 100 items.
         page = NormalizePage(page);
-        pageSize = NormalizePageSize(pageSize, 20, maxPageSize: 100);
+        pageSize = NormalizePageSize(pageSize, 20, max: 100);
         var culture = CurrentCulture;
 
         var query = dbContext.Set<Post>()

@@ -395,8 +395,11 @@ public sealed class PostEditorService(
         {
             // A new translation gets a slug immediately, so it is never saved without one even
             // when the type does not support titles.
-            translation = new PostTranslation { PostId = post.Id, LanguageId = LanguageIdFor(editCulture), Culture = editCulture, Title = normalized.Title };
-            translation.Slug = await slugs.CreateUniqueAsync(descriptor.SystemName, descriptor.RoutePrefix, editCulture, normalized.SlugBase, post.Id, cancellationToken).ConfigureAwait(false);
+            translation = new PostTranslation
+            {
+                PostId = post.Id, LanguageId = LanguageIdFor(editCulture), Culture = editCulture, Title = normalized.Title,
+                Slug = await slugs.CreateUniqueAsync(descriptor.SystemName, descriptor.RoutePrefix, editCulture, normalized.SlugBase, post.Id, cancellationToken).ConfigureAwait(false)
+            };
             dbContext.Add(translation);
             post.Translations.Add(translation);
         }

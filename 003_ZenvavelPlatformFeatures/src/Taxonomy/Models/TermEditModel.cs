@@ -58,6 +58,14 @@ public sealed class TermEditModel
     public IReadOnlyList<TermTranslationTab> Languages { get; set; } = Array.Empty<TermTranslationTab>();
 
     /// <summary>Whether the SEO fields are saved for this term.</summary>
+    public bool IsDefaultTerm { get; set; }
+
+    public bool CanChangeParent { get; set; }
+
+    public IReadOnlyList<TermParentOption> ParentOptions { get; set; } = Array.Empty<TermParentOption>();
+
+    public bool IsEditingDefaultLanguage { get; set; }
+
     public bool UpdateSeo { get; set; }
 
     /// <summary>

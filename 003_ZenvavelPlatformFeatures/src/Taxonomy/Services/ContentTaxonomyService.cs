@@ -45,7 +45,7 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
         var taxonomies = await _dbContext.Set<TaxonomyDefinition>()
             .AsNoTracking()
             .Where(taxonomy => names.Contains(taxonomy.SystemName))
-            .OrderBy(taxonomy => taxonomy.Name)
+            .OrderBy(taxonomy => taxonomy.DisplayName)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         var taxonomyIds = taxonomies.Select(taxonomy => taxonomy.Id).ToList();
@@ -73,7 +73,7 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
                     .FirstOrDefault() ?? string.Empty,
                 term.ParentId,
                 term.DisplayOrder,
-                term.UsageCount,
+                _dbContext.Set<ContentTermRelation>().Count(relation => relation.TermId == term.Id),
                 term.IsDefault))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -118,7 +118,7 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
             result.Add(new ContentTaxonomyEditorGroup(
                 taxonomy.Id,
                 taxonomy.SystemName,
-                taxonomy.Name,
+                taxonomy.DisplayName,
                 taxonomy.IsHierarchical,
                 visible,
                 selectedForTaxonomy));
@@ -453,7 +453,7 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
                         .Select(translation => translation.Slug)
                         .FirstOrDefault() ?? string.Empty,
                     item.term.DisplayOrder,
-                    item.term.UsageCount,
+                    UsageCount = _dbContext.Set<ContentTermRelation>().Count(relation => relation.TermId == item.term.Id),
                     item.term.IsDefault,
                     TaxonomySystemName = taxonomy.SystemName,
                 })
@@ -531,18 +531,21 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
 
         var found = await _dbContext.Set<TermTranslation>()
             .AsNoTracking()
-            .Where(translation => translation.Culture == culture &&
-                translation.Slug == normalizedSlug &&
-                translation.Term.TaxonomyDefinition.SystemName == normalizedTaxonomy)
-            .Select(translation => new PublicTermProjection(
-                translation.Term.Id,
-                translation.Term.TaxonomyId,
-                translation.Term.TaxonomyDefinition.IsHierarchical,
-                translation.Term.TaxonomyDefinition.SystemName,
-                translation.Name,
-                translation.Slug,
-                translation.Description,
-                translation.Seo))
+            .Join(_dbContext.Set<Term>(), translation => translation.TermId, term => term.Id, (translation, term) => new { translation, term })
+            .Join(_dbContext.Set<TaxonomyDefinition>(), row => row.term.TaxonomyId, taxonomy => taxonomy.Id,
+                (row, taxonomy) => new { row.translation, row.term, taxonomy })
+            .Where(row => row.translation.Culture == culture &&
+                row.translation.Slug == normalizedSlug &&
+                row.taxonomy.SystemName == normalizedTaxonomy)
+            .Select(row => new PublicTermProjection(
+                row.term.Id,
+                row.term.TaxonomyId,
+                row.taxonomy.IsHierarchical,
+                row.taxonomy.SystemName,
+                row.translation.Name,
+                row.translation.Slug,
+                row.translation.Description,
+                row.translation.Seo))
             .FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
         if (found is null)
@@ -550,20 +553,13 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
             return null;
         }
 
-        // This prefix is built from the raw slug argument, trimmed and lower-cased. It equals
-        // normalizedSlug, so other-culture alternates must have a route pattern beginning
-        // "archive.<slug>.".
-        var routePrefix = string.Concat("archive.", slug.Trim().ToLowerInvariant(), ".");
-        // Alternates are the current culture's own translation plus other cultures whose route
-        // begins with the prefix. Other-culture translations with a different route are not
-        // listed.
+        // Alternates are the term's translations in every culture, each at its own archive path
+        // ("category/<slug>" for categories, "tag/<slug>" for any other taxonomy).
+        var routeBase = normalizedTaxonomy == "category" ? "category/" : "tag/";
         var alternates = await _dbContext.Set<TermTranslation>()
             .AsNoTracking()
-            .Where(translation => translation.Term.Id == found.Id &&
-                ((translation.Culture == culture && translation.Slug == normalizedSlug) ||
-                    (translation.Culture != culture &&
-                        translation.RoutePattern.StartsWith(routePrefix))))
-            .Select(translation => new SeoAlternateLink(translation.Culture, translation.RoutePattern))
+            .Where(translation => translation.TermId == found.Id)
+            .Select(translation => new SeoAlternateLink(translation.Culture, routeBase + translation.Slug, false))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         // Parent, display order, usage count and default flag are not loaded for archive pages, so
@@ -785,7 +781,7 @@ internal sealed class ContentTaxonomyService : IContentTaxonomyService
                 translation.Slug,
                 term.ParentId,
                 term.DisplayOrder,
-                term.UsageCount,
+                UsageCount = _dbContext.Set<ContentTermRelation>().Count(relation => relation.TermId == term.Id),
                 term.IsDefault,
             })
             .ToListAsync(cancellationToken)

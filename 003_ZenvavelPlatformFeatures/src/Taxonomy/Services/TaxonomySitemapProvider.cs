@@ -46,7 +46,10 @@ internal sealed class TaxonomySitemapProvider : ISitemapProvider
 		// entries, matching GetNodesAsync.
 		return await _dbContext.Set<TermTranslation>()
 			.AsNoTracking()
-			.CountAsync(translation => included.Contains(translation.Term.Taxonomy.SystemName), cancellationToken)
+			.Join(_dbContext.Set<Term>(), translation => translation.TermId, term => term.Id, (translation, term) => new { translation, term })
+			.Join(_dbContext.Set<TaxonomyDefinition>(), row => row.term.TaxonomyId, taxonomy => taxonomy.Id,
+				(row, taxonomy) => new { row.translation, row.term, taxonomy.SystemName })
+			.CountAsync(row => included.Contains(row.SystemName), cancellationToken)
 			.ConfigureAwait(false);
 	}
 
@@ -62,19 +65,22 @@ internal sealed class TaxonomySitemapProvider : ISitemapProvider
 
 		var page = await _dbContext.Set<TermTranslation>()
 			.AsNoTracking()
-			.Where(translation => included.Contains(translation.Term.Taxonomy.SystemName))
-			.OrderBy(translation => translation.Term.Id).ThenBy(translation => translation.Culture)
+			.Join(_dbContext.Set<Term>(), translation => translation.TermId, term => term.Id, (translation, term) => new { translation, term })
+			.Join(_dbContext.Set<TaxonomyDefinition>(), row => row.term.TaxonomyId, taxonomy => taxonomy.Id,
+				(row, taxonomy) => new { row.translation, row.term, taxonomy.SystemName })
+			.Where(row => included.Contains(row.SystemName))
+			.OrderBy(row => row.term.Id).ThenBy(row => row.translation.Culture)
 			.Skip(skip).Take(take)
-			.Select(translation => new
+			.Select(row => new
 			{
-				translation.Term.Id,
-				Culture = translation.Culture,
-				SystemName = translation.Term.Taxonomy.SystemName,
-				Slug = translation.Slug,
-				translation.Term.ModifiedOnUtc,
-				translation.Term.CreatedOnUtc,
-				translation.Term.SitemapChangeFrequency,
-				translation.Term.SitemapPriority
+				row.term.Id,
+				Culture = row.translation.Culture,
+				row.SystemName,
+				Slug = row.translation.Slug,
+				row.term.ModifiedOnUtc,
+				row.term.CreatedOnUtc,
+				row.translation.Seo.SitemapChangeFrequency,
+				row.translation.Seo.SitemapPriority
 			})
 			.ToListAsync(cancellationToken)
 			.ConfigureAwait(false);
@@ -87,13 +93,16 @@ internal sealed class TaxonomySitemapProvider : ISitemapProvider
 		// page.
 		var alternates = await _dbContext.Set<TermTranslation>()
 			.AsNoTracking()
-			.Where(translation => termIds.Contains(translation.TermId))
-			.Select(translation => new
+			.Join(_dbContext.Set<Term>(), translation => translation.TermId, term => term.Id, (translation, term) => new { translation, term })
+			.Join(_dbContext.Set<TaxonomyDefinition>(), row => row.term.TaxonomyId, taxonomy => taxonomy.Id,
+				(row, taxonomy) => new { row.translation, row.term, taxonomy.SystemName })
+			.Where(row => termIds.Contains(row.translation.TermId))
+			.Select(row => new
 			{
-				Id = translation.TermId,
-				Culture = translation.Culture,
-				SystemName = translation.Term.Taxonomy.SystemName,
-				Slug = translation.Slug
+				Id = row.translation.TermId,
+				Culture = row.translation.Culture,
+				row.SystemName,
+				Slug = row.translation.Slug
 			})
 			.ToListAsync(cancellationToken)
 			.ConfigureAwait(false);

@@ -73,10 +73,15 @@ public sealed class TermAdminService
                         .Select(translation => (string?)translation.Slug)
                         .FirstOrDefault()
                     ?? string.Empty,
+                Description = term.Translations
+                    .Where(translation => translation.Culture == culture)
+                    .Select(translation => translation.Description)
+                    .FirstOrDefault(),
                 Translations = term.Translations
                     .Where(translation => translation.Culture == culture || translation.Culture == defaultCulture)
                     .Select(translation => translation.Name)
                     .ToList(),
+                UsageCount = dbContext.Set<ContentTermRelation>().Count(relation => relation.TermId == term.Id),
                 term.ParentId,
                 term.DisplayOrder,
                 term.IsDefault
@@ -98,12 +103,16 @@ public sealed class TermAdminService
         var terms = await filtered
             .OrderBy(item => item.DisplayOrder)
             .ThenBy(item => item.Name)
+            .Skip((query.Page - 1) * query.PageSize)
+            .Take(query.PageSize)
             .Select(item => new TermListItem(
                 item.Id,
                 item.Name,
                 item.Slug,
+                item.Description,
                 item.ParentId,
                 item.DisplayOrder,
+                item.UsageCount,
                 item.IsDefault))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -114,6 +123,7 @@ public sealed class TermAdminService
                 .Select(item => new
                 {
                     item.Id,
+                    item.ParentId,
                     Name = item.Translations
                         .Where(translation => translation.Culture == culture)
                         .Select(translation => (string?)translation.Name)
@@ -126,20 +136,22 @@ public sealed class TermAdminService
                         ?? string.Empty
                 })
                 .OrderBy(item => item.Name)
-                .Select(item => new TermParentOption(item.Id, item.Name))
+                .Select(item => new TermParentOption(item.Id, item.Name, item.ParentId))
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false)
             : [];
 
-        // This flag compares the current request language, not the culture being edited.
-        return new TermIndexModel(
-            taxonomy.Id,
-            taxonomy.SystemName,
-            taxonomy.Name,
-            taxonomy.IsHierarchical,
-            cultureContext.CurrentCulture == defaultCulture,
-            parentOptions,
-            new PagedResult<TermListItem>(terms, query.Page, query.PageSize, total));
+        return new TermIndexModel
+        {
+            TaxonomySystemName = taxonomy.SystemName,
+            TaxonomyDisplayName = taxonomy.DisplayName,
+            IsHierarchical = taxonomy.IsHierarchical,
+            Terms = new PagedResult<TermListItem>(terms, query.Page, query.PageSize, total),
+            ParentOptions = parentOptions,
+            Search = query.Search,
+            Sort = query.Sort,
+            SortDescending = query.SortDescending,
+        };
     }
 
     public async Task<TermEditModel?> GetForEditAsync(
@@ -157,6 +169,7 @@ public sealed class TermAdminService
             ? null
             : await dbContext.Set<Term>()
                 .AsNoTracking()
+                .Include(item => item.Translations)
                 .FirstOrDefaultAsync(item => item.Id == id && item.TaxonomyId == taxonomy.Id, cancellationToken)
                 .ConfigureAwait(false);
 
@@ -178,6 +191,7 @@ public sealed class TermAdminService
                 .Select(item => new
                 {
                     item.Id,
+                    item.ParentId,
                     Name = item.Translations
                         .Where(translation => translation.Culture == culture)
                         .Select(translation => (string?)translation.Name)
@@ -190,7 +204,7 @@ public sealed class TermAdminService
                         ?? string.Empty
                 })
                 .OrderBy(item => item.Name)
-                .Select(item => new TermParentOption(item.Id, item.Name))
+                .Select(item => new TermParentOption(item.Id, item.Name, item.ParentId))
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false)
             : [];
@@ -210,7 +224,7 @@ public sealed class TermAdminService
             ParentOptions = parents,
             EditCulture = culture,
             IsEditingDefaultLanguage = culture == defaultCulture,
-            Translations = BuildTabs(term.Translations.Select(item => item.Culture), culture)
+            Languages = BuildTabs(term.Translations.Select(item => item.Culture), culture)
         };
     }
 

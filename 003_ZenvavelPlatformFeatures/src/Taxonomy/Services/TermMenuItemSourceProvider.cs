@@ -66,7 +66,7 @@ internal sealed class TermMenuItemSourceProvider : IMenuItemSourceProvider
         // Name falls back to the requested culture first, then any translation, then a
         // placeholder, so a term with no translations still lists.
         var culture = _cultureContext.CurrentCulture;
-        var query = _dbContext.Terms
+        var query = _dbContext.Set<Term>()
             .Where(t => _dbContext.Set<TaxonomyDefinition>()
                 .Any(taxonomy => taxonomy.Id == t.TaxonomyId && taxonomy.SystemName == _taxonomySystemName))
             .Select(t => new
@@ -116,7 +116,7 @@ internal sealed class TermMenuItemSourceProvider : IMenuItemSourceProvider
 
         // Copied into a list so the Contains call becomes an IN filter on the ids.
         var ids = objectIds.ToList();
-        var rows = await _dbContext.Terms
+        var rows = await _dbContext.Set<Term>()
             .Where(t => _dbContext.Set<TaxonomyDefinition>()
                 .Any(taxonomy => taxonomy.Id == t.TaxonomyId && taxonomy.SystemName == _taxonomySystemName)
                 && ids.Contains(t.Id))
