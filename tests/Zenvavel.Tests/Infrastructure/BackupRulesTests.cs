@@ -1,0 +1,99 @@
+using System.Security.Cryptography;
+using System.Text;
+using Zenvavel.Framework.Infrastructure.Backups;
+using Zenvavel.Framework.Infrastructure.Backups.Database;
+using Zenvavel.Framework.Infrastructure.Backups.Storage;
+
+namespace Zenvavel.Tests.Infrastructure;
+
+public class BackupRulesTests
+{
+    [Fact]
+    public void Encrypted_entries_round_trip_and_refuse_a_wrong_key_tampering_and_truncation()
+    {
+        var key = new BackupCipherKey(RandomNumberGenerator.GetBytes(32));
+        var plain = RandomNumberGenerator.GetBytes(10_000);
+        var sealedBytes = Encrypt(key, plain);
+
+        Assert.Equal(plain, Decrypt(key, sealedBytes));
+        Assert.Throws<CryptographicException>(() => Decrypt(new BackupCipherKey(RandomNumberGenerator.GetBytes(32)), sealedBytes));
+
+        var tampered = (byte[])sealedBytes.Clone();
+        tampered[100] ^= 1;
+        Assert.Throws<CryptographicException>(() => Decrypt(key, tampered));
+
+        // Cut just before the sealed terminator: a reader must not take it for a clean end.
+        Assert.ThrowsAny<Exception>(() => Decrypt(key, sealedBytes[..^20]));
+    }
+
+    [Fact]
+    public async Task The_dump_reader_reads_the_writers_directory_and_rows_and_refuses_a_foreign_file()
+    {
+        var table = new BackupTable("dbo", "Posts",
+        [
+            new BackupColumn("Id", "int", DumpValueType.Int32, false, false, true, false, false),
+            new BackupColumn("Title", "nvarchar", DumpValueType.String, false, false, false, true, false),
+            new BackupColumn("Total", "int", DumpValueType.Int32, true, false, false, true, false),
+            new BackupColumn("Shape", "geography", DumpValueType.Unsupported, false, false, false, true, false),
+        ], 2);
+        using var stream = new MemoryStream();
+        await using (new ZenvavelDumpWriter(stream, "shop", new Dictionary<string, string> { ["Platform"] = "2026_01" }, [table]))
+        {
+        }
+
+        using (var rows = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
+        {
+            rows.Write((byte)1); rows.Write((byte)1); rows.Write(7); rows.Write((byte)1); rows.Write("سلام");
+            rows.Write((byte)1); rows.Write((byte)1); rows.Write(8); rows.Write((byte)0);
+            rows.Write((byte)0); rows.Write(2L);
+        }
+
+        stream.Position = 0;
+        using var reader = ZenvavelDumpReader.Open(stream);
+        Assert.Equal("2026_01", reader.Migrations["platform"]);
+        Assert.Equal(["Id", "Title"], reader.Tables.Single().Columns.Select(column => column.Name));
+        var data = reader.MoveNextTable()!;
+        Assert.True(data.Read());
+        Assert.Equal("سلام", data.GetString(1));
+        Assert.True(data.Read());
+        Assert.True(data.IsDBNull(1));
+        Assert.False(data.Read());
+        Assert.Equal(2, data.DeclaredRowCount);
+        Assert.Null(reader.MoveNextTable());
+
+        Assert.Throws<InvalidDataException>(() => ZenvavelDumpReader.Open(new MemoryStream("PK\u0003\u0004 not a dump"u8.ToArray())));
+    }
+
+    [Theory]
+    [InlineData("/backups/site/a.pbz", "backups/site", true)]
+    [InlineData("/backups/site/a.pbz", "\\backups\\site\\", true)]
+    [InlineData("/a.pbz", "", true)]
+    [InlineData("/backups/site/../etc/passwd", "backups/site", false)]
+    [InlineData("/backups/site/sub/a.pbz", "backups/site", false)]
+    [InlineData("/backups/other/a.pbz", "backups/site", false)]
+    [InlineData("/backups/site/..", "backups/site", false)]
+    [InlineData("/backups/site/a\\..\\b.pbz", "backups/site", false)]
+    [InlineData("/backups/sitex/a.pbz", "backups/site", false)]
+    public void Remote_references_must_name_a_file_directly_inside_the_folder(string reference, string folder, bool inside)
+        => Assert.Equal(inside, RemoteBackupPath.IsInsideFolder(reference, folder));
+
+    private static byte[] Encrypt(BackupCipherKey key, byte[] plain)
+    {
+        using var output = new MemoryStream();
+        using (var encrypting = new BackupEncryptingStream(output, key, 4096))
+        {
+            encrypting.Write(plain, 0, 5000);
+            encrypting.Write(plain, 5000, plain.Length - 5000);
+        }
+
+        return output.ToArray();
+    }
+
+    private static byte[] Decrypt(BackupCipherKey key, byte[] sealedBytes)
+    {
+        using var decrypting = new BackupDecryptingStream(new MemoryStream(sealedBytes), key, 4096);
+        using var plain = new MemoryStream();
+        decrypting.CopyTo(plain);
+        return plain.ToArray();
+    }
+}
