@@ -29,6 +29,7 @@ public static class WorkflowServiceCollectionExtensions
         services.TryAddScoped<IWorkflowDefinitionStore, NullWorkflowDefinitionStore>();
         services.TryAddScoped<IWorkflowInstanceStore, NullWorkflowInstanceStore>();
         services.TryAddSingleton<IWorkflowStateProtector, PassthroughWorkflowStateProtector>();
+        services.TryAddScoped<IWorkflowRuntime, WorkflowRuntime>();
         return services;
     }
 }
