@@ -31,5 +31,7 @@ namespace Zenvavel.Platform.Data.Migrations
                 name: "AbsoluteExpiresAtUtc",
                 table: "ApiRefreshTokens");
         }
+
+        protected override void BuildTargetModel(ModelBuilder modelBuilder) => PlatformDbContextModelSnapshot.BuildCurrentModel(modelBuilder);
     }
 }

@@ -8,4 +8,6 @@ using Zenvavel.Platform.Data;
 
 namespace Zenvavel.Platform.Data.Migrations;
 
+[DbContext(typeof(PlatformDbContext))]
+[Migration("20260825000000_BackupSchedules")]
 public partial class BackupSchedules : Migration { }

@@ -8,6 +8,8 @@ using Zenvavel.Platform.Data;
 
 namespace Zenvavel.Platform.Data.Migrations
 {
+    [DbContext(typeof(PlatformDbContext))]
+    [Migration("20260828000000_DeveloperTokensAndDeployments")]
     public partial class DeveloperTokensAndDeployments : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
     }

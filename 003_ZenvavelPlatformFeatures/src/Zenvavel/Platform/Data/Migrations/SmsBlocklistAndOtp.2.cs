@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -5,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Zenvavel.Platform.Data.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(PlatformDbContext))]
+    [Migration("20260811000000_SmsBlocklistAndOtp")]
     public partial class SmsBlocklistAndOtp : Migration
     {
     }
