@@ -11,7 +11,7 @@ using Zenvavel.Framework.Web.Ui;
 using Zenvavel.Platform.Features.Posts.Domain;
 using Zenvavel.Platform.Features.Posts.Models;
 using Zenvavel.Platform.Features.Posts.Services;
-using GuideAttribute = Zenvavel.Framework.Web.Guides.GuideAttribute;
+using Zenvavel.Framework.Web.Guides;
 
 namespace Zenvavel.Platform.Features.Posts.Controllers;
 
@@ -20,7 +20,7 @@ namespace Zenvavel.Platform.Features.Posts.Controllers;
 /// </summary>
 [Area("Admin")]
 [Route("admin/posts")]
-[GuideAttribute("admin.posts.index")]
+[Guide("admin.posts.index")]
 public sealed class PostsController : Controller
 {
     /// <summary>
@@ -80,7 +80,7 @@ public sealed class PostsController : Controller
         return View(model);
     }
 
-    [GuideAttribute("admin.posts.edit")]
+    [Guide("admin.posts.edit")]
     [HttpGet("create")]
     [RequirePermission("content.posts.manage")]
     public async Task<IActionResult> Create([FromQuery] string? postType, CancellationToken cancellationToken)
@@ -147,7 +147,7 @@ public sealed class PostsController : Controller
         return RedirectToAction(nameof(Edit), new { id = result.Value, lang = QueryLang(input.EditCulture) });
     }
 
-    [GuideAttribute("admin.posts.edit")]
+    [Guide("admin.posts.edit")]
     [HttpGet("{id:guid}")]
     [RequirePermission("content.posts.manage")]
     public async Task<IActionResult> Edit(Guid id, [FromQuery] string? lang, CancellationToken cancellationToken)

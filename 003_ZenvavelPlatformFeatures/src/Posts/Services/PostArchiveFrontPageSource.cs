@@ -21,7 +21,7 @@ internal sealed class PostArchiveFrontPageSource : IFrontPageSource
         ArgumentNullException.ThrowIfNull(context);
 
         PostArchiveViewModel model = await archives
-            .BuildAllAsync(null, 1, context.Title, context.CanonicalPath, cancellationToken)
+            .BuildAllAsync(null, 1, context.PageTitle, context.CanonicalPath, cancellationToken)
             .ConfigureAwait(false);
         IReadOnlyList<string> dependencies =
         [
@@ -34,7 +34,7 @@ internal sealed class PostArchiveFrontPageSource : IFrontPageSource
         ];
 
         return new ContentRenderResult(
-            RenderKey: "PostArchive",
+            ViewName: "PostArchive",
             Model: model,
             CacheProfile: new ContentCacheProfile(model.Items.All(item => !item.IsPrivate), dependencies));
     }

@@ -1,5 +1,6 @@
 using Zenvavel.Framework.Core.Auditing;
 using Zenvavel.Framework.Core.Localization;
+using Zenvavel.Framework.Web.Guides;
 using Zenvavel.Framework.Web.Security.Authorization;
 using Zenvavel.Framework.Web.Ui;
 using Zenvavel.Platform.Features.Taxonomy.Models;
@@ -10,7 +11,7 @@ namespace Zenvavel.Platform.Features.Taxonomy.Controllers;
 
 [Area("Admin")]
 [Route("admin/taxonomy/{taxonomy}")]
-[Zenvavel.Framework.Web.Guides.Guide("admin.taxonomy.index")]
+[Guide("admin.taxonomy.index")]
 public sealed class TaxonomyController : Controller
 {
     private readonly TermAdminService _terms;
