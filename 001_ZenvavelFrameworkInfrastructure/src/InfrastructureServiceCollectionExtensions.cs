@@ -204,7 +204,12 @@ public static class InfrastructureServiceCollectionExtensions
         AddSmsInfrastructure(services);
 
         // Options -> resolver -> storage providers -> file store.
-        services.AddOptions<FileSystemStorageOptions>();
+        var storageOptions = services.AddOptions<FileSystemStorageOptions>();
+        if (configuration is not null)
+        {
+            storageOptions.Bind(configuration.GetSection(FileSystemStorageOptions.SectionName));
+        }
+
         services.TryAddSingleton<IStorageRootResolver, InstallationStorageRootResolver>();
         // These use AddSingleton, not TryAdd, so all three always accumulate in this order and
         // IEnumerable<IStorageProvider> yields every one. Resolving a single IStorageProvider
