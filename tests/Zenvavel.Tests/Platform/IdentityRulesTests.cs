@@ -19,12 +19,15 @@ public sealed class IdentityRulesTests
 {
     private static readonly DateTimeOffset Now = DateTimeOffset.Parse("2026-05-01T12:00:00Z");
 
-    /// <summary>The platform's own context on an in-memory SQLite database, its schema built from the model.</summary>
+    /// <summary>
+    /// The platform's own context on an in-memory SQLite database, its schema built from the model; SQLite reads
+    /// SQL Server's <c>(max)</c> lengths as a syntax error, so they are dropped from the script.
+    /// </summary>
     private static PlatformDbContext Database(SqliteConnection connection)
     {
         connection.Open();
         var context = new PlatformDbContext(new DbContextOptionsBuilder<PlatformDbContext>().UseSqlite(connection).Options);
-        context.Database.EnsureCreated();
+        context.Database.ExecuteSqlRaw(context.Database.GenerateCreateScript().Replace("(max)", string.Empty));
         return context;
     }
 
