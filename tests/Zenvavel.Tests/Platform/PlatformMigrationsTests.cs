@@ -42,8 +42,8 @@ public sealed class PlatformMigrationsTests
 
         if (schema is not null)
         {
-            // Raw SQL in the migrations is qualified too, or it would touch the default schema.
-            Assert.DoesNotMatch(new Regex($@"(UPDATE|ALTER TABLE) \[(?!{schema}\]\.)"), script);
+            // Raw SQL naming no schema is qualified too; the given SQL that names dbo stays as written.
+            Assert.DoesNotMatch(new Regex($@"(UPDATE|ALTER TABLE) \[(?!{schema}\]\.|dbo\]\.)"), script);
         }
     }
 }

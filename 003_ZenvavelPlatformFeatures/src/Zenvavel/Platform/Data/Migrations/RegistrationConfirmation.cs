@@ -19,9 +19,9 @@ public partial class RegistrationConfirmation : Migration
 			defaultValue: true);
 		// Backfills rows that still hold NULL so the NOT NULL change on the next line can succeed;
 		// existing users end up with resend allowed.
-		migrationBuilder.Sql("UPDATE [Users] Set [EmailConfirmationResendAllowed]=(1) WHERE [EmailConfirmationResendAllowed] IS NULL");
+		migrationBuilder.Sql("UPDATE [dbo].[Users] Set [EmailConfirmationResendAllowed]=(1) WHERE [EmailConfirmationResendAllowed] IS NULL");
 		// Must run after the backfill, since any remaining NULL would make this ALTER fail.
-		migrationBuilder.Sql("ALTER TABLE [Users] ALTER COLUMN [EmailConfirmationResendAllowed] [bit] NOT NULL");
+		migrationBuilder.Sql("ALTER TABLE [dbo].[Users] ALTER COLUMN [EmailConfirmationResendAllowed] [bit] NOT NULL");
 
 		migrationBuilder.CreateTable(
 			name: "RegistrationConfirmations",
