@@ -6,8 +6,9 @@ namespace Zenvavel.Framework.Web.Modules;
 
 /// <summary>
 /// In Development, seals the module folders whose manifest declares <c>"distribution": "developer-built"</c>
-/// with this machine's own key, so a module being built locally loads as a developer build. A folder sealed
-/// by anyone else is never touched, and outside Development nothing is sealed.
+/// with the developer's own machine key, so a module being built locally loads as a developer build. The key
+/// is never made here: without the developer's key file nothing is sealed. A folder sealed by anyone else is
+/// never touched, and outside Development nothing is sealed.
 /// </summary>
 internal sealed class DeveloperBuildSealer
 {
@@ -23,7 +24,7 @@ internal sealed class DeveloperBuildSealer
         Fingerprint = fingerprint;
     }
 
-    /// <summary>Whether this host seals developer builds: only in Development.</summary>
+    /// <summary>Whether this host seals developer builds: only in Development, with the developer's key file.</summary>
     public bool IsActive => _key is not null;
 
     /// <summary>The machine key's fingerprint, when active.</summary>
@@ -39,12 +40,11 @@ internal sealed class DeveloperBuildSealer
     {
         ArgumentNullException.ThrowIfNull(environment);
 
-        if (!environment.IsDevelopment())
+        if (!environment.IsDevelopment() || LoadMachineKey() is not { } key)
         {
             return new DeveloperBuildSealer(null, null);
         }
 
-        var key = LoadOrCreateMachineKey();
         return new DeveloperBuildSealer(key, DeveloperSigningKeys.TryFingerprint(key.ExportSubjectPublicKeyInfoPem()));
     }
 
@@ -142,17 +142,15 @@ internal sealed class DeveloperBuildSealer
         }
     }
 
-    private static ECDsa LoadOrCreateMachineKey()
+    private static ECDsa? LoadMachineKey()
     {
-        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        if (File.Exists(KeyPath))
+        if (!File.Exists(KeyPath))
         {
-            key.ImportFromPem(File.ReadAllText(KeyPath));
-            return key;
+            return null;
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(KeyPath)!);
-        File.WriteAllText(KeyPath, key.ExportPkcs8PrivateKeyPem());
+        var key = ECDsa.Create();
+        key.ImportFromPem(File.ReadAllText(KeyPath));
         return key;
     }
 }
