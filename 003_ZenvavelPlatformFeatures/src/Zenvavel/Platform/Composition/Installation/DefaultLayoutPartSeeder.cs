@@ -5,6 +5,7 @@ using Zenvavel.Framework.Core.Theming;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.PageBuilder.Domain;
 using Zenvavel.Platform.Features.PageBuilder.Models;
+using Zenvavel.Platform.Features.PageBuilder.Services;
 using Zenvavel.Platform.Features.Settings;
 using System.Net;
 using System.Text.Json;
