@@ -88,6 +88,8 @@ public static class InfrastructureServiceCollectionExtensions
         // ------------------------------------------------------- core seams
         // Time — tests swap this for a fixed clock.
         services.TryAddSingleton<IClock, SystemClock>();
+        // Rich-content HTML cleaning for page, post and form bodies.
+        services.TryAddSingleton<Zenvavel.Framework.Core.Common.RichContentSanitizer>();
 
         // Feature flags — always-on by default.
         services.TryAddSingleton<IFeatureManager, AlwaysOnFeatureManager>();

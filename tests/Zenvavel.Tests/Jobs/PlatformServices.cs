@@ -1,9 +1,14 @@
 using System.Security.Claims;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
@@ -12,22 +17,32 @@ using Zenvavel.Framework.Infrastructure.Data.Interceptors;
 using Zenvavel.Framework.Web;
 using Zenvavel.Platform;
 using Zenvavel.Platform.Data;
+using Zenvavel.Platform.Features.Identity.Domain;
 
 namespace Zenvavel.Tests.Jobs;
 
 /// <summary>
-/// The program's own composition for job tests: <c>AddZenvavel().AddPlatform()</c> as Program.cs calls them,
-/// given a connection string that reaches nothing (loopback port 1, so the platform registers its database
-/// services and its start-up readers find no installed state), then the <see cref="PlatformDbContext"/>
-/// options swapped to one SQLite in-memory database (same interceptors) whose schema is built from the model.
-/// The provider is never started: no hosted service runs. <see cref="Scope"/> opens a request scope with an
-/// HttpContext (optionally signed in); its site is the one the program resolves first, the primary site.
-/// <paramref name="configure"/> replaces registrations a test must control (a clock, a mail sender).
+/// The program as Program.cs composes it (<c>AddZenvavel().AddPlatform()</c>, <c>UseZenvavel()</c>) for job
+/// tests, given a connection string that reaches nothing (loopback port 1: the platform registers its database
+/// services and its start-up readers find no installed state), with the <see cref="PlatformDbContext"/> options
+/// swapped to one SQLite in-memory database (same interceptors) whose schema is built from the model. Of the
+/// hosted services only the web server and the start-up steps run (platform initializer: permissions, SuperAdmin
+/// and default roles; API policy warm-up; language, taxonomy and provisioned form seeders), in the program's
+/// order; no background loop, job server or outside call. The host's MVC libraries are added as application parts,
+/// as the host's build names them. <see cref="Client"/> talks to the started program; <see cref="Scope"/> opens a
+/// request scope with an HttpContext (signed in when given a principal from <see cref="SignInAsync"/>) on the
+/// primary site, and SQLite stands in for SQL Server's rowversion and DateTimeOffset ordering. <c>configure</c> replaces registrations a test must control (a clock, a sender).
 /// </summary>
 public sealed class PlatformServices : IAsyncDisposable
 {
+    private static readonly HashSet<string> StartedServices =
+    [
+        "GenericWebHostService", "PlatformInitializerHostedService", "ApiSecurityPolicyWarmup",
+        "LanguageSeederHostedService", "TaxonomySeederHostedService", "ProvisionedFormSeeder",
+    ];
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
     private readonly string _contentRoot = Directory.CreateTempSubdirectory("zenvavel-jobs-").FullName;
+    private readonly WebApplication _app;
 
     public PlatformServices(Action<IServiceCollection>? configure = null)
     {
@@ -35,29 +50,72 @@ public sealed class PlatformServices : IAsyncDisposable
         {
             ContentRootPath = _contentRoot,
             EnvironmentName = Environments.Production,
+            ApplicationName = typeof(PlatformServices).Assembly.GetName().Name,
         });
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Configuration["ConnectionStrings:zenvavel"] = "Server=127.0.0.1,1;Database=Zenvavel;Connect Timeout=1;TrustServerCertificate=True";
         builder.AddZenvavel().AddPlatform();
 
         var services = builder.Services;
+        services.AddMvcCore().ConfigureApplicationPartManager(manager =>
+        {
+            foreach (var assembly in new[] { typeof(ZenvavelWebExtensions).Assembly, typeof(ZenvavelPlatformExtensions).Assembly })
+            {
+                foreach (var part in ApplicationPartFactory.GetApplicationPartFactory(assembly).GetApplicationParts(assembly))
+                {
+                    manager.ApplicationParts.Add(part);
+                }
+            }
+        });
         services.RemoveAll<IDbContextOptionsConfiguration<PlatformDbContext>>();
         services.RemoveAll<DbContextOptions<PlatformDbContext>>();
         services.AddDbContext<PlatformDbContext>((provider, options) => options.UseSqlite(_connection)
+            .ReplaceService<IModelCustomizer, SqliteModelCustomizer>()
             .AddInterceptors(provider.GetRequiredService<AuditableEntityInterceptor>(),
                 provider.GetRequiredService<SoftDeleteInterceptor>(),
                 provider.GetRequiredService<EntityAuditInterceptor>(),
                 provider.GetRequiredService<DomainEventDispatchInterceptor>()));
-        configure?.Invoke(services);
-        Services = services.BuildServiceProvider();
+        foreach (var hosted in services.Where(service => service.ServiceType == typeof(IHostedService)
+            && !StartedServices.Contains(service.ImplementationType?.Name ?? string.Empty)).ToList())
+        {
+            services.Remove(hosted);
+        }
 
-        // SQLite reads SQL Server's (max) lengths as a syntax error, so they are dropped from the script.
+        configure?.Invoke(services);
+        _app = builder.Build();
+        _app.UseZenvavel();
+
+        // SQLite reads SQL Server's (max) lengths as a syntax error, so they are dropped from the script; it has no
+        // rowversion either, so a row version column takes a random value when its row is inserted.
         _connection.Open();
-        using var scope = Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
-        db.Database.ExecuteSqlRaw(db.Database.GenerateCreateScript().Replace("(max)", string.Empty));
+        using (var scope = Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
+            var script = db.Database.GenerateCreateScript().Replace("(max)", string.Empty);
+            db.Database.ExecuteSqlRaw(Regex.Replace(script, "(\"RowVersion\" BLOB NOT NULL)", "$1 DEFAULT (randomblob(8))"));
+        }
+
+        _app.StartAsync().GetAwaiter().GetResult();
+        Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = new Uri(_app.Urls.First()) };
     }
 
-    public ServiceProvider Services { get; }
+    public IServiceProvider Services => _app.Services;
+
+    /// <summary>SQLite compares and orders no DateTimeOffset; stored as binary (UTC ticks first) it does.</summary>
+    private sealed class SqliteModelCustomizer(ModelCustomizerDependencies dependencies) : RelationalModelCustomizer(dependencies)
+    {
+        public override void Customize(ModelBuilder modelBuilder, DbContext context)
+        {
+            base.Customize(modelBuilder, context);
+            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(entity => entity.GetProperties())
+                .Where(property => property.ClrType == typeof(DateTimeOffset) || property.ClrType == typeof(DateTimeOffset?)))
+            {
+                property.SetValueConverter(new DateTimeOffsetToBinaryConverter());
+            }
+        }
+    }
+
+    public HttpClient Client { get; }
 
     /// <summary>A request scope: the accessor's HttpContext runs on it, signed in as <paramref name="user"/> when given.</summary>
     public AsyncServiceScope Scope(ClaimsPrincipal? user = null)
@@ -68,9 +126,26 @@ public sealed class PlatformServices : IAsyncDisposable
         return scope;
     }
 
+    /// <summary>Creates an active user (in <paramref name="role"/> when given) and the principal sign-in gives it.</summary>
+    public async Task<ClaimsPrincipal> SignInAsync(string userName, string? role = null)
+    {
+        await using var scope = Services.CreateAsyncScope();
+        var users = scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
+        var user = new AppUser { UserName = userName, IsActive = true };
+        Assert.True((await users.CreateAsync(user, "Passw0rd!Strong")).Succeeded);
+        if (role is not null)
+        {
+            Assert.True((await users.AddToRoleAsync(user, role)).Succeeded);
+        }
+
+        return await scope.ServiceProvider.GetRequiredService<IUserClaimsPrincipalFactory<AppUser>>().CreateAsync(user);
+    }
+
     public async ValueTask DisposeAsync()
     {
-        await Services.DisposeAsync();
+        Client.Dispose();
+        await _app.StopAsync();
+        await _app.DisposeAsync();
         await _connection.DisposeAsync();
         Directory.Delete(_contentRoot, recursive: true);
     }
