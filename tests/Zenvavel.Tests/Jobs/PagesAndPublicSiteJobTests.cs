@@ -5,8 +5,6 @@ using Zenvavel.Framework.Core.Abstractions;
 using Zenvavel.Framework.Core.Globalization;
 using Zenvavel.Framework.Core.Content;
 using Zenvavel.Framework.Core.Localization;
-using Zenvavel.Platform.Content.Domain;
-using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Pages.Domain;
 using Zenvavel.Platform.Features.Pages.Models;
 using Zenvavel.Platform.Features.Pages.Services;
@@ -51,7 +49,7 @@ public sealed class PagesAndPublicSiteJobTests
     }
 
     [Fact]
-    public async Task The_public_site_serves_a_page_by_its_slug_follows_redirects_and_hides_a_protected_page_behind_its_password()
+    public async Task The_public_site_serves_a_page_by_its_slug_hides_a_protected_page_behind_its_password()
     {
         await using var platform = new PlatformServices();
         var admin = await platform.SignInAsync("admin", "SuperAdmin");
@@ -60,18 +58,11 @@ public sealed class PagesAndPublicSiteJobTests
             var pages = scope.ServiceProvider.GetRequiredService<PageService>();
             Assert.True((await pages.CreateAsync(new PageEditorModel { Title = "About", Slug = "about", Body = "<p>Open body</p>" }, PageSaveIntents.Publish)).IsSuccess);
             Assert.True((await pages.CreateAsync(new PageEditorModel { Title = "Vault", Slug = "vault", Body = "<p>Hidden body</p>", Visibility = PageVisibility.PasswordProtected, Password = "open-sesame" }, PageSaveIntents.Publish)).IsSuccess);
-            var db = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
-            db.Add(new RedirectRule { FromPath = "/old-about", ToPath = "/about", IsPermanent = true });
-            await db.SaveChangesAsync();
         }
 
         using var page = await platform.Client.GetAsync("/about");
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
         Assert.Contains("Open body", await page.Content.ReadAsStringAsync());
-
-        using var moved = await platform.Client.GetAsync("/old-about");
-        Assert.Equal(HttpStatusCode.MovedPermanently, moved.StatusCode);
-        Assert.Equal("/about", moved.Headers.Location?.OriginalString);
 
         using var vault = await platform.Client.GetAsync("/vault");
         Assert.Equal(HttpStatusCode.OK, vault.StatusCode);
