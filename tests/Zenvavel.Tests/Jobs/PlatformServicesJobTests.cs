@@ -1,21 +1,34 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Time.Testing;
 using Zenvavel.Framework.Core.Guides;
 using Zenvavel.Framework.Core.Jobs;
+using Zenvavel.Framework.Core.Messaging;
+using Zenvavel.Framework.Core.Options;
 using Zenvavel.Framework.Core.Scheduling;
+using Zenvavel.Framework.Core.Settings;
+using Zenvavel.Framework.Core.Sms;
 using Zenvavel.Framework.Core.Updates;
 using Zenvavel.Framework.Infrastructure.Jobs.Hangfire;
+using Zenvavel.Framework.Infrastructure.Messaging;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Developer.Services;
 using Zenvavel.Platform.Features.Geo.Domain;
 using Zenvavel.Platform.Features.Geo.Services;
+using Zenvavel.Platform.Features.Notifications;
+using Zenvavel.Platform.Features.Notifications.Domain;
+using Zenvavel.Platform.Features.Sms.Domain;
+using Zenvavel.Platform.Features.Sms.Services;
 
 namespace Zenvavel.Tests.Jobs;
 
-/// <summary>Jobs 30, 34, 35 and 36 through the services the program composes.</summary>
+/// <summary>Jobs 27, 28, 30, 34, 35 and 36 through the services the program composes.</summary>
 public sealed class PlatformServicesJobTests
 {
     [Fact]
@@ -89,6 +102,83 @@ public sealed class PlatformServicesJobTests
         Assert.Equal("guide.not_registered", (await guides.GetAsync(GuideAudience.Admin, "admin.dashboard")).Error.Code);
         Assert.False(await guides.IsAvailableAsync(GuideAudience.Admin, "admin.dashboard"));
         Assert.Equal("guide.undeclared", (await guides.GetAsync(GuideAudience.Admin, "admin.nothing.here")).Error.Code);
+    }
+
+    [Fact]
+    public async Task A_templated_email_is_queued_rendered_and_its_send_job_delivers_it_over_smtp_or_throws_to_retry()
+    {
+        var jobs = DispatchProxy.Create<IJobService, JobStore>();
+        await using var platform = new PlatformServices(services => services.AddSingleton(jobs));
+        var smtp = new TcpListener(IPAddress.Loopback, 0);
+        smtp.Start();
+        var received = ReceiveOneMailAsync(smtp);
+        await using var scope = platform.Scope();
+        var services = scope.ServiceProvider;
+        var db = services.GetRequiredService<PlatformDbContext>();
+        db.Add(new NotificationTemplate { Key = "welcome", Culture = services.GetRequiredService<IOptions<ZenvavelOptions>>().Value.DefaultCulture, Subject = "Hi {{name}}", Body = "<p>{{name}}</p>" });
+        await db.SaveChangesAsync();
+        var port = ((IPEndPoint)smtp.LocalEndpoint).Port;
+        Assert.True((await services.GetRequiredService<ISettingsService>().SaveAsync(new EmailSettings { Host = "127.0.0.1", Port = port, UseSsl = false, FromAddress = "site@example.test" })).IsSuccess);
+
+        var notifications = services.GetRequiredService<INotificationService>();
+        Assert.Equal("notification.template_missing", (await notifications.SendEmailAsync("nothing", "a@example.test")).Error.Code);
+        Assert.True((await notifications.SendEmailAsync("welcome", "a@example.test", new Dictionary<string, string> { ["name"] = "a&b" })).IsSuccess);
+        var args = (SendEmailJobArgs)Assert.Single(((JobStore)(object)jobs).Calls, call => call.Name == nameof(IJobService.Enqueue)).Args[0]!;
+        Assert.Equal(("Hi a&b", "<p>a&amp;b</p>"), (args.Subject, args.HtmlBody));
+
+        var job = ActivatorUtilities.CreateInstance<SendEmailJob>(services);
+        await job.ExecuteAsync(args, null!, CancellationToken.None);
+        var mail = await received.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Contains("RCPT TO:<a@example.test>", mail);
+        Assert.Contains("Subject: Hi a&b", mail);
+        smtp.Stop();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => job.ExecuteAsync(args, null!, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Sms_to_an_opted_out_number_is_held_back_and_the_rest_are_stored_and_queued()
+    {
+        var jobs = DispatchProxy.Create<IJobService, JobStore>();
+        await using var platform = new PlatformServices(services => services.AddSingleton(jobs));
+        await using var scope = platform.Scope();
+        var services = scope.ServiceProvider;
+        Assert.True((await services.GetRequiredService<SmsBlocklistService>().AddAsync(["09121234567"], SmsBlockReason.OptedOut, "test", null, default)).IsSuccess);
+
+        var receipt = (await services.GetRequiredService<ISmsService>().SendAsync(new SmsSendRequest { Recipients = ["+989121234567", "09351234567", "12"], Text = "salam" })).Value;
+
+        Assert.Equal(["+989351234567"], receipt.Accepted);
+        Assert.Equal(2, receipt.Rejected.Count);
+        Assert.Contains(receipt.Rejected, rejected => rejected is { Recipient: "+989121234567", Reason: "opted_out" });
+        Assert.Single(((JobStore)(object)jobs).Calls, call => call.Name is nameof(IJobService.Enqueue) or nameof(IJobService.ScheduleAt));
+        Assert.Equal(receipt.MessageIds, await services.GetRequiredService<PlatformDbContext>().Set<SmsMessage>().Select(message => message.Id).ToListAsync());
+    }
+
+    /// <summary>A one-message SMTP server on loopback: answers every command and returns what it was sent.</summary>
+    private static async Task<string> ReceiveOneMailAsync(TcpListener listener)
+    {
+        using var client = await listener.AcceptTcpClientAsync();
+        using var stream = client.GetStream();
+        using var reader = new StreamReader(stream, Encoding.ASCII);
+        using var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+        var log = new StringBuilder();
+        var inData = false;
+        await writer.WriteLineAsync("220 test");
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            log.AppendLine(line);
+            if (inData)
+            {
+                if (line == ".") { inData = false; await writer.WriteLineAsync("250 ok"); }
+                continue;
+            }
+
+            var verb = line.Split(' ')[0].ToUpperInvariant();
+            inData = verb == "DATA";
+            await writer.WriteLineAsync(verb switch { "DATA" => "354 go", "QUIT" => "221 bye", _ => "250 ok" });
+            if (verb == "QUIT") break;
+        }
+
+        return log.ToString();
     }
 
     /// <summary>A durable job store that records what it is asked to do (stands in for Hangfire's).</summary>
