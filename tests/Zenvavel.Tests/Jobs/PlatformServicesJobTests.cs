@@ -11,6 +11,7 @@ using Zenvavel.Framework.Core.Guides;
 using Zenvavel.Framework.Core.Jobs;
 using Zenvavel.Framework.Core.Messaging;
 using Zenvavel.Framework.Core.Options;
+using Zenvavel.Framework.Core.Revisions;
 using Zenvavel.Framework.Core.Scheduling;
 using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Framework.Core.Sms;
@@ -28,7 +29,7 @@ using Zenvavel.Platform.Features.Sms.Services;
 
 namespace Zenvavel.Tests.Jobs;
 
-/// <summary>Jobs 27, 28, 30, 34, 35 and 36 through the services the program composes.</summary>
+/// <summary>Jobs 27, 28, 30, 34, 35, 36 and 39 through the services the program composes.</summary>
 public sealed class PlatformServicesJobTests
 {
     [Fact]
@@ -151,6 +152,30 @@ public sealed class PlatformServicesJobTests
         Assert.Contains(receipt.Rejected, rejected => rejected is { Recipient: "+989121234567", Reason: "opted_out" });
         Assert.Single(((JobStore)(object)jobs).Calls, call => call.Name is nameof(IJobService.Enqueue) or nameof(IJobService.ScheduleAt));
         Assert.Equal(receipt.MessageIds, await services.GetRequiredService<PlatformDbContext>().Set<SmsMessage>().Select(message => message.Id).ToListAsync());
+    }
+
+    [Fact]
+    public async Task Revision_capture_skips_an_unchanged_snapshot_and_retention_keeps_pins_within_the_quota()
+    {
+        await using var platform = new PlatformServices();
+        await using var scope = platform.Scope();
+        var revisions = scope.ServiceProvider.GetRequiredService<IContentRevisionStore>();
+        var id = Guid.NewGuid();
+        RevisionCaptureRequest Capture(int version, Guid? pinned = null) => new()
+        {
+            EntityType = "page", EntityId = id, SnapshotJson = $"{{\"v\":{version}}}", Reason = "save", KeepLast = 2,
+            PinnedRevisionIds = pinned is { } pin ? [pin] : null,
+        };
+
+        var first = await revisions.CaptureAsync(Capture(1));
+        Assert.False((await revisions.CaptureAsync(Capture(1))).Persisted);
+        var second = await revisions.CaptureAsync(Capture(2, first.RevisionId));
+        var third = await revisions.CaptureAsync(Capture(3, first.RevisionId));
+
+        Assert.Equal(3, third.RevisionNumber);
+        Assert.Equal(2, await revisions.CountAsync("page", id));
+        Assert.NotNull(await revisions.GetSnapshotJsonAsync(first.RevisionId));
+        Assert.Null(await revisions.GetSnapshotJsonAsync(second.RevisionId));
     }
 
     /// <summary>A one-message SMTP server on loopback: answers every command and returns what it was sent.</summary>
