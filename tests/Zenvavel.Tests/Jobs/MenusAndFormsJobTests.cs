@@ -1,0 +1,79 @@
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Zenvavel.Platform.Features.Forms.Models;
+using Zenvavel.Platform.Features.Forms.Services;
+using Zenvavel.Platform.Features.Menus.Models;
+using Zenvavel.Platform.Features.Menus.Services;
+using Zenvavel.Platform.Features.Pages.Models;
+using Zenvavel.Platform.Features.Pages.Services;
+
+namespace Zenvavel.Tests.Jobs;
+
+public sealed class MenusAndFormsJobTests
+{
+    [Fact]
+    public async Task A_saved_menu_renders_its_tree_with_page_links_resolved_and_unsafe_links_left_out()
+    {
+        await using var platform = new PlatformServices();
+        var admin = await platform.SignInAsync("admin", "SuperAdmin");
+        await using var scope = platform.Scope(admin);
+        var page = await scope.ServiceProvider.GetRequiredService<PageService>()
+            .CreateAsync(new PageEditorModel { Title = "About", Slug = "about", Body = "<p>x</p>" }, PageSaveIntents.Publish);
+        var menus = scope.ServiceProvider.GetRequiredService<MenuAdminService>();
+        var menu = await menus.CreateMenuAsync(new MenuCreateModel { Name = "Main", SystemName = "main" });
+        Assert.Equal("menu.duplicate", (await menus.CreateMenuAsync(new MenuCreateModel { Name = "Main again", SystemName = "MAIN" })).Error.Code);
+
+        var saved = await menus.SaveTreeAsync(menu.Value, null, new MenuTreeSaveRequest
+        {
+            Items =
+            [
+                new MenuTreeNodeInput
+                {
+                    Label = "Company", Url = "/company",
+                    Children = [new MenuTreeNodeInput { SourceType = "page", ObjectId = page.Value, Label = "About us" }],
+                },
+                new MenuTreeNodeInput { Label = "Trap", Url = "javascript:alert(1)" },
+            ],
+        });
+        Assert.True(saved.IsSuccess);
+
+        var tree = await scope.ServiceProvider.GetRequiredService<MenuRenderService>().GetBySystemNameAsync("main");
+        var company = tree[0];
+        Assert.Equal(("Company", "/company"), (company.Label, company.Url));
+        Assert.Equal("/about", Assert.Single(company.Children).Url);
+        Assert.DoesNotContain(tree, node => node.Url?.Contains("javascript", StringComparison.OrdinalIgnoreCase) == true);
+    }
+
+    [Fact]
+    public async Task A_form_takes_a_valid_submission_refuses_missing_or_malformed_answers_and_exports_them_as_safe_csv()
+    {
+        await using var platform = new PlatformServices();
+        var admin = await platform.SignInAsync("admin", "SuperAdmin");
+        await using var scope = platform.Scope(admin);
+        var form = await scope.ServiceProvider.GetRequiredService<FormAdminService>().CreateAsync(new FormDesignRequest
+        {
+            Name = "Contact",
+            SuccessMessage = "Thanks",
+            Fields =
+            [
+                new FormFieldSchema { Name = "fullName", Label = "Name", Type = FormFieldTypes.Text, Required = true },
+                new FormFieldSchema { Name = "email", Label = "Email", Type = FormFieldTypes.Email },
+            ],
+        });
+        Assert.True(form.IsSuccess);
+
+        var submissions = scope.ServiceProvider.GetRequiredService<FormSubmissionService>();
+        Task<FormSubmitResult> Submit(Dictionary<string, string> values) => submissions.SubmitAsync(form.Value, values, "127.0.0.1", "tests", "/contact");
+        Assert.True((await Submit(new() { ["fullName"] = "=HYPERLINK(\"x\")", ["email"] = "ali@example.com" })).Success);
+        var missing = await Submit(new() { ["email"] = "ali@example.com" });
+        Assert.False(missing.Success);
+        Assert.True(missing.Errors!.ContainsKey("fullName"));
+        Assert.True((await Submit(new() { ["fullName"] = "Ali", ["email"] = "not-an-address" })).Errors!.ContainsKey("email"));
+
+        var export = await scope.ServiceProvider.GetRequiredService<FormSubmissionQueryService>().ExportCsvAsync(form.Value);
+        var csv = Encoding.UTF8.GetString(export!.Value.Content);
+        Assert.Contains("\"Name\",\"Email\"", csv);
+        Assert.Contains("\"'=HYPERLINK(\"\"x\"\")\",\"ali@example.com\"", csv);
+        Assert.Single(csv.Split('\n', StringSplitOptions.RemoveEmptyEntries).Skip(1));
+    }
+}
