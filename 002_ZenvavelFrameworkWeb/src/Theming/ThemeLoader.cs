@@ -55,6 +55,13 @@ internal sealed class ThemeLoader(IConfiguration configuration, IWebHostEnvironm
             }
         }
 
+        // Themes compiled into the program's own assemblies (the built-in "default"): the manifest is embedded as
+        // "Themes/{id}/theme.json" and the views compile at /Themes/{id}/Views/. A folder of the same id comes first.
+        foreach (var manifest in BuiltInManifests())
+        {
+            themes.TryAdd(manifest.Id, (Describe(manifest.Id, null, manifest, ThemeState.Enabled, safeModeMessage), manifest));
+        }
+
         // The themes to load: the active one and each site's, with their parents.
         var wanted = new List<string>();
         var activeChain = ChainOf(activeThemeId, themes);
@@ -120,6 +127,23 @@ internal sealed class ThemeLoader(IConfiguration configuration, IWebHostEnvironm
         return chain;
     }
 
+    /// <summary>The manifests the program's assemblies embed as "Themes/{id}/theme.json".</summary>
+    private static IEnumerable<ThemeManifest> BuiltInManifests()
+    {
+        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(assembly => !assembly.IsDynamic))
+        {
+            foreach (var name in assembly.GetManifestResourceNames().Where(name => name.StartsWith("Themes/", StringComparison.Ordinal)))
+            {
+                using var reader = new StreamReader(assembly.GetManifestResourceStream(name)!);
+                if (ThemeManifestReader.TryParse(reader.ReadToEnd(), out var manifest, out _) && manifest is not null
+                    && name == "Themes/" + manifest.Id + "/" + ThemeManifestReader.FileName)
+                {
+                    yield return manifest;
+                }
+            }
+        }
+    }
+
     private ThemeDescriptor Load(
         ThemeDescriptor descriptor,
         ThemeManifest manifest,
@@ -146,25 +170,30 @@ internal sealed class ThemeLoader(IConfiguration configuration, IWebHostEnvironm
         }
 
         var entryAssembly = ThemeManifestReader.EntryAssemblyOf(manifest);
-        var directory = descriptor.Directory!;
-        // A theme without its own assembly is views and assets only; its seal still covers every file.
-        var hasAssembly = entryAssembly is not null && File.Exists(Path.Combine(directory, entryAssembly));
-        var seal = ModulePackageSealVerifier.Verify(
-            ExtensionKind.Theme, directory, manifest.Id, manifest.Version, hasAssembly ? entryAssembly : null,
-            configuration, environment, unsignedPolicy, allowUnsigned: true, descriptor.Distribution);
-        if (!seal.IsValid)
+        var directory = descriptor.Directory;
+        // A theme without its own assembly is views and assets only; its seal still covers every file. A built-in
+        // theme has no folder: it ships inside the program's assemblies.
+        var hasAssembly = directory is not null && entryAssembly is not null && File.Exists(Path.Combine(directory, entryAssembly));
+        if (directory is not null)
         {
-            return With(descriptor, ThemeState.Invalid, "Seal check failed: " + seal.Error);
+            var seal = ModulePackageSealVerifier.Verify(
+                ExtensionKind.Theme, directory, manifest.Id, manifest.Version, hasAssembly ? entryAssembly : null,
+                configuration, environment, unsignedPolicy, allowUnsigned: true, descriptor.Distribution);
+            if (!seal.IsValid)
+            {
+                return With(descriptor, ThemeState.Invalid, "Seal check failed: " + seal.Error);
+            }
+
+            descriptor = Copy(descriptor, descriptor.State, descriptor.Error, seal.Distribution, seal.SignerFingerprint);
         }
 
-        descriptor = Copy(descriptor, descriptor.State, descriptor.Error, seal.Distribution, seal.SignerFingerprint);
         var licence = licensePolicy.Evaluate(ExtensionKind.Theme, manifest.Id, descriptor.LicenseTier, descriptor.Distribution);
         if (!licence.IsGranted)
         {
             return With(descriptor, ThemeState.Faulted, ExtensionGrantRefusals.Describe(licence.Reason));
         }
 
-        if (hasAssembly && !ModuleActivation.TryActivate(directory, entryAssembly!, services, configuration, environment, out _, out var error))
+        if (hasAssembly && !ModuleActivation.TryActivate(directory!, entryAssembly!, services, configuration, environment, out _, out var error))
         {
             return With(descriptor, ThemeState.Faulted, error);
         }
@@ -197,7 +226,7 @@ internal sealed class ThemeLoader(IConfiguration configuration, IWebHostEnvironm
         Error = error,
     };
 
-    private static ThemeDescriptor Describe(string id, string directory, ThemeManifest? manifest, ThemeState state, string? error) => new()
+    private static ThemeDescriptor Describe(string id, string? directory, ThemeManifest? manifest, ThemeState state, string? error) => new()
     {
         Id = id,
         DisplayName = string.IsNullOrWhiteSpace(manifest?.DisplayName) ? id : manifest.DisplayName,

@@ -38,12 +38,24 @@ internal static class ThemeManifestReader
             return false;
         }
 
+        return TryParse(File.ReadAllText(path), out manifest, out error);
+    }
+
+    /// <summary>
+    /// Parses and validates the text of a theme manifest: a theme folder's file, or the manifest a theme
+    /// compiled into the program's assemblies embeds.
+    /// </summary>
+    public static bool TryParse(string json, out ThemeManifest? manifest, out string? error)
+    {
+        manifest = null;
+        error = null;
+
         ThemeManifest? parsed;
         try
         {
-            // The whole file is read into memory and parsed with the shared module document
+            // The text is parsed with the shared module document
             // options, so themes and modules accept the same JSON shapes.
-            using var document = JsonDocument.Parse(File.ReadAllText(path), ModuleManifestValidation.DocumentOptions);
+            using var document = JsonDocument.Parse(json, ModuleManifestValidation.DocumentOptions);
             var root = document.RootElement;
 
             // The duplicate-name check runs on the raw document because deserialization would

@@ -1,4 +1,5 @@
 using Zenvavel.Framework.Core.Admin;
+using Zenvavel.Framework.Core.Navigation;
 using Zenvavel.Framework.Core.Security;
 using Zenvavel.Framework.Web.Composition;
 using Zenvavel.Framework.Web.Theming;
@@ -22,9 +23,10 @@ internal sealed class ThemesRegistrar : IFeatureRegistrar
 {
     public void Register(IZenvavelBuilder zenvavel)
     {
-        // Both providers are singletons and keep no state.
+        // The providers are singletons and keep no state.
         zenvavel.Services.AddSingleton<IPermissionProvider, ThemePermissionProvider>();
         zenvavel.Services.AddSingleton<IAdminMenuProvider, ThemesAdminMenuProvider>();
+        zenvavel.Services.AddSingleton<INavMenuLocationProvider, DefaultThemeMenuLocations>();
     }
 }
 
