@@ -52,6 +52,13 @@ public class FileSystemDriver : BaseDriver, IDriver
             : throw new FileNotFoundException("The hash names nothing that exists.", full);
     }
 
+    public string GetHash(RootVolume root, string relativePath)
+    {
+        ArgumentNullException.ThrowIfNull(root);
+        var base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(relativePath ?? string.Empty));
+        return root.VolumeId + base64.Replace('+', '-').Replace('/', '_').TrimEnd('=');
+    }
+
     private static string Decode(string encoded)
     {
         var base64 = encoded.Replace('-', '+').Replace('_', '/').Replace('.', '=');
