@@ -1,6 +1,8 @@
 using System.ComponentModel.DataAnnotations;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
+using Zenvavel.Framework.Web.Mvc;
 
 namespace Zenvavel.Platform.Features.Identity.Models;
 
@@ -90,6 +92,7 @@ public sealed class TwoFactorLoginModel
     [Required(ErrorMessage = "کد را وارد کنید.")]
     [StringLength(32, ErrorMessage = "کد واردشده معتبر نیست.")]
     [Display(Name = "کد تأیید")]
+    [ModelBinder(typeof(OtpCodeModelBinder))]
     public string Code { get; set; } = string.Empty;
 }
 
@@ -114,6 +117,7 @@ public sealed class TwoFactorManagementChallengeModel
     [Required(ErrorMessage = "کد را وارد کنید.")]
     [StringLength(32, ErrorMessage = "کد واردشده معتبر نیست.")]
     [Display(Name = "کد تأیید")]
+    [ModelBinder(typeof(OtpCodeModelBinder))]
     public string Code { get; set; } = string.Empty;
 }
 
