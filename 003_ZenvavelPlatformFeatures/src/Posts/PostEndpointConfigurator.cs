@@ -24,7 +24,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
         endpoints.MapControllerRoute(
             name: "zenvavel-posts-all-culture",
-            pattern: "{culture}/posts",
+            pattern: "{culture:contentCulture}/posts",
             defaults: new { controller = "PostArchive", action = "All" });
 
         // The format segment is optional and only accepts rss, atom or json; any other value makes
@@ -36,7 +36,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
         endpoints.MapControllerRoute(
             name: "zenvavel-posts-feed-culture",
-            pattern: "{culture}/feed/{format:regex(^(rss|atom|json)$)?}",
+            pattern: "{culture:contentCulture}/feed/{format:regex(^(rss|atom|json)$)?}",
             defaults: new { controller = "PostFeed", action = "All" });
 
         endpoints.MapControllerRoute(
@@ -46,7 +46,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
         endpoints.MapControllerRoute(
             name: "zenvavel-posts-category-feed-culture",
-            pattern: "{culture}/category/{slug}/feed/{format:regex(^(rss|atom|json)$)?}",
+            pattern: "{culture:contentCulture}/category/{slug}/feed/{format:regex(^(rss|atom|json)$)?}",
             defaults: new { controller = "PostFeed", action = "Category" });
 
         endpoints.MapControllerRoute(
@@ -56,7 +56,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
         endpoints.MapControllerRoute(
             name: "zenvavel-posts-tag-feed-culture",
-            pattern: "{culture}/tag/{slug}/feed/{format:regex(^(rss|atom|json)$)?}",
+            pattern: "{culture:contentCulture}/tag/{slug}/feed/{format:regex(^(rss|atom|json)$)?}",
             defaults: new { controller = "PostFeed", action = "Tag" });
 
         endpoints.MapControllerRoute(
@@ -66,7 +66,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
         endpoints.MapControllerRoute(
             name: "zenvavel-posts-author-feed-culture",
-            pattern: "{culture}/author/{userName}/feed/{format:regex(^(rss|atom|json)$)?}",
+            pattern: "{culture:contentCulture}/author/{userName}/feed/{format:regex(^(rss|atom|json)$)?}",
             defaults: new { controller = "PostFeed", action = "Author" });
 
         endpoints.MapControllerRoute(
@@ -76,7 +76,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
         endpoints.MapControllerRoute(
             name: "zenvavel-posts-category-culture",
-            pattern: "{culture}/category/{slug}",
+            pattern: "{culture:contentCulture}/category/{slug}",
             defaults: new { controller = "PostArchive", action = "Category" });
 
         endpoints.MapControllerRoute(
@@ -86,7 +86,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
         endpoints.MapControllerRoute(
             name: "zenvavel-posts-tag-culture",
-            pattern: "{culture}/tag/{slug}",
+            pattern: "{culture:contentCulture}/tag/{slug}",
             defaults: new { controller = "PostArchive", action = "Tag" });
 
         endpoints.MapControllerRoute(
@@ -96,7 +96,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
         endpoints.MapControllerRoute(
             name: "zenvavel-posts-author-culture",
-            pattern: "{culture}/author/{userName}",
+            pattern: "{culture:contentCulture}/author/{userName}",
             defaults: new { controller = "PostArchive", action = "Author" });
 
         // Only types that are both public and have an archive get routes; PostReservedPathProvider
@@ -112,7 +112,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
             endpoints.MapControllerRoute(
                 name: $"zenvavel-posts-feed-{descriptor.SystemName}-culture",
-                pattern: $"{{culture}}/{descriptor.ArchiveSlug}/feed/{{format:regex(^(rss|atom|json)$)?}}",
+                pattern: $"{{culture:contentCulture}}/{descriptor.ArchiveSlug}/feed/{{format:regex(^(rss|atom|json)$)?}}",
                 defaults: new { controller = "PostFeed", action = "Type", postType = descriptor.SystemName });
 
             endpoints.MapControllerRoute(
@@ -122,7 +122,7 @@ internal sealed class PostEndpointConfigurator(IPostTypeRegistry postTypes) : IE
 
             endpoints.MapControllerRoute(
                 name: $"zenvavel-posts-archive-{descriptor.SystemName}-culture",
-                pattern: $"{{culture}}/{descriptor.ArchiveSlug}",
+                pattern: $"{{culture:contentCulture}}/{descriptor.ArchiveSlug}",
                 defaults: new { controller = "PostArchive", action = "Type", postType = descriptor.SystemName });
         }
     }

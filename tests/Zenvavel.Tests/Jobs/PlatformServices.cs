@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using System.Security.Claims;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
@@ -8,6 +9,8 @@ using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -71,6 +74,7 @@ public sealed class PlatformServices : IAsyncDisposable
         services.RemoveAll<DbContextOptions<PlatformDbContext>>();
         services.AddDbContext<PlatformDbContext>((provider, options) => options.UseSqlite(_connection)
             .ReplaceService<IModelCustomizer, SqliteModelCustomizer>()
+            .ReplaceService<IEvaluatableExpressionFilter, SqliteClockFilter>()
             .AddInterceptors(provider.GetRequiredService<AuditableEntityInterceptor>(),
                 provider.GetRequiredService<SoftDeleteInterceptor>(),
                 provider.GetRequiredService<EntityAuditInterceptor>(),
@@ -113,6 +117,15 @@ public sealed class PlatformServices : IAsyncDisposable
                 property.SetValueConverter(new DateTimeOffsetToBinaryConverter());
             }
         }
+    }
+
+    /// <summary>SQLite has no DateTimeOffset clock; a query reads <c>DateTimeOffset.UtcNow</c> as a parameter.</summary>
+    private sealed class SqliteClockFilter(EvaluatableExpressionFilterDependencies dependencies, RelationalEvaluatableExpressionFilterDependencies relational)
+        : RelationalEvaluatableExpressionFilter(dependencies, relational)
+    {
+        public override bool IsEvaluatableExpression(Expression expression, IModel model)
+            => expression is MemberExpression { Member.Name: nameof(DateTimeOffset.UtcNow) } member && member.Member.DeclaringType == typeof(DateTimeOffset)
+                || base.IsEvaluatableExpression(expression, model);
     }
 
     public HttpClient Client { get; }

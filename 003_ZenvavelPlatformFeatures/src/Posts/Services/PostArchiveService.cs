@@ -258,7 +258,14 @@ public sealed class PostArchiveService(
                                      (termTranslation.Description != null && termTranslation.Description.ToLower().Contains(search)))))))));
         }
 
-        IQueryable<ArchiveProjection> items = query.Select(post => new ArchiveProjection(
+        // Sticky posts come first, then newer posts. Id breaks ties so the order is stable from
+        // page to page when publish times are equal. The SortOrder constant describes this order.
+        // The order is set on the posts, before the projection, so the provider can translate it.
+        IQueryable<ArchiveProjection> items = query
+            .OrderByDescending(post => post.IsSticky)
+            .ThenByDescending(post => post.PublishedOnUtc)
+            .ThenByDescending(post => post.Id)
+            .Select(post => new ArchiveProjection(
             post.Id,
             post.PostType,
             post.Visibility,
@@ -280,13 +287,7 @@ public sealed class PostArchiveService(
             .Calculate(
                 requestedPage,
                 total);
-        // Sticky posts come first, then newer posts. Id breaks ties so the order is stable from
-        // page to page when publish times are equal. The SortOrder constant describes this order.
-        IOrderedQueryable<ArchiveProjection> ordered = items
-                .OrderByDescending(item => item.IsSticky)
-                .ThenByDescending(item => item.PublishedOnUtc)
-                .ThenByDescending(item => item.Id);
-        List<ArchiveProjection> projections = await ordered
+        List<ArchiveProjection> projections = await items
             .Skip((pagination.CurrentPage - 1) * PageSize)
             .Take(PageSize)
             .ToListAsync(cancellationToken)
