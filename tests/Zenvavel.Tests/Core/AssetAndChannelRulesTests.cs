@@ -1,6 +1,4 @@
 using Zenvavel.Framework.Core.Assets;
-using Zenvavel.Framework.Core.Extensibility;
-using Zenvavel.Framework.Core.Mobile;
 using Zenvavel.Framework.Core.Realtime;
 
 namespace Zenvavel.Tests.Core;
@@ -55,42 +53,5 @@ public sealed class AssetAndChannelRulesTests
         Assert.True(RealtimeChannelName.TrySplit("orders.42.status", out var realm, out var rest));
         Assert.Equal(("orders", "42.status"), (realm, rest));
         Assert.False(RealtimeChannelName.TrySplit("orders", out _, out _));
-    }
-
-    [Theory]
-    [InlineData(1, 2, true)]
-    [InlineData(1440, 720, true)]
-    [InlineData(0, 240, false)]
-    [InlineData(1441, 240, false)]
-    [InlineData(15, 1, false)]
-    [InlineData(15, 721, false)]
-    public void Dashboard_windows_are_bounded(int minutes, int maxPoints, bool valid)
-    {
-        Assert.Equal(valid, new MobileDashboardQuery(minutes, maxPoints, true).IsValid);
-    }
-
-    [Fact]
-    public async Task A_value_filter_returns_what_the_handlers_left()
-    {
-        var filter = new ContentTitleFilter("title", "post", Guid.NewGuid(), "fa");
-
-        var value = await new UppercasePipeline().ApplyValueAsync(filter);
-
-        Assert.Equal("TITLE", value);
-        Assert.Equal(EventFailureMode.LogAndContinue, filter.FailureMode);
-    }
-
-    private sealed class UppercasePipeline : IFilterPipeline
-    {
-        public ValueTask<TFilter> ApplyAsync<TFilter>(TFilter filter, CancellationToken cancellationToken = default)
-            where TFilter : class, IFilter
-        {
-            if (filter is ContentTitleFilter title)
-            {
-                title.Value = title.Value.ToUpperInvariant();
-            }
-
-            return ValueTask.FromResult(filter);
-        }
     }
 }

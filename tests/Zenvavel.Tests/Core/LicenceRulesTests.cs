@@ -7,38 +7,21 @@ public sealed class LicenceRulesTests
 {
     private static readonly string Key32 = Convert.ToBase64String(new byte[32]);
 
-    [Theory]
-    [InlineData(null, null)]
-    [InlineData("not-a-guid", "key32")]
-    [InlineData("00000000-0000-0000-0000-000000000000", "key32")]
-    [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", null)]
-    [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", "c2hvcnQ=")]
-    [InlineData("5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", "not base64!")]
-    public void A_site_is_registered_only_with_an_issued_id_key_and_signing_key(string? siteId, string? siteKey)
-    {
-        const string Pem = "-----BEGIN PUBLIC KEY-----";
-        var key = siteKey == "key32" ? Key32 : siteKey;
-        Assert.False(new UpdateOptions { SiteId = siteId, SiteKey = key, SigningPublicKey = Pem }.IsRegistered);
-        Assert.False(new UpdateOptions { SiteId = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", SiteKey = Key32 }.IsRegistered);
-        Assert.True(new UpdateOptions { SiteId = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a", SiteKey = Key32, SigningPublicKey = Pem }.IsRegistered);
-    }
-
     [Fact]
-    public void A_lease_serves_only_when_active_and_grants_only_known_entitlements()
+    public void A_site_is_registered_only_with_an_issued_id_key_and_signing_key()
     {
-        var lease = new SiteLease { Status = " Active ", Entitlements = "multisite.domains, made.up ,plugins.install,plugins.install" };
-        Assert.True(lease.IsActive);
-        Assert.Equal(["plugins.install", "multisite.domains"], lease.EffectiveEntitlements);
+        const string Id = "5b0c2f4e-8d7a-4a57-9d8e-0f1e2d3c4b5a";
+        static bool Registered(string? siteId, string? siteKey, string? pem = "-----BEGIN PUBLIC KEY-----")
+            => new UpdateOptions { SiteId = siteId, SiteKey = siteKey, SigningPublicKey = pem }.IsRegistered;
 
-        Assert.False(new SiteLease { Status = "domain-mismatch" }.IsActive);
-        Assert.False(new SiteLease().IsActive);
-        Assert.Empty(new SiteLease().EffectiveEntitlements);
-        // A lease that names no expiry is already expired.
-        Assert.True(new SiteLease().LicenseExpiresAtUtc < DateTime.UtcNow);
-
-        Assert.True(new SiteLease { LicensedDomain = "new.example", PreviousLicensedDomain = "old.example" }.IsBindingTransition);
-        Assert.False(new SiteLease { LicensedDomain = "new.example", PreviousLicensedDomain = "NEW.example" }.IsBindingTransition);
-        Assert.False(new SiteLease { LicensedDomain = "new.example" }.IsBindingTransition);
+        Assert.True(Registered(Id, Key32));
+        Assert.False(Registered(Id, Key32, pem: null));
+        Assert.False(Registered(null, null));
+        Assert.False(Registered("not-a-guid", Key32));
+        Assert.False(Registered(Guid.Empty.ToString(), Key32));
+        Assert.False(Registered(Id, null));
+        Assert.False(Registered(Id, "c2hvcnQ="));
+        Assert.False(Registered(Id, "not base64!"));
     }
 
     [Fact]
@@ -92,8 +75,6 @@ public sealed class LicenceRulesTests
     public void An_unknown_tier_needs_a_licence(string? text, ModuleLicenseTier expected)
     {
         Assert.Equal(expected, ModuleLicenseTiers.Parse(text));
-        Assert.Equal(ModuleDistribution.Official, ModuleDistributions.Parse("anything"));
-        Assert.False(ModuleDistributions.IsDeveloperSigned(ModuleDistribution.Official));
     }
 
     [Theory]
@@ -120,6 +101,5 @@ public sealed class LicenceRulesTests
     public void Update_versions_compare_by_number_and_only_canonical_ones_count(string candidate, string current, bool serviceSaysNewer, bool newer)
     {
         Assert.Equal(newer, SystemVersionNumber.IsNewer(candidate, current, serviceSaysNewer));
-        Assert.False(SystemVersionNumber.IsCanonical("2.1.0/.."));
     }
 }

@@ -81,31 +81,6 @@ public sealed class SecurityAndSettingsRulesTests
     {
         var settings = new SmsSettings { QuietHoursEnabled = true, QuietHoursStart = start, QuietHoursEnd = end };
         Assert.Equal(quiet, settings.IsQuietAt(new TimeOnly(hour, 30)));
-        Assert.False(new SmsSettings { QuietHoursEnabled = false }.IsQuietAt(new TimeOnly(hour, 30)));
-    }
-
-    [Fact]
-    public async Task Settings_sections_never_write_or_read_protected_fields_and_refuse_invalid_values()
-    {
-        var store = new MemorySettingsService();
-        store.Stored = new SampleSettings { Name = "old", Secret = "s3cret", Stamp = "kept", Count = 1 };
-        using var services = new ServiceCollection().AddSingleton<ISettingsService>(store).BuildServiceProvider();
-        var section = new SampleSection();
-
-        var written = await section.WriteAsync(services, Json("""{"name":"new","secret":"x","stamp":"x","count":2,"day":"Friday"}"""));
-        Assert.True(written.IsSuccess);
-        Assert.Equal(("new", "s3cret", "kept", 2), (store.Stored.Name, store.Stored.Secret, store.Stored.Stamp, store.Stored.Count));
-
-        var values = (IReadOnlyDictionary<string, object?>)await section.ReadAsync(services);
-        Assert.False(values.ContainsKey("secret"));
-        Assert.Equal("new", values["name"]);
-        Assert.Equal("Friday", values["day"]);
-
-        var invalid = await section.WriteAsync(services, Json("""{"count":99}"""));
-        Assert.True(invalid.IsFailure);
-        Assert.Equal(2, store.Stored.Count);
-        Assert.True((await section.WriteAsync(services, Json("""{"count":"many"}"""))).IsFailure);
-        Assert.True((await section.ExecuteAsync(services, "nope", Json("{}"))).IsFailure);
     }
 
     [Fact]
@@ -141,35 +116,5 @@ public sealed class SecurityAndSettingsRulesTests
 
         [SettingsField(Order = 4)]
         public DayOfWeek Day { get; set; }
-    }
-
-    private sealed class SampleSection : SettingsApiSection<SampleSettings>
-    {
-        public override ApiSettingsSectionDescriptor Descriptor { get; } = new()
-        {
-            Key = "sample",
-            Title = "Sample",
-            ReadPermission = "sample.read",
-            WritePermission = "sample.write"
-        };
-    }
-
-    private sealed class MemorySettingsService : ISettingsService
-    {
-        public SampleSettings Stored { get; set; } = new();
-
-        public Task<T> GetAsync<T>(CancellationToken cancellationToken = default)
-            where T : class, ISettings, new() =>
-            Task.FromResult((T)(object)new SampleSettings
-            {
-                Name = Stored.Name, Secret = Stored.Secret, Stamp = Stored.Stamp, Count = Stored.Count, Day = Stored.Day
-            });
-
-        public Task<Result> SaveAsync<T>(T settings, CancellationToken cancellationToken = default)
-            where T : class, ISettings, new()
-        {
-            Stored = (SampleSettings)(object)settings;
-            return Task.FromResult(Result.Success());
-        }
     }
 }

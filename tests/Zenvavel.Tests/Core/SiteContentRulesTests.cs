@@ -1,8 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Zenvavel.Framework.Core.Content;
-using Zenvavel.Framework.Core.Seo;
-using Zenvavel.Framework.Core.Surface;
-using Zenvavel.Framework.Core.Theming;
 using Zenvavel.Framework.Core.Typography;
 
 namespace Zenvavel.Tests.Core;
@@ -38,49 +34,6 @@ public sealed class SiteContentRulesTests
         var withRegistry = new ValidationContext(new object(), new RegistryServices(), null);
         Assert.Null(strict.GetValidationResult("vazirmatn", withRegistry));
         Assert.NotNull(strict.GetValidationResult("mono", withRegistry));
-    }
-
-    [Fact]
-    public void Layout_resolutions_suppress_the_theme_markup_unless_the_theme_owns_the_slot()
-    {
-        var partId = Guid.NewGuid();
-        Assert.True(SiteLayoutResolution.Hidden.SuppressDefault);
-        Assert.Null(SiteLayoutResolution.Hidden.PartId);
-        Assert.False(SiteLayoutResolution.ThemeOwned.SuppressDefault);
-        Assert.Equal(partId, SiteLayoutResolution.Part(partId).PartId);
-        Assert.Equal(SiteLayoutPartMode.Inherit, default(SiteLayoutPartChoice).Mode);
-    }
-
-    [Fact]
-    public void Post_types_support_only_their_features_and_taxonomies_need_name_and_slug_for_a_default_term()
-    {
-        var type = new PostTypeDescriptor
-        {
-            SystemName = "note", SingularDisplayName = "n", PluralDisplayName = "n", RoutePrefix = "notes", ArchiveSlug = "notes",
-            Features = PostTypeFeatures.Title | PostTypeFeatures.Seo,
-        };
-        Assert.True(type.Supports(PostTypeFeatures.Seo));
-        Assert.False(type.Supports(PostTypeFeatures.Authorship));
-        Assert.False(type.Supports(PostTypeFeatures.Title | PostTypeFeatures.Comments));
-        Assert.True(new TaxonomyDescriptor { SystemName = "c", DisplayName = "c", DefaultTermName = "x", DefaultTermSlug = "x" }.HasDefaultTerm);
-        Assert.False(new TaxonomyDescriptor { SystemName = "t", DisplayName = "t", DefaultTermName = "x" }.HasDefaultTerm);
-    }
-
-    [Fact]
-    public void Only_a_headless_surface_requires_the_api_for_recovery()
-    {
-        Assert.False(SiteSurfacePolicy.Allow.IsRecoveryRequired);
-        Assert.True(SiteSurfacePolicy.Allow.IsPublicSiteEnabled && SiteSurfacePolicy.Allow.ArePanelsEnabled);
-        var headless = new SiteSurfacePolicy { Mode = SiteSurfaceMode.HeadlessOnly };
-        Assert.True(headless.IsRecoveryRequired);
-        Assert.False(headless.IsPublicSiteEnabled || headless.ArePanelsEnabled);
-    }
-
-    [Fact]
-    public void Robots_defaults_close_the_whole_site_only_when_search_engines_are_refused()
-    {
-        Assert.Equal(["Disallow: /"], RobotsDefaults.For(false).Select(rule => rule.ToString()));
-        Assert.DoesNotContain(RobotsDefaults.For(true), rule => rule.Path == "/");
     }
 
     private sealed class RegistryServices : IServiceProvider

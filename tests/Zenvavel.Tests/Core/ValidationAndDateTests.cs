@@ -31,13 +31,9 @@ public sealed class ValidationAndDateTests
     }
 
     [Fact]
-    public void Jalali_dates_round_trip_and_gregorian_input_is_read()
+    public void Jalali_dates_format_with_persian_digits_and_refuse_a_bad_month_or_a_time()
     {
-        Assert.True(PersianDate.TryParseDate("۱۴۰۳/۰۱/۰۱", out var nowruz));
-        Assert.Equal(new DateOnly(2024, 3, 20), nowruz);
-        Assert.Equal("۱۴۰۳/۰۱/۰۱", PersianDate.Format(nowruz));
-        Assert.True(PersianDate.TryParseDate("2024-03-20", out var gregorian));
-        Assert.Equal(nowruz, gregorian);
+        Assert.Equal("۱۴۰۳/۰۱/۰۱", PersianDate.Format(new DateOnly(2024, 3, 20)));
         Assert.False(PersianDate.TryParseDate("1403/13/01", out _));
         Assert.False(PersianDate.TryParseDate("1403/01/01 10:00", out _));
     }

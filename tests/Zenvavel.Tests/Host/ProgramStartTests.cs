@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 
 namespace Zenvavel.Tests.Host;
@@ -20,7 +21,8 @@ public sealed class ProgramStartTests : IClassFixture<ProgramStartTests.Factory>
     public sealed class Factory : WebApplicationFactory<Program>
     {
         protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-            builder.UseEnvironment(Environments.Production);
+            builder.UseEnvironment(Environments.Production).ConfigureAppConfiguration(configuration =>
+                configuration.AddInMemoryCollection(new Dictionary<string, string?> { ["Zenvavel:Updates:ServiceUrl"] = "http://127.0.0.1:1/" }));
     }
 
     [Fact]
@@ -38,20 +40,29 @@ public sealed class ProgramStartTests : IClassFixture<ProgramStartTests.Factory>
         {
             using var answer = await _client.GetAsync(probe);
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+            Assert.True(answer.Headers.Contains("Content-Security-Policy"));
         }
     }
 
     [Fact]
-    public async Task The_installer_checks_refuse_a_blank_field_the_licence_and_an_unreachable_database()
+    public async Task The_installer_refuses_a_blank_field_an_unreachable_database_and_without_a_licence_the_install_itself()
     {
         var blank = await PostAsync("/installer/test-connection", ("Database.Server", ""), ("Database.Database", "Zenvavel"), ("Database.UserName", "sa"));
         Assert.Equal(JsonValueKind.Array, blank.GetProperty("errors").GetProperty("Database.Server").ValueKind);
 
-        // The update server is the stand-in (refuses) or is not running (unreachable): either way no licence.
-        await PostAsync("/installer/license-check", ("mode", "Free"));
+        // The update server setting points at loopback port 1, where nothing listens: no licence.
+        var licence = await PostAsync("/installer/license-check", ("mode", "Free"));
+        Assert.Equal("ارتباط با سرویس کنترل نسخه برقرار نشد.", licence.GetProperty("message").GetString());
 
-        // Nothing listens on port 1 of the loopback.
-        await PostAsync("/installer/test-connection", ("Database.Server", "127.0.0.1,1"), ("Database.Database", "Zenvavel"), ("Database.UserName", "sa"));
+        var database = await PostAsync("/installer/test-connection", ("Database.Server", "127.0.0.1,1"), ("Database.Database", "Zenvavel"), ("Database.UserName", "sa"));
+        // The SQL client's own refusal, with its number (the generic branch names none).
+        Assert.StartsWith("اتصال به پایگاه‌داده ناموفق بود (کد خطا: ", database.GetProperty("message").GetString());
+
+        // The install itself stops at the site's registration with the update server, before any database work.
+        var install = await PostAsync("/installer/install", ("Database.Server", "127.0.0.1,1"), ("Database.Database", "Zenvavel"), ("Database.UserName", "sa"),
+            ("Database.Password", "Passw0rd!Strong"), ("SiteTitle", "Zenvavel"), ("Culture", "fa-IR"), ("LicenseMode", "Free"), ("AdminEmail", "admin@example.com"),
+            ("AdminUserName", "admin"), ("AdminPassword", "Passw0rd!Strong"), ("AdminPasswordConfirm", "Passw0rd!Strong"));
+        Assert.StartsWith("ثبت سایت در سرویس کنترل نسخه انجام نشد", install.GetProperty("message").GetString());
     }
 
     private async Task<JsonElement> PostAsync(string path, params (string Name, string Value)[] fields)

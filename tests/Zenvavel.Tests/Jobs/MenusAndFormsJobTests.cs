@@ -40,7 +40,8 @@ public sealed class MenusAndFormsJobTests
         var tree = await scope.ServiceProvider.GetRequiredService<MenuRenderService>().GetBySystemNameAsync("main");
         var company = tree[0];
         Assert.Equal(("Company", "/company"), (company.Label, company.Url));
-        Assert.Equal("/about", Assert.Single(company.Children).Url);
+        var child = Assert.Single(company.Children);
+        Assert.Equal(("About us", "/about"), (child.Label, child.Url));
         Assert.DoesNotContain(tree, node => node.Url?.Contains("javascript", StringComparison.OrdinalIgnoreCase) == true);
     }
 

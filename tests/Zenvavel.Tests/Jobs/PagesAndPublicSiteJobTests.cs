@@ -8,6 +8,9 @@ using Zenvavel.Framework.Core.Localization;
 using Zenvavel.Platform.Features.Pages.Domain;
 using Zenvavel.Platform.Features.Pages.Models;
 using Zenvavel.Platform.Features.Pages.Services;
+using Zenvavel.Platform.Features.Posts.Domain;
+using Zenvavel.Platform.Features.Posts.Models;
+using Zenvavel.Platform.Features.Posts.Services;
 
 namespace Zenvavel.Tests.Jobs;
 
@@ -49,27 +52,39 @@ public sealed class PagesAndPublicSiteJobTests
     }
 
     [Fact]
-    public async Task The_public_site_serves_a_page_by_its_slug_hides_a_protected_page_behind_its_password()
+    public async Task The_public_site_serves_a_page_by_its_slug_and_a_protected_page_or_post_only_after_its_right_password()
     {
         await using var platform = new PlatformServices();
         var admin = await platform.SignInAsync("admin", "SuperAdmin");
+        Guid vault, post;
+        string postUrl;
         await using (var scope = platform.Scope(admin))
         {
             var pages = scope.ServiceProvider.GetRequiredService<PageService>();
             Assert.True((await pages.CreateAsync(new PageEditorModel { Title = "About", Slug = "about", Body = "<p>Open body</p>" }, PageSaveIntents.Publish)).IsSuccess);
-            Assert.True((await pages.CreateAsync(new PageEditorModel { Title = "Vault", Slug = "vault", Body = "<p>Hidden body</p>", Visibility = PageVisibility.PasswordProtected, Password = "open-sesame" }, PageSaveIntents.Publish)).IsSuccess);
+            vault = (await pages.CreateAsync(new PageEditorModel { Title = "Vault", Slug = "vault", Body = "<p>Hidden body</p>", Visibility = PageVisibility.PasswordProtected, Password = "open-sesame" }, PageSaveIntents.Publish)).Value;
+            post = (await scope.ServiceProvider.GetRequiredService<PostEditorService>().CreateAsync(new PostEditorModel { Title = "Locked", Slug = "locked", Body = "<p>Hidden post</p>", Visibility = PostVisibility.PasswordProtected, Password = "open-sesame" }, PostSaveIntents.Publish)).Value;
+            var publicUrl = (await scope.ServiceProvider.GetRequiredService<PostContentService>().BuildAsync(post, false))!.PublicUrl;
+            postUrl = publicUrl.StartsWith('/') ? publicUrl : new Uri(publicUrl).PathAndQuery;
         }
 
         using var page = await platform.Client.GetAsync("/about");
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
         Assert.Contains("Open body", await page.Content.ReadAsStringAsync());
-
-        using var vault = await platform.Client.GetAsync("/vault");
-        Assert.Equal(HttpStatusCode.OK, vault.StatusCode);
-        Assert.DoesNotContain("Hidden body", await vault.Content.ReadAsStringAsync());
-
         using var missing = await platform.Client.GetAsync("/no-such-page");
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+
+        using var browser = new Browser(platform);
+        foreach (var (url, action, body) in new[] { ("/vault", $"/pages/access/{vault}", "Hidden body"), (postUrl, $"/posts/access/{post}", "Hidden post") })
+        {
+            Assert.DoesNotContain(body, await browser.GetStringAsync(url));
+            foreach (var password in new[] { "guess", "open-sesame" })
+            {
+                using var answer = await browser.PostFormAsync(action, new() { ["password"] = password, ["returnUrl"] = url }, url);
+                Assert.Equal(HttpStatusCode.Redirect, answer.StatusCode);
+                Assert.Equal(password == "open-sesame", (await browser.GetStringAsync(url)).Contains(body));
+            }
+        }
     }
 
     private sealed class TestClock : IClock

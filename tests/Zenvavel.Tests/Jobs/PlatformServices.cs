@@ -9,6 +9,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
@@ -31,7 +32,7 @@ namespace Zenvavel.Tests.Jobs;
 /// order; no background loop, job server or outside call. The host's MVC libraries are added as application parts,
 /// as the host's build names them. <see cref="Client"/> talks to the started program; <see cref="Scope"/> opens a
 /// request scope with an HttpContext (signed in when given a principal from <see cref="SignInAsync"/>) on the
-/// primary site, and SQLite stands in for SQL Server's rowversion and DateTimeOffset ordering. <c>configure</c> replaces registrations a test must control (a clock, a sender).
+/// primary site, and SQLite stands in for SQL Server's rowversion and DateTimeOffset ordering. <c>configure</c> replaces registrations a test must control (a clock, a sender); <c>settings</c> adds configuration the program reads at composition (a feature switch).
 /// </summary>
 public sealed class PlatformServices : IAsyncDisposable
 {
@@ -44,7 +45,7 @@ public sealed class PlatformServices : IAsyncDisposable
     private readonly string _contentRoot = Directory.CreateTempSubdirectory("zenvavel-jobs-").FullName;
     private readonly WebApplication _app;
 
-    public PlatformServices(Action<IServiceCollection>? configure = null)
+    public PlatformServices(Action<IServiceCollection>? configure = null, Dictionary<string, string?>? settings = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -54,6 +55,7 @@ public sealed class PlatformServices : IAsyncDisposable
         });
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Configuration["ConnectionStrings:zenvavel"] = "Server=127.0.0.1,1;Database=Zenvavel;Connect Timeout=1;TrustServerCertificate=True";
+        builder.Configuration.AddInMemoryCollection(settings ?? []);
         builder.AddZenvavel().AddPlatform();
 
         var services = builder.Services;

@@ -111,7 +111,9 @@ public sealed class PostsTaxonomyAndSeoJobTests
         {
             var redirects = scope.ServiceProvider.GetRequiredService<SeoRedirectService>();
             Assert.True((await redirects.CreateAsync(new SeoRedirectInput { FromPath = "/old-about", ToPath = "/about" })).IsSuccess);
-            Assert.True((await redirects.CreateAsync(new SeoRedirectInput { FromPath = "/about", ToPath = "/old-about" })).IsFailure);
+            Assert.Equal("seo.redirect_live_route", (await redirects.CreateAsync(new SeoRedirectInput { FromPath = "/about", ToPath = "/old-about" })).Error.Code);
+            Assert.True((await redirects.CreateAsync(new SeoRedirectInput { FromPath = "/old-a", ToPath = "/old-b" })).IsSuccess);
+            Assert.Equal("seo.redirect_cycle", (await redirects.CreateAsync(new SeoRedirectInput { FromPath = "/old-b", ToPath = "/old-a" })).Error.Code);
         }
 
         using var moved = await platform.Client.GetAsync("/old-about");

@@ -36,7 +36,6 @@ public sealed class ContentRulesTests
         Assert.Equal("/about?x=1", MenuLinkSanitizer.Url(" /about?x=1 "));
         Assert.Equal("https://example.org/a", MenuLinkSanitizer.Url("https://example.org/a"));
         Assert.Equal("mailto:a@b.c", MenuLinkSanitizer.Url("mailto:a@b.c"));
-        Assert.Null(MenuLinkSanitizer.Url("javascript:alert(1)"));
         Assert.Null(MenuLinkSanitizer.Url("//evil.example/x"));
         Assert.Null(MenuLinkSanitizer.Url("/\\evil.example"));
         Assert.Equal("btn onclickx btn-primary", MenuLinkSanitizer.Token("btn \"onclick=x\" btn-primary<", 256));

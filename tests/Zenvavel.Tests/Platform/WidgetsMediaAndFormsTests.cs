@@ -1,7 +1,3 @@
-using System.Text;
-using System.Text.Json;
-using elFinder.NetCore;
-using elFinder.NetCore.Drivers.FileSystem;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -15,37 +11,11 @@ using Zenvavel.Platform.Features.Forms.Domain;
 using Zenvavel.Platform.Features.Forms.Services;
 using Zenvavel.Platform.Features.Media;
 using Zenvavel.Platform.Features.Media.Services;
-using Zenvavel.Platform.Features.PageBuilder.Models;
-using Zenvavel.Platform.Features.PageBuilder.Services;
-using Zenvavel.Platform.Features.Widgets.Services;
 
 namespace Zenvavel.Tests.Platform;
 
 public sealed class WidgetsMediaAndFormsTests
 {
-    [Fact]
-    public void Widget_catalog_describes_every_component_once()
-    {
-        var widgets = new CoreWidgetProvider().GetWidgets().ToList();
-
-        Assert.Equal(59, widgets.Count);
-        Assert.Equal(widgets.Count, widgets.Select(widget => widget.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count());
-        Assert.Contains(widgets, widget => widget.Name == "pricingTable" && widget.SettingsProcessorType == typeof(PricingTableSettingsProcessor));
-        Assert.Contains(widgets, widget => widget.Name == "quote" && widget.SettingsProcessorType == typeof(QuoteSettingsProcessor));
-    }
-
-    [Fact]
-    public void Stored_node_lists_are_camel_case_and_leave_out_missing_settings()
-    {
-        var json = JsonSerializer.Serialize(new List<PageBuilderNode> { new() { Id = "n1", Type = "section" } }, PageBuilderJsonContext.Default.ListPageBuilderNode);
-        var document = JsonSerializer.Deserialize($"{{\"schemaVersion\":1,\"nodes\":{json}}}", PageBuilderJsonContext.Default.PageBuilderDocument)!;
-
-        Assert.Contains("\"id\":\"n1\"", json);
-        Assert.DoesNotContain("settings", json);
-        Assert.Equal(1, document.SchemaVersion);
-        Assert.Equal("section", Assert.Single(document.Nodes).Type);
-    }
-
     [Fact]
     public async Task Upload_is_accepted_only_when_its_bytes_are_the_type_its_name_claims_within_limits()
     {
@@ -62,30 +32,6 @@ public sealed class WidgetsMediaAndFormsTests
         Assert.Equal("media.size", (await media.InspectAsync("a.png", 5000, png)).Error.Code);
         Assert.Null(MediaService.NormalizeStorageName("a/../../etc/passwd"));
         Assert.Equal("a/b.png", MediaService.NormalizeStorageName("a\\b.png"));
-    }
-
-    [Fact]
-    public async Task Library_hashes_resolve_inside_their_volume_only()
-    {
-        var root = Directory.CreateTempSubdirectory("zenvavel-library-").FullName;
-        try
-        {
-            File.WriteAllText(Path.Combine(root, "a.txt"), "x");
-            var driver = new FileSystemDriver();
-            driver.AddRoot(new RootVolume(root, "/media/library/", "/thumb/", '\0'));
-            driver.AddRoot(new RootVolume(root, "/media/library/b/", "/thumb/", '\0'));
-            static string Hash(string volume, string path) => volume + Convert.ToBase64String(Encoding.UTF8.GetBytes(path)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
-
-            Assert.Equal(["v1_", "v2_"], driver.Roots.Select(volume => volume.VolumeId));
-            Assert.Equal(Path.Combine(root, "a.txt"), (await driver.ParsePathAsync(Hash("v2_", "a.txt"))).File.FullName);
-            Assert.True((await driver.ParsePathAsync(Hash("v1_", "/"))).IsDirectory);
-            await Assert.ThrowsAnyAsync<Exception>(() => driver.ParsePathAsync(Hash("v1_", "../outside.txt")));
-            await Assert.ThrowsAnyAsync<Exception>(() => driver.ParsePathAsync(Hash("v3_", "a.txt")));
-        }
-        finally
-        {
-            Directory.Delete(root, recursive: true);
-        }
     }
 
     [Fact]

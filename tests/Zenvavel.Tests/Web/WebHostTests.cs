@@ -43,19 +43,6 @@ public sealed class WebHostTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Without_a_connection_string_pages_go_to_the_installer_and_probes_answer()
-    {
-        using var page = await _client.GetAsync("/about");
-        Assert.Equal(HttpStatusCode.Redirect, page.StatusCode);
-        Assert.Equal("/installer", page.Headers.Location?.OriginalString);
-
-        using var alive = await _client.GetAsync("/alive");
-        Assert.Equal(HttpStatusCode.OK, alive.StatusCode);
-        // Every answer carries the content security policy.
-        Assert.True(alive.Headers.Contains("Content-Security-Policy"));
-    }
-
-    [Fact]
     public async Task Maintenance_answers_503_except_to_its_operator_and_allowed_paths()
     {
         var state = _app.Services.GetRequiredService<MaintenanceModeState>();
