@@ -25,6 +25,7 @@ using Zenvavel.Framework.Core.Plugins;
 using Zenvavel.Framework.Core.Runtime;
 using Zenvavel.Framework.Core.Security;
 using Zenvavel.Framework.Core.Seo;
+using Zenvavel.Framework.Core.Surface;
 using Zenvavel.Framework.Core.Theming;
 using Zenvavel.Framework.Core.Typography;
 using Zenvavel.Framework.Infrastructure;
@@ -148,9 +149,26 @@ public static class ZenvavelWebExtensions
 
         app.UseZenvavelApiGate();
         UseInstallerRedirect(app);
+        UseSurfacePolicy(app);
         app.UseZenvavelContentCulture();
 
         app.UseRouting();
+        // In installer mode nothing can serve the content catch-all (it needs the database): what only it
+        // matches (an unknown installer page, a missing file) ends in 404.
+        if (!app.Services.GetRequiredService<IInstallationState>().IsInstalled)
+        {
+            app.Use(async (context, next) =>
+            {
+                if (context.GetEndpoint() is RouteEndpoint { Order: int.MaxValue })
+                {
+                    context.Response.StatusCode = StatusCodes.Status404NotFound;
+                    return;
+                }
+
+                await next(context).ConfigureAwait(false);
+            });
+        }
+
         app.UseCors();
         app.UseAuthentication();
         app.UseZenvavelAuditContext();
@@ -208,6 +226,10 @@ public static class ZenvavelWebExtensions
             {
                 options.Conventions.Add(new FeatureControllerModelConvention());
                 options.ModelBinderProviders.Insert(0, new JalaliDateModelBinderProvider());
+                // Posts are checked for their antiforgery token unless a controller opts out (the API's base).
+                options.Filters.Add(new Microsoft.AspNetCore.Mvc.AutoValidateAntiforgeryTokenAttribute());
+                // The code was written without nullable context: only explicit [Required] makes a field required.
+                options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
             })
             .ConfigureApplicationPartManager(manager =>
             {
@@ -406,6 +428,32 @@ public static class ZenvavelWebExtensions
             }
 
             context.Response.Redirect(context.Request.PathBase + InstallerPath);
+        });
+    }
+
+    /// <summary>
+    /// The site's surface policy: a surface it turns off answers 404. The API (with its recovery paths),
+    /// files, media, health probes and error pages stay open, so a headless site can be switched back.
+    /// </summary>
+    private static void UseSurfacePolicy(WebApplication app)
+    {
+        string[] open = ["/api", "/files", "/media", "/health", "/alive", "/error"];
+        app.Use(async (context, next) =>
+        {
+            var path = context.Request.Path;
+            if (context.RequestServices.GetService<ISiteSurfacePolicyProvider>() is { } provider
+                && !open.Any(prefix => path.StartsWithSegments(prefix, StringComparison.OrdinalIgnoreCase)))
+            {
+                var policy = await provider.GetPolicyAsync(context.RequestAborted).ConfigureAwait(false);
+                var panel = context.RequestServices.GetRequiredService<IPanelRegistry>().All.Any(descriptor => path.StartsWithSegments(descriptor.HomeUrl, StringComparison.OrdinalIgnoreCase));
+                if (panel ? !policy.ArePanelsEnabled : !policy.IsPublicSiteEnabled)
+                {
+                    context.Response.StatusCode = StatusCodes.Status404NotFound;
+                    return;
+                }
+            }
+
+            await next(context).ConfigureAwait(false);
         });
     }
 

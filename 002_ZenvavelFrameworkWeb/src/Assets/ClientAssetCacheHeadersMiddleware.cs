@@ -96,6 +96,6 @@ internal sealed class ClientAssetCacheHeadersMiddleware(
         // literally named after the version is not an address root.
         return index >= 0 && index < segments.Length - 1
             ? new PathString("/" + string.Join('/', segments.Take(index + 1)))
-            : null;
+            : (PathString?)null;
     }
 }

@@ -78,7 +78,8 @@ public sealed class ErrorResponseWriter(
         context.Response.StatusCode = statusCode;
         context.Response.Headers.CacheControl = "no-store";
 
-        if (MaintenancePageWriter.WantsJson(context))
+        // After a re-execute the request path is the error page's; the caller's own path decides.
+        if (MaintenancePageWriter.WantsJson(context) || new PathString(originalPath).StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
         {
             await context.Response.WriteAsJsonAsync(new
             {

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
 using Zenvavel.Framework.Core.Surface;
 
 namespace Zenvavel.Platform.Features.Surface.Api;
@@ -20,6 +21,7 @@ public sealed record SurfaceUpdateRequest
     /// default; the required keyword is what forces the JSON to contain it.
     /// </summary>
     [Required]
+    [JsonConverter(typeof(JsonStringEnumConverter))]
     public required SiteSurfaceMode Mode { get; init; }
 
     /// <summary>
