@@ -87,6 +87,7 @@ public sealed class EditorAndFormControlsJobTests
         var page = await browser.GetStringAsync(twoStep);
         Assert.Equal(5, Regex.Matches(page, "<input[^>]*data-zenvavel-otp-digit").Count);
         Assert.Contains("data-zenvavel-otp-countdown", page);
+        Assert.Contains("/_content/Framework.Web/js/zenvavel-otp.js", page);
 
         var fields = new List<KeyValuePair<string, string>>
         {
