@@ -81,6 +81,9 @@ public static class ZenvavelWebExtensions
         var environment = builder.Environment;
         var zenvavel = new ZenvavelBuilder(services, configuration, environment);
 
+        // The libraries' wwwroot (/_content/...) as the build lists them; a published app has them in place.
+        builder.WebHost.UseStaticWebAssets();
+
         services.Configure<ZenvavelOptions>(configuration.GetSection(ZenvavelOptions.SectionName));
         services.Configure<GuideOptions>(configuration.GetSection(GuideOptions.SectionName));
         services.Configure<MaintenanceOptions>(configuration.GetSection("Zenvavel:Maintenance"));

@@ -38,7 +38,7 @@ public sealed class PageEditorModel
     /// <summary>
     /// Concurrency token echoed back on save so a stale edit can be detected.
     /// </summary>
-    public string? RowVersion { get; set; }
+    public string RowVersion { get; set; }
 
     [ComponentModel::DataAnnotations.StringLength(400)]
     [ComponentModel::DataAnnotations.Display(Name = "عنوان")]
