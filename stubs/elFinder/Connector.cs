@@ -416,7 +416,11 @@ public class Connector
         Directory.CreateDirectory(folder);
         var size = volume.ThumbnailSize ?? 48;
         using var image = await Image.LoadAsync(path.File.FullName).ConfigureAwait(false);
-        image.Mutate(context => context.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(size, size) }));
+        // Images already within the size are kept as they are, never enlarged.
+        if (image.Width > size || image.Height > size)
+        {
+            image.Mutate(context => context.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(size, size) }));
+        }
         var temporary = thumbnail + "." + Guid.NewGuid().ToString("N");
         await image.SaveAsPngAsync(temporary).ConfigureAwait(false);
         File.Move(temporary, thumbnail, overwrite: true);

@@ -38,11 +38,12 @@
         (files || []).forEach(function (file) { body.append("upload[]", file, file.name); });
         var reading = command === "open" || command === "ls" || command === "tree" || command === "parents";
         var request = reading
-            ? fetch(connector + "?" + new URLSearchParams(body).toString(), { credentials: "same-origin" })
+            ? fetch(connector + "?" + new URLSearchParams(body).toString(), { credentials: "same-origin", cache: "no-store" })
             : fetch(connector, { method: "POST", body: body, credentials: "same-origin",
                 headers: { "RequestVerificationToken": tokenField ? tokenField.value : "" } });
+        if (!reading) { say(null); }
         return request.then(function (response) { return response.json(); }).then(function (answer) {
-            say(answer.error || answer.warning);
+            if (answer.error || answer.warning) { say(answer.error || answer.warning); }
             if (answer.error) { throw answer.error; }
             return answer;
         });
@@ -92,7 +93,7 @@
             title.href = file.url; title.target = "_blank";
             if (file.tmb && file.tmb !== "1") {
                 var image = document.createElement("img");
-                image.src = (options.tmbUrl || "") + encodeURIComponent(file.tmb);
+                image.src = (options.tmbUrl || "") + encodeURIComponent(file.tmb) + "?v=" + file.ts;
                 image.alt = file.name;
                 li.append(image);
             }
