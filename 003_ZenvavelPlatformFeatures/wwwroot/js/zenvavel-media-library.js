@@ -21,7 +21,8 @@
         errPerm: "اجازهٔ این کار را ندارید.", errLocked: "این مورد قفل است.", errExists: "موردی با این نام هست:",
         errUploadMime: "این نوع فایل پذیرفته نمی‌شود:", errUploadFileSize: "حجم فایل بیش از حد است:",
         errInvName: "نام نامعتبر است.", errFolderNotFound: "پوشه پیدا نشد.", errFileNotFound: "فایل پیدا نشد.",
-        errCopyInItself: "پوشه را نمی‌توان به درون خودش برد:", errOpen: "باز نشد.", errUploadNoFiles: "فایلی انتخاب نشده است."
+        errCopyInItself: "پوشه را نمی‌توان به درون خودش برد:", errOpen: "باز نشد.", errUploadNoFiles: "فایلی انتخاب نشده است.",
+        errMaxTargets: "شمار موردها بیش از حد است؛ حداکثر:"
     };
 
     function say(error) {

@@ -80,6 +80,16 @@ public sealed class MediaLibraryController : Controller
             return StatusCode(StatusCodes.Status405MethodNotAllowed);
         }
 
+        // One upload takes at most MaxBatchFiles files, and one command names at most MaxOperationTargets items.
+        var targets = Request.Query["targets[]"].Count + (form?["targets[]"].Count ?? 0);
+        var exceeded = (form?.Files.Count ?? 0) > _options.Value.MaxBatchFiles ? _options.Value.MaxBatchFiles
+            : targets > _options.Value.MaxOperationTargets ? _options.Value.MaxOperationTargets
+            : (int?)null;
+        if (exceeded is int limit)
+        {
+            return Json(new { error = new[] { "errMaxTargets", limit.ToString(System.Globalization.CultureInfo.InvariantCulture) } });
+        }
+
         var canWrite = await _permissions.IsGrantedAsync(MediaPermissions.Manage, cancellationToken);
         if (command == "rm" && !await _permissions.IsGrantedAsync(MediaPermissions.Delete, cancellationToken))
         {
