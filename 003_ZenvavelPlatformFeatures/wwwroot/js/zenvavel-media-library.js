@@ -21,7 +21,8 @@
         errPerm: "اجازهٔ این کار را ندارید.", errLocked: "این مورد قفل است.", errExists: "موردی با این نام هست:",
         errUploadMime: "این نوع فایل پذیرفته نمی‌شود:", errUploadFileSize: "حجم فایل بیش از حد است:",
         errInvName: "نام نامعتبر است.", errFolderNotFound: "پوشه پیدا نشد.", errFileNotFound: "فایل پیدا نشد.",
-        errCopyInItself: "پوشه را نمی‌توان به درون خودش برد:", errOpen: "باز نشد.", errUploadNoFiles: "فایلی انتخاب نشده است."
+        errCopyInItself: "پوشه را نمی‌توان به درون خودش برد:", errOpen: "باز نشد.", errUploadNoFiles: "فایلی انتخاب نشده است.",
+        errMaxTargets: "شمار موردها بیش از حد است؛ حداکثر:"
     };
 
     function say(error) {
@@ -38,11 +39,12 @@
         (files || []).forEach(function (file) { body.append("upload[]", file, file.name); });
         var reading = command === "open" || command === "ls" || command === "tree" || command === "parents";
         var request = reading
-            ? fetch(connector + "?" + new URLSearchParams(body).toString(), { credentials: "same-origin" })
+            ? fetch(connector + "?" + new URLSearchParams(body).toString(), { credentials: "same-origin", cache: "no-store" })
             : fetch(connector, { method: "POST", body: body, credentials: "same-origin",
                 headers: { "RequestVerificationToken": tokenField ? tokenField.value : "" } });
+        if (!reading) { say(null); }
         return request.then(function (response) { return response.json(); }).then(function (answer) {
-            say(answer.error || answer.warning);
+            if (answer.error || answer.warning) { say(answer.error || answer.warning); }
             if (answer.error) { throw answer.error; }
             return answer;
         });
@@ -92,7 +94,7 @@
             title.href = file.url; title.target = "_blank";
             if (file.tmb && file.tmb !== "1") {
                 var image = document.createElement("img");
-                image.src = (options.tmbUrl || "") + encodeURIComponent(file.tmb);
+                image.src = (options.tmbUrl || "") + encodeURIComponent(file.tmb) + "?v=" + file.ts;
                 image.alt = file.name;
                 li.append(image);
             }
