@@ -73,12 +73,26 @@ internal sealed partial class HttpSmsProvider(IHttpClientFactory httpClientFacto
         return SendAsync(settings, dispatch.Recipients, dispatch.Text, template: string.Empty, [], dispatch.LineNumber, cancellationToken);
     }
 
-    /// <summary>No call is made: the gateway has no harmless endpoint, so only the settings are checked.</summary>
-    public Task<Result> TestAsync(SmsProviderSettings settings, CancellationToken cancellationToken)
+    /// <summary>Makes the send call with no recipient and no text and reports what the gateway answered.</summary>
+    public async Task<Result> TestAsync(SmsProviderSettings settings, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(settings);
-        var problem = Validate(settings);
-        return Task.FromResult(problem is null ? Result.Success() : Result.Failure(problem));
+        if (Validate(settings) is { } problem)
+        {
+            return Result.Failure(problem);
+        }
+
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["to"] = string.Empty,
+            ["toNational"] = string.Empty,
+            ["text"] = string.Empty,
+            ["sender"] = settings.Text(SenderKey) ?? string.Empty,
+            ["apiKey"] = settings.Text(ApiKeyKey) ?? string.Empty,
+            ["template"] = string.Empty,
+        };
+        var answer = await SendOneAsync(settings, values, cancellationToken).ConfigureAwait(false);
+        return answer.IsSuccess ? Result.Success() : Result.Failure(answer.Error);
     }
 
     public Task<Result<decimal>> GetCreditAsync(SmsProviderSettings settings, CancellationToken cancellationToken)
