@@ -22,6 +22,7 @@ internal sealed class FileSystemChunkedUploadStore : IChunkedUploadStore
 
     private IOptions<FileSystemStorageOptions> options;
     private IFileStore fileStore;
+    private IPublicFileContainerRegistry publicContainers;
 
     /// <summary>
     /// This folder sits under the configured RootPath, not under a per-site root, so sessions from
@@ -38,10 +39,12 @@ internal sealed class FileSystemChunkedUploadStore : IChunkedUploadStore
 
     public FileSystemChunkedUploadStore(
         IOptions<FileSystemStorageOptions> options,
-        IFileStore fileStore)
+        IFileStore fileStore,
+        IPublicFileContainerRegistry publicContainers)
     {
         this.options = options;
         this.fileStore = fileStore;
+        this.publicContainers = publicContainers;
     }
     public async Task<Result<ChunkedUploadSession>> BeginAsync(
         ChunkedUploadRequest request,
@@ -210,7 +213,8 @@ internal sealed class FileSystemChunkedUploadStore : IChunkedUploadStore
                                       useAsync: true))
         {
             // The declared total and the allowed types captured at creation are passed on as the
-            // limits for the save.
+            // limits for the save. A declared public container keys the file as /files reads it.
+            var publicContainer = publicContainers.Find(meta.Container);
             stored = await fileStore.SaveAsync(
                          new FileSaveRequest
                          {
@@ -220,6 +224,7 @@ internal sealed class FileSystemChunkedUploadStore : IChunkedUploadStore
                              ContentType = meta.ContentType,
                              MaxSizeBytes = meta.TotalSizeBytes,
                              AllowedContentTypes = meta.AllowedContentTypes,
+                             KeyFactory = publicContainer is null ? null : key => publicContainer.KeyFor(key.Sha256, key.FileName),
                          },
                          cancellationToken).ConfigureAwait(false);
         }

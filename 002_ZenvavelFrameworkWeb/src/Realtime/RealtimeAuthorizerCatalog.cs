@@ -1,5 +1,6 @@
 using Zenvavel.Framework.Core.Realtime;
 
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
 
 namespace Zenvavel.Framework.Web.Realtime;
@@ -21,10 +22,13 @@ internal sealed class RealtimeAuthorizerCatalog
 
     public RealtimeAuthorizerCatalog(
         IEnumerable<IRealtimeChannelAuthorizer> authorizers,
+        IEnumerable<RealtimeRealmDescriptor> realms,
         ILogger<RealtimeAuthorizerCatalog> logger)
     {
         ArgumentNullException.ThrowIfNull(authorizers);
         ArgumentNullException.ThrowIfNull(logger);
+
+        Catalog = new RealtimeRealmCatalog(realms);
 
         _byPrefix = new Dictionary<string, IRealtimeChannelAuthorizer?>(StringComparer.Ordinal);
 
@@ -53,4 +57,29 @@ internal sealed class RealtimeAuthorizerCatalog
     /// <summary>The authorizer that owns <paramref name="prefix"/>, or null when none does.</summary>
     public IRealtimeChannelAuthorizer? Find(string prefix)
         => _byPrefix.TryGetValue(prefix, out var authorizer) ? authorizer : null;
+
+    /// <summary>The realms modules declare.</summary>
+    public RealtimeRealmCatalog Catalog { get; }
+
+    /// <summary>
+    /// True when the channel's realm has exactly one authorizer, or none and a declaration. A prefix
+    /// refused for having two claimants stays refused.
+    /// </summary>
+    public bool TryValidate(string channel)
+        => RealtimeChannelName.TrySplit(channel, out var realm, out _)
+            && (_byPrefix.TryGetValue(realm!, out var owner) ? owner is not null : Catalog.Find(realm!) is not null);
+
+    /// <summary>The channel's authorizer; a realm with none of its own gets the default one, which grants.</summary>
+    public (IRealtimeChannelAuthorizer Authorizer, bool IsDefault) Resolve(string channel)
+    {
+        RealtimeChannelName.TrySplit(channel, out var realm, out _);
+        return Find(realm ?? string.Empty) is { } owner ? (owner, false) : (new DefaultAuthorizer(realm ?? string.Empty), true);
+    }
+
+    private sealed class DefaultAuthorizer(string prefix) : IRealtimeChannelAuthorizer
+    {
+        public string Prefix => prefix;
+
+        public Task<bool> AuthorizeAsync(HubCallerContext context, string channel) => Task.FromResult(true);
+    }
 }

@@ -44,23 +44,27 @@ internal sealed class ZenvavelHub : Hub
         // Checked before authorization, so a full connection never reaches authorizer code.
         if (state.Channels.Count >= _options.MaxSubscriptionsPerConnection) return Deny(state, channel, "subscription limit reached");
         if (!RealtimeChannelName.TrySplit(channel, out var realm, out _)) return Deny(state, channel, "invalid channel shape");
-        // Deny-by-default: a realm no single authorizer owns is refused.
-        if (_authorizers.Find(realm!) is not { } authorizer) return Deny(state, channel, "unknown realm");
+        if (!_authorizers.TryValidate(channel)) return Deny(state, channel, "unknown realm");
 
-        if (Context.User?.Identity?.IsAuthenticated != true) return Deny(state, channel, "authentication required");
+        var realmDescriptor = _authorizers.Catalog.Find(realm!);
+        // A null descriptor is treated like a realm that requires authentication.
+        if (realmDescriptor?.AllowAnonymous != true && Context.User?.Identity?.IsAuthenticated != true) return Deny(state, channel, "authentication required");
         // The first authenticated principal is pinned under a lock so concurrent Subscribe calls
         // agree on it.
-        if (state.Subject is null)
+        if (realmDescriptor?.AllowAnonymous != true && state.Subject is null && Context.User is not null)
         {
             lock (state)
             {
-                state.Subject ??= Context.User;
+                if (state.Subject is null)
+                    state.Subject = Context.User;
             }
         }
         // Later Subscribes must see the same principal instance; a swapped user is refused.
-        if (!ReferenceEquals(state.Subject, Context.User)) return Deny(state, channel, "authenticated user changed");
+        if (realmDescriptor?.AllowAnonymous != true && !ReferenceEquals(state.Subject, Context.User)) return Deny(state, channel, "authenticated user changed");
 
-        if (!await authorizer.AuthorizeAsync(Context, channel).ConfigureAwait(false)) return Deny(state, channel, "authorization refused");
+        var (authorizer, isDefault) = _authorizers.Resolve(channel);
+        // A default authorizer skips the call and allows the join.
+        if (!isDefault && !await authorizer.AuthorizeAsync(Context, channel).ConfigureAwait(false)) return Deny(state, channel, "authorization refused");
 
         // Add to the group BEFORE marking the channel joined. If AddToGroup throws, the client's
         // invoke() surfaces an error and it may retry; a channel stranded in state.Channels would

@@ -4,7 +4,7 @@ using Zenvavel.Framework.Core.Storage;
 namespace Zenvavel.Framework.Web.Storage;
 
 /// <summary>
-/// Serves files that were uploaded through <see cref="IPublicFileStore"/>. The
+/// Serves files completed into a declared public container (see <see cref="IChunkedUploadStore"/>). The
 /// body is streamed from whichever registered <see cref="IFileStorageProvider"/>
 /// owns the object, so local disks and cloud buckets are reached through the
 /// same route.
