@@ -51,6 +51,10 @@ public sealed class PipelineJobTests
         using var me = await platform.Client.GetAsync("/api/core/account/me");
         Assert.Equal(HttpStatusCode.Unauthorized, me.StatusCode);
         Assert.Equal("application/json", me.Content.Headers.ContentType?.MediaType);
+        // A refused write is re-executed as a PUT: the error page itself checks no antiforgery token.
+        using var put = await platform.Client.PutAsJsonAsync("/api/system/surface", new { mode = "Both" });
+        Assert.Equal(HttpStatusCode.Unauthorized, put.StatusCode);
+        Assert.Equal("application/json", put.Content.Headers.ContentType?.MediaType);
 
         using var login = await platform.Client.GetAsync("/admin/account/login");
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);

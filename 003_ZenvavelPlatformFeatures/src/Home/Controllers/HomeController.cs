@@ -67,8 +67,9 @@ public sealed class HomeController : Controller
     }
 
     // Catch-all error page. The status code comes from the URL; anything outside
-    // 4xx/5xx is rendered as 500.
+    // 4xx/5xx is rendered as 500. A re-executed post keeps its method: the error page checks no token.
     [Route("/error/{code:int?}")]
+    [IgnoreAntiforgeryToken]
     public async Task<IActionResult> Error(
         [FromRoute] int? code,
         [FromServices] ErrorResponseWriter errors)
