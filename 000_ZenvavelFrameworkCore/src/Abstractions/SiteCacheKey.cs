@@ -4,7 +4,7 @@ namespace Zenvavel.Framework.Core.Abstractions;
 public static class SiteCacheKey
 {
     /// <summary>Prefixes <paramref name="key"/> with the site of <paramref name="site"/>.</summary>
-    public static string For(ISiteContext site, string key)
+    public static string For(this ISiteContext site, string key)
     {
         ArgumentNullException.ThrowIfNull(site);
         ArgumentNullException.ThrowIfNull(key);

@@ -6,6 +6,8 @@ public enum GuideAudience
     Public,
     Member,
     Admin,
+    /// <summary>The same audience as <see cref="Member"/>: signed-in users' own pages.</summary>
+    User = Member,
 }
 
 public static class GuideAudiences

@@ -113,7 +113,14 @@ public sealed record PortableImportPlan
 }
 
 /// <summary>What an import did.</summary>
-public sealed record PortableImportOutcome(string Id, string Name, bool CreatedNew, int ApproximateElementCount);
+public sealed record PortableImportOutcome(string Id, string Name, bool CreatedNew, int ApproximateElementCount)
+{
+    /// <summary>The same flag as <see cref="CreatedNew"/>.</summary>
+    public bool Created => CreatedNew;
+
+    /// <summary>The same number as <see cref="ApproximateElementCount"/>.</summary>
+    public int Count => ApproximateElementCount;
+}
 
 /// <summary>Exports, inspects and imports one portable resource kind.</summary>
 public interface IPortableResourceHandler

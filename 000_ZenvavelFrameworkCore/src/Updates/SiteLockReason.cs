@@ -13,4 +13,19 @@ public enum SiteLockReason
     InvalidSignature,
     LicenseExpired,
     DevelopmentLicenseOutsideDevelopment,
+    /// <summary>The licence was withdrawn by the control server; the site is blocked.</summary>
+    Revoked,
+
+    // The names the status screens use for the same reasons.
+    Banned = Revoked,
+    Pending = LeaseMissing,
+    Activating = LeaseMissing,
+    Expired = LicenseExpired,
+    NotRegistered = Unregistered,
+    ServerFingerprintMismatch = ServerMismatch,
+    ServerIpMismatch = IpMismatch,
+    InstallationIdMismatch = IpMismatch,
+    SignatureInvalid = InvalidSignature,
+    DevelopmentLicenseInProduction = DevelopmentLicenseOutsideDevelopment,
+    DevelopmentLicenseOnProduction = DevelopmentLicenseOutsideDevelopment,
 }

@@ -209,12 +209,12 @@ public sealed class FormsController(
         // Created tells a new form apart from one replaced by the import, and each gets its own
         // log entry and message.
         await _activityLogger.LogAsync(
-            result.Value.CreatedNew ? "form.imported" : "form.import_replaced",
+            result.Value.Created ? "form.imported" : "form.import_replaced",
             "Form", result.Value.Id);
         return Json(new
         {
             success = true,
-            message = result.Value.CreatedNew
+            message = result.Value.Created
                 ? $"فرم «{result.Value.Name}» ساخته شد."
                 : $"فرم «{result.Value.Name}» به‌روزرسانی شد.",
             data = new { id = result.Value.Id, redirect = SiteLink.UnderSite(Request, "/admin/forms/" + result.Value.Id) },

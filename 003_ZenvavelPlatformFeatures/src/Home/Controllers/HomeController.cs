@@ -62,7 +62,7 @@ public sealed class HomeController : Controller
             return View();
         }
 
-        ConfigureOutputCache(result.CacheProfile);
+        ConfigureOutputCache(result.Cache);
         return View(result.ViewName, result.Model);
     }
 

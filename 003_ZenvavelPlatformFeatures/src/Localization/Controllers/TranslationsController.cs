@@ -150,9 +150,9 @@ public sealed class TranslationsController : Controller
                 ? this.AjaxFailure(result.Error.Message, StatusCodes.Status422UnprocessableEntity)
                 : Redirect(BackUrl());
 
-        var message = $"{result.Value.ApproximateElementCount} ترجمه وارد شد.";
+        var message = $"{result.Value.Count} ترجمه وارد شد.";
         return Request.IsAjaxRequest()
-            ? this.AjaxSuccess(message, new { imported = result.Value.ApproximateElementCount })
+            ? this.AjaxSuccess(message, new { imported = result.Value.Count })
             : SaveAndRedirect(message);
     }
 

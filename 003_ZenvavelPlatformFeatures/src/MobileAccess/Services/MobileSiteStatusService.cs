@@ -453,28 +453,30 @@ public sealed class MobileSiteStatusService
     private static string LicenseState(SiteLockReason reason) => reason switch
     {
         SiteLockReason.None => "active",
-        SiteLockReason.LeaseMissing => "activating",
-        SiteLockReason.LicenseExpired => "expired",
+        SiteLockReason.Pending => "activating",
+        SiteLockReason.Revoked => "blocked",
+        SiteLockReason.Expired => "expired",
         SiteLockReason.Unregistered => "unregistered",
         SiteLockReason.DomainMismatch => "domain-mismatch",
         SiteLockReason.ServerMismatch => "server-mismatch",
-        SiteLockReason.IpMismatch => "ip-mismatch",
-        SiteLockReason.InvalidSignature => "binding-invalid",
-        SiteLockReason.DevelopmentLicenseOutsideDevelopment => "development-license",
+        SiteLockReason.ServerIpMismatch => "ip-mismatch",
+        SiteLockReason.SignatureInvalid => "binding-invalid",
+        SiteLockReason.DevelopmentLicenseInProduction => "development-license",
         _ => "invalid"
     };
 
     private static string LicenseLabel(SiteLockReason reason) => reason switch
     {
         SiteLockReason.None => "فعال",
-        SiteLockReason.LeaseMissing => "در حال فعال\u200Cسازی",
-        SiteLockReason.LicenseExpired => "منقضی\u200Cشده",
+        SiteLockReason.Pending => "در حال فعال\u200Cسازی",
+        SiteLockReason.Revoked => "مسدود",
+        SiteLockReason.Expired => "منقضی\u200Cشده",
         SiteLockReason.Unregistered => "ثبت\u200Cنشده",
         SiteLockReason.DomainMismatch => "عدم تطابق دامنه",
         SiteLockReason.ServerMismatch => "عدم تطابق سرور",
-        SiteLockReason.IpMismatch => "عدم تطابق آی\u200Cپی",
-        SiteLockReason.InvalidSignature => "اتصال لایسنس نامعتبر",
-        SiteLockReason.DevelopmentLicenseOutsideDevelopment => "لایسنس توسعه روی محیط عملیاتی",
+        SiteLockReason.ServerIpMismatch => "عدم تطابق آی\u200Cپی",
+        SiteLockReason.SignatureInvalid => "اتصال لایسنس نامعتبر",
+        SiteLockReason.DevelopmentLicenseInProduction => "لایسنس توسعه روی محیط عملیاتی",
         _ => "نامعتبر"
     };
 

@@ -21,7 +21,7 @@ internal sealed class PostArchiveFrontPageSource : IFrontPageSource
         ArgumentNullException.ThrowIfNull(context);
 
         PostArchiveViewModel model = await archives
-            .BuildAllAsync(null, 1, context.PageTitle, context.CanonicalPath, cancellationToken)
+            .BuildAllAsync(null, 1, context.Title, context.CanonicalPath, cancellationToken)
             .ConfigureAwait(false);
         IReadOnlyList<string> dependencies =
         [

@@ -83,7 +83,7 @@ internal sealed partial class SettingsService : ISettingsService
 		// below before saving.
 		if (setting is null)
 		{
-			setting = new Setting { Key = key, Owner = typeof(T).Assembly.GetName().Name ?? string.Empty, Version = 1, Payload = string.Empty };
+			setting = new Setting { Key = key, Owner = settings.Owner, Version = 1, Payload = string.Empty };
 			dbContext.Set<Setting>().Add(setting);
 		}
 		else

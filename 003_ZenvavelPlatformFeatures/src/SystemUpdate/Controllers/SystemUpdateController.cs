@@ -60,14 +60,15 @@ public sealed class SystemUpdateController(
     private static string DescribeLicense(SiteLockReason reason) => reason switch
     {
         SiteLockReason.None => "فعال",
-        SiteLockReason.LeaseMissing => "در حال فعال‌سازی",
-        SiteLockReason.LicenseExpired => "منقضی‌شده",
-        SiteLockReason.Unregistered => "ثبت‌نشده",
+        SiteLockReason.Activating => "در حال فعال‌سازی",
+        SiteLockReason.Banned => "مسدود",
+        SiteLockReason.Expired => "منقضی‌شده",
+        SiteLockReason.NotRegistered => "ثبت‌نشده",
         SiteLockReason.DomainMismatch => "عدم تطابق دامنه",
-        SiteLockReason.ServerMismatch => "عدم تطابق سرور",
-        SiteLockReason.IpMismatch => "عدم تطابق آی‌پی",
+        SiteLockReason.ServerFingerprintMismatch => "عدم تطابق سرور",
+        SiteLockReason.InstallationIdMismatch => "عدم تطابق آی‌پی",
         SiteLockReason.InvalidSignature => "اتصال لایسنس نامعتبر",
-        SiteLockReason.DevelopmentLicenseOutsideDevelopment => "لایسنس توسعه روی محیط عملیاتی",
+        SiteLockReason.DevelopmentLicenseOnProduction => "لایسنس توسعه روی محیط عملیاتی",
         _ => "نامعتبر",
     };
 

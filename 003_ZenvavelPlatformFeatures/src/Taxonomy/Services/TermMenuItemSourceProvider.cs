@@ -142,7 +142,7 @@ internal sealed class TermMenuItemSourceProvider : IMenuItemSourceProvider
 
             // Prefix "/category/" and slug "books" give "/category/books"; with no slug at all the
             // result is the bare prefix plus a trailing slash.
-            map[row.Id] = new MenuLinkTarget(string.Empty, _urlPrefix.TrimEnd('/') + "/" + slug, true);
+            map[row.Id] = new MenuLinkTarget(_urlPrefix.TrimEnd('/') + "/" + slug, null);
         }
 
         return map;

@@ -49,7 +49,7 @@ internal sealed class PlatformGuideTopicProvider : IGuideTopicProvider
         Admin("admin.audit.activity", "گزارش فعالیت", "سامانه", "چه کسی چه کاری انجام داده است."),
         Admin("admin.audit.system", "لاگ سامانه", "سامانه", "خطاها و رویدادهای فنی ثبت‌شده."),
 
-        Guide("my.profile", "پروفایل من", GuideAudience.Member, "حساب کاربری", "ویرایش اطلاعات شخصی و اتصال حساب‌ها."),
+        Guide("my.profile", "پروفایل من", GuideAudience.User, "حساب کاربری", "ویرایش اطلاعات شخصی و اتصال حساب‌ها."),
     ];
 
     /// <summary>

@@ -74,7 +74,7 @@ public sealed class ContentController : Controller
             // Alternates are filled before the view runs, since the layout reads them while
             // rendering.
             await PopulateAlternatesAsync(resolved, cancellationToken);
-            ConfigureOutputCache(postsPage.CacheProfile);
+            ConfigureOutputCache(postsPage.Cache);
             return View(postsPage.ViewName, postsPage.Model);
         }
 
@@ -98,7 +98,7 @@ public sealed class ContentController : Controller
         }
 
         await PopulateAlternatesAsync(resolved, cancellationToken);
-        ConfigureOutputCache(result.CacheProfile);
+        ConfigureOutputCache(result.Cache);
         return View(result.ViewName, result.Model);
     }
 

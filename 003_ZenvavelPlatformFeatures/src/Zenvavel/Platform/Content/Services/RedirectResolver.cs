@@ -34,7 +34,7 @@ internal sealed class RedirectResolver(PlatformDbContext dbContext, HybridCache 
         // The key is site-scoped, so the same path on two sites caches separately. A miss also
         // caches null, which keeps repeat unknown paths cheap until the tag is invalidated.
         return await this.cache.GetOrCreateAsync(
-            SiteCacheKey.For(this.siteContext, "zenvavel:redirect:" + path),
+            this.siteContext.For("zenvavel:redirect:" + path),
             (db, path),
             static async (state, ct) => await state.db.Set<Domain.RedirectRule>()
                 .AsNoTracking()
