@@ -45,6 +45,10 @@ public sealed class RegistrationConfirmationSettings : ISettings
     /// Only <see cref="RegistrationConfirmationMode.Required"/> does this.</summary>
     public bool BlocksSignIn => Mode == RegistrationConfirmationMode.Required;
 
+    /// <summary>Whether a self-registered account may sign in before it is confirmed: true unless
+    /// <see cref="BlocksSignIn"/>.</summary>
+    public bool AllowSelfRegistration => !BlocksSignIn;
+
     [Display(Name = "حذف حساب\u200cهای تأییدنشده")]
     public bool DeleteUnconfirmedAccounts { get; set; }
 

@@ -20,4 +20,12 @@ public sealed record BackupSchemaSnapshot(
     /// Matching follows the set's own comparer, not Find's case-insensitive rule.
     /// </summary>
     public bool CanTruncate(BackupTable table) => !ReferencedTables.Contains(table.FullName);
+
+    /// <summary>
+    /// The order to clear <paramref name="tables"/> in (every table of the snapshot when
+    /// <paramref name="includeAllTables"/>): tables no foreign key references first, the referenced
+    /// (principal) tables last, each group in its given order. Reversed, it is the order to load data in.
+    /// </summary>
+    public List<BackupTable> OrderTables(IEnumerable<BackupTable> tables, bool includeAllTables) =>
+        [.. (includeAllTables ? Tables : tables).OrderBy(table => ReferencedTables.Contains(table.FullName))];
 }

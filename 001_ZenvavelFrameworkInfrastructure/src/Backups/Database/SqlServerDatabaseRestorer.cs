@@ -262,10 +262,11 @@ public sealed class SqlServerDatabaseRestorer(
             }
 
             List<BackupTable> targets = selected.Select(static step => step.Target).ToList();
-            // Constraints and triggers are off while tables are cleared and loaded, so tables are
-            // cleared in plan order and loaded in the dump's own (strictly sequential) order.
+            // Cascade targets must be cleared before their principals. The dump reader is strictly
+            // sequential, so data is loaded in the order the dump was written; constraints stay off
+            // until every table is loaded.
             Dictionary<string, DatabaseRestoreStep> stepsByTable = selected.ToDictionary(step => step.Source.FullName);
-            List<BackupTable> clearOrder = targets;
+            List<BackupTable> clearOrder = snapshot.OrderTables(targets, includeAllTables: false);
 
             // Assigned before the connection opens so the failure paths know which tables to
             // recover, while constraintsDisabled still gates any recovery.
@@ -283,7 +284,8 @@ public sealed class SqlServerDatabaseRestorer(
             // whether constraints need re-enabling.
             constraintsDisabled = true;
 
-            // The dump declares each table's row count only after its rows, so progress runs by table.
+            // The dump declares each table's row count only after its rows, so the percentage runs
+            // by table while the rows restored so far are counted as they load (total unknown: 0).
             long restored = 0;
 
             int tableIndex = 0;
@@ -314,10 +316,12 @@ public sealed class SqlServerDatabaseRestorer(
                     long rows = await CopyTableAsync(connection, transaction, step, data, options, progress, cancellationToken)
                         .ConfigureAwait(false);
                     restored += rows;
-                    progress.Report(BackupStage.Restoring, 12 + (int)(80L * copied / selected.Count), string.Empty, copied, selected.Count);
+                    progress.Report(BackupStage.Restoring, 12 + (int)(80L * copied / selected.Count), string.Empty, restored, 0);
                 }
             }
 
+            // No SQL-dependency (schema script) step: the dump format (version 1, the only one the
+            // writer makes and the reader accepts) has no schema section, so there is nothing to run.
             progress.Report(BackupStage.Restoring, -1, "در حال اعتبارسنجی محدودیت‌ها…");
             // WITH CHECK revalidates every existing row, so data that breaks a foreign key or
             // check constraint surfaces here as a SqlException. In a single transaction that rolls the
@@ -333,7 +337,7 @@ public sealed class SqlServerDatabaseRestorer(
             }
 
             progress.Report(BackupStage.Restoring, 100, "بازیابی پایگاه‌داده با موفقیت پایان یافت.",
-                copied, selected.Count);
+                restored, restored);
             return Result.Success(new DatabaseRestoreReport(copied, restored, plan.Warnings) { SkippedTables = plan.SkippedTables });
         }
         catch (OperationCanceledException)

@@ -52,6 +52,13 @@ public sealed class AppUser : IdentityUser<Guid>, IAuditable
 	public DateTimeOffset? RegistrationConfirmedOnUtc { get; set; }
 
 	/// <summary>
+	/// Whether the account counts as made by an administrator: accounts an administrator, the installer
+	/// or an external sign-in creates are stamped <see cref="RegistrationConfirmedOnUtc"/> when made, and a
+	/// held registration gets the same stamp once it is confirmed. Read-only, so it is not a column.
+	/// </summary>
+	public bool IsAdminCreated => RegistrationConfirmedOnUtc is not null;
+
+	/// <summary>
 	/// Audit fields for IAuditable; the Guid? ids stay null where no acting user is known.
 	/// </summary>
 	public DateTimeOffset CreatedOnUtc { get; set; }

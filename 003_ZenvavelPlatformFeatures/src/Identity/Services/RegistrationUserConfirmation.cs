@@ -17,13 +17,12 @@ internal sealed class RegistrationUserConfirmation : IUserConfirmation<AppUser> 
     }
 
     /// <summary>
-    /// Returns true for every account while confirmation does not block sign-in; otherwise only
-    /// accounts whose registration is confirmed (administrator- and installer-created ones are
-    /// confirmed when made) may sign in. The settings are read on every call, so a change applies
-    /// to the next sign-in.
+    /// Returns true for every account while self-registration is on; otherwise only accounts
+    /// flagged as administrator-created may sign in. The settings are read on every call, so a
+    /// change applies to the next sign-in.
     /// </summary>
     public async Task<bool> IsConfirmedAsync(UserManager<AppUser> manager, AppUser user) {
         RegistrationConfirmationSettings snapshot = await settings.GetAsync<RegistrationConfirmationSettings>().ConfigureAwait(false);
-        return !snapshot.BlocksSignIn || user.RegistrationConfirmedOnUtc is not null;
+        return snapshot.AllowSelfRegistration || user.IsAdminCreated;
     }
 }
