@@ -56,6 +56,20 @@ public enum DatabaseBackupFormat
     Native,
 }
 
+public static class DatabaseBackupFormats
+{
+    /// <summary>
+    /// The names the schedules use for <see cref="DatabaseBackupFormat.Native"/>: the server's own copy of
+    /// the whole database, compressed where the server allows it (the dumper asks for COMPRESSION).
+    /// </summary>
+    extension(DatabaseBackupFormat)
+    {
+        public static DatabaseBackupFormat NativeCompressed => DatabaseBackupFormat.Native;
+
+        public static DatabaseBackupFormat Sqlite => DatabaseBackupFormat.Native;
+    }
+}
+
 /// <summary>How a table-dump restore uses transactions.</summary>
 public enum DatabaseRestoreTransactionMode
 {

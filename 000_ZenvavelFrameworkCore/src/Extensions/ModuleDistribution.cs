@@ -6,6 +6,10 @@ public enum ModuleDistribution
     Official,
     DeveloperBuilt,
     DeveloperSigned,
+
+    /// <summary>The names the plugin and theme lists use for <see cref="Official"/>.</summary>
+    First = Official,
+    ServiceBound = Official,
 }
 
 public static class ModuleDistributions

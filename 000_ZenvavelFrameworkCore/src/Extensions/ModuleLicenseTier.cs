@@ -19,4 +19,17 @@ public static class ModuleLicenseTiers
         string.IsNullOrWhiteSpace(value) || string.Equals(value.Trim(), "free", StringComparison.OrdinalIgnoreCase)
             ? ModuleLicenseTier.Free
             : ModuleLicenseTier.LicenseRequired;
+
+    /// <summary>
+    /// The names other parts use for the same two tiers: a module is free (Standard) or needs a licence
+    /// (Paid, Pro: one tier, as the manifest's <c>pro</c> is the only non-free value).
+    /// </summary>
+    extension(ModuleLicenseTier)
+    {
+        public static ModuleLicenseTier Standard => ModuleLicenseTier.Free;
+
+        public static ModuleLicenseTier Paid => ModuleLicenseTier.LicenseRequired;
+
+        public static ModuleLicenseTier Pro => ModuleLicenseTier.LicenseRequired;
+    }
 }

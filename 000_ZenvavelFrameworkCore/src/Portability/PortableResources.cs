@@ -92,6 +92,34 @@ public enum PortableChangeAction
     Skip,
 }
 
+/// <summary>The names the import handlers use for the same modes and actions.</summary>
+public static class PortableImportNames
+{
+    extension(PortableImportMode)
+    {
+        /// <summary>Same as <see cref="PortableImportMode.CreateNew"/>.</summary>
+        public static PortableImportMode Create => PortableImportMode.CreateNew;
+
+        /// <summary>Same as <see cref="PortableImportMode.SkipIfPresent"/>: an existing item is left alone.</summary>
+        public static PortableImportMode Skip => PortableImportMode.SkipIfPresent;
+
+        /// <summary>Same as <see cref="PortableImportMode.SkipIfPresent"/>: only missing entries are added.</summary>
+        public static PortableImportMode Append => PortableImportMode.SkipIfPresent;
+
+        /// <summary>Same as <see cref="PortableImportMode.SkipIfPresent"/>: only missing entries are created.</summary>
+        public static PortableImportMode CreateOnly => PortableImportMode.SkipIfPresent;
+    }
+
+    extension(PortableChangeAction)
+    {
+        public static PortableChangeAction Created => PortableChangeAction.Create;
+
+        public static PortableChangeAction Replaced => PortableChangeAction.Update;
+
+        public static PortableChangeAction Unchanged => PortableChangeAction.Skip;
+    }
+}
+
 /// <summary>One change an import would make.</summary>
 public sealed record PortableImportChange(PortableChangeAction Action, string Label, string Detail);
 

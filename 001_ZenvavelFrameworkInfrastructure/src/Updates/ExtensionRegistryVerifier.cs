@@ -43,7 +43,7 @@ public sealed class ExtensionRegistryVerifier : IExtensionRegistryVerifier
                 true,
                 "ok",
                 "حالت توسعه: بررسی اصالت بسته انجام نشد.",
-                ModuleLicenseTier.Free,
+                ModuleLicenseTier.Standard,
                 version,
                 null, null, null));
         }

@@ -346,7 +346,7 @@ public sealed class ExtensionManager(
 
         // The local grant is re-checked for paid tiers unless the registry is bypassed. The tier
         // comes from the registry answer, not from the package.
-        if (registration.Tier == ModuleLicenseTier.LicenseRequired && !registry.IsBypassed)
+        if (registration.Tier == ModuleLicenseTier.Paid && !registry.IsBypassed)
         {
             var grant = licenseGate.Evaluate(kind, packageId, registration.Tier, ModuleDistribution.Official);
             if (!grant.IsGranted)

@@ -24,7 +24,7 @@ public sealed class BackupScheduleForm
 
     public BackupKind Kind { get; set; } = BackupKind.Database;
 
-    public DatabaseBackupFormat Format { get; set; } = DatabaseBackupFormat.Native;
+    public DatabaseBackupFormat Format { get; set; } = DatabaseBackupFormat.NativeCompressed;
 
     public string[] Tables { get; set; } = [];
 

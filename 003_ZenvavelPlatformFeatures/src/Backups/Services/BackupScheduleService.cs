@@ -229,8 +229,8 @@ public sealed class BackupScheduleService(
                     options["tables"] = string.Join(',', schedule.TableNames);
                 }
 
-                // The log-table exclusion is never passed for the native format, which always copies the whole database.
-                if (schedule.ExcludeLogTables && schedule.Format != DatabaseBackupFormat.Native)
+                // The log-table exclusion is never passed for the Sqlite format.
+                if (schedule.ExcludeLogTables && schedule.Format != DatabaseBackupFormat.Sqlite)
                 {
                     options["excludeLogs"] = "true";
                 }

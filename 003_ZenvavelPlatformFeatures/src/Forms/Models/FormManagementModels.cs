@@ -105,12 +105,12 @@ public sealed class FormImportModel
     public bool Replace { get; set; }
 
     /// <summary>
-    /// The target id only goes through in Replace mode; in CreateNew mode any TargetId sent is dropped
+    /// The target id only goes through in Replace mode; in Create mode any TargetId sent is dropped
     /// and the import always makes a new form.
     /// </summary>
     internal PortableImportOptions ToOptions() => new()
     {
-        Mode = Replace ? PortableImportMode.Replace : PortableImportMode.CreateNew,
+        Mode = Replace ? PortableImportMode.Replace : PortableImportMode.Create,
         TargetId = Replace ? TargetId?.ToString() : null,
         Name = Name,
     };

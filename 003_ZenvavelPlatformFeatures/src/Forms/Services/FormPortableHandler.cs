@@ -138,13 +138,13 @@ internal sealed class FormPortableHandler : IPortableResourceHandler
 
         // Skip leaves an existing form untouched and reports it as unchanged; with no target, Skip
         // previews the same creation as any other mode.
-        if (options.Mode == PortableImportMode.SkipIfPresent && target is not null)
+        if (options.Mode == PortableImportMode.Skip && target is not null)
         {
             return new PortableImportPlan
             {
                 Name = target.Name,
                 Message = $"«{target.Name}» از قبل وجود دارد و دست‌نخورده می‌ماند.",
-                Changes = [new PortableImportChange(PortableChangeAction.Skip, target.Name, "این فرم از قبل موجود است.")],
+                Changes = [new PortableImportChange(PortableChangeAction.Unchanged, target.Name, "این فرم از قبل موجود است.")],
                 Warnings = warnings
             };
         }
@@ -154,7 +154,7 @@ internal sealed class FormPortableHandler : IPortableResourceHandler
         {
             Name = replacing ? target!.Name : name,
             Message = replacing ? $"فیلدها و تنظیمات «{target!.Name}» با محتوای این فایل جایگزین می‌شود." : $"فرم تازه‌ای با نام «{name}» ساخته می‌شود.",
-            Changes = [new PortableImportChange(replacing ? PortableChangeAction.Update : PortableChangeAction.Create, replacing ? target!.Name : name, $"{PersianDate.ToPersianDigits(fields.Value.Count.ToString())} فیلد")],
+            Changes = [new PortableImportChange(replacing ? PortableChangeAction.Replaced : PortableChangeAction.Created, replacing ? target!.Name : name, $"{PersianDate.ToPersianDigits(fields.Value.Count.ToString())} فیلد")],
             Warnings = warnings
         };
     }
@@ -176,7 +176,7 @@ internal sealed class FormPortableHandler : IPortableResourceHandler
         }
         var payload = read.Value;
         var target = await FindTargetAsync(options, cancellationToken).ConfigureAwait(false);
-        if (options.Mode == PortableImportMode.SkipIfPresent && target is not null)
+        if (options.Mode == PortableImportMode.Skip && target is not null)
         {
             // Skip reports the existing form as not created, with a field count of zero.
             return Result.Success(new PortableImportOutcome(target.Id.ToString(), target.Name, false, 0));

@@ -138,7 +138,7 @@ public sealed class TranslationsController : Controller
             model.Json,
             new PortableImportOptions
             {
-                Mode = model.Overwrite ? PortableImportMode.Replace : PortableImportMode.SkipIfPresent,
+                Mode = model.Overwrite ? PortableImportMode.Replace : PortableImportMode.Append,
                 Arguments = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
                     ["culture"] = model.Culture

@@ -59,13 +59,13 @@ internal sealed class TranslationPortableHandler(TranslationService translations
         // e.g. 12 becomes ۱۲.
         var added = entries.Count.ToString(CultureInfo.InvariantCulture).ToPersianDigits();
         // Overwrite resolves at import time, so inspection stays side-effect free.
-        var action = options.Mode == PortableImportMode.SkipIfPresent ? PortableChangeAction.Skip : PortableChangeAction.Update;
+        var action = options.Mode == PortableImportMode.CreateOnly ? PortableChangeAction.Skip : PortableChangeAction.Update;
         // Inspection does no I/O; the plan is wrapped in a completed task to fit the asynchronous
         // contract.
         return await Task.FromResult(new PortableImportPlan
         {
             Name = culture,
-            Message = options.Mode == PortableImportMode.SkipIfPresent
+            Message = options.Mode == PortableImportMode.CreateOnly
                 ? InvariantFormatter.FormatInvariant($"{added} عبارت خوانده شد؛ فقط عبارت‌هایی که هنوز ترجمه ندارند پر می‌شوند.")
                 : InvariantFormatter.FormatInvariant($"{added} عبارت خوانده شد و ترجمه‌های فعلی «{culture}» با آن‌ها جایگزین می‌شود."),
             Changes = [new PortableImportChange(action, culture, InvariantFormatter.FormatInvariant($"{added} عبارت"))],
@@ -88,7 +88,7 @@ internal sealed class TranslationPortableHandler(TranslationService translations
         {
             Culture = culture,
             Json = JsonSerializer.Serialize(entries),
-            Overwrite = options.Mode != PortableImportMode.SkipIfPresent,
+            Overwrite = options.Mode != PortableImportMode.CreateOnly,
         }, cancellationToken).ConfigureAwait(false);
         // Source and target names are both the culture, and the outcome is never marked as
         // renamed.

@@ -66,10 +66,10 @@ public sealed record PluginListItem
     public ModuleLicenseTier LicenseTier { get; init; }
 
     /// <summary>True when this plugin won't load without a license.</summary>
-    public bool RequiresLicense => LicenseTier == ModuleLicenseTier.LicenseRequired;
+    public bool RequiresLicense => LicenseTier == ModuleLicenseTier.Paid;
 
     /// <summary>Who builds/ships this plugin.</summary>
-    public ModuleDistribution Distribution { get; init; } = ModuleDistribution.Official;
+    public ModuleDistribution Distribution { get; init; } = ModuleDistribution.First;
 
     /// <summary>True when a license covering this plugin is verified.</summary>
     /// <remarks>

@@ -30,7 +30,7 @@ namespace Zenvavel.Platform.Features.Themes.Models;
 /// Reason the entitlement check refused this row, or <see langword="null"/> when licensed or free.
 /// </param>
 /// <param name="Distribution">
-/// Catalogue's distribution for this theme. Defaults to <see cref="ModuleDistribution.Official"/>.
+/// Catalogue's distribution for this theme. Defaults to <see cref="ModuleDistribution.ServiceBound"/>.
 /// </param>
 public sealed record ThemeListItem(
 	string Id,
@@ -50,13 +50,13 @@ public sealed record ThemeListItem(
 	ModuleLicenseTier LicenseTier = ModuleLicenseTier.Free,
 	bool IsLicensed = true,
 	string? LicenseRefusal = null,
-	ModuleDistribution Distribution = ModuleDistribution.Official)
+	ModuleDistribution Distribution = ModuleDistribution.ServiceBound)
 {
 	/// <summary>
-	/// Whether this row is gated behind a paid entitlement — a <see cref="ModuleLicenseTier.LicenseRequired"/>
+	/// Whether this row is gated behind a paid entitlement — a <see cref="ModuleLicenseTier.Pro"/>
 	/// theme.
 	/// </summary>
-	public bool RequiresLicense => LicenseTier == ModuleLicenseTier.LicenseRequired;
+	public bool RequiresLicense => LicenseTier == ModuleLicenseTier.Pro;
 
 	/// <summary>
 	/// <c>true</c> when this row is gated AND no valid entitlement is present — a paid theme
