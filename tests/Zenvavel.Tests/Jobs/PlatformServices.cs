@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using System.Security.Claims;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
@@ -8,7 +9,10 @@ using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
@@ -23,7 +27,7 @@ namespace Zenvavel.Tests.Jobs;
 
 /// <summary>
 /// The program as Program.cs composes it (<c>AddZenvavel().AddPlatform()</c>, <c>UseZenvavel()</c>) for job
-/// tests, given a connection string that reaches nothing (loopback port 1: the platform registers its database
+/// tests, given a connection string and an update service address that reach nothing (loopback port 1: the platform registers its database
 /// services and its start-up readers find no installed state), with the <see cref="PlatformDbContext"/> options
 /// swapped to one SQLite in-memory database (same interceptors) whose schema is built from the model. Of the
 /// hosted services only the web server and the start-up steps run (platform initializer: permissions, SuperAdmin
@@ -31,7 +35,7 @@ namespace Zenvavel.Tests.Jobs;
 /// order; no background loop, job server or outside call. The host's MVC libraries are added as application parts,
 /// as the host's build names them. <see cref="Client"/> talks to the started program; <see cref="Scope"/> opens a
 /// request scope with an HttpContext (signed in when given a principal from <see cref="SignInAsync"/>) on the
-/// primary site, and SQLite stands in for SQL Server's rowversion and DateTimeOffset ordering. <c>configure</c> replaces registrations a test must control (a clock, a sender).
+/// primary site, and SQLite stands in for SQL Server's rowversion and DateTimeOffset ordering. <c>configure</c> replaces registrations a test must control (a clock, a sender); <c>settings</c> adds configuration the program reads at composition (a feature switch).
 /// </summary>
 public sealed class PlatformServices : IAsyncDisposable
 {
@@ -44,7 +48,7 @@ public sealed class PlatformServices : IAsyncDisposable
     private readonly string _contentRoot = Directory.CreateTempSubdirectory("zenvavel-jobs-").FullName;
     private readonly WebApplication _app;
 
-    public PlatformServices(Action<IServiceCollection>? configure = null)
+    public PlatformServices(Action<IServiceCollection>? configure = null, Dictionary<string, string?>? settings = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -54,6 +58,8 @@ public sealed class PlatformServices : IAsyncDisposable
         });
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Configuration["ConnectionStrings:zenvavel"] = "Server=127.0.0.1,1;Database=Zenvavel;Connect Timeout=1;TrustServerCertificate=True";
+        builder.Configuration["Zenvavel:Updates:ServiceUrl"] = "http://127.0.0.1:1/";
+        builder.Configuration.AddInMemoryCollection(settings ?? []);
         builder.AddZenvavel().AddPlatform();
 
         var services = builder.Services;
@@ -71,6 +77,7 @@ public sealed class PlatformServices : IAsyncDisposable
         services.RemoveAll<DbContextOptions<PlatformDbContext>>();
         services.AddDbContext<PlatformDbContext>((provider, options) => options.UseSqlite(_connection)
             .ReplaceService<IModelCustomizer, SqliteModelCustomizer>()
+            .ReplaceService<IEvaluatableExpressionFilter, SqliteClockFilter>()
             .AddInterceptors(provider.GetRequiredService<AuditableEntityInterceptor>(),
                 provider.GetRequiredService<SoftDeleteInterceptor>(),
                 provider.GetRequiredService<EntityAuditInterceptor>(),
@@ -113,6 +120,15 @@ public sealed class PlatformServices : IAsyncDisposable
                 property.SetValueConverter(new DateTimeOffsetToBinaryConverter());
             }
         }
+    }
+
+    /// <summary>SQLite has no DateTimeOffset clock; a query reads <c>DateTimeOffset.UtcNow</c> as a parameter.</summary>
+    private sealed class SqliteClockFilter(EvaluatableExpressionFilterDependencies dependencies, RelationalEvaluatableExpressionFilterDependencies relational)
+        : RelationalEvaluatableExpressionFilter(dependencies, relational)
+    {
+        public override bool IsEvaluatableExpression(Expression expression, IModel model)
+            => expression is MemberExpression { Member.Name: nameof(DateTimeOffset.UtcNow) } member && member.Member.DeclaringType == typeof(DateTimeOffset)
+                || base.IsEvaluatableExpression(expression, model);
     }
 
     public HttpClient Client { get; }
