@@ -1,0 +1,112 @@
+using System.Buffers.Binary;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using Zenvavel.Framework.Core.Settings;
+using Zenvavel.Platform.Features.Identity;
+
+namespace Zenvavel.Tests.Jobs;
+
+public sealed class AdminAndAccountJobTests
+{
+    [Fact]
+    public async Task The_admin_dashboard_and_the_panel_menu_api_list_what_the_user_may_open_and_refuse_a_user_without_panel_access()
+    {
+        await using var platform = new PlatformServices();
+        await platform.SignInAsync("admin", "SuperAdmin");
+        await platform.SignInAsync("member");
+        using var admin = new Browser(platform);
+        await admin.SignInAsync("admin");
+        Assert.Contains("href=\"/admin/pages\"", await admin.GetStringAsync("/admin"));
+        using var member = new Browser(platform);
+        await member.SignInAsync("member");
+        using (var refused = await member.Client.GetAsync("/admin"))
+        {
+            Assert.NotEqual(HttpStatusCode.OK, refused.StatusCode);
+        }
+
+        async Task<HttpResponseMessage> MenuAsync(string userName)
+        {
+            using var token = await platform.Client.PostAsJsonAsync("/api/auth/token", new { userName, password = "Passw0rd!Strong" });
+            var bearer = JsonDocument.Parse(await token.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("accessToken").GetString();
+            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/core/panel/menu?panel=admin");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+            return await platform.Client.SendAsync(request);
+        }
+
+        using var menu = await MenuAsync("admin");
+        Assert.Equal(HttpStatusCode.OK, menu.StatusCode);
+        Assert.Contains("\"/admin/pages\"", await menu.Content.ReadAsStringAsync());
+        using var forbidden = await MenuAsync("member");
+        Assert.Equal(HttpStatusCode.Forbidden, forbidden.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_user_enrols_totp_from_profile_security_and_then_signs_in_by_password_and_only_the_right_code()
+    {
+        await using var platform = new PlatformServices();
+        await platform.SignInAsync("sara");
+        await using (var scope = platform.Scope())
+        {
+            var settings = scope.ServiceProvider.GetRequiredService<ISettingsService>();
+            var twoFactor = await settings.GetAsync<TwoFactorSettings>();
+            twoFactor.Policy = TwoFactorPolicyMode.Optional;
+            Assert.True((await settings.SaveAsync(twoFactor)).IsSuccess);
+        }
+
+        using var browser = new Browser(platform);
+        using (var wrong = await browser.PostFormAsync("/admin/account/login", new() { ["UserName"] = "sara", ["Password"] = "not-it" }))
+        {
+            Assert.Equal(HttpStatusCode.OK, wrong.StatusCode);
+        }
+
+        await browser.SignInAsync("sara");
+        using (var start = await browser.PostFormAsync("/my/profile/security/totp/start", [], "/my/profile/security"))
+        {
+            Assert.EndsWith("/totp/setup", start.Headers.Location?.OriginalString);
+        }
+
+        var setup = await browser.GetStringAsync("/my/profile/security/totp/setup");
+        var secret = Regex.Replace(Regex.Match(setup, "<code>([^<]+)</code>").Groups[1].Value, "\\s", string.Empty);
+        var step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+        using (var confirmed = await browser.PostFormAsync("/my/profile/security/totp/confirm", new() { ["Code"] = Code(secret, step) }, "/my/profile/security/totp/setup"))
+        {
+            Assert.Equal(HttpStatusCode.OK, confirmed.StatusCode);
+            Assert.Contains("کدهای بازیابی", await confirmed.Content.ReadAsStringAsync());
+        }
+
+        using var again = new Browser(platform);
+        using (var primary = await again.PostFormAsync("/admin/account/login", new() { ["UserName"] = "sara", ["Password"] = "Passw0rd!Strong" }))
+        {
+            Assert.StartsWith("/admin/account/two-factor", primary.Headers.Location?.OriginalString);
+        }
+
+        using (var guessed = await again.PostFormAsync("/admin/account/two-factor", new() { ["Code"] = "000000" }))
+        {
+            Assert.Equal(HttpStatusCode.OK, guessed.StatusCode);
+        }
+
+        using (var second = await again.PostFormAsync("/admin/account/two-factor", new() { ["Code"] = Code(secret, step + 1) }))
+        {
+            Assert.Equal(HttpStatusCode.Redirect, second.StatusCode);
+        }
+
+        using var profile = await again.Client.GetAsync("/my/profile/security");
+        Assert.Equal(HttpStatusCode.OK, profile.StatusCode);
+    }
+
+    /// <summary>The RFC 6238 code an authenticator app shows for a Base32 secret at a 30-second step.</summary>
+    private static string Code(string secret, long step)
+    {
+        var bits = string.Concat(secret.TrimEnd('=').Select(letter => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(char.ToUpperInvariant(letter)), 2).PadLeft(5, '0')));
+        var key = Enumerable.Range(0, bits.Length / 8).Select(index => Convert.ToByte(bits.Substring(index * 8, 8), 2)).ToArray();
+        var counter = new byte[8];
+        BinaryPrimitives.WriteInt64BigEndian(counter, step);
+        var hash = HMACSHA1.HashData(key, counter);
+        return ((BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 0x0F)) & 0x7FFFFFFF) % 1_000_000).ToString("D6");
+    }
+}
