@@ -1,8 +1,12 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Workflows;
 using Zenvavel.Platform.Data;
+using Zenvavel.Platform.Features.Pages.Domain;
+using Zenvavel.Platform.Features.Pages.Models;
+using Zenvavel.Platform.Features.Pages.Services;
 using Zenvavel.Platform.Features.Workflows.Domain;
 using Zenvavel.Platform.Features.Workflows.Services;
 
@@ -11,7 +15,7 @@ namespace Zenvavel.Tests.Jobs;
 public sealed class OperationsJobTests
 {
     [Fact]
-    public async Task A_workflow_draft_saves_with_its_row_version_and_once_published_is_the_active_definition_of_its_kind()
+    public async Task A_published_workflow_runs_on_the_programs_stores_and_resumes_only_with_the_input_it_waits_for()
     {
         await using var platform = new PlatformServices(settings: new() { ["Zenvavel:Workflows:Enabled"] = "true" });
         var admin = await platform.SignInAsync("admin", "SuperAdmin");
@@ -34,10 +38,33 @@ public sealed class OperationsJobTests
         }, rowVersion));
         Assert.True((await Request(services => services.GetRequiredService<WorkflowAdminService>().PublishAsync(id, saved.Value.RowVersion))).IsSuccess);
 
-        // The runtime reads the published version through the program's own definition store.
+        // The runtime runs the published version on the program's own definition and run stores.
         await using var scope = platform.Scope(admin);
-        var active = await scope.ServiceProvider.GetRequiredService<IWorkflowDefinitionStore>().FindActiveAsync("identity.registration");
-        Assert.Equal(id, active!.Id);
-        Assert.Contains("core.wait", active.GraphJson);
+        var runtime = scope.ServiceProvider.GetRequiredService<IWorkflowRuntime>();
+        var started = await runtime.StartAsync(new WorkflowStartRequest { Kind = "identity.registration" });
+        Assert.Equal((WorkflowInstanceStatus.Suspended, "approval"), (started.Value.Status, started.Value.WaitingFor));
+        Assert.True((await runtime.ResumeAsync(started.Value.InstanceId, "other", new JsonObject(), null)).IsFailure);
+        var resumed = await runtime.ResumeAsync(started.Value.InstanceId, "approval", new JsonObject { ["v"] = "yes" }, null);
+        Assert.Equal((WorkflowInstanceStatus.Finished, "registered"), (resumed.Value.Status, resumed.Value.Outcome));
+        Assert.Equal("yes", resumed.Value.Variables!.GetString("reply.v"));
+        Assert.True((await runtime.ResumeAsync(started.Value.InstanceId, "approval", new JsonObject(), null)).IsFailure);
+    }
+
+    [Fact]
+    public async Task A_page_autosave_keeps_the_draft_only_for_the_version_the_editor_loaded_and_skips_an_unchanged_one()
+    {
+        await using var platform = new PlatformServices();
+        var admin = await platform.SignInAsync("admin", "SuperAdmin");
+        await using var scope = platform.Scope(admin);
+        var pageId = (await scope.ServiceProvider.GetRequiredService<PageService>().CreateAsync(new PageEditorModel { Title = "About", Slug = "about", Body = "<p>x</p>" }, PageSaveIntents.SaveDraft)).Value;
+        var page = await scope.ServiceProvider.GetRequiredService<PlatformDbContext>().Set<Page>().AsNoTracking().Include(item => item.Translations).SingleAsync(item => item.Id == pageId);
+        var draft = new PageAutosaveInput { Id = pageId, TranslationId = page.Translations.Single().Id, Title = "About (draft)", Slug = "about", Body = "<p>draft</p>", RowVersion = Convert.ToBase64String(page.RowVersion) };
+
+        var autosaves = scope.ServiceProvider.GetRequiredService<PageAutosaveService>();
+        Assert.False((await autosaves.SaveAsync(draft)).Value.Unchanged);
+        Assert.True((await autosaves.SaveAsync(draft)).Value.Unchanged);
+        Assert.Equal("About (draft)", (await autosaves.GetAsync(pageId, draft.TranslationId))!.Title);
+        draft.RowVersion = Convert.ToBase64String(new byte[8]);
+        Assert.Equal("page.concurrency_conflict", (await autosaves.SaveAsync(draft)).Error.Code);
     }
 }

@@ -94,7 +94,7 @@ public sealed class PlatformServices : IAsyncDisposable
         {
             var db = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
             var script = db.Database.GenerateCreateScript().Replace("(max)", string.Empty);
-            db.Database.ExecuteSqlRaw(Regex.Replace(script, "(\"RowVersion\" BLOB NOT NULL)", "$1 DEFAULT (randomblob(8))"));
+            db.Database.ExecuteSqlRaw(Regex.Replace(script, "(\"RowVersion\" BLOB(?: NOT)? NULL)", "$1 DEFAULT (randomblob(8))"));
         }
 
         _app.StartAsync().GetAwaiter().GetResult();
