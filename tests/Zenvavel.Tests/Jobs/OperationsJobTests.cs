@@ -1,7 +1,12 @@
+using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Zenvavel.Framework.Core.Storage;
 using Zenvavel.Framework.Core.Workflows;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Pages.Domain;
@@ -66,5 +71,78 @@ public sealed class OperationsJobTests
         Assert.Equal("About (draft)", (await autosaves.GetAsync(pageId, draft.TranslationId))!.Title);
         draft.RowVersion = Convert.ToBase64String(new byte[8]);
         Assert.Equal("page.concurrency_conflict", (await autosaves.SaveAsync(draft)).Error.Code);
+    }
+
+    [Fact]
+    public async Task A_transfer_grant_shows_its_code_once_and_only_that_code_opens_a_receive_session_over_https()
+    {
+        await using var platform = new PlatformServices();
+        await platform.SignInAsync("admin", "SuperAdmin");
+        using var browser = new Browser(platform);
+        await browser.SignInAsync("admin");
+        var segment = Regex.Match(await browser.GetStringAsync("/admin/transfers"), "name=\"Segments\" value=\"([^\"]+)\"").Groups[1].Value;
+        Assert.NotEmpty(segment);
+        using (await browser.PostFormAsync("/admin/transfers/grants", new() { ["Name"] = "Move", ["ExpiresInMinutes"] = "30", ["MaxMegabytes"] = "10", ["Segments"] = segment }, "/admin/transfers"))
+        {
+        }
+
+        var code = WebUtility.HtmlDecode(Regex.Match(await browser.GetStringAsync("/admin/transfers"), "<code dir=\"ltr\">([^<]+)</code>").Groups[1].Value);
+        Assert.NotEmpty(code);
+        Assert.DoesNotContain(code, await browser.GetStringAsync("/admin/transfers"));
+
+        async Task<HttpStatusCode> HelloAsync(string offered, bool https = true)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/site-transfer/hello")
+            {
+                Content = JsonContent.Create(new { code = offered, host = "old.example", version = "1.0.0", fileName = "site.zip", totalBytes = 1024, segments = new[] { segment } }),
+            };
+            if (https)
+            {
+                request.Headers.Add("X-Forwarded-Proto", "https");
+            }
+
+            using var answer = await platform.Client.SendAsync(request);
+            return answer.StatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, await HelloAsync(code, https: false));
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, await HelloAsync(code + "x"));
+        Assert.Equal(HttpStatusCode.OK, await HelloAsync(code));
+    }
+
+    [Fact]
+    public async Task A_backup_of_the_media_files_runs_to_a_stored_package_that_downloads_and_an_empty_selection_is_refused()
+    {
+        var storage = Directory.CreateTempSubdirectory("zenvavel-storage-").FullName;
+        // The program's in-process worker runs the backup the console queues (the fixture starts no background loop itself).
+        await using var platform = new PlatformServices(
+            services => services.AddSingleton(typeof(IHostedService), Type.GetType("Zenvavel.Framework.Infrastructure.Jobs.BackgroundJobWorker, Zenvavel.Framework.Infrastructure")!),
+            new() { ["Zenvavel:Storage:RootPath"] = storage });
+        await platform.SignInAsync("admin", "SuperAdmin");
+        await using (var scope = platform.Scope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IFileStorage>().SaveAsync("media", "logo.txt", new MemoryStream("logo"u8.ToArray()));
+        }
+
+        using var browser = new Browser(platform);
+        await browser.SignInAsync("admin");
+        using (var empty = await browser.PostFormAsync("/admin/backups/create", [], "/admin/backups/create"))
+        {
+            Assert.Equal(HttpStatusCode.UnprocessableEntity, empty.StatusCode);
+        }
+
+        using var started = await browser.PostFormAsync("/admin/backups/create", new() { ["Segments"] = "media", ["Note"] = "job test" }, "/admin/backups/create");
+        var answer = await started.Content.ReadAsStringAsync();
+        Assert.True(started.IsSuccessStatusCode, answer);
+        var id = JsonDocument.Parse(answer).RootElement.GetProperty("data").GetProperty("id").GetGuid();
+        for (var wait = 0; wait < 60 && JsonDocument.Parse(await browser.GetStringAsync("/admin/backups/status")).RootElement.GetProperty("running").GetBoolean(); wait++)
+        {
+            await Task.Delay(500);
+        }
+
+        using var package = await browser.Client.GetAsync($"/admin/backups/{id}/download");
+        Assert.Equal(HttpStatusCode.OK, package.StatusCode);
+        using var zip = new System.IO.Compression.ZipArchive(await package.Content.ReadAsStreamAsync());
+        Assert.Contains(zip.Entries, entry => entry.FullName.StartsWith("payload/media/", StringComparison.Ordinal) && entry.FullName.EndsWith("logo.txt", StringComparison.Ordinal));
     }
 }
