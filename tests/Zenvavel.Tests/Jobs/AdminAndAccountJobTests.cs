@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Reflection;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -6,7 +7,10 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
+using Zenvavel.Framework.Core.Jobs;
 using Zenvavel.Framework.Core.Settings;
+using Zenvavel.Framework.Infrastructure.Messaging;
+using Zenvavel.Platform.Features.Notifications;
 using Zenvavel.Platform.Features.Identity;
 
 namespace Zenvavel.Tests.Jobs;
@@ -97,6 +101,47 @@ public sealed class AdminAndAccountJobTests
 
         using var profile = await again.Client.GetAsync("/my/profile/security");
         Assert.Equal(HttpStatusCode.OK, profile.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_self_registration_waits_for_its_email_confirmation_before_the_new_member_may_sign_in()
+    {
+        var jobs = DispatchProxy.Create<IJobService, PlatformServicesJobTests.JobStore>();
+        await using var platform = new PlatformServices(services => services.AddSingleton(jobs));
+        await using (var scope = platform.Scope())
+        {
+            var settings = scope.ServiceProvider.GetRequiredService<ISettingsService>();
+            Assert.True((await settings.SaveAsync(new EmailSettings { Host = "127.0.0.1", Port = 25, UseSsl = false, FromAddress = "site@example.test" })).IsSuccess);
+            Assert.True((await settings.SaveAsync(new RegistrationConfirmationSettings { Mode = RegistrationConfirmationMode.Required, RequireEmailAtRegistration = true, RequireVerifiedEmail = true })).IsSuccess);
+        }
+
+        using var browser = new Browser(platform);
+        using (var registered = await browser.PostFormAsync("/admin/account/register", new()
+        {
+            ["FirstName"] = "Sara", ["LastName"] = "Ahmadi", ["MobileNumber"] = "09121234567", ["Email"] = "sara@example.test",
+            ["Password"] = "Passw0rd!Strong", ["ConfirmPassword"] = "Passw0rd!Strong", ["AcceptTerms"] = "true",
+        }))
+        {
+            Assert.StartsWith("/admin/account/registration-pending", registered.Headers.Location?.OriginalString);
+        }
+
+        Task<HttpResponseMessage> SignIn() => new Browser(platform).PostFormAsync("/admin/account/login", new() { ["UserName"] = "09121234567", ["Password"] = "Passw0rd!Strong" });
+        using (var held = await SignIn())
+        {
+            Assert.StartsWith("/admin/account/registration-pending", held.Headers.Location?.OriginalString);
+        }
+
+        var mail = (SendEmailJobArgs)Assert.Single(((PlatformServicesJobTests.JobStore)(object)jobs).Calls, call => call.Name == nameof(IJobService.Enqueue)).Args[0]!;
+        Assert.Equal(["sara@example.test"], mail.To);
+        var link = new Uri(WebUtility.HtmlDecode(Regex.Match(mail.HtmlBody, "href=\"([^\"]+)\"").Groups[1].Value));
+        using (var confirmed = await browser.Client.GetAsync(link.PathAndQuery))
+        {
+            Assert.Equal(HttpStatusCode.Redirect, confirmed.StatusCode);
+        }
+
+        using var allowed = await SignIn();
+        Assert.DoesNotContain("registration-pending", allowed.Headers.Location?.OriginalString);
+        Assert.Equal(HttpStatusCode.Redirect, allowed.StatusCode);
     }
 
     /// <summary>The RFC 6238 code an authenticator app shows for a Base32 secret at a 30-second step.</summary>
