@@ -83,6 +83,7 @@ public sealed class ZenvavelEditorTagHelper(
         output.PostElement.AppendHtml(
             $"<link rel=\"stylesheet\" href=\"{assets.Url("Platform:css/zenvavel-editor.css")}\">" +
             $"<script src=\"{assets.Url("Platform:tinymce/tinymce.min.js")}\" defer></script>" +
+            $"<script src=\"{assets.Url(EditorAssetPaths.MediaPickerScript)}\" defer></script>" +
             $"<script src=\"{assets.Url("Platform:js/zenvavel-editor.js")}\" defer></script>");
     }
 }

@@ -1,7 +1,8 @@
 /*
  * Boots every [data-zenvavel-editor] block that <zenvavel-editor> renders: TinyMCE on its textarea with the
  * block's data-config (the editor profile), the textarea kept in step for the form post, and the visual/code
- * mode switch of the block's header. The media button has no library to open yet and stays inert.
+ * mode switch of the block's header, and its media button: it opens the media library as a picker
+ * (zenvavel-media-picker.js) and inserts the chosen files, images as <img> and other files as links.
  */
 (function () {
     'use strict';
@@ -25,6 +26,8 @@
             min_height: config.minHeight || undefined,
             max_height: config.maxHeight || undefined,
             content_css: config.contentCss || [],
+            // Picked media and links keep their site-root URLs (/media/...), not ones relative to this admin page.
+            relative_urls: false,
             directionality: document.documentElement.dir === 'ltr' ? 'ltr' : 'rtl',
             branding: false,
             promotion: false,
@@ -40,6 +43,7 @@
             var editor = editors[0];
             if (editor) {
                 bindModes(block, editor);
+                bindMedia(block, editor);
             }
         });
     }
@@ -66,6 +70,31 @@
                     other.classList.toggle('is-active', active);
                     other.setAttribute('aria-selected', active ? 'true' : 'false');
                 });
+            });
+        });
+    }
+
+    /* In code mode the markup goes into the textarea at its cursor; in visual mode into the editor. */
+    function bindMedia(block, editor) {
+        var button = block.querySelector('[data-pe-add-media]');
+        if (!button || !window.zenvavelMediaPicker) {
+            return;
+        }
+
+        button.addEventListener('click', function () {
+            window.zenvavelMediaPicker.open({ kind: 'all', multiple: true }, function (files) {
+                var html = files.map(function (file) {
+                    return file.mime.indexOf('image/') === 0
+                        ? editor.dom.createHTML('img', { src: file.url, alt: file.name })
+                        : editor.dom.createHTML('a', { href: file.url }, editor.dom.encode(file.name));
+                }).join(' ');
+                if (editor.isHidden()) {
+                    var textarea = editor.getElement();
+                    textarea.setRangeText(html, textarea.selectionStart, textarea.selectionEnd, 'end');
+                } else {
+                    editor.insertContent(html);
+                    editor.save();
+                }
             });
         });
     }

@@ -45,12 +45,13 @@ public sealed class EditorAndFormControlsJobTests
         Assert.Equal("/_content/Platform/tinymce", config.RootElement.GetProperty("baseUrl").GetString());
         Assert.Contains("/_content/Platform/tinymce/tinymce.min.js", page);
         Assert.Contains("/_content/Platform/js/zenvavel-editor.js", page);
+        Assert.Contains("/_content/Platform/js/zenvavel-media-picker.js", page);
 
         using var saved = await browser.PostFormAsync("/admin/posts/create", new(HiddenFields(page))
         {
             ["Title"] = "Rich",
             ["Slug"] = "rich",
-            ["Body"] = "<p>Hello <strong>bold</strong> <a href=\"https://example.org/\">link</a></p><script>alert(1)</script><p onclick=\"steal()\">x</p>",
+            ["Body"] = "<p>Hello <strong>bold</strong> <a href=\"https://example.org/\">link</a></p><img src=\"/media/library/logo.png\" alt=\"logo.png\"><script>alert(1)</script><p onclick=\"steal()\">x</p>",
             ["intent"] = PostSaveIntents.Publish,
         });
         Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
@@ -60,6 +61,7 @@ public sealed class EditorAndFormControlsJobTests
             .Where(translation => translation.Slug == "rich").Select(translation => translation.Body).SingleAsync();
         Assert.Contains("<strong>bold</strong>", body);
         Assert.Contains("href=\"https://example.org/\"", body);
+        Assert.Contains("<img src=\"/media/library/logo.png\" alt=\"logo.png\">", body);
         Assert.DoesNotContain("<script", body);
         Assert.DoesNotContain("onclick", body);
     }
