@@ -4,4 +4,7 @@ namespace Zenvavel.Framework.Core.Seo;
 public interface ISiteSeoSettingsProvider
 {
     Task<SiteSeoSettingsSnapshot> GetAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>The same snapshot as <see cref="GetAsync"/>.</summary>
+    Task<SiteSeoSettingsSnapshot> GetCurrentAsync(CancellationToken cancellationToken = default) => GetAsync(cancellationToken);
 }

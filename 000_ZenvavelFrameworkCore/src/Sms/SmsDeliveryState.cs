@@ -20,5 +20,11 @@ public enum SmsDeliveryState
     Failed,
 
     /// <summary>The number is on the operator's block list.</summary>
-    Blocked
+    Blocked,
+
+    // The names the message lists use for the same states: the gateway reports a failure as the
+    // operator's error, and a pending message as queued for its report.
+    Relayed = Submitted,
+    Enqueued = Pending,
+    OperatorError = Failed,
 }

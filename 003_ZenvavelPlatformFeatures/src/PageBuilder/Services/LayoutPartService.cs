@@ -228,16 +228,35 @@ public sealed class LayoutPartService
         => _cacheInvalidator.EvictAsync([CacheTag(partId), CatalogCacheTag], cancellationToken).AsTask();
 
     /// <summary>
-    /// Permissions are enforced and block references refused. Only the node list is stored,
-    /// serialized through the source-generated context.
+    /// Empty documents are accepted, and node ids are regenerated rather than preserved. Only the
+    /// node list is stored, serialized through the source-generated context.
     /// </summary>
     private async Task<Result<string>> NormalizeNodesAsync(string? documentJson, CancellationToken cancellationToken)
     {
+        if (string.IsNullOrWhiteSpace(documentJson))
+        {
+            return Result.Success(JsonSerializer.Serialize([], PageBuilderJsonContext.Default.ListPageBuilderNode));
+        }
+
         Result<PageBuilderDocument> parsed = await _validator
-            .ParseAndNormalizeAsync(documentJson ?? string.Empty, enforcePermissions: true, allowBlockReferences: false, cancellationToken)
+            .ParseAndNormalizeAsync(documentJson, enforcePermissions: true, allowBlockReferences: false, cancellationToken)
             .ConfigureAwait(false);
-        return parsed.IsFailure
-            ? Result.Failure<string>(parsed.Error)
-            : Result.Success(JsonSerializer.Serialize(parsed.Value.Nodes, PageBuilderJsonContext.Default.ListPageBuilderNode));
+        if (parsed.IsFailure)
+        {
+            return Result.Failure<string>(parsed.Error);
+        }
+
+        RenewIds(parsed.Value.Nodes);
+        return Result.Success(JsonSerializer.Serialize(parsed.Value.Nodes, PageBuilderJsonContext.Default.ListPageBuilderNode));
+    }
+
+    /// <summary>Gives every node of the tree a new id.</summary>
+    private static void RenewIds(IEnumerable<PageBuilderNode> nodes)
+    {
+        foreach (PageBuilderNode node in nodes)
+        {
+            node.Id = Guid.NewGuid().ToString("N");
+            RenewIds(node.Children);
+        }
     }
 }

@@ -369,7 +369,7 @@ public sealed class PostArchiveService(
             ?? Array.Empty<SeoAlternateLink>();
         SiteSeoSettingsSnapshot? siteSeoSettings = _seoSettings is null
             ? null
-            : await _seoSettings.GetAsync(cancellationToken).ConfigureAwait(false);
+            : await _seoSettings.GetCurrentAsync(cancellationToken).ConfigureAwait(false);
         return new PostArchiveViewModel
         {
             Kind = request.Kind,

@@ -102,9 +102,9 @@ public static class SmsDisplay
     {
         SmsDeliveryState.Delivered => "رسیده به گوشی",
         SmsDeliveryState.Undelivered => "نرسیده به گوشی",
-        SmsDeliveryState.Submitted => "تحویل اپراتور",
-        SmsDeliveryState.Pending => "در انتظار گزارش",
-        SmsDeliveryState.Failed => "خطای اپراتور",
+        SmsDeliveryState.Relayed => "تحویل اپراتور",
+        SmsDeliveryState.Enqueued => "در انتظار گزارش",
+        SmsDeliveryState.OperatorError => "خطای اپراتور",
         SmsDeliveryState.Blocked => "شمارهٔ مسدود",
         _ => "نامشخص"
     };
