@@ -1,6 +1,7 @@
 // The SMS history details page (Sms/Views/SmsHistory/Details): its cancel and resend buttons
 // ([data-sms-cancel], [data-sms-resend]) post for the message of #sms-detail[data-message-id] to the page's own
-// address plus /cancel or /resend, with the page's antiforgery token, and show the answer's message.
+// address plus /cancel or /resend, with the page's antiforgery token, and show the answer's message; on success
+// the page reloads, or opens the answer's data.redirectUrl (the resent message).
 (() => {
     const root = document.getElementById('sms-detail');
     if (!root) return;
@@ -18,7 +19,8 @@
             });
             const result = await response.json().catch(() => ({}));
             if (response.ok && result.success !== false) {
-                window.location.reload();
+                if (result.data?.redirectUrl) window.location.assign(result.data.redirectUrl);
+                else window.location.reload();
                 return;
             }
             window.alert(result.message || 'انجام نشد.');

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Zenvavel.Framework.Core.Security;
 using Zenvavel.Framework.Core.Sms;
+using Zenvavel.Framework.Web.Mvc;
 using Zenvavel.Framework.Web.Security.Authorization;
 using Zenvavel.Platform.Features.Sms.Models;
 using Zenvavel.Platform.Features.Sms.Services;
@@ -16,7 +17,8 @@ public sealed class SmsHistoryController(
     SmsProviderConfigService gateways,
     ISmsProviderRegistry registry,
     ISmsTemplateRegistry templates,
-    IPermissionChecker permissions) : Controller
+    IPermissionChecker permissions,
+    ISmsService sms) : Controller
 {
     [HttpGet("")]
     public async Task<IActionResult> Index([FromQuery] SmsHistoryQuery query, CancellationToken cancellationToken)
@@ -47,6 +49,47 @@ public sealed class SmsHistoryController(
     public async Task<IActionResult> Details(Guid id, CancellationToken cancellationToken)
     {
         var detail = await history.GetDetailAsync(id, cancellationToken).ConfigureAwait(false);
+        ViewData["CanSend"] = await permissions.IsGrantedAsync("sms.send", cancellationToken).ConfigureAwait(false);
         return detail is null ? NotFound() : View(detail);
+    }
+
+    [HttpPost("{id:guid}/cancel")]
+    [RequirePermission("sms.send")]
+    public async Task<IActionResult> Cancel(Guid id, CancellationToken cancellationToken)
+    {
+        var canceled = await sms.CancelAsync(id, cancellationToken).ConfigureAwait(false);
+        return canceled.IsSuccess ? this.AjaxSuccess("ارسال پیامک لغو شد.") : this.AjaxFailure(canceled.Error.Message);
+    }
+
+    /// <summary>Queues the same message again as a new one: recipient, template and parameters or text, priority and gateway.</summary>
+    [HttpPost("{id:guid}/resend")]
+    [RequirePermission("sms.send")]
+    public async Task<IActionResult> Resend(Guid id, CancellationToken cancellationToken)
+    {
+        var detail = await history.GetDetailAsync(id, cancellationToken).ConfigureAwait(false);
+        if (detail is null)
+        {
+            return this.AjaxFailure("پیامک پیدا نشد.", 404);
+        }
+
+        var item = detail.Summary;
+        var sent = await sms.SendAsync(new SmsSendRequest
+        {
+            Recipients = [item.Recipient],
+            TemplateCode = item.TemplateCode,
+            Parameters = detail.Parameters,
+            Text = item.Text,
+            Priority = item.Priority,
+            ProviderConfigId = item.ProviderConfigId,
+        }, cancellationToken).ConfigureAwait(false);
+        if (sent.IsFailure)
+        {
+            return this.AjaxFailure(sent.Error.Message);
+        }
+
+        // A number held back (opted out) yields no message, only its rejection.
+        return sent.Value.MessageIds.Count == 0
+            ? this.AjaxFailure(sent.Value.Rejected.FirstOrDefault()?.Message ?? "پیامک ارسال نشد.")
+            : this.AjaxSuccess("پیامک دوباره در صف ارسال قرار گرفت.", new { redirectUrl = $"/admin/sms/history/{sent.Value.MessageIds[0]}" });
     }
 }
