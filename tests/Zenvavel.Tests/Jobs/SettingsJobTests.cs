@@ -27,5 +27,11 @@ public sealed class SettingsJobTests
             saved.Tagline = "second";
             Assert.True((await settings.SaveAsync(saved)).IsSuccess);
         }
+
+        await using (var scope = platform.Scope())
+        {
+            var reread = await scope.ServiceProvider.GetRequiredService<ISettingsService>().GetAsync<SiteSettings>();
+            Assert.Equal(("Mine", "second"), (reread.SiteName, reread.Tagline));
+        }
     }
 }
