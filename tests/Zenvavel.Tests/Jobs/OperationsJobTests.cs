@@ -118,6 +118,7 @@ public sealed class OperationsJobTests
         await using var platform = new PlatformServices(
             services => services.AddSingleton(typeof(IHostedService), Type.GetType("Zenvavel.Framework.Infrastructure.Jobs.BackgroundJobWorker, Zenvavel.Framework.Infrastructure")!),
             new() { ["Zenvavel:Storage:RootPath"] = storage });
+        platform.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopped.Register(() => Directory.Delete(storage, recursive: true));
         await platform.SignInAsync("admin", "SuperAdmin");
         await using (var scope = platform.Scope())
         {
