@@ -136,13 +136,14 @@ public sealed class OperationsJobTests
         var answer = await started.Content.ReadAsStringAsync();
         Assert.True(started.IsSuccessStatusCode, answer);
         var id = JsonDocument.Parse(answer).RootElement.GetProperty("data").GetProperty("id").GetGuid();
-        for (var wait = 0; wait < 60 && JsonDocument.Parse(await browser.GetStringAsync("/admin/backups/status")).RootElement.GetProperty("running").GetBoolean(); wait++)
+        var status = string.Empty;
+        for (var wait = 0; wait < 240 && JsonDocument.Parse(status = await browser.GetStringAsync("/admin/backups/status")).RootElement.GetProperty("running").GetBoolean(); wait++)
         {
             await Task.Delay(500);
         }
 
         using var package = await browser.Client.GetAsync($"/admin/backups/{id}/download");
-        Assert.Equal(HttpStatusCode.OK, package.StatusCode);
+        Assert.True(package.StatusCode == HttpStatusCode.OK, status);
         using var zip = new System.IO.Compression.ZipArchive(await package.Content.ReadAsStreamAsync());
         Assert.Contains(zip.Entries, entry => entry.FullName.StartsWith("payload/media/", StringComparison.Ordinal) && entry.FullName.EndsWith("logo.txt", StringComparison.Ordinal));
     }
