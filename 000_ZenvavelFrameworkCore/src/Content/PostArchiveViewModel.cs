@@ -25,6 +25,9 @@ public sealed record PostArchiveViewModel
 
     public string? BreadcrumbTitle { get; init; }
 
+    /// <summary>The request's SEO context (the web layer's ISeoContext), which the archive view fills in.</summary>
+    public object? SeoContext { get; init; }
+
     public SiteSeoSettingsSnapshot? SiteSeoSettings { get; init; }
 
     public IReadOnlyList<PostArchiveItemViewModel> Items { get; init; } = [];

@@ -39,4 +39,7 @@ public interface ISeoContext
     string? NextPath { get; set; }
 
     IList<object> StructuredData { get; }
+
+    /// <summary>This request's context, handed to a view model whose view fills it in.</summary>
+    ISeoContext Current => this;
 }

@@ -44,6 +44,14 @@ public sealed class FirstCommitRulesJobTests
         Assert.False(snapshot.CanTruncate(posts));
     }
 
+    [Fact]
+    public async Task An_archive_page_is_titled_by_its_archive()
+    {
+        await using var platform = new PlatformServices();
+        using var answer = await platform.Client.GetAsync("/posts");
+        Assert.Contains("<title>همه مطالب", WebUtility.HtmlDecode(await answer.Content.ReadAsStringAsync()));
+    }
+
     /// <summary>Where the login form sends a user after a correct password.</summary>
     private static async Task<string?> SignInAsync(PlatformServices platform, string userName)
     {

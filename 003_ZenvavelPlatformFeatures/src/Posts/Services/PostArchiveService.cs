@@ -381,6 +381,7 @@ public sealed class PostArchiveService(
             CanonicalPath = request.CanonicalPath,
             Metadata = request.Metadata,
             BreadcrumbTitle = request.BreadcrumbTitle,
+            SeoContext = seoContext.Current,
             SiteSeoSettings = siteSeoSettings,
             Items = viewItems,
             Page = pagination.CurrentPage,
