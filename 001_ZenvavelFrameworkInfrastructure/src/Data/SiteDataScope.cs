@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,6 +13,20 @@ namespace Zenvavel.Framework.Infrastructure.Data;
 /// </summary>
 public static class SiteDataScope
 {
+    private static readonly ConditionalWeakTable<DbContext, StrongBox<int>> Bypasses = new();
+
+    /// <summary>Whether a <see cref="BypassSiteFilter"/> handle is open on this DbContext.</summary>
+    public static bool SiteFilterBypassed(DbContext context)
+        => Bypasses.TryGetValue(context, out var depth) && depth.Value > 0;
+
+    /// <summary>Lifts the site filter from every query this DbContext runs until the returned handle is disposed.</summary>
+    public static IDisposable BypassSiteFilter(DbContext context)
+    {
+        var depth = Bypasses.GetOrCreateValue(context);
+        depth.Value++;
+        return new Release(depth);
+    }
+
     /// <summary>The DbContext's active site; single-site callers and an unbuilt container read as <c>1</c>.</summary>
     public static int CurrentSiteId(DbContext context)
         => Resolve<ISiteContext>(context)?.SiteId ?? 1;
@@ -44,5 +59,19 @@ public static class SiteDataScope
 
         // GetService returns null for an unregistered service rather than throwing.
         return provider?.GetService<T>();
+    }
+
+    private sealed class Release(StrongBox<int> depth) : IDisposable
+    {
+        private bool _released;
+
+        public void Dispose()
+        {
+            if (!_released)
+            {
+                _released = true;
+                depth.Value--;
+            }
+        }
     }
 }

@@ -27,6 +27,7 @@ public static class ZenvavelModelConventions
     /// </summary>
     private static readonly MethodInfo CurrentSiteId = typeof(SiteDataScope).GetMethod(nameof(SiteDataScope.CurrentSiteId))!;
     private static readonly MethodInfo PoolSiteId = typeof(SiteDataScope).GetMethod(nameof(SiteDataScope.PoolSiteId))!;
+    private static readonly MethodInfo SiteFilterBypassed = typeof(SiteDataScope).GetMethod(nameof(SiteDataScope.SiteFilterBypassed))!;
 
     /// <summary>
     /// Applies the conventions without site-scoping: soft-deleted rows are filtered out of queries, and
@@ -205,6 +206,9 @@ public static class ZenvavelModelConventions
                 inScope,
                 Expression.Equal(siteColumn, Expression.Call(PoolSiteId, contextConstant, Expression.Constant(pool))));
         }
+
+        // While the context's site filter is bypassed every row matches.
+        inScope = Expression.OrElse(Expression.Call(SiteFilterBypassed, contextConstant), inScope);
 
         return Expression.Lambda(inScope, parameter);
     }

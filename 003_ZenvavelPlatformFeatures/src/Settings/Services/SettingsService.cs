@@ -81,10 +81,10 @@ internal sealed partial class SettingsService : ISettingsService
 
 		// On first save the row is created at version 1 with an empty payload, which is filled in
 		// below before saving.
-		if (setting is null)
+		if (setting.IsNull())
 		{
 			setting = new Setting { Key = key, Owner = settings.Owner, Version = 1, Payload = string.Empty };
-			dbContext.Set<Setting>().Add(setting);
+			dbContext.Settings.Add(setting);
 		}
 		else
 		{
@@ -98,7 +98,7 @@ internal sealed partial class SettingsService : ISettingsService
 			setting.Version = expectedVersion + 1;
 		}
 
-		using IDisposable writeScope = siteQueryScope.WriteTo(siteContext.SiteId);
+		using IDisposable writeScope = dbContext.BypassSiteQueryFilters();
 
 		// Serialized with the same web-default options (camelCase) that GetAsync uses to read it
 		// back.

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using Zenvavel.Platform.Features.Identity.Domain;
+using Zenvavel.Platform.Features.Settings.Domain;
 using Zenvavel.Framework.Infrastructure.Auditing;
 using Zenvavel.Framework.Infrastructure.Autosave;
 using Zenvavel.Framework.Infrastructure.Data;
@@ -35,6 +36,12 @@ public sealed class PlatformDbContext : IdentityDbContext<AppUser, AppRole, Guid
 
     /// <summary>Per-user explicit permission overrides.</summary>
     public DbSet<UserPermission> UserPermissions => Set<UserPermission>();
+
+    /// <summary>Settings documents.</summary>
+    public DbSet<Setting> Settings => Set<Setting>();
+
+    /// <summary>Lifts the site query filter from this context's queries until the returned handle is disposed.</summary>
+    public IDisposable BypassSiteQueryFilters() => SiteDataScope.BypassSiteFilter(this);
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
