@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Zenvavel.Framework.Core.Storage;
 using Zenvavel.Framework.Core.Workflows;
+using Zenvavel.Framework.Infrastructure.Jobs;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Pages.Domain;
 using Zenvavel.Platform.Features.Pages.Models;
@@ -114,10 +115,7 @@ public sealed class OperationsJobTests
     public async Task A_backup_of_the_media_files_runs_to_a_stored_package_that_downloads_and_an_empty_selection_is_refused()
     {
         var storage = Directory.CreateTempSubdirectory("zenvavel-storage-").FullName;
-        // The program's in-process worker runs the backup the console queues (the fixture starts no background loop itself).
-        await using var platform = new PlatformServices(
-            services => services.AddSingleton(typeof(IHostedService), Type.GetType("Zenvavel.Framework.Infrastructure.Jobs.BackgroundJobWorker, Zenvavel.Framework.Infrastructure")!),
-            new() { ["Zenvavel:Storage:RootPath"] = storage });
+        await using var platform = new PlatformServices(settings: new() { ["Zenvavel:Storage:RootPath"] = storage });
         platform.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopped.Register(() => Directory.Delete(storage, recursive: true));
         await platform.SignInAsync("admin", "SuperAdmin");
         await using (var scope = platform.Scope())
@@ -136,12 +134,16 @@ public sealed class OperationsJobTests
         var answer = await started.Content.ReadAsStringAsync();
         Assert.True(started.IsSuccessStatusCode, answer);
         var id = JsonDocument.Parse(answer).RootElement.GetProperty("data").GetProperty("id").GetGuid();
-        var status = string.Empty;
-        for (var wait = 0; wait < 240 && JsonDocument.Parse(status = await browser.GetStringAsync("/admin/backups/status")).RootElement.GetProperty("running").GetBoolean(); wait++)
+        // The run was queued for the in-process worker, which the test's program does not start: run it here.
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(120));
+        await using var queued = platform.Services.GetRequiredService<BackgroundJobQueue>().ReadAllAsync(timeout.Token).GetAsyncEnumerator(timeout.Token);
+        Assert.True(await queued.MoveNextAsync());
+        await using (var scope = platform.Scope())
         {
-            await Task.Delay(500);
+            await queued.Current(scope.ServiceProvider, timeout.Token);
         }
 
+        var status = await browser.GetStringAsync("/admin/backups/status");
         using var package = await browser.Client.GetAsync($"/admin/backups/{id}/download");
         Assert.True(package.StatusCode == HttpStatusCode.OK, status);
         using var zip = new System.IO.Compression.ZipArchive(await package.Content.ReadAsStreamAsync());
