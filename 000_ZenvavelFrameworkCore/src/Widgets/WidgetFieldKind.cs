@@ -33,5 +33,9 @@ public enum WidgetFieldKind
     Repeater,
     /// <summary>An item from the custom lookup named by the field's source.</summary>
     EntityPicker,
+    /// <summary>A file (a video, say) from the custom lookup named by the field's source.</summary>
+    File,
+    /// <summary>A saved block from the custom lookup named by the field's source.</summary>
+    Block,
     SocialNetworks,
 }

@@ -31,7 +31,7 @@ public sealed class TabItem
 
     [StringLength(64)]
     [Display(Name = "یا: بلوک آماده")]
-    [WidgetField(WidgetFieldKind.EntityPicker, Order = 50, Source = "platform.block")]
+    [WidgetField(WidgetFieldKind.Block, Order = 50, Source = "platform.block")]
     public string? BlockId { get; set; }
 
     /// <summary>

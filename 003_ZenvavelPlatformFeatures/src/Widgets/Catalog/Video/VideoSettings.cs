@@ -20,7 +20,7 @@ public sealed class VideoSettings
     /// ویدیو از کتابخانهٔ رسانه — فایل یا مانیفست HLS/DASH.
     /// </summary>
     [Display(Name = "ویدیو از کتابخانهٔ رسانه", Description = "فایل‌های ویدیویی و مانیفست‌های HLS/DASH کتابخانه.")]
-    [WidgetField(WidgetFieldKind.EntityPicker, Order = 20, Source = "platform.media.video")]
+    [WidgetField(WidgetFieldKind.File, Order = 20, Source = "platform.media.video")]
     public string? MediaVideo { get; set; }
 
     /// <summary>
