@@ -27,6 +27,7 @@ public static class ZenvavelModelConventions
     /// </summary>
     private static readonly MethodInfo CurrentSiteId = typeof(SiteDataScope).GetMethod(nameof(SiteDataScope.CurrentSiteId))!;
     private static readonly MethodInfo PoolSiteId = typeof(SiteDataScope).GetMethod(nameof(SiteDataScope.PoolSiteId))!;
+    private static readonly MethodInfo EfConstant = typeof(EF).GetMethod(nameof(EF.Constant))!.MakeGenericMethod(typeof(bool));
     private static readonly MethodInfo SiteFilterBypassed = typeof(SiteDataScope).GetMethod(nameof(SiteDataScope.SiteFilterBypassed))!;
 
     /// <summary>
@@ -207,8 +208,10 @@ public static class ZenvavelModelConventions
                 Expression.Equal(siteColumn, Expression.Call(PoolSiteId, contextConstant, Expression.Constant(pool))));
         }
 
-        // While the context's site filter is bypassed every row matches.
-        inScope = Expression.OrElse(Expression.Call(SiteFilterBypassed, contextConstant), inScope);
+        // While the context's site filter is bypassed every row matches. The flag is inlined as a
+        // constant, so a query outside a bypass keeps its plain site predicate.
+        inScope = Expression.OrElse(
+            Expression.Call(EfConstant, Expression.Call(SiteFilterBypassed, contextConstant)), inScope);
 
         return Expression.Lambda(inScope, parameter);
     }
