@@ -78,8 +78,7 @@ public sealed class ErrorResponseWriter(
         context.Response.StatusCode = statusCode;
         context.Response.Headers.CacheControl = "no-store";
 
-        // After a re-execute the request path is the error page's; the caller's own path decides.
-        if (MaintenancePageWriter.WantsJson(context) || new PathString(originalPath).StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
+        if (MaintenancePageWriter.WantsJson(context))
         {
             await context.Response.WriteAsJsonAsync(new
             {

@@ -152,7 +152,11 @@ public sealed class MaintenancePageWriter
     {
         ArgumentNullException.ThrowIfNull(context);
         var request = context.Request;
-        if (request.IsAjaxRequest() || request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
+        // After a re-execute (status code or exception page) the request path is the error page's: the caller's decides.
+        var path = new PathString(context.Features.Get<Microsoft.AspNetCore.Diagnostics.IStatusCodeReExecuteFeature>()?.OriginalPath
+            ?? context.Features.Get<Microsoft.AspNetCore.Diagnostics.IExceptionHandlerPathFeature>()?.Path
+            ?? request.Path.Value);
+        if (request.IsAjaxRequest() || path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
