@@ -49,8 +49,13 @@ public sealed class SmsHistoryController(
     public async Task<IActionResult> Details(Guid id, CancellationToken cancellationToken)
     {
         var detail = await history.GetDetailAsync(id, cancellationToken).ConfigureAwait(false);
+        if (detail is null)
+        {
+            return NotFound();
+        }
+
         ViewData["CanSend"] = await permissions.IsGrantedAsync("sms.send", cancellationToken).ConfigureAwait(false);
-        return detail is null ? NotFound() : View(detail);
+        return View(detail);
     }
 
     [HttpPost("{id:guid}/cancel")]
