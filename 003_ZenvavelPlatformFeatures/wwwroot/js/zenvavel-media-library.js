@@ -57,11 +57,14 @@
     }
 
     function open(hash) {
-        return call("open", hash ? { target: hash } : { init: 1, tree: 1 }).then(function (answer) {
+        return call("open", hash ? { target: hash, tree: 1 } : { init: 1, tree: 1 }).then(function (answer) {
             cwd = answer.cwd;
             options = answer.options || {};
             selected = [];
-            render(answer.files.filter(function (file) { return file.phash === cwd.hash; }));
+            // At a volume's root the other volumes are listed beside its folders, so each can be opened.
+            render(answer.files.filter(function (file) {
+                return file.phash === cwd.hash || (!cwd.phash && file.isroot && file.hash !== cwd.hash);
+            }));
         }).catch(function () { });
     }
 
