@@ -14,12 +14,13 @@ public sealed class DefaultThemeJobTests
     {
         await using var platform = new PlatformServices();
         var admin = await platform.SignInAsync("admin", "SuperAdmin");
+        Guid menu;
         await using (var scope = platform.Scope(admin))
         {
             Assert.True((await scope.ServiceProvider.GetRequiredService<PageService>()
                 .CreateAsync(new PageEditorModel { Title = "About", Slug = "about", Body = "<p>Open body</p>" }, PageSaveIntents.Publish)).IsSuccess);
             var menus = scope.ServiceProvider.GetRequiredService<MenuAdminService>();
-            var menu = (await menus.CreateMenuAsync(new MenuCreateModel { Name = "Main", SystemName = "main" })).Value;
+            menu = (await menus.CreateMenuAsync(new MenuCreateModel { Name = "Main", SystemName = "main" })).Value;
             Assert.True((await menus.SaveTreeAsync(menu, null, new MenuTreeSaveRequest { Items = [new MenuTreeNodeInput { Label = "Company", Url = "/company" }] })).IsSuccess);
             Assert.True((await menus.SaveLocationsAsync(new Dictionary<string, Guid?> { ["primary"] = menu })).IsSuccess);
         }
@@ -35,5 +36,14 @@ public sealed class DefaultThemeJobTests
         using var missing = await platform.Client.GetAsync("/no-such-page");
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
         Assert.Contains("<header class=\"site-header\">", await missing.Content.ReadAsStringAsync());
+
+        // A returning visitor's page comes from the output cache until the menu it shows changes.
+        using var visitor = new Browser(platform);
+        await visitor.GetStringAsync("/about");
+        Assert.Contains("href=\"/company\"", await visitor.GetStringAsync("/about"));
+        await using (var scope = platform.Scope(admin))
+            Assert.True((await scope.ServiceProvider.GetRequiredService<MenuAdminService>()
+                .SaveTreeAsync(menu, null, new MenuTreeSaveRequest { Items = [new MenuTreeNodeInput { Label = "Careers", Url = "/careers" }] })).IsSuccess);
+        Assert.Contains("href=\"/careers\"", await visitor.GetStringAsync("/about"));
     }
 }

@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.OutputCaching;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Hybrid;
 using Zenvavel.Framework.Core.Abstractions;
@@ -22,19 +24,22 @@ public sealed class MenuRenderService : IWidgetMenuProvider, INavMenuRenderer
     private readonly IMenuItemSourceRegistry _sourceRegistry;
     private readonly HybridCache _cache;
     private readonly ISiteContext _siteContext;
+    private readonly IHttpContextAccessor _httpContextAccessor;
 
     public MenuRenderService(
         PlatformDbContext dbContext,
         ICultureContext cultureContext,
         IMenuItemSourceRegistry sourceRegistry,
         HybridCache cache,
-        ISiteContext siteContext)
+        ISiteContext siteContext,
+        IHttpContextAccessor httpContextAccessor)
     {
         _dbContext = dbContext;
         _cultureContext = cultureContext;
         _sourceRegistry = sourceRegistry;
         _cache = cache;
         _siteContext = siteContext;
+        _httpContextAccessor = httpContextAccessor;
     }
 
     public async Task<IReadOnlyList<NavMenuNode>> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
@@ -71,6 +76,9 @@ public sealed class MenuRenderService : IWidgetMenuProvider, INavMenuRenderer
             return Array.Empty<NavMenuNode>();
         }
 
+        // A cached page that shows a location's menu is evicted with the assignments, as the
+        // mapping below is.
+        TagOutputCache("menu-locations");
         // The location-to-menu mapping is cached per site with default entry options. All such
         // entries share the "menu-locations" tag so they can be evicted together when assignments
         // change.
@@ -126,9 +134,17 @@ public sealed class MenuRenderService : IWidgetMenuProvider, INavMenuRenderer
         return items.AsReadOnly();
     }
 
+    /// <summary>
+    /// Tags the page being rendered, when it may be output-cached, with the tag that evicts this
+    /// menu's cached data, so editing the menu evicts the pages showing it too.
+    /// </summary>
+    private void TagOutputCache(string tag)
+        => _httpContextAccessor.HttpContext?.Features.Get<IOutputCacheFeature>()?.Context.Tags.Add(tag);
+
     private async Task<IReadOnlyList<NavMenuNode>> BuildAsync(Guid menuId, CancellationToken cancellationToken)
     {
         var culture = _cultureContext.CurrentCulture;
+        TagOutputCache($"menu:{menuId}");
 
         // The tree is cached per site, menu and culture for five minutes, both locally and in the
         // distributed tier. The "menu:{id}" tag lets every culture's entry for one menu be evicted
