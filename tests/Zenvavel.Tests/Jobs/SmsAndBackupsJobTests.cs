@@ -33,6 +33,10 @@ public sealed class SmsAndBackupsJobTests
             ["apiKey"] = "k1", ["lineNumber"] = "3000505", ["baseUrl"] = $"http://127.0.0.1:{port}", ["timeoutSeconds"] = "10",
         });
         Assert.True(await AnswerAsync(browser, $"/admin/sms/providers/{id}/test", $"/admin/sms/providers/{id}") is { Success: true });
+        // The list's test form answers only the envelope: it is marked for the admin layout's script, which posts it.
+        var list = await browser.GetStringAsync("/admin/sms/providers");
+        Assert.Contains("<script src=\"/_content/Platform/js/zenvavel-admin.js", list);
+        Assert.Contains($"<form method=\"post\" data-ajax action=\"/admin/sms/providers/{id}/test\">", list);
 
         await using (var scope = platform.Scope())
         {

@@ -1,0 +1,60 @@
+// The admin layout's script (Views/Shared/_AdminLayout): a form marked [data-ajax], whose action answers only the
+// AJAX envelope { success, message, data, errors }, posts by fetch to its action (or the pressed button's
+// formaction) with X-Requested-With and the form's antiforgery token. On success it opens data.redirectUrl, else
+// reloads the page, and shows the message above the page it lands on; with data-ajax="stay" (where a reload would
+// only drop what was typed) it shows it beside the form. On failure it shows the message and the field errors
+// beside the form.
+(() => {
+    const key = 'zenvavel-admin-message';
+    const note = (role, text) => {
+        const element = document.createElement('p');
+        element.setAttribute('role', role);
+        element.textContent = text;
+        return element;
+    };
+    const kept = sessionStorage.getItem(key);
+    if (kept) {
+        sessionStorage.removeItem(key);
+        document.querySelector('main')?.prepend(note('status', kept));
+    }
+
+    document.addEventListener('submit', async (event) => {
+        const form = event.target;
+        if (!(form instanceof HTMLFormElement) || !form.hasAttribute('data-ajax')) return;
+        event.preventDefault();
+        const button = event.submitter;
+        const token = form.querySelector('input[name="__RequestVerificationToken"]')?.value;
+        form.zvNotes?.forEach((element) => element.remove());
+        form.zvNotes = [];
+        const show = (role, text, target) => {
+            if (!text) return;
+            const element = note(role, text);
+            form.zvNotes.push(element);
+            if (target) target.append(element); else form.before(element);
+        };
+        if (button) button.disabled = true;
+        try {
+            const response = await fetch(button?.getAttribute('formaction') || form.action, {
+                method: 'POST',
+                body: new FormData(form),
+                credentials: 'same-origin',
+                headers: { 'X-Requested-With': 'XMLHttpRequest', ...(token ? { RequestVerificationToken: token } : {}) },
+            });
+            const result = await response.json().catch(() => ({}));
+            if (response.ok && result.success !== false) {
+                if (form.dataset.ajax === 'stay' && !result.data?.redirectUrl) return show('status', result.message);
+                if (result.message) sessionStorage.setItem(key, result.message);
+                if (result.data?.redirectUrl) window.location.assign(result.data.redirectUrl);
+                else window.location.reload();
+                return;
+            }
+            show('alert', result.message || 'انجام نشد.');
+            for (const [name, messages] of Object.entries(result.errors ?? {})) {
+                const target = name && form.querySelector(`[data-valmsg-for="${CSS.escape(name)}" i]`);
+                messages.forEach((message) => show('alert', message, target));
+            }
+        } finally {
+            if (button) button.disabled = false;
+        }
+    });
+})();
