@@ -3,9 +3,28 @@
 // formaction) with X-Requested-With and the form's antiforgery token. On success it opens data.redirectUrl, else
 // reloads the page, and shows the message above the page it lands on; with data-ajax="stay" (where a reload would
 // only drop what was typed) it shows it beside the form. On failure it shows the message and the field errors
-// beside the form.
+// beside the form. The page scripts of admin pages (zenvavel-sms.js, zenvavel-sms-campaign.js) post through the same
+// window.zenvavelAdmin.post and land through window.zenvavelAdmin.land.
 (() => {
     const key = 'zenvavel-admin-message';
+    // Posts to an action that answers the AJAX envelope; resolves to the envelope ({} when the answer is not JSON),
+    // with ok telling whether it succeeded.
+    const post = async (url, token, body) => {
+        const response = await fetch(url, {
+            method: 'POST',
+            body,
+            credentials: 'same-origin',
+            headers: { 'X-Requested-With': 'XMLHttpRequest', ...(token ? { RequestVerificationToken: token } : {}) },
+        });
+        const result = await response.json().catch(() => ({}));
+        return { ...result, ok: response.ok && result.success !== false };
+    };
+    const land = (result) => {
+        if (result.data?.redirectUrl) window.location.assign(result.data.redirectUrl);
+        else window.location.reload();
+    };
+    window.zenvavelAdmin = { post, land };
+
     const note = (role, text) => {
         const element = document.createElement('p');
         element.setAttribute('role', role);
@@ -34,19 +53,11 @@
         };
         if (button) button.disabled = true;
         try {
-            const response = await fetch(button?.getAttribute('formaction') || form.action, {
-                method: 'POST',
-                body: new FormData(form),
-                credentials: 'same-origin',
-                headers: { 'X-Requested-With': 'XMLHttpRequest', ...(token ? { RequestVerificationToken: token } : {}) },
-            });
-            const result = await response.json().catch(() => ({}));
-            if (response.ok && result.success !== false) {
+            const result = await post(button?.getAttribute('formaction') || form.action, token, new FormData(form));
+            if (result.ok) {
                 if (form.dataset.ajax === 'stay' && !result.data?.redirectUrl) return show('status', result.message);
                 if (result.message) sessionStorage.setItem(key, result.message);
-                if (result.data?.redirectUrl) window.location.assign(result.data.redirectUrl);
-                else window.location.reload();
-                return;
+                return land(result);
             }
             show('alert', result.message || 'انجام نشد.');
             for (const [name, messages] of Object.entries(result.errors ?? {})) {

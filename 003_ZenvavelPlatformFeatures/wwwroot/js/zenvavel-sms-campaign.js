@@ -1,6 +1,7 @@
 // The SMS campaign page (Sms/Views/SmsSend/Campaign): fills the counters ([data-stat]), the progress bar
 // ([data-campaign-bar]) and the status badge ([data-campaign-status]) from the campaign's progress, polling while
-// it runs (#sms-campaign[data-running]); the stop button ([data-campaign-cancel]) cancels what is still pending.
+// it runs (#sms-campaign[data-running]); the stop button ([data-campaign-cancel]) cancels what is still pending,
+// posting through the admin layout's window.zenvavelAdmin (zenvavel-admin.js).
 (() => {
     const root = document.getElementById('sms-campaign');
     if (!root) return;
@@ -46,12 +47,7 @@
     stop?.addEventListener('click', async () => {
         if (!window.confirm('ارسال پیامک‌های باقی‌ماندهٔ این کمپین متوقف شود؟')) return;
         stop.disabled = true;
-        const response = await fetch(`${base}/cancel`, {
-            method: 'POST',
-            credentials: 'same-origin',
-            headers: { 'X-Requested-With': 'XMLHttpRequest', ...(token ? { RequestVerificationToken: token } : {}) },
-        });
-        const result = await response.json().catch(() => ({}));
+        const result = await window.zenvavelAdmin.post(`${base}/cancel`, token);
         stop.disabled = false;
         if (result.message) window.alert(result.message);
         refresh();

@@ -1,7 +1,8 @@
 // The SMS history details page (Sms/Views/SmsHistory/Details): its cancel and resend buttons
 // ([data-sms-cancel], [data-sms-resend]) post for the message of #sms-detail[data-message-id] to the page's own
 // address plus /cancel or /resend, with the page's antiforgery token, and show the answer's message; on success
-// the page reloads, or opens the answer's data.redirectUrl (the resent message).
+// the page reloads, or opens the answer's data.redirectUrl (the resent message). It posts through the admin layout's
+// window.zenvavelAdmin (zenvavel-admin.js).
 (() => {
     const root = document.getElementById('sms-detail');
     if (!root) return;
@@ -12,17 +13,8 @@
         if (!window.confirm(question)) return;
         button.disabled = true;
         try {
-            const response = await fetch(`${base}/${action}`, {
-                method: 'POST',
-                credentials: 'same-origin',
-                headers: { 'X-Requested-With': 'XMLHttpRequest', ...(token ? { RequestVerificationToken: token } : {}) },
-            });
-            const result = await response.json().catch(() => ({}));
-            if (response.ok && result.success !== false) {
-                if (result.data?.redirectUrl) window.location.assign(result.data.redirectUrl);
-                else window.location.reload();
-                return;
-            }
+            const result = await window.zenvavelAdmin.post(`${base}/${action}`, token);
+            if (result.ok) return window.zenvavelAdmin.land(result);
             window.alert(result.message || 'انجام نشد.');
         } finally {
             button.disabled = false;
