@@ -16,6 +16,7 @@ function carousel(root, options) {
     slides.forEach((slide) => track.appendChild(slide));
     root.prepend(track);
     root.classList.add('zv-ready');
+    root.style.setProperty('--zv-gap', `${options.gap}px`);
     let index = 0;
     let columns = 1;
     const pages = () => Math.max(1, slides.length - columns + 1);
@@ -31,7 +32,6 @@ function carousel(root, options) {
         const width = window.innerWidth;
         columns = Math.max(1, Math.round(width < 576 ? options.mobile : width < 992 ? options.tablet : options.columns));
         root.style.setProperty('--zv-columns', columns);
-        root.style.setProperty('--zv-gap', `${options.gap}px`);
         dots.forEach((dot, position) => { dot.hidden = position >= pages(); });
         go(Math.min(index, pages() - 1));
     };
