@@ -46,9 +46,11 @@
         const move = () => {
             queued = false;
             const middle = window.innerHeight / 2;
-            parallax.forEach(({ element, speed }) => {
-                const box = element.getBoundingClientRect();
-                element.style.translate = `0 ${Math.round((box.top + box.height / 2 - middle) * speed * -0.3)}px`;
+            // The box already carries the last offset, so it is taken off before the next one is worked out.
+            parallax.forEach((entry) => {
+                const box = entry.element.getBoundingClientRect();
+                entry.offset = Math.round((box.top - (entry.offset || 0) + box.height / 2 - middle) * entry.speed * -0.3);
+                entry.element.style.translate = `0 ${entry.offset}px`;
             });
         };
         const queue = () => { if (!queued) { queued = true; requestAnimationFrame(move); } };
