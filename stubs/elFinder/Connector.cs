@@ -471,15 +471,19 @@ public class Connector
     }
 
     private List<Dictionary<string, object>> Children(FullPath folder)
-        => Visible(folder.Directory.EnumerateFileSystemInfos())
+        => Entries(folder, folder.Directory.EnumerateFileSystemInfos());
+
+    /// <summary>The subfolders alone: the folder's files are not read.</summary>
+    private List<Dictionary<string, object>> Folders(FullPath folder)
+        => Entries(folder, folder.Directory.EnumerateDirectories());
+
+    private List<Dictionary<string, object>> Entries(FullPath folder, IEnumerable<FileSystemInfo> infos)
+        => Visible(infos)
             .OrderBy(info => info.Name, StringComparer.OrdinalIgnoreCase)
             .Select(info => Entry(info is DirectoryInfo directory
                 ? new FullPath(folder.RootVolume, directory, Join(folder.RelativePath, info.Name))
                 : new FullPath(folder.RootVolume, (FileInfo)info, Join(folder.RelativePath, info.Name))))
             .ToList();
-
-    private List<Dictionary<string, object>> Folders(FullPath folder)
-        => Children(folder).Where(entry => (string)entry["mime"] == "directory").ToList();
 
     private static IEnumerable<T> Visible<T>(IEnumerable<T> entries) where T : FileSystemInfo
         => entries.Where(entry => !entry.Name.StartsWith('.'));
