@@ -102,11 +102,13 @@ public class Connector
             cwd = await driver.ParsePathAsync(driver.GetHash(driver.Roots[0], string.Empty)).ConfigureAwait(false);
         }
 
-        var files = new List<Dictionary<string, object>> { Entry(cwd) };
+        var current = Entry(cwd);
+        var files = new List<Dictionary<string, object>> { current };
         files.AddRange(Children(cwd));
         if (tree)
         {
-            foreach (var root in driver.Roots)
+            // An opened root's own entry and folders are listed above already.
+            foreach (var root in driver.Roots.Where(root => !(cwd.IsRoot && root == cwd.RootVolume)))
             {
                 var rootPath = await driver.ParsePathAsync(driver.GetHash(root, string.Empty)).ConfigureAwait(false);
                 files.Add(Entry(rootPath));
@@ -117,7 +119,7 @@ public class Connector
         var volume = cwd.RootVolume;
         var answer = new Dictionary<string, object>
         {
-            ["cwd"] = Entry(cwd),
+            ["cwd"] = current,
             ["files"] = files.DistinctBy(entry => entry["hash"]).ToList(),
             ["options"] = new Dictionary<string, object>
             {
