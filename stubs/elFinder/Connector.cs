@@ -233,7 +233,7 @@ public class Connector
         }
 
         var full = Path.Combine(target.Directory.FullName, name!);
-        if (Directory.Exists(full) || File.Exists(full))
+        if (Path.Exists(full))
         {
             return Error("errExists", name!);
         }
@@ -253,7 +253,7 @@ public class Connector
 
         var parent = await driver.ParsePathAsync(driver.GetHash(path.RootVolume, Parent(path.RelativePath))).ConfigureAwait(false);
         var full = Path.Combine(parent.Directory.FullName, name!);
-        if (Directory.Exists(full) || File.Exists(full))
+        if (Path.Exists(full))
         {
             return Error("errExists", name!);
         }
@@ -335,7 +335,7 @@ public class Connector
             }
 
             // A pasted entry replaces one of its name, as uploads do, unless the destination's volume is locked.
-            if (Directory.Exists(full) || File.Exists(full))
+            if (Path.Exists(full))
             {
                 if (destination.RootVolume.IsLocked)
                 {

@@ -209,7 +209,7 @@ public sealed class MediaLibraryController : Controller
         }
 
         var path = Join(parent?.StoragePath, request.Name.Trim());
-        if (Directory.Exists(FullPath(path)) || System.IO.File.Exists(FullPath(path)))
+        if (Path.Exists(FullPath(path)))
         {
             return Conflict();
         }
@@ -323,7 +323,7 @@ public sealed class MediaLibraryController : Controller
             var target = Join(folder?.StoragePath, name);
             if (!string.Equals(target, file.StorageName, StringComparison.Ordinal))
             {
-                if (System.IO.File.Exists(FullPath(target)) || Directory.Exists(FullPath(target)))
+                if (Path.Exists(FullPath(target)))
                 {
                     return Conflict();
                 }
@@ -354,7 +354,7 @@ public sealed class MediaLibraryController : Controller
 
         if (!string.Equals(old, path, StringComparison.Ordinal))
         {
-            if (Directory.Exists(FullPath(path)) || System.IO.File.Exists(FullPath(path)))
+            if (Path.Exists(FullPath(path)))
             {
                 return Conflict();
             }
