@@ -102,11 +102,13 @@ public class Connector
             cwd = await driver.ParsePathAsync(driver.GetHash(driver.Roots[0], string.Empty)).ConfigureAwait(false);
         }
 
-        var files = new List<Dictionary<string, object>> { Entry(cwd) };
+        var current = Entry(cwd);
+        var files = new List<Dictionary<string, object>> { current };
         files.AddRange(Children(cwd));
         if (tree)
         {
-            foreach (var root in driver.Roots)
+            // An opened root's own entry and folders are listed above already.
+            foreach (var root in driver.Roots.Where(root => !(cwd.IsRoot && root == cwd.RootVolume)))
             {
                 var rootPath = await driver.ParsePathAsync(driver.GetHash(root, string.Empty)).ConfigureAwait(false);
                 files.Add(Entry(rootPath));
@@ -117,7 +119,7 @@ public class Connector
         var volume = cwd.RootVolume;
         var answer = new Dictionary<string, object>
         {
-            ["cwd"] = Entry(cwd),
+            ["cwd"] = current,
             ["files"] = files.DistinctBy(entry => entry["hash"]).ToList(),
             ["options"] = new Dictionary<string, object>
             {
@@ -231,7 +233,7 @@ public class Connector
         }
 
         var full = Path.Combine(target.Directory.FullName, name!);
-        if (Directory.Exists(full) || File.Exists(full))
+        if (Path.Exists(full))
         {
             return Error("errExists", name!);
         }
@@ -251,7 +253,7 @@ public class Connector
 
         var parent = await driver.ParsePathAsync(driver.GetHash(path.RootVolume, Parent(path.RelativePath))).ConfigureAwait(false);
         var full = Path.Combine(parent.Directory.FullName, name!);
-        if (Directory.Exists(full) || File.Exists(full))
+        if (Path.Exists(full))
         {
             return Error("errExists", name!);
         }
@@ -333,7 +335,7 @@ public class Connector
             }
 
             // A pasted entry replaces one of its name, as uploads do, unless the destination's volume is locked.
-            if (Directory.Exists(full) || File.Exists(full))
+            if (Path.Exists(full))
             {
                 if (destination.RootVolume.IsLocked)
                 {
@@ -471,15 +473,19 @@ public class Connector
     }
 
     private List<Dictionary<string, object>> Children(FullPath folder)
-        => Visible(folder.Directory.EnumerateFileSystemInfos())
+        => Entries(folder, folder.Directory.EnumerateFileSystemInfos());
+
+    /// <summary>The subfolders alone: the folder's files are not read.</summary>
+    private List<Dictionary<string, object>> Folders(FullPath folder)
+        => Entries(folder, folder.Directory.EnumerateDirectories());
+
+    private List<Dictionary<string, object>> Entries(FullPath folder, IEnumerable<FileSystemInfo> infos)
+        => Visible(infos)
             .OrderBy(info => info.Name, StringComparer.OrdinalIgnoreCase)
             .Select(info => Entry(info is DirectoryInfo directory
                 ? new FullPath(folder.RootVolume, directory, Join(folder.RelativePath, info.Name))
                 : new FullPath(folder.RootVolume, (FileInfo)info, Join(folder.RelativePath, info.Name))))
             .ToList();
-
-    private List<Dictionary<string, object>> Folders(FullPath folder)
-        => Children(folder).Where(entry => (string)entry["mime"] == "directory").ToList();
 
     private static IEnumerable<T> Visible<T>(IEnumerable<T> entries) where T : FileSystemInfo
         => entries.Where(entry => !entry.Name.StartsWith('.'));
