@@ -448,7 +448,7 @@ public static class ZenvavelWebExtensions
                 && !open.Any(prefix => path.StartsWithSegments(prefix, StringComparison.OrdinalIgnoreCase)))
             {
                 var policy = await provider.GetPolicyAsync(context.RequestAborted).ConfigureAwait(false);
-                var panel = context.RequestServices.GetRequiredService<IPanelRegistry>().All.Any(descriptor => path.StartsWithSegments(descriptor.HomeUrl, StringComparison.OrdinalIgnoreCase));
+                var panel = context.RequestServices.GetRequiredService<IPanelAccessResolver>().FindOwningPanel(path.Value ?? string.Empty) is not null;
                 if (panel ? !policy.ArePanelsEnabled : !policy.IsPublicSiteEnabled)
                 {
                     context.Response.StatusCode = StatusCodes.Status404NotFound;
