@@ -58,9 +58,7 @@ public sealed class ErrorResponseWriter(
 
         policy ??= await ReadPolicyAsync(context).ConfigureAwait(false);
         exception ??= context.Features.Get<IExceptionHandlerFeature>()?.Error;
-        var originalPath = context.Features.Get<IStatusCodeReExecuteFeature>()?.OriginalPath
-            ?? context.Features.Get<IExceptionHandlerPathFeature>()?.Path
-            ?? context.Request.Path.Value;
+        var originalPath = MaintenancePageWriter.OriginalPath(context);
 
         if (policy.LogClientErrors && statusCode is >= 400 and < 500)
         {

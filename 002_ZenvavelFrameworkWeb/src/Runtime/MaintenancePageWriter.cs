@@ -152,11 +152,7 @@ public sealed class MaintenancePageWriter
     {
         ArgumentNullException.ThrowIfNull(context);
         var request = context.Request;
-        // After a re-execute (status code or exception page) the request path is the error page's: the caller's decides.
-        var path = new PathString(context.Features.Get<Microsoft.AspNetCore.Diagnostics.IStatusCodeReExecuteFeature>()?.OriginalPath
-            ?? context.Features.Get<Microsoft.AspNetCore.Diagnostics.IExceptionHandlerPathFeature>()?.Path
-            ?? request.Path.Value);
-        if (request.IsAjaxRequest() || path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
+        if (request.IsAjaxRequest() || new PathString(OriginalPath(context)).StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -167,6 +163,12 @@ public sealed class MaintenancePageWriter
         return accept.Contains("/json", StringComparison.OrdinalIgnoreCase)
             && !accept.Contains("text/html", StringComparison.OrdinalIgnoreCase);
     }
+
+    /// <summary>The caller's own path: after a re-execute (status code or exception page) the request path is the error page's.</summary>
+    internal static string? OriginalPath(HttpContext context) =>
+        context.Features.Get<Microsoft.AspNetCore.Diagnostics.IStatusCodeReExecuteFeature>()?.OriginalPath
+        ?? context.Features.Get<Microsoft.AspNetCore.Diagnostics.IExceptionHandlerPathFeature>()?.Path
+        ?? context.Request.Path.Value;
 
     private static void PrepareResponse(HttpContext context, MaintenancePageModel model, MaintenancePolicy policy)
     {
