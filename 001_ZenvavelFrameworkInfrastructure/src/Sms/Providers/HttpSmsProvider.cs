@@ -82,15 +82,7 @@ internal sealed partial class HttpSmsProvider(IHttpClientFactory httpClientFacto
             return Result.Failure(problem);
         }
 
-        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            ["to"] = string.Empty,
-            ["toNational"] = string.Empty,
-            ["text"] = string.Empty,
-            ["sender"] = settings.Text(SenderKey) ?? string.Empty,
-            ["apiKey"] = settings.Text(ApiKeyKey) ?? string.Empty,
-            ["template"] = string.Empty,
-        };
+        var values = Placeholders(settings, string.Empty, string.Empty, string.Empty, sender: null, template: string.Empty);
         var answer = await SendOneAsync(settings, values, cancellationToken).ConfigureAwait(false);
         return answer.IsSuccess ? Result.Success() : Result.Failure(answer.Error);
     }
@@ -119,15 +111,7 @@ internal sealed partial class HttpSmsProvider(IHttpClientFactory httpClientFacto
         var ids = new List<string>();
         foreach (var recipient in recipients)
         {
-            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-            {
-                ["to"] = recipient.International,
-                ["toNational"] = recipient.National,
-                ["text"] = text,
-                ["sender"] = sender ?? settings.Text(SenderKey) ?? string.Empty,
-                ["apiKey"] = settings.Text(ApiKeyKey) ?? string.Empty,
-                ["template"] = template,
-            };
+            var values = Placeholders(settings, recipient.International, recipient.National, text, sender, template);
             foreach (var parameter in parameters)
             {
                 values["param:" + parameter.Name] = parameter.Text;
@@ -148,6 +132,19 @@ internal sealed partial class HttpSmsProvider(IHttpClientFactory httpClientFacto
             RecipientMessageIds = ids.All(id => id.Length > 0) ? ids : [],
         });
     }
+
+    /// <summary>The placeholder values of one call to <paramref name="to"/>; the sender defaults to the gateway's own.</summary>
+    private static Dictionary<string, string> Placeholders(
+        SmsProviderSettings settings, string to, string toNational, string text, string? sender, string template) =>
+        new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["to"] = to,
+            ["toNational"] = toNational,
+            ["text"] = text,
+            ["sender"] = sender ?? settings.Text(SenderKey) ?? string.Empty,
+            ["apiKey"] = settings.Text(ApiKeyKey) ?? string.Empty,
+            ["template"] = template,
+        };
 
     /// <summary>One call; the value is the message id read from the answer, or null.</summary>
     private async Task<Result<string?>> SendOneAsync(SmsProviderSettings settings, IReadOnlyDictionary<string, string> values, CancellationToken cancellationToken)
