@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
-using Microsoft.Extensions.DependencyInjection;
-using Zenvavel.Framework.Core.Updates;
 
 namespace Zenvavel.Tests.Jobs;
 
@@ -11,8 +9,7 @@ public sealed class DeveloperAndMaintenanceJobTests
     [Fact]
     public async Task A_developer_token_issued_on_the_page_is_shown_once_authenticates_a_deployment_and_stops_after_revocation()
     {
-        // The package installer is composed with the update service's address, as the program's settings give it.
-        await using var platform = new PlatformServices(services => services.Configure<UpdateOptions>(options => options.ServiceUrl = "http://127.0.0.1:5090/"));
+        await using var platform = new PlatformServices();
         await platform.SignInAsync("dev", "SuperAdmin");
         using var browser = new Browser(platform);
         await browser.SignInAsync("dev");

@@ -39,7 +39,7 @@ public sealed class SiteAdministrationJobTests
     [Fact]
     public async Task Themes_and_plugins_list_for_the_admin_and_a_licensed_extension_or_a_system_update_is_refused_without_a_licence()
     {
-        await using var platform = new PlatformServices(settings: new() { ["Zenvavel:Updates:ServiceUrl"] = "http://127.0.0.1:1/" });
+        await using var platform = new PlatformServices();
         await platform.SignInAsync("admin", "SuperAdmin");
         using var browser = new Browser(platform);
         await browser.SignInAsync("admin");
