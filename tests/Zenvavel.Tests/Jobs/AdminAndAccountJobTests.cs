@@ -1,10 +1,7 @@
 using System.Buffers.Binary;
 using System.Reflection;
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Jobs;
@@ -33,20 +30,9 @@ public sealed class AdminAndAccountJobTests
             Assert.NotEqual(HttpStatusCode.OK, refused.StatusCode);
         }
 
-        async Task<HttpResponseMessage> MenuAsync(string userName)
-        {
-            using var token = await platform.Client.PostAsJsonAsync("/api/auth/token", new { userName, password = "Passw0rd!Strong" });
-            var bearer = JsonDocument.Parse(await token.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("accessToken").GetString();
-            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/core/panel/menu?panel=admin");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
-            return await platform.Client.SendAsync(request);
-        }
-
-        using var menu = await MenuAsync("admin");
-        Assert.Equal(HttpStatusCode.OK, menu.StatusCode);
-        Assert.Contains("\"/admin/pages\"", await menu.Content.ReadAsStringAsync());
-        using var forbidden = await MenuAsync("member");
-        Assert.Equal(HttpStatusCode.Forbidden, forbidden.StatusCode);
+        const string Menu = "/api/core/panel/menu?panel=admin";
+        Assert.Contains("\"/admin/pages\"", await platform.SendAsync(await platform.BearerAsync("admin"), HttpMethod.Get, Menu, HttpStatusCode.OK));
+        await platform.SendAsync(await platform.BearerAsync("member"), HttpMethod.Get, Menu, HttpStatusCode.Forbidden);
     }
 
     [Fact]

@@ -1,7 +1,5 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -66,22 +64,13 @@ public sealed class PipelineJobTests
     {
         await using var platform = new PlatformServices();
         await platform.SignInAsync("owner", "SuperAdmin");
-        using var signIn = await platform.Client.PostAsJsonAsync("/api/auth/token", new { userName = "owner", password = "Passw0rd!Strong" });
-        var token = JsonDocument.Parse(await signIn.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("accessToken").GetString();
+        var token = await platform.BearerAsync("owner");
 
-        async Task<HttpStatusCode> SetModeAsync(string mode)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Put, "/api/system/surface") { Content = JsonContent.Create(new { mode }) };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            using var answer = await platform.Client.SendAsync(request);
-            return answer.StatusCode;
-        }
-
-        Assert.Equal(HttpStatusCode.OK, await SetModeAsync("HeadlessOnly"));
+        await platform.SendAsync(token, HttpMethod.Put, "/api/system/surface", HttpStatusCode.OK, new { mode = "HeadlessOnly" });
         Assert.Equal(HttpStatusCode.NotFound, (await platform.Client.GetAsync("/")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await platform.Client.GetAsync("/admin/account/login")).StatusCode);
 
-        Assert.Equal(HttpStatusCode.OK, await SetModeAsync("Both"));
+        await platform.SendAsync(token, HttpMethod.Put, "/api/system/surface", HttpStatusCode.OK, new { mode = "Both" });
         Assert.Equal(HttpStatusCode.OK, (await platform.Client.GetAsync("/admin/account/login")).StatusCode);
     }
 

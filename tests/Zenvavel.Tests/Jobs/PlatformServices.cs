@@ -1,5 +1,9 @@
 using System.Linq.Expressions;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Security.Claims;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -155,6 +159,24 @@ public sealed class PlatformServices : IAsyncDisposable
         }
 
         return await scope.ServiceProvider.GetRequiredService<IUserClaimsPrincipalFactory<AppUser>>().CreateAsync(user);
+    }
+
+    /// <summary>The access token the API sign-in (/api/auth/token) issues to an existing user.</summary>
+    public async Task<string> BearerAsync(string userName)
+    {
+        using var token = await Client.PostAsJsonAsync("/api/auth/token", new { userName, password = "Passw0rd!Strong" });
+        return JsonDocument.Parse(await token.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("accessToken").GetString()!;
+    }
+
+    /// <summary>An API call with a bearer token (and a JSON body when given) that must answer <paramref name="expected"/>; returns the body.</summary>
+    public async Task<string> SendAsync(string bearer, HttpMethod method, string path, HttpStatusCode expected, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+        using var answer = await Client.SendAsync(request);
+        var text = await answer.Content.ReadAsStringAsync();
+        Assert.True(expected == answer.StatusCode, $"{method} {path}: {answer.StatusCode} {text}");
+        return text;
     }
 
     public async ValueTask DisposeAsync()

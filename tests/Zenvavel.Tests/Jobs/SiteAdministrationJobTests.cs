@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Extensions;
@@ -20,20 +18,20 @@ public sealed class SiteAdministrationJobTests
         {
         }
 
-        var admin = await BearerAsync(platform, "admin");
-        Assert.Contains("\"key\":\"api\"", await SendAsync(platform, admin, HttpMethod.Get, "/api/core/settings", HttpStatusCode.OK));
-        await SendAsync(platform, admin, HttpMethod.Put, "/api/core/settings/api", HttpStatusCode.OK, new { defaultPageSize = 30 });
-        Assert.Contains("\"defaultPageSize\":30", await SendAsync(platform, admin, HttpMethod.Get, "/api/core/settings/api", HttpStatusCode.OK));
-        await SendAsync(platform, admin, HttpMethod.Put, "/api/core/settings/api", HttpStatusCode.BadRequest, new { defaultPageSize = 500 });
-        Assert.Contains("\"defaultPageSize\":30", await SendAsync(platform, admin, HttpMethod.Get, "/api/core/settings/api", HttpStatusCode.OK));
+        var admin = await platform.BearerAsync("admin");
+        Assert.Contains("\"key\":\"api\"", await platform.SendAsync(admin, HttpMethod.Get, "/api/core/settings", HttpStatusCode.OK));
+        await platform.SendAsync(admin, HttpMethod.Put, "/api/core/settings/api", HttpStatusCode.OK, new { defaultPageSize = 30 });
+        Assert.Contains("\"defaultPageSize\":30", await platform.SendAsync(admin, HttpMethod.Get, "/api/core/settings/api", HttpStatusCode.OK));
+        await platform.SendAsync(admin, HttpMethod.Put, "/api/core/settings/api", HttpStatusCode.BadRequest, new { defaultPageSize = 500 });
+        Assert.Contains("\"defaultPageSize\":30", await platform.SendAsync(admin, HttpMethod.Get, "/api/core/settings/api", HttpStatusCode.OK));
 
-        await SendAsync(platform, admin, HttpMethod.Post, "/api/system/signing-key/rotate", HttpStatusCode.OK);
-        Assert.Contains("api.signing_key.rotated", await SendAsync(platform, admin, HttpMethod.Get, "/api/mobile/reports/activity?action=api.signing_key.rotated", HttpStatusCode.OK));
-        Assert.Contains("username=ghost", await SendAsync(platform, admin, HttpMethod.Get, "/api/mobile/reports/activity?action=user.login.failed", HttpStatusCode.OK));
+        await platform.SendAsync(admin, HttpMethod.Post, "/api/system/signing-key/rotate", HttpStatusCode.OK);
+        Assert.Contains("api.signing_key.rotated", await platform.SendAsync(admin, HttpMethod.Get, "/api/mobile/reports/activity?action=api.signing_key.rotated", HttpStatusCode.OK));
+        Assert.Contains("username=ghost", await platform.SendAsync(admin, HttpMethod.Get, "/api/mobile/reports/activity?action=user.login.failed", HttpStatusCode.OK));
 
-        var member = await BearerAsync(platform, "member");
-        await SendAsync(platform, member, HttpMethod.Post, "/api/system/signing-key/rotate", HttpStatusCode.Forbidden);
-        await SendAsync(platform, member, HttpMethod.Get, "/api/mobile/reports/activity", HttpStatusCode.Forbidden);
+        var member = await platform.BearerAsync("member");
+        await platform.SendAsync(member, HttpMethod.Post, "/api/system/signing-key/rotate", HttpStatusCode.Forbidden);
+        await platform.SendAsync(member, HttpMethod.Get, "/api/mobile/reports/activity", HttpStatusCode.Forbidden);
     }
 
     [Fact]
@@ -74,21 +72,5 @@ public sealed class SiteAdministrationJobTests
             Assert.Equal(HttpStatusCode.UnprocessableEntity, refused.StatusCode);
             Assert.Contains("ثبت نشده", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("message").GetString());
         }
-    }
-
-    private static async Task<string> BearerAsync(PlatformServices platform, string userName)
-    {
-        using var token = await platform.Client.PostAsJsonAsync("/api/auth/token", new { userName, password = "Passw0rd!Strong" });
-        return JsonDocument.Parse(await token.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("accessToken").GetString()!;
-    }
-
-    private static async Task<string> SendAsync(PlatformServices platform, string bearer, HttpMethod method, string path, HttpStatusCode expected, object? body = null)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
-        using var answer = await platform.Client.SendAsync(request);
-        var text = await answer.Content.ReadAsStringAsync();
-        Assert.True(expected == answer.StatusCode, $"{method} {path}: {answer.StatusCode} {text}");
-        return text;
     }
 }
