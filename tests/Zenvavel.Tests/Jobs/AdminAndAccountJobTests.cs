@@ -70,10 +70,7 @@ public sealed class AdminAndAccountJobTests
         }
 
         using var again = new Browser(platform);
-        using (var primary = await again.PostFormAsync("/admin/account/login", new() { ["UserName"] = "sara", ["Password"] = "Passw0rd!Strong" }))
-        {
-            Assert.StartsWith("/admin/account/two-factor", primary.Headers.Location?.OriginalString);
-        }
+        Assert.StartsWith("/admin/account/two-factor", await again.SignInAsync("sara"));
 
         using (var guessed = await again.PostFormAsync("/admin/account/two-factor", new() { ["Code"] = "000000" }))
         {
@@ -111,11 +108,8 @@ public sealed class AdminAndAccountJobTests
             Assert.StartsWith("/admin/account/registration-pending", registered.Headers.Location?.OriginalString);
         }
 
-        Task<HttpResponseMessage> SignIn() => new Browser(platform).PostFormAsync("/admin/account/login", new() { ["UserName"] = "09121234567", ["Password"] = "Passw0rd!Strong" });
-        using (var held = await SignIn())
-        {
-            Assert.StartsWith("/admin/account/registration-pending", held.Headers.Location?.OriginalString);
-        }
+        using var held = new Browser(platform);
+        Assert.StartsWith("/admin/account/registration-pending", await held.SignInAsync("09121234567"));
 
         var mail = (SendEmailJobArgs)Assert.Single(((PlatformServicesJobTests.JobStore)(object)jobs).Calls, call => call.Name == nameof(IJobService.Enqueue)).Args[0]!;
         Assert.Equal(["sara@example.test"], mail.To);
@@ -125,9 +119,8 @@ public sealed class AdminAndAccountJobTests
             Assert.Equal(HttpStatusCode.Redirect, confirmed.StatusCode);
         }
 
-        using var allowed = await SignIn();
-        Assert.DoesNotContain("registration-pending", allowed.Headers.Location?.OriginalString);
-        Assert.Equal(HttpStatusCode.Redirect, allowed.StatusCode);
+        using var allowed = new Browser(platform);
+        Assert.DoesNotContain("registration-pending", await allowed.SignInAsync("09121234567"));
     }
 
     /// <summary>The RFC 6238 code an authenticator app shows for a Base32 secret at a 30-second step.</summary>

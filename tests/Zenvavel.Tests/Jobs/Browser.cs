@@ -22,11 +22,12 @@ public sealed partial class Browser : IDisposable
 
     public HttpClient Client => _client;
 
-    /// <summary>Signs in through the login form as an existing user.</summary>
-    public async Task SignInAsync(string userName, string password = "Passw0rd!Strong")
+    /// <summary>Signs in through the login form as an existing user; returns where the form sends them next.</summary>
+    public async Task<string?> SignInAsync(string userName, string password = "Passw0rd!Strong")
     {
         using var answer = await PostFormAsync("/admin/account/login", new() { ["UserName"] = userName, ["Password"] = password });
         Assert.Equal(HttpStatusCode.Redirect, answer.StatusCode);
+        return answer.Headers.Location?.OriginalString;
     }
 
     public Task<string> GetStringAsync(string path) => _client.GetStringAsync(path);

@@ -28,8 +28,10 @@ public sealed class FirstCommitRulesJobTests
             })).IsSuccess);
         }
 
-        Assert.DoesNotContain("registration-pending", await SignInAsync(platform, "staff"));
-        Assert.Contains("/admin/account/registration-pending", await SignInAsync(platform, "held"));
+        using var staff = new Browser(platform);
+        Assert.DoesNotContain("registration-pending", await staff.SignInAsync("staff"));
+        using var held = new Browser(platform);
+        Assert.Contains("/admin/account/registration-pending", await held.SignInAsync("held"));
     }
 
     [Fact]
@@ -50,14 +52,5 @@ public sealed class FirstCommitRulesJobTests
         await using var platform = new PlatformServices();
         using var answer = await platform.Client.GetAsync("/posts");
         Assert.Contains("<title>همه مطالب", WebUtility.HtmlDecode(await answer.Content.ReadAsStringAsync()));
-    }
-
-    /// <summary>Where the login form sends a user after a correct password.</summary>
-    private static async Task<string?> SignInAsync(PlatformServices platform, string userName)
-    {
-        using var browser = new Browser(platform);
-        using var answer = await browser.PostFormAsync("/admin/account/login", new() { ["UserName"] = userName, ["Password"] = "Passw0rd!Strong" });
-        Assert.Equal(HttpStatusCode.Redirect, answer.StatusCode);
-        return answer.Headers.Location?.OriginalString;
     }
 }
