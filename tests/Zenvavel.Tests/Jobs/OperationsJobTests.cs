@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Zenvavel.Framework.Core.Storage;
 using Zenvavel.Framework.Core.Workflows;
-using Zenvavel.Framework.Infrastructure.Jobs;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Pages.Domain;
 using Zenvavel.Platform.Features.Pages.Models;
@@ -134,14 +133,7 @@ public sealed class OperationsJobTests
         var answer = await started.Content.ReadAsStringAsync();
         Assert.True(started.IsSuccessStatusCode, answer);
         var id = JsonDocument.Parse(answer).RootElement.GetProperty("data").GetProperty("id").GetGuid();
-        // The run was queued for the in-process worker, which the test's program does not start: run it here.
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(120));
-        await using var queued = platform.Services.GetRequiredService<BackgroundJobQueue>().ReadAllAsync(timeout.Token).GetAsyncEnumerator(timeout.Token);
-        Assert.True(await queued.MoveNextAsync());
-        await using (var scope = platform.Scope())
-        {
-            await queued.Current(scope.ServiceProvider, timeout.Token);
-        }
+        await platform.RunQueuedJobAsync(TimeSpan.FromSeconds(120));
 
         var status = await browser.GetStringAsync("/admin/backups/status");
         using var package = await browser.Client.GetAsync($"/admin/backups/{id}/download");

@@ -22,6 +22,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Zenvavel.Framework.Infrastructure.Auditing;
 using Zenvavel.Framework.Infrastructure.Data.Interceptors;
+using Zenvavel.Framework.Infrastructure.Jobs;
 using Zenvavel.Framework.Web;
 using Zenvavel.Platform;
 using Zenvavel.Platform.Data;
@@ -159,6 +160,16 @@ public sealed class PlatformServices : IAsyncDisposable
         }
 
         return await scope.ServiceProvider.GetRequiredService<IUserClaimsPrincipalFactory<AppUser>>().CreateAsync(user);
+    }
+
+    /// <summary>Runs the next job queued for the in-process worker (which the fixture does not start) in a scope of its own.</summary>
+    public async Task RunQueuedJobAsync(TimeSpan timeout)
+    {
+        using var cancel = new CancellationTokenSource(timeout);
+        await using var queued = Services.GetRequiredService<BackgroundJobQueue>().ReadAllAsync(cancel.Token).GetAsyncEnumerator(cancel.Token);
+        Assert.True(await queued.MoveNextAsync());
+        await using var scope = Scope();
+        await queued.Current(scope.ServiceProvider, cancel.Token);
     }
 
     /// <summary>The access token the API sign-in (/api/auth/token) issues to an existing user.</summary>

@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Backups;
 using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Sms;
-using Zenvavel.Framework.Infrastructure.Jobs;
 using Zenvavel.Framework.Infrastructure.Storage;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Backups.Domain;
@@ -93,14 +92,7 @@ public sealed class SmsAndBackupsJobTests
         });
         Assert.True(started.StatusCode == HttpStatusCode.OK, await started.Content.ReadAsStringAsync());
 
-        // The run was queued for the in-process worker, which the test's program does not start: run it here.
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        await using var queued = platform.Services.GetRequiredService<BackgroundJobQueue>().ReadAllAsync(timeout.Token).GetAsyncEnumerator(timeout.Token);
-        Assert.True(await queued.MoveNextAsync());
-        await using (var scope = platform.Scope())
-        {
-            await queued.Current(scope.ServiceProvider, timeout.Token);
-        }
+        await platform.RunQueuedJobAsync(TimeSpan.FromSeconds(60));
 
         await using (var scope = platform.Scope())
         {
