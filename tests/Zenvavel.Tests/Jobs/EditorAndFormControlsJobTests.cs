@@ -106,7 +106,7 @@ public sealed class EditorAndFormControlsJobTests
     [Fact]
     public async Task A_page_scheduled_through_its_form_with_the_date_field_goes_live_at_that_time()
     {
-        var clock = new TestClock { UtcNow = DateTimeOffset.UtcNow };
+        var clock = new PagesAndPublicSiteJobTests.TestClock { UtcNow = DateTimeOffset.UtcNow };
         await using var platform = new PlatformServices(services => services.Replace(ServiceDescriptor.Singleton<IClock>(clock)));
         await platform.SignInAsync("editor", "SuperAdmin");
         using var browser = new Browser(platform);
@@ -141,11 +141,6 @@ public sealed class EditorAndFormControlsJobTests
         .Where(field => field.Groups[1].Value != "__RequestVerificationToken")
         .DistinctBy(field => field.Groups[1].Value)
         .ToDictionary(field => field.Groups[1].Value, field => WebUtility.HtmlDecode(field.Groups[2].Value));
-
-    private sealed class TestClock : IClock
-    {
-        public DateTimeOffset UtcNow { get; set; }
-    }
 
     /// <summary>Takes the one-time code the sign-in sends instead of a gateway.</summary>
     private sealed class CapturingSms : ISmsService

@@ -87,7 +87,8 @@ public sealed class PagesAndPublicSiteJobTests
         }
     }
 
-    private sealed class TestClock : IClock
+    /// <summary>A clock a test sets and moves.</summary>
+    internal sealed class TestClock : IClock
     {
         public DateTimeOffset UtcNow { get; set; }
     }
