@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -34,7 +35,7 @@ public sealed class MobileAccessJobTests
         await browser.SignInAsync("admin");
         using var issued = await browser.PostFormAsync("/admin/settings/mobile/codes", new() { ["name"] = "Phone", ["userId"] = adminId.ToString() }, "/admin/settings/mobile");
         var connect = WebUtility.HtmlDecode(Regex.Match(await issued.Content.ReadAsStringAsync(), "<code dir=\"ltr\">([^<]+)</code>").Groups[1].Value);
-        var secret = Encoding.UTF8.GetString(Base64UrlDecode(connect[(connect.IndexOf('.') + 1)..])).Split('|')[1];
+        var secret = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(connect[(connect.IndexOf('.') + 1)..])).Split('|')[1];
 
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var publicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
@@ -72,24 +73,17 @@ public sealed class MobileAccessJobTests
     /// <summary>The device proof the app sends: an ES256-signed JWT naming the request and the key's thumbprint.</summary>
     private static string Proof(ECDsa key, string method, Uri target, string? binding)
     {
-        static string Encode(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var header = Encode(JsonSerializer.SerializeToUtf8Bytes(new { alg = "ES256", typ = "zenvavel-device-proof+jwt" }));
-        var payload = Encode(JsonSerializer.SerializeToUtf8Bytes(new
+        var header = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "ES256", typ = "zenvavel-device-proof+jwt" }));
+        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new
         {
             htm = method, htu = target.ToString(), iat = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), jti = Guid.NewGuid().ToString("N"),
             jkt = Hash(key.ExportSubjectPublicKeyInfo()), bnd = binding,
         }));
         var signature = key.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return header + "." + payload + "." + Encode(signature);
+        return header + "." + payload + "." + Base64Url.EncodeToString(signature);
     }
 
     private static string Hash(string text) => Hash(Encoding.UTF8.GetBytes(text));
 
-    private static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-
-    private static byte[] Base64UrlDecode(string text)
-    {
-        var padded = text.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(padded.PadRight((padded.Length + 3) / 4 * 4, '='));
-    }
+    private static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 }
