@@ -6,21 +6,18 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Zenvavel.Framework.Core.Abstractions;
-using Zenvavel.Framework.Infrastructure.Storage;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Media.Domain;
 using Zenvavel.Platform.Features.Media.Services;
 
 namespace Zenvavel.Tests.Jobs;
 
-public sealed class MediaLibraryJobTests : IDisposable
+public sealed class MediaLibraryJobTests
 {
-    private readonly string _storage = Directory.CreateTempSubdirectory("zenvavel-media-").FullName;
-
     [Fact]
     public async Task Library_uploads_refuses_a_type_makes_renames_moves_and_removes_with_the_records_following()
     {
-        await using var platform = Start();
+        await using var platform = new PlatformServices();
         using var browser = await SignInAsync(platform);
         Assert.Contains("media-library", await browser.GetStringAsync("/admin/media"));
         var token = await browser.TokenAsync("/admin/media");
@@ -57,7 +54,7 @@ public sealed class MediaLibraryJobTests : IDisposable
     [Fact]
     public async Task A_volume_the_author_may_not_change_refuses_removal_before_anything_is_touched()
     {
-        await using var platform = Start(services => services.Replace(ServiceDescriptor.Scoped<IMediaLibraryLayout, ProtectedArchiveLayout>()));
+        await using var platform = new PlatformServices(services => services.Replace(ServiceDescriptor.Scoped<IMediaLibraryLayout, ProtectedArchiveLayout>()));
         using var browser = await SignInAsync(platform);
         var token = await browser.TokenAsync("/admin/media");
         var open = await Command(browser, token, new() { ["cmd"] = "open", ["init"] = "1", ["tree"] = "1" });
@@ -69,12 +66,6 @@ public sealed class MediaLibraryJobTests : IDisposable
         Assert.Contains("«بایگانی»", refused.GetProperty("error").GetString());
         Assert.Equal(HttpStatusCode.OK, (await browser.Client.GetAsync("/media/library/kept.png")).StatusCode);
     }
-
-    private PlatformServices Start(Action<IServiceCollection>? configure = null) => new(services =>
-    {
-        services.Configure<FileSystemStorageOptions>(options => options.RootPath = _storage);
-        configure?.Invoke(services);
-    });
 
     private static async Task<Browser> SignInAsync(PlatformServices platform)
     {
@@ -112,8 +103,6 @@ public sealed class MediaLibraryJobTests : IDisposable
         image.SaveAsPng(stream);
         return stream.ToArray();
     }
-
-    public void Dispose() => Directory.Delete(_storage, recursive: true);
 
     /// <summary>The site's own library, and the same folder shown a second time as an archive no author may change.</summary>
     private sealed class ProtectedArchiveLayout(ISiteContext site) : IMediaLibraryLayout

@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Zenvavel.Framework.Core.Storage;
 using Zenvavel.Framework.Core.Workflows;
 using Zenvavel.Platform.Data;
@@ -113,9 +112,7 @@ public sealed class OperationsJobTests
     [Fact]
     public async Task A_backup_of_the_media_files_runs_to_a_stored_package_that_downloads_and_an_empty_selection_is_refused()
     {
-        var storage = Directory.CreateTempSubdirectory("zenvavel-storage-").FullName;
-        await using var platform = new PlatformServices(settings: new() { ["Zenvavel:Storage:RootPath"] = storage });
-        platform.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopped.Register(() => Directory.Delete(storage, recursive: true));
+        await using var platform = new PlatformServices();
         await platform.SignInAsync("admin", "SuperAdmin");
         await using (var scope = platform.Scope())
         {

@@ -32,7 +32,7 @@ namespace Zenvavel.Tests.Jobs;
 
 /// <summary>
 /// The program as Program.cs composes it (<c>AddZenvavel().AddPlatform()</c>, <c>UseZenvavel()</c>) for job
-/// tests, given a connection string and an update service address that reach nothing (loopback port 1: the platform registers its database
+/// tests, given a file storage root in its own content root, and a connection string and an update service address that reach nothing (loopback port 1: the platform registers its database
 /// services and its start-up readers find no installed state), with the <see cref="PlatformDbContext"/> options
 /// swapped to one SQLite in-memory database (same interceptors) whose schema is built from the model. Of the
 /// hosted services only the web server and the start-up steps run (platform initializer: permissions, SuperAdmin
@@ -64,6 +64,7 @@ public sealed class PlatformServices : IAsyncDisposable
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Configuration["ConnectionStrings:zenvavel"] = "Server=127.0.0.1,1;Database=Zenvavel;Connect Timeout=1;TrustServerCertificate=True";
         builder.Configuration["Zenvavel:Updates:ServiceUrl"] = "http://127.0.0.1:1/";
+        builder.Configuration["Zenvavel:Storage:RootPath"] = Path.Combine(_contentRoot, "storage");
         builder.Configuration.AddInMemoryCollection(settings ?? []);
         builder.AddZenvavel().AddPlatform();
 

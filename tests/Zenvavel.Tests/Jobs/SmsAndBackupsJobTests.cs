@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Backups;
 using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Sms;
-using Zenvavel.Framework.Infrastructure.Storage;
+using Zenvavel.Framework.Core.Storage;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Backups.Domain;
 using Zenvavel.Platform.Features.Sms.Domain;
@@ -69,14 +69,13 @@ public sealed class SmsAndBackupsJobTests
     public async Task A_backup_created_from_the_form_with_a_remote_target_chosen_reaches_that_target()
     {
         var folder = Directory.CreateTempSubdirectory("zenvavel-remote-").FullName;
-        var media = Directory.CreateTempSubdirectory("zenvavel-media-").FullName;
-        File.WriteAllText(Path.Combine(media, "photo.txt"), "bytes");
-        await using var platform = new PlatformServices(services =>
-        {
-            services.Configure<FileSystemStorageOptions>(options => options.RootPath = media);
-            services.AddSingleton<IBackupStorageProviderRegistrar>(new FolderDestination());
-        });
+        await using var platform = new PlatformServices(services => services.AddSingleton<IBackupStorageProviderRegistrar>(new FolderDestination()));
         await platform.SignInAsync("keeper", "SuperAdmin");
+        await using (var scope = platform.Scope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IFileStorage>().SaveAsync("media", "photo.txt", new MemoryStream("bytes"u8.ToArray()));
+        }
+
         using var browser = new Browser(platform);
         await browser.SignInAsync("keeper");
 
@@ -102,7 +101,6 @@ public sealed class SmsAndBackupsJobTests
         }
 
         Directory.Delete(folder, recursive: true);
-        Directory.Delete(media, recursive: true);
     }
 
     private static async Task<Guid> SaveGatewayAsync(Browser browser, string provider, Dictionary<string, string> values)

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Realtime;
 using Zenvavel.Framework.Core.Storage;
-using Zenvavel.Framework.Infrastructure.Storage;
 
 namespace Zenvavel.Tests.Jobs;
 
@@ -16,10 +15,8 @@ public sealed class UploadsAndRealtimeJobTests
     [Fact]
     public async Task A_file_uploaded_in_chunks_into_a_public_container_is_served_from_files()
     {
-        var root = Directory.CreateTempSubdirectory("zenvavel-files-").FullName;
         await using var platform = new PlatformServices(services =>
         {
-            services.Configure<FileSystemStorageOptions>(options => options.RootPath = root);
             services.AddSingleton<IChunkedUploadPolicyProvider, Plugin>();
             services.AddSingleton<IPublicFileContainerProvider, Plugin>();
         });
@@ -41,7 +38,6 @@ public sealed class UploadsAndRealtimeJobTests
         using var again = new HttpRequestMessage(HttpMethod.Get, address);
         again.Headers.IfNoneMatch.Add(file.Headers.ETag!);
         Assert.Equal(HttpStatusCode.NotModified, (await platform.Client.SendAsync(again)).StatusCode);
-        Directory.Delete(root, recursive: true);
     }
 
     [Fact]
