@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -69,9 +68,9 @@ public sealed class ProgramStartTests : IClassFixture<ProgramStartTests.Factory>
     private async Task<JsonElement> PostAsync(string path, params (string Name, string Value)[] fields)
     {
         // The installer page's antiforgery token, as its script posts it.
-        var token = Regex.Match(await _client.GetStringAsync("/installer"), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var token = Jobs.Browser.Token(await _client.GetStringAsync("/installer"));
         using var content = new FormUrlEncodedContent(fields.Select(field => KeyValuePair.Create(field.Name, field.Value))
-            .Append(KeyValuePair.Create("__RequestVerificationToken", WebUtility.HtmlDecode(token))));
+            .Append(KeyValuePair.Create("__RequestVerificationToken", token)));
         using var answer = await _client.PostAsync(path, content);
         Assert.Equal(HttpStatusCode.UnprocessableEntity, answer.StatusCode);
         var json = JsonDocument.Parse(await answer.Content.ReadAsStringAsync()).RootElement.Clone();

@@ -35,19 +35,20 @@ public sealed partial class Browser : IDisposable
     /// <summary>GETs <paramref name="formPage"/> (default <paramref name="path"/>), then posts the fields with its token.</summary>
     public async Task<HttpResponseMessage> PostFormAsync(string path, Dictionary<string, string> fields, string? formPage = null)
     {
-        var page = await _client.GetStringAsync(formPage ?? path);
-        var token = TokenPattern().Match(page);
-        if (token.Success && !fields.ContainsKey("__RequestVerificationToken"))
+        var token = Token(await _client.GetStringAsync(formPage ?? path));
+        if (token.Length > 0 && !fields.ContainsKey("__RequestVerificationToken"))
         {
-            fields["__RequestVerificationToken"] = WebUtility.HtmlDecode(token.Groups[1].Value);
+            fields["__RequestVerificationToken"] = token;
         }
 
         return await _client.PostAsync(path, new FormUrlEncodedContent(fields));
     }
 
     /// <summary>The antiforgery token of a page, for scripts' posts (header RequestVerificationToken).</summary>
-    public async Task<string> TokenAsync(string page)
-        => WebUtility.HtmlDecode(TokenPattern().Match(await _client.GetStringAsync(page)).Groups[1].Value);
+    public async Task<string> TokenAsync(string page) => Token(await _client.GetStringAsync(page));
+
+    /// <summary>The antiforgery token in a page's markup (empty when it has none).</summary>
+    public static string Token(string page) => WebUtility.HtmlDecode(TokenPattern().Match(page).Groups[1].Value);
 
     [GeneratedRegex("name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"")]
     private static partial Regex TokenPattern();
