@@ -18,7 +18,9 @@ public sealed class MediaLibraryJobTests
     public async Task Library_uploads_refuses_a_type_makes_renames_moves_and_removes_with_the_records_following()
     {
         await using var platform = new PlatformServices();
-        using var browser = await SignInAsync(platform);
+        await platform.SignInAsync("librarian", "SuperAdmin");
+        using var browser = new Browser(platform);
+        await browser.SignInAsync("librarian");
         Assert.Contains("media-library", await browser.GetStringAsync("/admin/media"));
         var token = await browser.TokenAsync("/admin/media");
 
@@ -55,7 +57,9 @@ public sealed class MediaLibraryJobTests
     public async Task A_volume_the_author_may_not_change_refuses_removal_before_anything_is_touched()
     {
         await using var platform = new PlatformServices(services => services.Replace(ServiceDescriptor.Scoped<IMediaLibraryLayout, ProtectedArchiveLayout>()));
-        using var browser = await SignInAsync(platform);
+        await platform.SignInAsync("librarian", "SuperAdmin");
+        using var browser = new Browser(platform);
+        await browser.SignInAsync("librarian");
         var token = await browser.TokenAsync("/admin/media");
         var open = await Command(browser, token, new() { ["cmd"] = "open", ["init"] = "1", ["tree"] = "1" });
         await Command(browser, token, new() { ["cmd"] = "upload", ["target"] = open.GetProperty("cwd").GetProperty("hash").GetString()! }, ("kept.png", Png(3, 3)));
@@ -65,14 +69,6 @@ public sealed class MediaLibraryJobTests
 
         Assert.Contains("«بایگانی»", refused.GetProperty("error").GetString());
         Assert.Equal(HttpStatusCode.OK, (await browser.Client.GetAsync("/media/library/kept.png")).StatusCode);
-    }
-
-    private static async Task<Browser> SignInAsync(PlatformServices platform)
-    {
-        await platform.SignInAsync("librarian", "SuperAdmin");
-        var browser = new Browser(platform);
-        await browser.SignInAsync("librarian");
-        return browser;
     }
 
     /// <summary>Posts one connector command as the page's script does, with the page's antiforgery token.</summary>
