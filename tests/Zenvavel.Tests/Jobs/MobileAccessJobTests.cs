@@ -2,14 +2,13 @@ using System.Buffers.Text;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Settings;
-using Zenvavel.Platform.Features.Identity.Domain;
 using Zenvavel.Platform.Features.MobileAccess;
 
 namespace Zenvavel.Tests.Jobs;
@@ -20,20 +19,18 @@ public sealed class MobileAccessJobTests
     public async Task A_pairing_code_pairs_one_device_that_proves_its_key_and_the_device_then_reads_the_site_status_with_a_signed_request()
     {
         await using var platform = new PlatformServices();
-        await platform.SignInAsync("admin", "SuperAdmin");
-        Guid adminId;
+        var admin = await platform.SignInAsync("admin", "SuperAdmin");
         await using (var scope = platform.Scope())
         {
             var settings = scope.ServiceProvider.GetRequiredService<ISettingsService>();
             var mobile = await settings.GetAsync<MobileAccessSettings>();
             mobile.RequireTwoFactorForPairing = false;
             Assert.True((await settings.SaveAsync(mobile)).IsSuccess);
-            adminId = (await scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>().FindByNameAsync("admin"))!.Id;
         }
 
         using var browser = new Browser(platform);
         await browser.SignInAsync("admin");
-        using var issued = await browser.PostFormAsync("/admin/settings/mobile/codes", new() { ["name"] = "Phone", ["userId"] = adminId.ToString() }, "/admin/settings/mobile");
+        using var issued = await browser.PostFormAsync("/admin/settings/mobile/codes", new() { ["name"] = "Phone", ["userId"] = admin.FindFirstValue(ClaimTypes.NameIdentifier)! }, "/admin/settings/mobile");
         var connect = WebUtility.HtmlDecode(Regex.Match(await issued.Content.ReadAsStringAsync(), "<code dir=\"ltr\">([^<]+)</code>").Groups[1].Value);
         var secret = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(connect[(connect.IndexOf('.') + 1)..])).Split('|')[1];
 
