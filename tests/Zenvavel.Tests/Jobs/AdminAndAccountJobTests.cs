@@ -1,10 +1,7 @@
 using System.Buffers.Binary;
 using System.Reflection;
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Jobs;
@@ -33,20 +30,9 @@ public sealed class AdminAndAccountJobTests
             Assert.NotEqual(HttpStatusCode.OK, refused.StatusCode);
         }
 
-        async Task<HttpResponseMessage> MenuAsync(string userName)
-        {
-            using var token = await platform.Client.PostAsJsonAsync("/api/auth/token", new { userName, password = "Passw0rd!Strong" });
-            var bearer = JsonDocument.Parse(await token.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("accessToken").GetString();
-            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/core/panel/menu?panel=admin");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
-            return await platform.Client.SendAsync(request);
-        }
-
-        using var menu = await MenuAsync("admin");
-        Assert.Equal(HttpStatusCode.OK, menu.StatusCode);
-        Assert.Contains("\"/admin/pages\"", await menu.Content.ReadAsStringAsync());
-        using var forbidden = await MenuAsync("member");
-        Assert.Equal(HttpStatusCode.Forbidden, forbidden.StatusCode);
+        const string Menu = "/api/core/panel/menu?panel=admin";
+        Assert.Contains("\"/admin/pages\"", await platform.SendAsync(await platform.BearerAsync("admin"), HttpMethod.Get, Menu, HttpStatusCode.OK));
+        await platform.SendAsync(await platform.BearerAsync("member"), HttpMethod.Get, Menu, HttpStatusCode.Forbidden);
     }
 
     [Fact]
@@ -84,10 +70,7 @@ public sealed class AdminAndAccountJobTests
         }
 
         using var again = new Browser(platform);
-        using (var primary = await again.PostFormAsync("/admin/account/login", new() { ["UserName"] = "sara", ["Password"] = "Passw0rd!Strong" }))
-        {
-            Assert.StartsWith("/admin/account/two-factor", primary.Headers.Location?.OriginalString);
-        }
+        Assert.StartsWith("/admin/account/two-factor", await again.SignInAsync("sara"));
 
         using (var guessed = await again.PostFormAsync("/admin/account/two-factor", new() { ["Code"] = "000000" }))
         {
@@ -125,11 +108,8 @@ public sealed class AdminAndAccountJobTests
             Assert.StartsWith("/admin/account/registration-pending", registered.Headers.Location?.OriginalString);
         }
 
-        Task<HttpResponseMessage> SignIn() => new Browser(platform).PostFormAsync("/admin/account/login", new() { ["UserName"] = "09121234567", ["Password"] = "Passw0rd!Strong" });
-        using (var held = await SignIn())
-        {
-            Assert.StartsWith("/admin/account/registration-pending", held.Headers.Location?.OriginalString);
-        }
+        using var held = new Browser(platform);
+        Assert.StartsWith("/admin/account/registration-pending", await held.SignInAsync("09121234567"));
 
         var mail = (SendEmailJobArgs)Assert.Single(((PlatformServicesJobTests.JobStore)(object)jobs).Calls, call => call.Name == nameof(IJobService.Enqueue)).Args[0]!;
         Assert.Equal(["sara@example.test"], mail.To);
@@ -139,9 +119,8 @@ public sealed class AdminAndAccountJobTests
             Assert.Equal(HttpStatusCode.Redirect, confirmed.StatusCode);
         }
 
-        using var allowed = await SignIn();
-        Assert.DoesNotContain("registration-pending", allowed.Headers.Location?.OriginalString);
-        Assert.Equal(HttpStatusCode.Redirect, allowed.StatusCode);
+        using var allowed = new Browser(platform);
+        Assert.DoesNotContain("registration-pending", await allowed.SignInAsync("09121234567"));
     }
 
     /// <summary>The RFC 6238 code an authenticator app shows for a Base32 secret at a 30-second step.</summary>

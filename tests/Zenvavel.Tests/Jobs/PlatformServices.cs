@@ -1,5 +1,9 @@
 using System.Linq.Expressions;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Security.Claims;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -18,6 +22,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Zenvavel.Framework.Infrastructure.Auditing;
 using Zenvavel.Framework.Infrastructure.Data.Interceptors;
+using Zenvavel.Framework.Infrastructure.Jobs;
 using Zenvavel.Framework.Web;
 using Zenvavel.Platform;
 using Zenvavel.Platform.Data;
@@ -27,7 +32,7 @@ namespace Zenvavel.Tests.Jobs;
 
 /// <summary>
 /// The program as Program.cs composes it (<c>AddZenvavel().AddPlatform()</c>, <c>UseZenvavel()</c>) for job
-/// tests, given a connection string and an update service address that reach nothing (loopback port 1: the platform registers its database
+/// tests, given a file storage root in its own content root, and a connection string and an update service address that reach nothing (loopback port 1: the platform registers its database
 /// services and its start-up readers find no installed state), with the <see cref="PlatformDbContext"/> options
 /// swapped to one SQLite in-memory database (same interceptors) whose schema is built from the model. Of the
 /// hosted services only the web server and the start-up steps run (platform initializer: permissions, SuperAdmin
@@ -59,6 +64,7 @@ public sealed class PlatformServices : IAsyncDisposable
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Configuration["ConnectionStrings:zenvavel"] = "Server=127.0.0.1,1;Database=Zenvavel;Connect Timeout=1;TrustServerCertificate=True";
         builder.Configuration["Zenvavel:Updates:ServiceUrl"] = "http://127.0.0.1:1/";
+        builder.Configuration["Zenvavel:Storage:RootPath"] = Path.Combine(_contentRoot, "storage");
         builder.Configuration.AddInMemoryCollection(settings ?? []);
         builder.AddZenvavel().AddPlatform();
 
@@ -155,6 +161,34 @@ public sealed class PlatformServices : IAsyncDisposable
         }
 
         return await scope.ServiceProvider.GetRequiredService<IUserClaimsPrincipalFactory<AppUser>>().CreateAsync(user);
+    }
+
+    /// <summary>Runs the next job queued for the in-process worker (which the fixture does not start) in a scope of its own.</summary>
+    public async Task RunQueuedJobAsync(TimeSpan timeout)
+    {
+        using var cancel = new CancellationTokenSource(timeout);
+        await using var queued = Services.GetRequiredService<BackgroundJobQueue>().ReadAllAsync(cancel.Token).GetAsyncEnumerator(cancel.Token);
+        Assert.True(await queued.MoveNextAsync());
+        await using var scope = Scope();
+        await queued.Current(scope.ServiceProvider, cancel.Token);
+    }
+
+    /// <summary>The access token the API sign-in (/api/auth/token) issues to an existing user.</summary>
+    public async Task<string> BearerAsync(string userName)
+    {
+        using var token = await Client.PostAsJsonAsync("/api/auth/token", new { userName, password = "Passw0rd!Strong" });
+        return JsonDocument.Parse(await token.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("accessToken").GetString()!;
+    }
+
+    /// <summary>An API call with a bearer token (and a JSON body when given) that must answer <paramref name="expected"/>; returns the body.</summary>
+    public async Task<string> SendAsync(string bearer, HttpMethod method, string path, HttpStatusCode expected, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+        using var answer = await Client.SendAsync(request);
+        var text = await answer.Content.ReadAsStringAsync();
+        Assert.True(expected == answer.StatusCode, $"{method} {path}: {answer.StatusCode} {text}");
+        return text;
     }
 
     public async ValueTask DisposeAsync()
