@@ -51,9 +51,11 @@
             form.zvNotes.push(element);
             if (target) target.append(element); else form.before(element);
         };
+        // Read before the button is disabled, so a pressed button's name and value are posted as a plain post would.
+        const body = new FormData(form, button);
         if (button) button.disabled = true;
         try {
-            const result = await post(button?.getAttribute('formaction') || form.action, token, new FormData(form));
+            const result = await post(button?.getAttribute('formaction') || form.action, token, body);
             if (result.ok) {
                 if (form.dataset.ajax === 'stay' && !result.data?.redirectUrl) return show('status', result.message);
                 if (result.message) sessionStorage.setItem(key, result.message);

@@ -44,6 +44,8 @@ public sealed class AdminFrameJobTests
         var list = await browser.GetStringAsync("/admin/translations?culture=en-US&q=forms.honeypot_label");
         var id = Regex.Match(list, "name=\"values\\[([0-9a-f-]+)\\]\"").Groups[1].Value;
         Assert.NotEmpty(id);
+        // Their actions tell a refusal only to the admin layout's script, so both forms are posted by it.
+        Assert.Equal(2, Regex.Matches(list, "action=\"/admin/translations/(save-many|import)\" data-ajax>").Count);
 
         using var saved = await browser.PostFormAsync("/admin/translations/save-many",
             new() { ["culture"] = "en-US", [$"values[{id}]"] = "Keep this blank" }, "/admin/translations");

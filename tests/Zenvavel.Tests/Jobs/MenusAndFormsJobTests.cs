@@ -59,6 +59,7 @@ public sealed class MenusAndFormsJobTests
             [
                 new FormFieldSchema { Name = "fullName", Label = "Name", Type = FormFieldTypes.Text, Required = true },
                 new FormFieldSchema { Name = "email", Label = "Email", Type = FormFieldTypes.Email },
+                new FormFieldSchema { Name = "cv", Label = "CV", Type = FormFieldTypes.File },
             ],
         });
         Assert.True(form.IsSuccess);
@@ -76,5 +77,9 @@ public sealed class MenusAndFormsJobTests
         Assert.Contains("\"Name\",\"Email\"", csv);
         Assert.Contains("\"'=HYPERLINK(\"\"x\"\")\",\"ali@example.com\"", csv);
         Assert.Single(csv.Split('\n', StringSplitOptions.RemoveEmptyEntries).Skip(1));
+        // The list shows the file column of a submission with no upload empty too, not its stored "[]".
+        using var browser = new Browser(platform);
+        await browser.SignInAsync("admin");
+        Assert.DoesNotContain("[]", await browser.GetStringAsync($"/admin/forms/{form.Value}/submissions"));
     }
 }

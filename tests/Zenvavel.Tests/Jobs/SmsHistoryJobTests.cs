@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,6 +43,7 @@ public sealed class SmsHistoryJobTests
         Assert.True((await PostAsync("cancel")).GetProperty("success").GetBoolean());
         Assert.DoesNotContain("data-sms-cancel", await browser.GetStringAsync(page));
         Assert.False((await PostAsync("cancel")).GetProperty("success").GetBoolean());
+        Assert.Contains("<td>لغوشده</td>", WebUtility.HtmlDecode(await browser.GetStringAsync("/admin/sms/history")));
 
         var resent = await PostAsync("resend");
         Assert.True(resent.GetProperty("success").GetBoolean());

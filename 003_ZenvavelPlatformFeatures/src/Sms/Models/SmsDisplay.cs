@@ -109,6 +109,14 @@ public static class SmsDisplay
         _ => "نامشخص"
     };
 
+    public static string Label(SmsBlockReason reason) => reason switch
+    {
+        SmsBlockReason.OptedOut => "لغو اشتراک گیرنده",
+        SmsBlockReason.Blocked => "مسدود به دست مدیر",
+        SmsBlockReason.GatewayBlacklisted => "فهرست سیاه اپراتور",
+        _ => "نامشخص"
+    };
+
     /// <summary>The recipient as a normalized Iranian mobile national number with Persian digits; falls back to raw.</summary>
     public static string Phone(string? recipient)
     {
