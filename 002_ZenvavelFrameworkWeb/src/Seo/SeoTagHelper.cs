@@ -607,7 +607,7 @@ public sealed class SeoTagHelper(
         var candidate = value.Trim();
         // Absolute values pass through only as http or https with no user-info part. Any other
         // scheme, or credentials in the URL, resolves to null, and the tag is then left out.
-        if (Uri.TryCreate(candidate, UriKind.Absolute, out var absolute))
+        if (!candidate.StartsWith('/') && Uri.TryCreate(candidate, UriKind.Absolute, out var absolute))
         {
             return (
                     (absolute.Scheme == Uri.UriSchemeHttp || absolute.Scheme == Uri.UriSchemeHttps)

@@ -78,7 +78,7 @@ public sealed class PostsTaxonomyAndSeoJobTests
     }
 
     [Fact]
-    public async Task Robots_names_the_sitemap_the_sitemap_lists_only_published_content_and_a_new_redirect_applies_at_once_but_never_loops()
+    public async Task Robots_names_the_sitemap_the_sitemap_lists_only_published_content_a_page_names_its_canonical_url_and_a_new_redirect_applies_at_once_but_never_loops()
     {
         await using var platform = new PlatformServices();
         var admin = await platform.SignInAsync("admin", "SuperAdmin");
@@ -101,6 +101,7 @@ public sealed class PostsTaxonomyAndSeoJobTests
 
         Assert.Contains("/about</loc>", listed);
         Assert.DoesNotContain("secret-draft", listed);
+        Assert.Contains($"<link rel=\"canonical\" href=\"{platform.Client.BaseAddress}about\"", await platform.Client.GetStringAsync("/about"));
 
         using (var before = await platform.Client.GetAsync("/old-about"))
         {
