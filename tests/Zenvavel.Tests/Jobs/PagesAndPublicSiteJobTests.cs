@@ -52,7 +52,7 @@ public sealed class PagesAndPublicSiteJobTests
     }
 
     [Fact]
-    public async Task The_public_site_serves_a_page_by_its_slug_and_a_protected_page_or_post_only_after_its_right_password()
+    public async Task The_public_site_serves_a_page_by_its_slug_and_a_protected_page_or_post_only_after_its_right_password_telling_a_wrong_one()
     {
         await using var platform = new PlatformServices();
         var admin = await platform.SignInAsync("admin", "SuperAdmin");
@@ -82,7 +82,9 @@ public sealed class PagesAndPublicSiteJobTests
             {
                 using var answer = await browser.PostFormAsync(action, new() { ["password"] = password, ["returnUrl"] = url }, url);
                 Assert.Equal(HttpStatusCode.Redirect, answer.StatusCode);
-                Assert.Equal(password == "open-sesame", (await browser.GetStringAsync(url)).Contains(body));
+                var shown = WebUtility.HtmlDecode(await browser.GetStringAsync(url));
+                Assert.Equal(password == "open-sesame", shown.Contains(body));
+                Assert.Equal(password == "guess", shown.Contains("رمز واردشده صحیح نیست."));
             }
         }
     }
