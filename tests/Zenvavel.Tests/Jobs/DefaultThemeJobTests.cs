@@ -33,6 +33,9 @@ public sealed class DefaultThemeJobTests
         Assert.Contains("hreflang=\"fa-IR\"", html);
         Assert.Contains("hreflang=\"en-US\"", html);
 
+        // A new site's front page, here in a language with no translation of it, renders in the theme with its texts.
+        Assert.Contains("<a class=\"site-home\" href=\"/en-US\">Home</a>", await platform.Client.GetStringAsync("/en-US"));
+
         using var missing = await platform.Client.GetAsync("/no-such-page");
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
         Assert.Contains("<header class=\"site-header\">", await missing.Content.ReadAsStringAsync());
