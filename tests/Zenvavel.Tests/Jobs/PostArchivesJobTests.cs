@@ -43,6 +43,10 @@ public sealed class PostArchivesJobTests
         Assert.Equal(12, listed.Count(first.Contains));
         Assert.Equal(3, listed.Count(second.Contains));
         Assert.DoesNotContain("Hidden draft", first + second);
+        using (var past = await platform.Client.GetAsync("/posts?page=3"))
+        {
+            Assert.Equal(HttpStatusCode.NotFound, past.StatusCode);
+        }
 
         var found = await GetAsync(platform, "/posts?s=comet");
         Assert.Contains("Comet news", found);

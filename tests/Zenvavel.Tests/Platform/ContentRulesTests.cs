@@ -18,16 +18,17 @@ public sealed class ContentRulesTests
         => Assert.Equal(expected, Slug.Generate(input));
 
     [Fact]
-    public void Archive_pages_are_clamped_to_the_pages_that_exist()
+    public void Archive_pages_are_clamped_to_the_cap_and_an_empty_archive_shows_its_one_page()
     {
         var calculator = new PostArchivePaginationCalculator(12, 100);
 
         var empty = calculator.Calculate(5, 0);
         Assert.Equal((1, 1, false, false), (empty.CurrentPage, empty.TotalPages, empty.HasPreviousPage, empty.HasNextPage));
         var past = calculator.Calculate(9, 25);
-        Assert.Equal((3, 3, true, false), (past.CurrentPage, past.TotalPages, past.HasPreviousPage, past.HasNextPage));
+        Assert.Equal((9, 3, true, false), (past.CurrentPage, past.TotalPages, past.HasPreviousPage, past.HasNextPage));
         Assert.Equal(1, calculator.Calculate(-4, 25).CurrentPage);
-        Assert.Equal(100, calculator.Calculate(int.MaxValue, int.MaxValue).TotalPages);
+        var capped = calculator.Calculate(int.MaxValue, int.MaxValue);
+        Assert.Equal((100, 100), (capped.CurrentPage, capped.TotalPages));
     }
 
     [Fact]

@@ -277,8 +277,8 @@ public sealed class PostArchiveService(
             post.Translations.Where(translation => translation.Culture == normalizedLanguage).Select(translation => translation.Slug).FirstOrDefault()!,
             post.Translations.Where(translation => translation.Culture == normalizedLanguage).Select(translation => translation.Excerpt).FirstOrDefault()!));
 
-        // Counting runs before paging, so the calculator can clamp the requested page using the
-        // real total. Pages are limited to MaxPage, and the skip is (CurrentPage - 1) * 12. For
+        // Counting runs before paging, so the calculator can give the real total of pages. Pages
+        // are limited to MaxPage, and the skip is (CurrentPage - 1) * 12. For
         // example, page 3 skips 24 rows.
         int total = await items.CountAsync(cancellationToken).ConfigureAwait(false);
         PostArchivePaginationRange pagination = new PostArchivePaginationCalculator(
@@ -386,6 +386,7 @@ public sealed class PostArchiveService(
             Items = viewItems,
             Page = pagination.CurrentPage,
             TotalPages = pagination.TotalPages,
+            TotalCount = total,
             HasNextPage = pagination.HasNextPage,
             HasPreviousPage = pagination.HasPreviousPage,
             NextPageUrl = pagination.HasNextPage
