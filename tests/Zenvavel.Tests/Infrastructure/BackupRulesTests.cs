@@ -76,6 +76,18 @@ public class BackupRulesTests
     public void Remote_references_must_name_a_file_directly_inside_the_folder(string reference, string folder, bool inside)
         => Assert.Equal(inside, RemoteBackupPath.IsInsideFolder(reference, folder));
 
+    [Fact]
+    public void A_restore_clears_the_tables_a_foreign_key_references_last()
+    {
+        BackupTable Table(string name) => new("dbo", name, [], 0);
+        var (posts, comments, logs) = (Table("Posts"), Table("Comments"), Table("Logs"));
+        var snapshot = new BackupSchemaSnapshot([posts, comments, logs], new HashSet<string> { "dbo.Posts" }, new Dictionary<string, string>(), []);
+
+        Assert.Equal([comments, logs, posts], snapshot.OrderTables([posts, comments, logs], includeAllTables: false));
+        Assert.Equal([comments, posts], snapshot.OrderTables([posts, comments], includeAllTables: false));
+        Assert.False(snapshot.CanTruncate(posts));
+    }
+
     private static byte[] Encrypt(BackupCipherKey key, byte[] plain)
     {
         using var output = new MemoryStream();

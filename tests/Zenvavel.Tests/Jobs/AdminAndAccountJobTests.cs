@@ -9,6 +9,8 @@ using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Framework.Infrastructure.Messaging;
 using Zenvavel.Platform.Features.Notifications;
 using Zenvavel.Platform.Features.Identity;
+using Zenvavel.Platform.Features.Identity.Models;
+using Zenvavel.Platform.Features.Identity.Services;
 
 namespace Zenvavel.Tests.Jobs;
 
@@ -121,6 +123,25 @@ public sealed class AdminAndAccountJobTests
 
         using var allowed = new Browser(platform);
         Assert.DoesNotContain("registration-pending", await allowed.SignInAsync("09121234567"));
+    }
+
+    [Fact]
+    public async Task While_registrations_must_be_confirmed_an_account_an_administrator_created_signs_in()
+    {
+        await using var platform = new PlatformServices();
+        var admin = await platform.SignInAsync("chief", "SuperAdmin");
+        await using (var scope = platform.Scope(admin))
+        {
+            var settings = scope.ServiceProvider.GetRequiredService<ISettingsService>();
+            Assert.True((await settings.SaveAsync(new RegistrationConfirmationSettings { Mode = RegistrationConfirmationMode.Required })).IsSuccess);
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserAdminService>().CreateAsync(new UserCreateModel
+            {
+                UserName = "staff", Email = "staff@example.com", Password = "Passw0rd!Strong",
+            })).IsSuccess);
+        }
+
+        using var staff = new Browser(platform);
+        Assert.DoesNotContain("registration-pending", await staff.SignInAsync("staff"));
     }
 
     /// <summary>The RFC 6238 code an authenticator app shows for a Base32 secret at a 30-second step.</summary>

@@ -40,6 +40,7 @@ public sealed class PostArchivesJobTests
         var first = await GetAsync(platform, "/posts");
         var second = await GetAsync(platform, "/posts?page=2");
         var listed = Enumerable.Range(1, 13).Select(number => $"Story {number:00}").Append("Comet news").Append("Blog note").ToList();
+        Assert.Contains("<title>همه مطالب", WebUtility.HtmlDecode(first));
         Assert.Equal(12, listed.Count(first.Contains));
         Assert.Equal(3, listed.Count(second.Contains));
         Assert.DoesNotContain("Hidden draft", first + second);
