@@ -1,3 +1,4 @@
+using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Platform.Features.Settings;
@@ -33,5 +34,22 @@ public sealed class SettingsJobTests
             var reread = await scope.ServiceProvider.GetRequiredService<ISettingsService>().GetAsync<SiteSettings>();
             Assert.Equal(("Mine", "second"), (reread.SiteName, reread.Tagline));
         }
+    }
+
+    [Fact]
+    public async Task Panel_ui_texts_saved_on_their_page_show_on_the_sign_in_page()
+    {
+        await using var platform = new PlatformServices();
+        await platform.SignInAsync("admin", "SuperAdmin");
+        using var admin = new Browser(platform);
+        await admin.SignInAsync("admin");
+        using (var saved = await admin.PostFormAsync("/admin/settings/panel-ui", new() { ["Settings.Login.Title"] = "Sign in here", ["Settings.Auth.CoverTitle"] = "Our cover" }))
+        {
+            Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+        }
+
+        var login = await platform.Client.GetStringAsync("/admin/account/login");
+        Assert.Contains("<h2>Sign in here</h2>", login);
+        Assert.Contains("<h2>Our cover</h2>", login);
     }
 }
