@@ -26,9 +26,9 @@ public sealed class MediaLibraryJobTests
 
         var root = (await Command(browser, token, new() { ["cmd"] = "open", ["init"] = "1", ["tree"] = "1" })).GetProperty("cwd").GetProperty("hash").GetString()!;
         var upload = await Command(browser, token, new() { ["cmd"] = "upload", ["target"] = root },
-            ("a.png", Png(4, 3)), ("b.png", Png(6, 2)), ("notes.txt", "plain text"u8.ToArray()));
+            ("a.png", Png(4, 3)), ("b.png", Png(6, 2)), ("notes.txt", "plain text"u8.ToArray()), ("fake.png", "plain text"u8.ToArray()));
         Assert.Equal(["a.png", "b.png"], upload.GetProperty("added").EnumerateArray().Select(file => file.GetProperty("name").GetString()));
-        Assert.Equal(["errUploadMime", "notes.txt"], upload.GetProperty("warning").EnumerateArray().Select(item => item.GetString()));
+        Assert.Equal(["errUploadMime", "notes.txt", "errUploadMime", "fake.png"], upload.GetProperty("warning").EnumerateArray().Select(item => item.GetString()));
         var a = upload.GetProperty("added")[0].GetProperty("hash").GetString()!;
         var b = upload.GetProperty("added")[1].GetProperty("hash").GetString()!;
 
@@ -37,10 +37,11 @@ public sealed class MediaLibraryJobTests
         await Command(browser, token, new() { ["cmd"] = "paste", ["dst"] = folder, ["targets[]"] = a, ["cut"] = "1" });
         Assert.Equal([b], (await Command(browser, token, new() { ["cmd"] = "rm", ["targets[]"] = b })).GetProperty("removed").EnumerateArray().Select(hash => hash.GetString()));
 
+        MediaFile file;
         await using (var scope = platform.Scope())
         {
             var db = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
-            var file = Assert.Single(await db.Set<MediaFile>().ToListAsync());
+            file = Assert.Single(await db.Set<MediaFile>().ToListAsync());
             Assert.Equal(("a.png", "photos/a.png", "image/png", 4), (file.FileName, file.StorageName, file.ContentType, file.Width));
             Assert.Equal("photos", (await db.Set<MediaFolder>().SingleAsync(item => item.Id == file.FolderId)).StoragePath);
             Assert.Equal(HttpStatusCode.OK, (await browser.Client.GetAsync($"/media/{file.Id}/a.png")).StatusCode);
@@ -48,8 +49,9 @@ public sealed class MediaLibraryJobTests
 
         Assert.Equal("image/png", (await browser.Client.GetAsync("/media/library/photos/a.png")).Content.Headers.ContentType?.MediaType);
         Assert.Equal(HttpStatusCode.NotFound, (await browser.Client.GetAsync("/media/library/b.png")).StatusCode);
-        var moved = (await Command(browser, token, new() { ["cmd"] = "ls", ["target"] = folder })).GetProperty("list").EnumerateObject().Single().Name;
-        var thumbnail = await browser.Client.GetAsync("/admin/media/elfinder/thumb/" + moved);
+        var moved = (await Command(browser, token, new() { ["cmd"] = "open", ["target"] = folder })).GetProperty("files")[1];
+        Assert.Equal($"/media/{file.Id}/a.png", moved.GetProperty("url").GetString());
+        var thumbnail = await browser.Client.GetAsync("/admin/media/elfinder/thumb/" + moved.GetProperty("hash").GetString());
         Assert.Equal("image/png", thumbnail.Content.Headers.ContentType?.MediaType);
     }
 
@@ -63,7 +65,7 @@ public sealed class MediaLibraryJobTests
         var token = await browser.TokenAsync("/admin/media");
         var open = await Command(browser, token, new() { ["cmd"] = "open", ["init"] = "1", ["tree"] = "1" });
         await Command(browser, token, new() { ["cmd"] = "upload", ["target"] = open.GetProperty("cwd").GetProperty("hash").GetString()! }, ("kept.png", Png(3, 3)));
-        var archived = (await Command(browser, token, new() { ["cmd"] = "ls", ["target"] = "v2_" })).GetProperty("list").EnumerateObject().Single().Name;
+        var archived = (await Command(browser, token, new() { ["cmd"] = "open", ["target"] = "v2_" })).GetProperty("files")[1].GetProperty("hash").GetString()!;
 
         var refused = await Command(browser, token, new() { ["cmd"] = "rm", ["targets[]"] = archived });
 

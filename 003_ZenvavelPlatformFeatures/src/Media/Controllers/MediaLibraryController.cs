@@ -2,6 +2,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Zenvavel.Framework.Core.Domain;
 using Zenvavel.Framework.Core.Security;
 using Zenvavel.Framework.Infrastructure.Data;
 using Zenvavel.Framework.Web.Security.Authorization;
@@ -116,7 +119,66 @@ public sealed class MediaLibraryController : Controller
             await _synchronizer.ReconcileAsync(cancellationToken);
         }
 
-        return result;
+        var answer = result is JsonResult { Value: not null } json ? JsonSerializer.SerializeToNode(json.Value) as JsonObject : null;
+        return command switch
+        {
+            "upload" when answer?["added"] is JsonArray added => await RefuseQuarantinedAsync(added, reader),
+            "open" when answer?["files"] is JsonArray files => await LinkByIdAsync(files, volumes, reader, cancellationToken),
+            _ => result,
+        };
+    }
+
+    /// <summary>
+    /// An uploaded file the reconcile quarantined (its content is not what its name says) is gone from the library:
+    /// it is answered as refused, the way the connector refuses a type it does not take, not as added.
+    /// </summary>
+    private async Task<IActionResult> RefuseQuarantinedAsync(JsonArray added, MediaLibraryPathReader reader)
+    {
+        var warnings = added.Root["warning"]?.AsArray().Select(item => (string)item!).ToList() ?? [];
+        foreach (var entry in added.ToList())
+        {
+            if (await reader.ResolveAsync((string)entry!["hash"]!) is null)
+            {
+                added.Remove(entry);
+                warnings.AddRange(["errUploadMime", (string)entry["name"]!]);
+            }
+        }
+
+        return added.Count == 0 ? Json(new { error = warnings })
+            : warnings.Count == 0 ? Json(new { added })
+            : Json(new { added, warning = warnings });
+    }
+
+    /// <summary>
+    /// A listed file's URL is its record's stable address, <c>/media/{id}/{name}</c>, which still answers (301 from
+    /// an old name) after a rename or move, so the picker hands that and not the file's path.
+    /// </summary>
+    private async Task<IActionResult> LinkByIdAsync(JsonArray files, IReadOnlyList<MediaLibraryVolume> volumes, MediaLibraryPathReader reader, CancellationToken cancellationToken)
+    {
+        var listed = new List<(JsonNode Entry, int Owner, string StorageName)>();
+        foreach (var entry in files.Where(entry => entry?["url"] is not null))
+        {
+            var hash = (string)entry!["hash"]!;
+            if (ElFinderService.VolumeOf(volumes, hash) is { } volume && await reader.ResolveAsync(hash) is { } path)
+            {
+                listed.Add((entry, volume.OwnerSiteId, Path.GetRelativePath(_synchronizer.RootPathOf(volume.OwnerSiteId), path.FullName).Replace(Path.DirectorySeparatorChar, '/')));
+            }
+        }
+
+        var names = listed.Select(item => item.StorageName).Distinct().ToList();
+        var records = await _dbContext.Set<MediaFile>().AcrossSites().AsNoTracking()
+            .Where(file => names.Contains(file.StorageName))
+            .Select(file => new { Owner = EF.Property<int>(file, ISiteScoped.SiteId), file.StorageName, file.Id, file.FileName })
+            .ToListAsync(cancellationToken);
+        foreach (var (entry, owner, storageName) in listed)
+        {
+            if (records.FirstOrDefault(record => record.Owner == owner && record.StorageName == storageName) is { } record)
+            {
+                entry["url"] = $"{Request.PathBase}/media/{record.Id}/{Uri.EscapeDataString(record.FileName)}";
+            }
+        }
+
+        return Json(files.Root);
     }
 
     /// <summary>A library image's thumbnail, at the URL <see cref="ElFinderService"/> gives the volumes.</summary>
