@@ -1,10 +1,10 @@
 // Stand-in for the elFinder.NetCore package: its 1.6.0 release needs SixLabors.ImageSharp 3 (a paid
 // licence) and fails to load without it, so Zenvavel.Platform compiles these files in its place.
 // Only the members Zenvavel calls are here: the connector runs the elFinder client-server protocol's
-// commands (open, tree, parents, ls, file, upload, mkdir, rename, rm, paste, tmb) against the driver's
-// folders and answers in the protocol's JSON; thumbnails are made with SixLabors.ImageSharp 2.1.13.
+// commands the media library page sends (open, upload, mkdir, rename, rm, paste) against the driver's
+// folders and answers in the protocol's JSON; thumbnails, served through the media library controller's
+// own route, are made with SixLabors.ImageSharp 2.1.13.
 
-using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Http;
@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.StaticFiles;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
+using elFinder.NetCore.Drivers.FileSystem;
 
 namespace elFinder.NetCore;
 
@@ -23,9 +24,9 @@ public class Connector
 
     private static readonly FileExtensionContentTypeProvider ContentTypes = new();
 
-    private readonly IDriver driver;
+    private readonly FileSystemDriver driver;
 
-    public Connector(IDriver driver)
+    public Connector(FileSystemDriver driver)
     {
         ArgumentNullException.ThrowIfNull(driver);
         this.driver = driver;
@@ -36,7 +37,7 @@ public class Connector
 
     /// <summary>
     /// Runs the command the request names ("cmd", read from the query and the form) and answers in the
-    /// protocol's JSON, or with the file's bytes for "file". A failure is answered as <c>{"error": [key, args...]}</c>.
+    /// protocol's JSON. A failure is answered as <c>{"error": [key, args...]}</c>.
     /// </summary>
     public async Task<IActionResult> ProcessAsync(HttpRequest request)
     {
@@ -52,16 +53,11 @@ public class Connector
             return Value("cmd") switch
             {
                 "open" => await OpenAsync(Value("target"), Value("init") == "1", Value("tree") == "1").ConfigureAwait(false),
-                "tree" => Json(new { tree = Folders(await DirectoryAsync(Value("target")).ConfigureAwait(false)) }),
-                "parents" => Json(new { tree = await ParentsAsync(Value("target")).ConfigureAwait(false) }),
-                "ls" => Json(new { list = Children(await DirectoryAsync(Value("target")).ConfigureAwait(false)).ToDictionary(entry => (string)entry["hash"], entry => (string)entry["name"]) }),
-                "file" => await FileAsync(Value("target"), Value("download") == "1").ConfigureAwait(false),
                 "upload" => await UploadAsync(await DirectoryAsync(Value("target")).ConfigureAwait(false), Values("upload_path"), form?.Files ?? new FormFileCollection()).ConfigureAwait(false),
                 "mkdir" => await MkdirAsync(await DirectoryAsync(Value("target")).ConfigureAwait(false), Value("name")).ConfigureAwait(false),
                 "rename" => await RenameAsync(Value("target"), Value("name")).ConfigureAwait(false),
                 "rm" => await RemoveAsync(Values("targets")).ConfigureAwait(false),
                 "paste" => await PasteAsync(await DirectoryAsync(Value("dst")).ConfigureAwait(false), Values("targets"), Value("cut") == "1").ConfigureAwait(false),
-                "tmb" => await ThumbnailsAsync(Values("targets")).ConfigureAwait(false),
                 _ => Error("errUnknownCmd"),
             };
         }
@@ -107,74 +103,24 @@ public class Connector
         files.AddRange(Children(cwd));
         if (tree)
         {
-            // An opened root's own entry and folders are listed above already.
+            // The other volumes' roots, each openable from the page; an opened root's own entry is listed above already.
             foreach (var root in driver.Roots.Where(root => !(cwd.IsRoot && root == cwd.RootVolume)))
             {
-                var rootPath = await driver.ParsePathAsync(driver.GetHash(root, string.Empty)).ConfigureAwait(false);
-                files.Add(Entry(rootPath));
-                files.AddRange(Folders(rootPath));
+                files.Add(Entry(await driver.ParsePathAsync(driver.GetHash(root, string.Empty)).ConfigureAwait(false)));
             }
         }
 
         var volume = cwd.RootVolume;
-        var answer = new Dictionary<string, object>
+        return Json(new Dictionary<string, object>
         {
             ["cwd"] = current,
             ["files"] = files.DistinctBy(entry => entry["hash"]).ToList(),
             ["options"] = new Dictionary<string, object>
             {
                 ["path"] = cwd.IsRoot ? volume.Alias : volume.Alias + "/" + cwd.RelativePath,
-                ["url"] = Url(volume, cwd.RelativePath) + (cwd.IsRoot ? string.Empty : "/"),
                 ["tmbUrl"] = volume.ThumbnailUrl,
-                ["separator"] = "/",
-                ["disabled"] = Array.Empty<string>(),
-                ["copyOverwrite"] = 1,
-                ["uploadOverwrite"] = 1,
-                ["uploadMaxSize"] = volume.MaxUploadSize ?? 0,
-                ["archivers"] = new { create = Array.Empty<string>(), extract = Array.Empty<string>() },
             },
-        };
-        if (init)
-        {
-            answer["api"] = "2.1";
-            answer["uplMaxSize"] = (volume.MaxUploadSize ?? 0).ToString(CultureInfo.InvariantCulture);
-            answer["netDrivers"] = Array.Empty<string>();
-        }
-
-        return Json(answer);
-    }
-
-    private async Task<List<Dictionary<string, object>>> ParentsAsync(string? target)
-    {
-        // Every folder from the volume's root down to the target, each with its sibling folders.
-        var path = await DirectoryAsync(target).ConfigureAwait(false);
-        var tree = new List<Dictionary<string, object>>();
-        while (true)
-        {
-            tree.AddRange(Folders(path));
-            if (path.IsRoot)
-            {
-                tree.Add(Entry(path));
-                return tree.DistinctBy(entry => entry["hash"]).ToList();
-            }
-
-            path = await driver.ParsePathAsync(driver.GetHash(path.RootVolume, Parent(path.RelativePath))).ConfigureAwait(false);
-        }
-    }
-
-    private async Task<IActionResult> FileAsync(string? target, bool download)
-    {
-        var path = await TryParseAsync(target).ConfigureAwait(false);
-        if (path is null || path.IsDirectory)
-        {
-            return Error("errFileNotFound");
-        }
-
-        return new PhysicalFileResult(path.File.FullName, MimeOf(path.File.Name))
-        {
-            FileDownloadName = download ? path.File.Name : null,
-            EnableRangeProcessing = true,
-        };
+        });
     }
 
     private async Task<IActionResult> UploadAsync(FullPath target, List<string> uploadPaths, IFormFileCollection files)
@@ -384,22 +330,6 @@ public class Connector
         return Json(new { added, removed });
     }
 
-    private async Task<IActionResult> ThumbnailsAsync(List<string> targets)
-    {
-        var images = new Dictionary<string, string>();
-        foreach (var target in targets)
-        {
-            var path = await TryParseAsync(target).ConfigureAwait(false);
-            if (path is not null && !path.IsDirectory && IsImage(path.File.Name))
-            {
-                await ThumbnailAsync(path).ConfigureAwait(false);
-                images[target] = target;
-            }
-        }
-
-        return Json(new { images });
-    }
-
     /// <summary>
     /// Makes (once per file version) a PNG that fits the volume's thumbnail size and returns its path. The
     /// name comes from the file's path, size and write time, so a changed file gets a new thumbnail.
@@ -440,14 +370,11 @@ public class Connector
             ["hash"] = driver.GetHash(volume, path.RelativePath),
             ["mime"] = path.IsDirectory ? "directory" : MimeOf(info.Name),
             ["ts"] = new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeSeconds(),
-            ["size"] = path.IsDirectory ? 0 : path.File.Length,
-            ["read"] = 1,
             ["write"] = volume.IsReadOnly ? 0 : 1,
             ["locked"] = volume.IsLocked || path.IsRoot ? 1 : 0,
         };
         if (path.IsRoot)
         {
-            entry["volumeid"] = volume.VolumeId;
             entry["isroot"] = 1;
         }
         else
@@ -455,11 +382,7 @@ public class Connector
             entry["phash"] = driver.GetHash(volume, Parent(path.RelativePath));
         }
 
-        if (path.IsDirectory)
-        {
-            entry["dirs"] = Visible(path.Directory.EnumerateDirectories()).Any() ? 1 : 0;
-        }
-        else
+        if (!path.IsDirectory)
         {
             entry["url"] = Url(volume, path.RelativePath);
             if (IsImage(info.Name))
@@ -473,22 +396,12 @@ public class Connector
     }
 
     private List<Dictionary<string, object>> Children(FullPath folder)
-        => Entries(folder, folder.Directory.EnumerateFileSystemInfos());
-
-    /// <summary>The subfolders alone: the folder's files are not read.</summary>
-    private List<Dictionary<string, object>> Folders(FullPath folder)
-        => Entries(folder, folder.Directory.EnumerateDirectories());
-
-    private List<Dictionary<string, object>> Entries(FullPath folder, IEnumerable<FileSystemInfo> infos)
-        => Visible(infos)
+        => folder.Directory.EnumerateFileSystemInfos().Where(info => !info.Name.StartsWith('.'))
             .OrderBy(info => info.Name, StringComparer.OrdinalIgnoreCase)
             .Select(info => Entry(info is DirectoryInfo directory
                 ? new FullPath(folder.RootVolume, directory, Join(folder.RelativePath, info.Name))
                 : new FullPath(folder.RootVolume, (FileInfo)info, Join(folder.RelativePath, info.Name))))
             .ToList();
-
-    private static IEnumerable<T> Visible<T>(IEnumerable<T> entries) where T : FileSystemInfo
-        => entries.Where(entry => !entry.Name.StartsWith('.'));
 
     private Task<FullPath> ChildAsync(FullPath folder, string name)
         => driver.ParsePathAsync(driver.GetHash(folder.RootVolume, Join(folder.RelativePath, name)));

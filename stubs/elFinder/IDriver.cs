@@ -9,10 +9,4 @@ public interface IDriver
 {
     /// <summary>Resolves an elFinder hash to the path it addresses.</summary>
     Task<FullPath> ParsePathAsync(string target);
-
-    /// <summary>The volumes the driver serves, in the order they were added.</summary>
-    IReadOnlyList<RootVolume> Roots { get; }
-
-    /// <summary>The hash of a path below a volume's root ('/' separators; empty for the root).</summary>
-    string GetHash(RootVolume root, string relativePath);
 }

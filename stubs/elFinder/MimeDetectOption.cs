@@ -7,6 +7,5 @@ namespace elFinder.NetCore;
 /// <summary>How the connector works out a file's MIME type.</summary>
 public enum MimeDetectOption
 {
-    Auto,
     Internal,
 }

@@ -37,7 +37,7 @@
             [].concat(fields[key]).forEach(function (value) { body.append(key, value); });
         });
         (files || []).forEach(function (file) { body.append("upload[]", file, file.name); });
-        var reading = command === "open" || command === "ls" || command === "tree" || command === "parents";
+        var reading = command === "open";
         var request = reading
             ? fetch(connector + "?" + new URLSearchParams(body).toString(), { credentials: "same-origin", cache: "no-store" })
             : fetch(connector, { method: "POST", body: body, credentials: "same-origin",

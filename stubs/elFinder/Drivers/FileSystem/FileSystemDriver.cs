@@ -52,6 +52,7 @@ public class FileSystemDriver : BaseDriver, IDriver
             : throw new FileNotFoundException("The hash names nothing that exists.", full);
     }
 
+    /// <summary>The hash of a path below a volume's root ('/' separators; empty for the root).</summary>
     public string GetHash(RootVolume root, string relativePath)
     {
         ArgumentNullException.ThrowIfNull(root);
