@@ -161,7 +161,7 @@ public sealed class MediaLibraryController : Controller
             var hash = (string)entry!["hash"]!;
             if (ElFinderService.VolumeOf(volumes, hash) is { } volume && await reader.ResolveAsync(hash) is { } path)
             {
-                listed.Add((entry, volume.OwnerSiteId, Path.GetRelativePath(_synchronizer.RootPathOf(volume.OwnerSiteId), path.FullName).Replace(Path.DirectorySeparatorChar, '/')));
+                listed.Add((entry, volume.OwnerSiteId, MediaLibrarySynchronizer.ToRelativePath(_synchronizer.RootPathOf(volume.OwnerSiteId), path.FullName)));
             }
         }
 

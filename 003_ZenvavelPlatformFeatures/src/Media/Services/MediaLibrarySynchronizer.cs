@@ -420,7 +420,7 @@ public sealed partial class MediaLibrarySynchronizer
         return target;
     }
 
-    private static string ToRelativePath(string libraryRoot, string fullPath) => Path.GetRelativePath(libraryRoot, fullPath).Replace('\\', '/');
+    internal static string ToRelativePath(string libraryRoot, string fullPath) => Path.GetRelativePath(libraryRoot, fullPath).Replace('\\', '/');
 
     /// <summary>
     /// Any path with a segment starting with a dot, for example ".cache/a.jpg", is treated as
