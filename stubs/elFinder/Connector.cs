@@ -114,7 +114,7 @@ public class Connector
         return Json(new Dictionary<string, object>
         {
             ["cwd"] = current,
-            ["files"] = files.DistinctBy(entry => entry["hash"]).ToList(),
+            ["files"] = files,
             ["options"] = new Dictionary<string, object>
             {
                 ["path"] = cwd.IsRoot ? volume.Alias : volume.Alias + "/" + cwd.RelativePath,
