@@ -343,7 +343,10 @@ public sealed class SqlServerDatabaseRestorer(
         catch (OperationCanceledException)
         {
             await RollbackAsync(transaction).ConfigureAwait(false);
-            return Result.Failure<DatabaseRestoreReport>(new Error("backup.canceled", "بازیابی لغو شد و پایگاه‌داده به حالت پیش از عملیات بازگشت."));
+            await RecoverConstraintsAsync(connection, transaction, constrainedTables, constraintsDisabled, options, progress).ConfigureAwait(false);
+            return Result.Failure<DatabaseRestoreReport>(new Error("backup.canceled", options.UseSingleTransaction
+                ? "بازیابی لغو شد و پایگاه‌داده به حالت پیش از عملیات بازگشت."
+                : "بازیابی لغو شد؛ جدول‌ها ممکن است تنها بخشی از داده را داشته باشند."));
         }
         catch (InvalidDataException exception)
         {
