@@ -190,7 +190,7 @@ public sealed class SiteStampingInterceptor : SaveChangesInterceptor
                     others = tracked.Where(other => other.Entity is ISiteScoped && other.Metadata.FindPrimaryKey()?.Properties.Count == 1)
                                     .GroupBy(other => (other.Metadata.GetRootType().ClrType,
                                         other.Property(other.Metadata.FindPrimaryKey()!.Properties[0].Name).CurrentValue!))
-                                    .ToDictionary(group => group.Key, group => (int)group.First().Property(nameof(ISiteScoped.SiteId)).CurrentValue!);
+                                    .ToDictionary(group => group.Key, group => (int)(group.First().Property(nameof(ISiteScoped.SiteId)).CurrentValue ?? 0));
                 }
 
                 // The root type is used so that a key into a derived parent type matches the
