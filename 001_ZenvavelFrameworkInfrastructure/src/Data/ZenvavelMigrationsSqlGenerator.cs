@@ -34,6 +34,9 @@ internal sealed class ZenvavelMigrationsSqlGenerator : SqlServerMigrationsSqlGen
     /// </summary>
     private readonly string? _schema;
 
+    /// <summary>The keywords after which raw SQL names a table.</summary>
+    private const string TableKeyword = @"\b(?i:FROM|JOIN|INTO|INSERT|UPDATE|TABLE|DELETE|MERGE|USING|REFERENCES|ON|IDENTITY_INSERT)";
+
     public ZenvavelMigrationsSqlGenerator(
         MigrationsSqlGeneratorDependencies dependencies,
         ICommandBatchPreparer commandBatchPreparer,
@@ -180,18 +183,20 @@ internal sealed class ZenvavelMigrationsSqlGenerator : SqlServerMigrationsSqlGen
             // Escaping makes a table name containing regex metacharacters match literally.
             var escaped = Regex.Escape(name);
 
-            // A bracket-quoted name not already preceded by a schema qualifier: [User] -> [Data].[User].
+            // A bracket-quoted name that follows a table-introducing keyword: FROM [User] ->
+            // FROM [Data].[User]. Qualified names, bracketed column names and string values keep
+            // their text.
             sql = Regex.Replace(
                 sql,
-                @"(?<!\.)\[" + escaped + @"\]",
+                @"(?<=" + TableKeyword + @"\s*)\[" + escaped + @"\]",
                 $"[{_schema}].[{name}]");
 
-            // A contiguous, unbracketed name on an identifier boundary and not part of a qualified name:
-            // User -> [Data].[User]. The lookarounds keep qualified names, bracketed names and longer
-            // identifiers (Users, dbo.User, [User]) intact.
+            // A contiguous, unbracketed name that follows a table-introducing keyword:
+            // FROM User -> FROM [Data].[User]. The lookarounds keep column names, string values,
+            // qualified names, bracketed names and longer identifiers (Users, dbo.User, [User]) intact.
             sql = Regex.Replace(
                 sql,
-                @"(?<![\w.\[\]])" + escaped + @"(?![\w\]])",
+                @"(?<=" + TableKeyword + @"\s+)" + escaped + @"(?![\w\]])",
                 $"[{_schema}].[{name}]");
         }
 
