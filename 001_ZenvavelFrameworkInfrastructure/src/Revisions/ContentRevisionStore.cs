@@ -324,7 +324,8 @@ public sealed class ContentRevisionStore : IContentRevisionStore
     /// <inheritdoc />
     public async Task<int> DeleteAllAsync(string? entityType = null, CancellationToken cancellationToken = default)
     {
-        var pins = await CollectPinsAsync(entityType, null, null, cancellationToken).ConfigureAwait(false);
+        var pins = await CollectPinsAsync(
+            string.IsNullOrWhiteSpace(entityType) ? null : entityType, null, null, cancellationToken).ConfigureAwait(false);
 
         var query = Set.Where(item => !pins.Contains(item.Id));
         // A null, empty or whitespace type leaves the delete unrestricted by type.
