@@ -300,13 +300,13 @@ internal sealed class FileSystemChunkedUploadStore : IChunkedUploadStore
         var purged = 0;
 
         // Every direct subfolder is treated as a session. Folders without readable metadata are
-        // removed along with expired ones.
+        // removed once untouched for a full lifetime, along with expired ones.
         foreach (var folder in Directory.EnumerateDirectories(root))
         {
             cancellationToken.ThrowIfCancellationRequested();
 
             var meta = await ReadMetaAsync(folder, cancellationToken).ConfigureAwait(false);
-            if (meta is null || meta.ExpiresOnUtc <= now)
+            if (meta is null ? IsStale(folder, now) : meta.ExpiresOnUtc <= now)
             {
                 Discard(folder);
                 purged++;
@@ -360,6 +360,24 @@ internal sealed class FileSystemChunkedUploadStore : IChunkedUploadStore
         meta.TotalSizeBytes,
         received,
         meta.ExpiresOnUtc);
+
+    private static bool IsStale(string folder, DateTimeOffset now)
+    {
+        var touched = Directory.GetLastWriteTimeUtc(folder);
+        var metaTime = File.GetLastWriteTimeUtc(Path.Combine(folder, MetaFile));
+        var partTime = File.GetLastWriteTimeUtc(Path.Combine(folder, PartFile));
+        if (metaTime > touched)
+        {
+            touched = metaTime;
+        }
+
+        if (partTime > touched)
+        {
+            touched = partTime;
+        }
+
+        return touched.Add(Lifetime) <= now.UtcDateTime;
+    }
 
     private static long Received(string folder)
     {
