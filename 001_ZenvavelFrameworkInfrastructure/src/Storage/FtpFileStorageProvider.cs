@@ -202,6 +202,11 @@ internal sealed class FtpFileStorageProvider(ILogger<FtpFileStorageProvider> log
             _logger.LogError(ex, "Opening an FTP file for reading failed.");
             return Result.Failure<Stream>(StorageErrors.Transport(Describe(ex)));
         }
+        catch (OperationCanceledException)
+        {
+            await client.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 
     public async Task<Result<bool>> ExistsAsync(

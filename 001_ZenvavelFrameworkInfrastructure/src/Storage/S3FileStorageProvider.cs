@@ -95,6 +95,11 @@ internal sealed class S3FileStorageProvider(ILogger<S3FileStorageProvider> logge
             logger.LogError(ex, "Opening an S3 object for reading failed.");
             return Result.Failure<Stream>(StorageErrors.Transport(S3Connection.Describe(ex)));
         }
+        catch (OperationCanceledException)
+        {
+            client?.Dispose();
+            throw;
+        }
     }
 
     public async Task<Result<bool>> ExistsAsync(StorageProviderSettings settings, string key, CancellationToken cancellationToken = default)
