@@ -15,6 +15,11 @@ internal sealed class LocalFileStorageProvider(IOptions<FileSystemStorageOptions
 
     private const string SubFolderKey = "subFolder";
 
+    /// <summary>Paths differ by letter case only on file systems that are case-sensitive by default.</summary>
+    private static readonly StringComparison PathComparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+        ? StringComparison.OrdinalIgnoreCase
+        : StringComparison.Ordinal;
+
     private readonly IOptions<FileSystemStorageOptions> _options = options;
     private readonly IStorageRootResolver _roots = roots;
 
@@ -145,9 +150,17 @@ internal sealed class LocalFileStorageProvider(IOptions<FileSystemStorageOptions
 
         var subFolder = settings.Text(SubFolderKey);
 
-        return string.IsNullOrEmpty(subFolder)
-            ? siteRoot
-            : Path.GetFullPath(Path.Combine(siteRoot, subFolder));
+        if (string.IsNullOrEmpty(subFolder))
+            return siteRoot;
+
+        var full = Path.GetFullPath(Path.Combine(siteRoot, subFolder));
+        var baseRoot = Path.GetFullPath(siteRoot).TrimEnd(Path.DirectorySeparatorChar);
+
+        if (!full.TrimEnd(Path.DirectorySeparatorChar).Equals(baseRoot, PathComparison)
+            && !full.StartsWith(baseRoot + Path.DirectorySeparatorChar, PathComparison))
+            throw new InvalidOperationException("The sub-folder must stay inside the site storage folder.");
+
+        return full;
     }
 
     /// <summary>Resolve a logical key to a path and confine it under the root — no traversal.</summary>
@@ -172,7 +185,7 @@ internal sealed class LocalFileStorageProvider(IOptions<FileSystemStorageOptions
 
         // GetFullPath collapses `..`; the separator guards against a sibling folder that merely
         // shares the prefix (root `…\Files` vs `…\Files2`).
-        if (!candidate.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (!candidate.StartsWith(root + Path.DirectorySeparatorChar, PathComparison))
             return false;
 
         fullPath = candidate;
