@@ -177,6 +177,11 @@ public sealed class GuideServiceClient(
             logger.LogWarning(ex, "Guide request failed: {Path}.", relativePath);
             return Result.Failure<T>(ConnectionError());
         }
+        catch (JsonException ex)
+        {
+            logger.LogWarning(ex, "Guide service returned an unreadable body: {Path}.", relativePath);
+            return Result.Failure<T>(new Error("guide.invalid_response", "پاسخ سرویس آموزش معتبر نیست."));
+        }
         catch (InvalidOperationException ex)
         {
             logger.LogWarning(ex, "Guide request lacked a valid site binding: {Path}.", relativePath);

@@ -356,6 +356,11 @@ public sealed class ExtensionRepositoryClient : IExtensionRepositoryClient
             logger.LogWarning(exception, "Extension repository request failed: {Path}.", relativePath);
             return Result.Failure<T>(ConnectionError());
         }
+        catch (JsonException exception)
+        {
+            logger.LogWarning(exception, "Extension repository returned an unreadable body: {Path}.", relativePath);
+            return Result.Failure<T>(new Error("extension.invalid_response", "پاسخ مخزن معتبر نیست."));
+        }
         catch (InvalidOperationException exception)
         {
             logger.LogWarning(exception, "Extension repository request lacked a valid site binding: {Path}.", relativePath);
