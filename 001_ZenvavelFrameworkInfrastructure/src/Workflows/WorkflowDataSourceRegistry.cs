@@ -57,7 +57,8 @@ internal sealed class WorkflowDataSourceRegistry : IWorkflowDataSourceRegistry
         // The run's own lifetime scope: scoped sources get the current
         // REQUEST / HANGFIRE JOB / HANDLER scope, singletons the root — the same
         // instances everything else would get, nothing opened per resolution.
-        return services.GetServices<IWorkflowDataSource>().FirstOrDefault(source => source.GetType() == type);
+        return services.GetServices<IWorkflowDataSource>().FirstOrDefault(source =>
+            source.GetType() == type && string.Equals(source.Key, key, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <param name="Types">Key to the source implementation — the resolution index.</param>
