@@ -152,6 +152,6 @@ internal sealed class AssetUrlResolver(
 
         // Without a resource collection, or without an entry for this path,
         // the fingerprint comes from the underlying file provider.
-        return fileVersionProvider.AddFileVersionToPath(httpContext.Request.PathBase, rootRelativePath);
+        return httpContext.Request.PathBase.Value + fileVersionProvider.AddFileVersionToPath(httpContext.Request.PathBase, rootRelativePath);
     }
 }
