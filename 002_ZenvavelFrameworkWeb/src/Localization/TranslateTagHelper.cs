@@ -36,14 +36,18 @@ public sealed class TranslateTagHelper : TagHelper
 
         var defaultText = (await output.GetChildContentAsync()).GetContent().Trim();
 
+        var isDefault = string.Equals(_translator.Get(Key, defaultText), defaultText, StringComparison.Ordinal);
+
         var text = Args is { Length: > 0 }
-            ? _translator.Format(Key, defaultText, Args)
+            ? _translator.Format(Key, defaultText, isDefault && !Raw
+                ? Args.Select(a => a is IFormattable ? a : HtmlEncoder.Default.Encode(a?.ToString() ?? string.Empty)).ToArray()
+                : Args)
             : _translator.Get(Key, defaultText);
 
         output.TagName = null; // render no surrounding element, just the text
         output.Attributes.Clear();
 
-        if (Raw || string.Equals(text, defaultText, StringComparison.Ordinal))
+        if (Raw || isDefault)
         {
             // default text or an admin-authored translation: emitted as-is (not re-encoded)
             output.Content.SetHtmlContent(text);
