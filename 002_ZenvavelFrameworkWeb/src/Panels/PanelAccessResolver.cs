@@ -54,7 +54,7 @@ internal sealed class PanelAccessResolver : IPanelAccessResolver
 
             // The prefix must fall on a path boundary, so `/admin` never owns `/adminsecret`.
             if (span.Length == homeUrl.Length
-                || (homeUrl[^1] != '/' && span[homeUrl.Length] == '/'))
+                || homeUrl[^1] == '/' || span[homeUrl.Length] == '/')
             {
                 return panel;
             }
