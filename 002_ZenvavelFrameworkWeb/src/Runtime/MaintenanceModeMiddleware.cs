@@ -26,7 +26,7 @@ public sealed class MaintenanceModeMiddleware(
         "/admin/backups",
         "/admin/account/login",
         "/admin/account/logout",
-        "/_content/",
+        "/_content",
         "/health",
         "/alive",
         "/favicon.ico"
@@ -64,7 +64,7 @@ public sealed class MaintenanceModeMiddleware(
             return false;
 
         // Matching is by whole segment, so "/health" admits "/health/ready" but not "/healthz";
-        // "/_content/" keeps its trailing slash as written.
+        // "/_content" admits everything beneath the content folder.
         return AlwaysAllowed.Any(prefix => path.StartsWithSegments(prefix, StringComparison.OrdinalIgnoreCase));
     }
 
