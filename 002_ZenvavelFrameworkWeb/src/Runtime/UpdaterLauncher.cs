@@ -269,15 +269,14 @@ public sealed class UpdaterLauncher(
                 // loop never touches a file this pass did not write.
                 File.Copy(file, target, overwrite: true);
                 installed.Add((target, backup));
-                // The staged file is deleted only after the target holds its content, so a failure
-                // before this point leaves it to be promoted on a later launch.
-                File.Delete(file);
             }
 
-            // Backups are removed only after every staged file is in place; until then each one is
-            // still needed for the restore loop below.
-            foreach (var (_, backup) in installed)
+            // Staged files and backups are removed only after every staged file is in place; until then
+            // each backup is still needed for the restore loop below, and each staged file for a later launch.
+            foreach (var (target, backup) in installed)
             {
+                TryDelete(target + PendingSuffix);
+
                 if (backup is not null)
                 {
                     TryDelete(backup);
