@@ -96,14 +96,14 @@ internal sealed class FontFamilyRegistry : IFontFamilyRegistry
 
     /// <summary>
     /// The first face name of the stack, quoted, so <c>font-family</c> can reference it.
-    /// A name not already in double quotes is wrapped in them.
+    /// A name not already in double or single quotes is wrapped in double quotes.
     /// </summary>
     private static string QuotedName(FontFamilyDescriptor family)
     {
         // For a stack like Inter, "Helvetica", sans-serif, this yields "Inter" in quotes. A first
-        // name already in double quotes is kept as it is.
+        // name already in double or single quotes is kept as it is.
         var first = family.CssStack.Split(',')[0].Trim();
-        return first.StartsWith('"') ? first : "\"" + first + "\"";
+        return first.StartsWith('"') || first.StartsWith('\'') ? first : "\"" + first + "\"";
     }
 
     /// <summary>The <c>@font-face format()</c> hint for a packaged file.</summary>
