@@ -103,6 +103,13 @@ public sealed class BackupDestinationService
             return Result.Failure<Guid>(new Error("backup.destination_missing", "مقصد پیدا نشد."));
         }
 
+        if (destination is not null
+            && !string.Equals(destination.ProviderId, provider.Descriptor.Id, StringComparison.OrdinalIgnoreCase))
+        {
+            return Result.Failure<Guid>(
+                new Error("backup.destination_provider_mismatch", "نوع مقصد قابل تغییر نیست."));
+        }
+
         // Raw stored values, still encrypted, are the fallback for secret fields the admin left
         // blank; a new destination starts from an empty map.
         var existing = destination is null ? new Dictionary<string, string?>() : ReadRaw(destination.SettingsJson);
