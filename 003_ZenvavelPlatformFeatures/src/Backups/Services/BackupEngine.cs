@@ -217,7 +217,17 @@ public sealed class BackupEngine
              * but never removes anything; a completed one keeps the local copy unless
              * the destination says otherwise.
              */
-            await DeliverAsync(request, record, finalPath, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await DeliverAsync(request, record, finalPath, cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                record.Destination = BackupDestinationKind.Local;
+                record.ErrorMessage = "بسته ساخته شد اما ارسال به مقصد راه‌دور لغو شد.";
+                await _dbContext.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
+                _state.Log(record.ErrorMessage);
+            }
             // The file just created, and any file the caller protects, are excluded from pruning,
             // so a low retention count can never delete the package this run produced.
             await ApplyRetentionAsync(record.FileName, protectedFileName).ConfigureAwait(false);
@@ -515,7 +525,7 @@ public sealed class BackupEngine
         {
             await _dbContext.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
         }
-        catch (System.Data.Common.DbException exception)
+        catch (Exception exception) when (exception is System.Data.Common.DbException or DbUpdateException)
         {
             _logger.LogError(exception, "The failed backup run could not be recorded.");
         }
