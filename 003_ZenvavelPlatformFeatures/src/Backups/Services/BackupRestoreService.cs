@@ -475,7 +475,7 @@ public sealed class BackupRestoreService
 
     /// <summary>
     /// Restarts the site after a restore. With the updater installed the site exits and the updater
-    /// relaunches it. Without it, a restart is only reported as possible when the site runs under IIS.
+    /// relaunches it. Without it, the site stops only when it runs under IIS, which starts it again.
     /// </summary>
     private bool TryRestart()
     {
@@ -483,9 +483,15 @@ public sealed class BackupRestoreService
         {
             if (!_updater.IsAvailable)
             {
-                // Without the updater, nothing is launched here. The result only reports whether
-                // IIS hosting applies.
-                return _updater.IsHostedByIis;
+                // Without the updater, nothing is launched here. Under IIS the application is
+                // stopped and IIS starts it again on the next request.
+                if (!_updater.IsHostedByIis)
+                {
+                    return false;
+                }
+
+                _updater.StopApplicationAfterResponse("a backup restore");
+                return true;
             }
 
             // `ContentRootPath`, not `Directory.GetCurrentDirectory()`: a service's working directory
