@@ -30,6 +30,9 @@ public sealed class BackupScheduleJob(
     /// <summary>How many times a run is postponed for a busy site before this window is given up.</summary>
     private const int MaxDeferrals = 6;
 
+    /// <summary>Whether the run state has already been completed or failed by this run.</summary>
+    private bool runSettled;
+
     /// <inheritdoc />
     public async Task ExecuteAsync(BackupScheduleJobArgs args, IJobContext context, CancellationToken cancellationToken)
     {
@@ -65,9 +68,15 @@ public sealed class BackupScheduleJob(
 
         // From here on the hold is released on every path, including the deliberate throw when the
         // archive fails.
+        runSettled = false;
         try
         {
             await RunAsync(schedule, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (!runSettled)
+        {
+            state.Fail("پشتیبان زمان‌بندی‌شدهٔ «" + schedule.Name + "» ناموفق بود: " + exception.Message);
+            throw;
         }
         finally
         {
@@ -109,6 +118,7 @@ public sealed class BackupScheduleJob(
             var removed = await schedules.ApplyRetentionAsync(schedule, cancellationToken).ConfigureAwait(false);
             logger.LogInformation("Backup schedule '{Name}' produced an archive ({Removed} old archives swept).", schedule.Name, removed);
             state.Complete("پشتیبان زمان‌بندی‌شدهٔ «" + schedule.Name + "» ساخته شد.");
+            runSettled = true;
             return;
         }
 
@@ -122,6 +132,7 @@ public sealed class BackupScheduleJob(
 
         await SaveAsync(cancellationToken).ConfigureAwait(false);
         state.Fail("پشتیبان زمان‌بندی‌شدهٔ «" + schedule.Name + "» ناموفق بود: " + created.Error.Message);
+        runSettled = true;
 
         // After the counters are saved — notifying is the least important step.
         await schedules.NotifyFailureAsync(schedule, created.Error.Message, cancellationToken).ConfigureAwait(false);
