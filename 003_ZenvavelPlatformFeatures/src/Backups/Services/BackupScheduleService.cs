@@ -208,7 +208,8 @@ public sealed class BackupScheduleService(
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             logger.LogError(exception, "Backup schedule '{Name}' could not be registered.", schedule.Name);
-            schedule.NextRunUtc = recurrence.NextOccurrence(DateTimeOffset.UtcNow);
+            schedule.NextRunUtc = null;
+            throw;
         }
     }
 

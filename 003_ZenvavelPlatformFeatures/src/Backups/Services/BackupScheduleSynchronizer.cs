@@ -45,7 +45,15 @@ internal sealed class BackupScheduleSynchronizer(
             var schedules = await dbContext.Set<BackupSchedule>().ToListAsync(cancellationToken).ConfigureAwait(false);
             foreach (var schedule in schedules)
             {
-                service.Synchronize(schedule);
+                try
+                {
+                    service.Synchronize(schedule);
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException)
+                {
+                    // Synchronize has logged it and cleared the next run; the other schedules are
+                    // still synchronized.
+                }
             }
 
             // This save stores the NextRunUtc values that Synchronize set on each schedule.
