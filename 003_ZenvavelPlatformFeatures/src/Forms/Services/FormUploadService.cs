@@ -113,7 +113,17 @@ public sealed class FormUploadService
         // The buffer is sized from the declared length, capped at the limit; the length check
         // above already keeps it positive and within int range for any realistic limit.
         using var buffered = new MemoryStream((int) Math.Min(length, limit));
-        await content.CopyToAsync(buffered, cancellationToken).ConfigureAwait(false);
+        // At most one byte past the declared length is read, which is enough to tell that the
+        // stream is longer than promised.
+        var chunk = new byte[81920];
+        int read;
+        while (buffered.Length <= length
+            && (read = await content
+                .ReadAsync(chunk.AsMemory(0, (int) Math.Min(chunk.Length, length + 1 - buffered.Length)), cancellationToken)
+                .ConfigureAwait(false)) > 0)
+        {
+            buffered.Write(chunk, 0, read);
+        }
         // The declared length is only a claim, so a stream that is shorter or longer than promised
         // is rejected. Without this, the inspector and storage would see a size that differs from
         // the one that was checked.
