@@ -142,6 +142,12 @@ public sealed class FormValueBinder(IValueFormatRegistry valueFormats)
             return;
         }
 
+        // A web address typed without its scheme is stored with the scheme it was validated with.
+        if (field.Type == "url" && !value.Contains("://", StringComparison.Ordinal))
+        {
+            value = $"https://{value}";
+        }
+
         // A value with an error is never written to the result, so downstream code sees only
         // values that passed.
         values[field.Name] = value;
@@ -327,7 +333,7 @@ public sealed class FormValueBinder(IValueFormatRegistry valueFormats)
     {
         // NumberStyles.Any with the invariant culture accepts forms such as "1,000" or "1e3", and
         // only a dot is taken as the decimal separator.
-        if (!double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var number))
+        if (!double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var number) || !double.IsFinite(number))
         {
             return $"مقدار «{field.Label}» باید یک عدد باشد.";
         }
