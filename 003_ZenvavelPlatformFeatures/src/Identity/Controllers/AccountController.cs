@@ -164,7 +164,8 @@ public sealed class AccountController : Controller
         // A correct password cannot sign in until confirmation ends. Resume that
         // registration's own proof instead of sending every credential user through
         // it.
-        if (result.IsNotAllowed && user.RegistrationConfirmedOnUtc is null)
+        if (result.IsNotAllowed && user.RegistrationConfirmedOnUtc is null
+            && await _userManager.CheckPasswordAsync(user, input.Password))
         {
             return await ResumeHeldRegistrationAsync(user, input.ReturnUrl);
         }
