@@ -174,7 +174,7 @@ public sealed class AuthenticationSettingsController : Controller
     private async Task<string?> ResolveRoleNameAsync(string? roleName)
     {
         var name = Trim(roleName);
-        if (name is null || string.Equals(name, "SuperAdmin", StringComparison.Ordinal))
+        if (name is null || string.Equals(name, "SuperAdmin", StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
