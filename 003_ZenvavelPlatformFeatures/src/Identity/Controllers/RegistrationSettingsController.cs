@@ -52,11 +52,11 @@ public sealed class RegistrationSettingsController(
         // Requiring confirmation through a channel that has no working sender is how users get locked out:
         // they register, confirm nothing, and can never sign in.
         if (ModelState.IsValid && input.Mode == RegistrationConfirmationMode.Required
-            && readiness.TryGetValue(input.Channel, out var state) && !state.IsReady)
+            && readiness.GetValueOrDefault(input.Channel, RegistrationChannelReadiness.NotReady("برای این روش هیچ فرستنده‌ای ثبت نشده است.")) is { IsReady: false } state)
         {
             // channel is non-null here: a null channel already added an error, so
             // ModelState.IsValid would be false. A channel with no registered sender is absent
-            // from readiness and is not blocked by this check.
+            // from readiness and is treated as not ready.
             ModelState.AddModelError("Settings.Mode", $"روش «{channel!.DisplayName}» هنوز آمادهٔ ارسال نیست: {state.Reason}");
         }
 
