@@ -331,6 +331,7 @@ public sealed class TwoFactorController : Controller
         // with base "/app", "/app/my" becomes "/my".
         var pathBase = Request.PathBase.Value;
         if (!string.IsNullOrEmpty(pathBase)
+            && local is not null
             && local.StartsWith(pathBase, StringComparison.OrdinalIgnoreCase))
             local = local[pathBase.Length..];
 
