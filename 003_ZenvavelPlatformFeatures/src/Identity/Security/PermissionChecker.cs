@@ -111,6 +111,7 @@ internal sealed class PermissionChecker(
         // A null result means no site-specific role mapping exists; the query then falls back to
         // the user's global Identity roles. A non-null empty list grants no role permissions at
         // all.
+        var changeToken = cacheSignal.GetChangeToken();
         var siteRoleIds = await siteRoles.GetRoleIdsAsync(userId, siteId, cancellationToken)
             .ConfigureAwait(false);
 
@@ -157,10 +158,9 @@ internal sealed class PermissionChecker(
         {
             entry.Value = set;
             entry.AbsoluteExpirationRelativeToNow = CacheTtl;
-            // The token is taken after the query, so an Invalidate that ran during the query does
-            // not evict this entry. The 20-minute limit bounds how long such a stale entry can
-            // last.
-            entry.AddExpirationToken(cacheSignal.GetChangeToken());
+            // The token is taken before the query, so an Invalidate that ran during the query
+            // evicts this entry at once.
+            entry.AddExpirationToken(changeToken);
         }
         finally
         {
