@@ -79,7 +79,12 @@ internal sealed class EmailRegistrationConfirmationSender(
 
         // An empty or whitespace setting falls back to the built-in template, so clearing the
         // setting restores the default text.
-        string subject = Render(string.IsNullOrWhiteSpace(settingsValue.EmailSubject) ? "تأیید ثبت‌نام در {{site}}" : settingsValue.EmailSubject, tokens);
+        string subject = Render(string.IsNullOrWhiteSpace(settingsValue.EmailSubject) ? "تأیید ثبت‌نام در {{site}}" : settingsValue.EmailSubject, new Dictionary<string, string>(tokens, StringComparer.Ordinal)
+        {
+            ["site"] = message.SiteName,
+            ["name"] = message.DisplayName,
+            ["link"] = message.ConfirmationUrl,
+        });
         string body = Render(string.IsNullOrWhiteSpace(settingsValue.EmailBodyHtml) ? DefaultBody : settingsValue.EmailBodyHtml!, tokens);
 
         jobs.Enqueue<SendEmailJob, SendEmailJobArgs>(SendEmailJobArgs.From(new EmailMessage([message.Destination], subject, body)));
