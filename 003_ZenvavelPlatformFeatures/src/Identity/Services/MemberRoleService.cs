@@ -209,9 +209,9 @@ public sealed class MemberRoleService
         {
             return;
         }
-        // The ordinal check matches only the exact casing "SuperAdmin", the same comparison the
-        // seeding uses to exclude that role.
-        if (string.Equals(name, "SuperAdmin", StringComparison.Ordinal))
+        // The check ignores casing, as the role lookup below does, so any casing of "SuperAdmin"
+        // is refused.
+        if (string.Equals(name, "SuperAdmin", StringComparison.OrdinalIgnoreCase))
         {
             _logger.LogWarning("Refusing to assign the SuperAdmin role to a self-registered account.");
             return;
