@@ -410,20 +410,25 @@ public sealed partial class RegistrationConfirmationService
             return Result.Failure<ConfirmedContact>(RegistrationConfirmationErrors.Exhausted);
         }
 
+        // Each guess claims an attempt atomically before it is evaluated. The counter only rises
+        // while the row is unspent and still under the cap, so concurrent guesses cannot push
+        // Attempts past MaxCodeAttempts, and a row consumed in the meantime is left alone.
+        var claimed = await _dbContext.Set<RegistrationConfirmation>()
+            .Where(row => row.Id == confirmationId && row.ConsumedOnUtc == null && row.Attempts < options.MaxCodeAttempts)
+            .ExecuteUpdateAsync(setters => setters.SetProperty(row => row.Attempts, row => row.Attempts + 1), cancellationToken)
+            .ConfigureAwait(false);
+
+        if (claimed != 1)
+        {
+            return Result.Failure<ConfirmedContact>(RegistrationConfirmationErrors.Exhausted);
+        }
+
         // The typed code is trimmed and passed through PersianDate.ToAsciiDigits before hashing,
         // because the stored hash was made from the code exactly as GenerateCode produced it. A
         // null code is hashed as an empty string and simply fails to match.
         var candidate = Hash(confirmation.Salt, PersianDate.ToAsciiDigits((code ?? string.Empty).Trim()));
         if (!FixedTimeEquals(confirmation.SecretHash, candidate))
         {
-            // The counter only rises while the row is unspent and still under the cap. Concurrent
-            // wrong guesses therefore cannot push Attempts past MaxCodeAttempts, and a row
-            // consumed in the meantime is left alone.
-            await _dbContext.Set<RegistrationConfirmation>()
-                .Where(row => row.Id == confirmationId && row.ConsumedOnUtc == null && row.Attempts < options.MaxCodeAttempts)
-                .ExecuteUpdateAsync(setters => setters.SetProperty(row => row.Attempts, row => row.Attempts + 1), cancellationToken)
-                .ConfigureAwait(false);
-
             int remaining;
             // This reads back the attempts already used, not the attempts left. Reading it after
             // the update means concurrent guesses are counted too.
