@@ -220,10 +220,10 @@ public sealed class UserAdminService
 
         // Roles are applied only after Identity has created the user, because role assignment
         // needs the stored user. If role assignment fails, the user still exists.
-        await ApplyRolesAsync(user, input.SelectedRoleIds, cancellationToken).ConfigureAwait(false);
+        IdentityResult roles = await ApplyRolesAsync(user, input.SelectedRoleIds, cancellationToken).ConfigureAwait(false);
         // The permission cache is cleared after roles change so the new memberships take effect.
         _permissionChecker.InvalidateCache();
-        return Result.Success();
+        return roles.Succeeded ? Result.Success() : Result.Failure(ToError(roles));
     }
 
     public async Task<Result> UpdateAsync(UserEditModel input, CancellationToken cancellationToken = default)
@@ -250,7 +250,13 @@ public sealed class UserAdminService
         // A super administrator's role memberships and direct grants are not edited here.
         if (!await IsSuperAdminAsync(user).ConfigureAwait(false))
         {
-            await ApplyRolesAsync(user, input.SelectedRoleIds, cancellationToken).ConfigureAwait(false);
+            IdentityResult roles = await ApplyRolesAsync(user, input.SelectedRoleIds, cancellationToken).ConfigureAwait(false);
+            if (!roles.Succeeded)
+            {
+                _permissionChecker.InvalidateCache();
+                return Result.Failure(ToError(roles));
+            }
+
             await ReplaceDirectPermissionsAsync(user.Id, input.SelectedPermissionNames, cancellationToken).ConfigureAwait(false);
         }
 
@@ -293,7 +299,7 @@ public sealed class UserAdminService
         return choices;
     }
 
-    private async Task ApplyRolesAsync(AppUser user, IReadOnlyCollection<Guid> selectedRoleIds, CancellationToken cancellationToken)
+    private async Task<IdentityResult> ApplyRolesAsync(AppUser user, IReadOnlyCollection<Guid> selectedRoleIds, CancellationToken cancellationToken)
     {
         var roles = await _roleManager.Roles.AsNoTracking()
             .Where(role => role.Name != "SuperAdmin")
@@ -317,13 +323,19 @@ public sealed class UserAdminService
 
         if (toRemove.Count > 0)
         {
-            await _userManager.RemoveFromRolesAsync(user, toRemove).ConfigureAwait(false);
+            IdentityResult removed = await _userManager.RemoveFromRolesAsync(user, toRemove).ConfigureAwait(false);
+            if (!removed.Succeeded)
+            {
+                return removed;
+            }
         }
 
         if (toAdd.Count > 0)
         {
-            await _userManager.AddToRolesAsync(user, toAdd).ConfigureAwait(false);
+            return await _userManager.AddToRolesAsync(user, toAdd).ConfigureAwait(false);
         }
+
+        return IdentityResult.Success;
     }
 
     private async Task ReplaceDirectPermissionsAsync(Guid userId, IEnumerable<string> selectedNames, CancellationToken cancellationToken)
