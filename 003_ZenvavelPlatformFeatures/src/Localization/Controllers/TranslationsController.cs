@@ -65,9 +65,12 @@ public sealed class TranslationsController : Controller
 
         var result = await _translations.SaveAsync(model, cancellationToken);
         if (result.IsFailure)
-            return Request.IsAjaxRequest()
-                ? this.AjaxFailure(result.Error.Message, StatusCodes.Status422UnprocessableEntity)
-                : Redirect(BackUrl());
+        {
+            if (Request.IsAjaxRequest())
+                return this.AjaxFailure(result.Error.Message, StatusCodes.Status422UnprocessableEntity);
+            TempData["Error"] = result.Error.Message;
+            return Redirect(BackUrl());
+        }
 
         return Request.IsAjaxRequest()
             ? this.AjaxSuccess("ترجمه ذخیره شد.", new { model.Id, model.Culture, model.Value })
@@ -84,9 +87,12 @@ public sealed class TranslationsController : Controller
         // giving the "nothing to save" message.
         var result = await _translations.SaveManyAsync(culture, values ?? new Dictionary<Guid, string>(), cancellationToken);
         if (result.IsFailure)
-            return Request.IsAjaxRequest()
-                ? this.AjaxFailure(result.Error.Message, StatusCodes.Status422UnprocessableEntity)
-                : Redirect(BackUrl());
+        {
+            if (Request.IsAjaxRequest())
+                return this.AjaxFailure(result.Error.Message, StatusCodes.Status422UnprocessableEntity);
+            TempData["Error"] = result.Error.Message;
+            return Redirect(BackUrl());
+        }
 
         var message = result.Value == 0 ? "تغییری برای ذخیره وجود نداشت." : $"{result.Value} ترجمه ذخیره شد.";
         return Request.IsAjaxRequest()
@@ -146,9 +152,12 @@ public sealed class TranslationsController : Controller
             },
             cancellationToken);
         if (result.IsFailure)
-            return Request.IsAjaxRequest()
-                ? this.AjaxFailure(result.Error.Message, StatusCodes.Status422UnprocessableEntity)
-                : Redirect(BackUrl());
+        {
+            if (Request.IsAjaxRequest())
+                return this.AjaxFailure(result.Error.Message, StatusCodes.Status422UnprocessableEntity);
+            TempData["Error"] = result.Error.Message;
+            return Redirect(BackUrl());
+        }
 
         var message = $"{result.Value.Count} ترجمه وارد شد.";
         return Request.IsAjaxRequest()
