@@ -25,12 +25,12 @@ public static class MediaLibraryPaths
         ArgumentNullException.ThrowIfNull(volumes);
         ArgumentNullException.ThrowIfNull(path);
 
-        // slash > 0 excludes a leading slash, so "/x" never matches a prefix and falls to the
+        // slash != 0 excludes a leading slash, so "/x" never matches a prefix and falls to the
         // unprefixed volume.
         var slash = path.IndexOf('/');
-        if (slash > 0)
+        if (slash != 0)
         {
-            var first = path[..slash];
+            var first = slash > 0 ? path[..slash] : path;
             foreach (var volume in volumes)
             {
                 // An empty prefix never matches here, so a volume without a prefix takes only
@@ -38,7 +38,7 @@ public static class MediaLibraryPaths
                 // "a.png".
                 if (volume.UrlPrefix.Length > 0 && string.Equals(volume.UrlPrefix, first, StringComparison.OrdinalIgnoreCase))
                 {
-                    return (volume, path[(slash + 1)..]);
+                    return (volume, slash > 0 ? path[(slash + 1)..] : string.Empty);
                 }
             }
         }
