@@ -258,7 +258,7 @@ public sealed partial class MediaLibrarySynchronizer
         // "a/b", so the child can find its parent's id.
         var folderPaths = files.Select(Path.GetDirectoryName)
             .Where(path => path is not null && !string.Equals(path, library.Root, StringComparison.OrdinalIgnoreCase))
-            .Select(path => ToRelativePath(library.Root, path))
+            .SelectMany(path => SelfAndAncestors(ToRelativePath(library.Root, path)))
             .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(path => path.Count(ch => ch == '/')).ThenBy(path => path, StringComparer.OrdinalIgnoreCase)
             .ToList();
         List<MediaFolder> folders = await Owned<MediaFolder>(library, Array.Empty<string>())
@@ -437,6 +437,12 @@ public sealed partial class MediaLibrarySynchronizer
         // Paths here use '/', and a name with no slash sits at the root and has no parent.
         int index = path.LastIndexOf('/');
         return index < 0 ? null : path[..index];
+    }
+
+    private static IEnumerable<string> SelfAndAncestors(string path)
+    {
+        for (string current = path; current is not null; current = GetParentPath(current))
+            yield return current;
     }
 
     private static string SafeSegment(string value, string fallback)
