@@ -544,9 +544,11 @@ public sealed class MenuAdminService(
             var ids = group.Select(item => item.ObjectId!.Value).Distinct().ToList();
             foreach (var (id, target) in await provider.ResolveAsync(ids, culture, cancellationToken).ConfigureAwait(false))
             {
-                // The key uses the group's casing, so a lookup made with a different casing of the
-                // source type can miss.
-                map[(group.Key, id)] = target;
+                // The map holds an entry for each casing used by the group's items.
+                foreach (var sourceType in group.Select(item => item.SourceType).Distinct())
+                {
+                    map[(sourceType, id)] = target;
+                }
             }
         }
 

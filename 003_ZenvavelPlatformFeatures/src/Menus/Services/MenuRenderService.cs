@@ -266,7 +266,7 @@ public sealed class MenuRenderService : IWidgetMenuProvider, INavMenuRenderer
         var map = new Dictionary<(string SourceType, Guid ObjectId), MenuLinkTarget>();
 
         // Source types are grouped case-insensitively, so "Page" and "page" share a single
-        // provider call. The map key uses the group's key text.
+        // provider call. The map holds an entry for each casing used by the group's rows.
         foreach (var group in rows.Where(row => row.ObjectId.HasValue && !string.Equals(row.SourceType, "custom", StringComparison.OrdinalIgnoreCase)).GroupBy(row => row.SourceType, StringComparer.OrdinalIgnoreCase))
         {
             var provider = _sourceRegistry.Find(group.Key);
@@ -283,7 +283,10 @@ public sealed class MenuRenderService : IWidgetMenuProvider, INavMenuRenderer
             var targets = await provider.ResolveAsync(ids, culture, cancellationToken).ConfigureAwait(false);
             foreach (var (id, target) in targets)
             {
-                map[(group.Key, id)] = target;
+                foreach (var sourceType in group.Select(row => row.SourceType).Distinct())
+                {
+                    map[(sourceType, id)] = target;
+                }
             }
         }
 
