@@ -13,6 +13,8 @@ namespace Zenvavel.Platform.Features.MobileAccess.Services;
 /// </remarks>
 public sealed class MobileProofReplayGuard(IMemoryCache cache)
 {
+    private readonly object _gate = new();
+
     /// <summary>
     /// Records the proof and reports whether it was new. An already-seen proof returns
     /// <c>false</c>.
@@ -25,20 +27,23 @@ public sealed class MobileProofReplayGuard(IMemoryCache cache)
         // Both the thumbprint and the token id form the key, so identical token ids from different
         // keys are tracked separately.
         var cacheKey = $"zenvavel:mobile-proof:{keyThumbprint}:{tokenId}";
-        if (cache.TryGetValue(cacheKey, out _))
+        lock (_gate)
         {
-            return false;
+            if (cache.TryGetValue(cacheKey, out _))
+            {
+                return false;
+            }
+
+            // Size is set because a cache configured with a SizeLimit rejects entries that have no
+            // size. The expiry equals the proof's own, since an expired proof is refused anyway.
+            cache.Set(cacheKey, true, new MemoryCacheEntryOptions
+            {
+                // Held only until the proof itself expires.
+                AbsoluteExpiration = expiresAt,
+                Size = 1,
+            });
+
+            return true;
         }
-
-        // Size is set because a cache configured with a SizeLimit rejects entries that have no
-        // size. The expiry equals the proof's own, since an expired proof is refused anyway.
-        cache.Set(cacheKey, true, new MemoryCacheEntryOptions
-        {
-            // Held only until the proof itself expires.
-            AbsoluteExpiration = expiresAt,
-            Size = 1,
-        });
-
-        return true;
     }
 }
