@@ -316,7 +316,8 @@ public sealed class MobileSiteStatusService
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             _logger.LogWarning(exception, "Running readiness checks for mobile status failed.");
-            issues.Add(new MobileStatusIssue("health", "health_checks_unavailable", "اجرای بررسی\u200Cهای سلامت کامل نشد."));
+            lock (issues)
+                issues.Add(new MobileStatusIssue("health", "health_checks_unavailable", "اجرای بررسی\u200Cهای سلامت کامل نشد."));
             return new HealthSnapshot("unknown", []);
         }
     }
@@ -442,7 +443,8 @@ public sealed class MobileSiteStatusService
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             _logger.LogWarning(exception, "Reading mobile status component {Component} failed.", component);
-            issues.Add(new MobileStatusIssue(component, code, message));
+            lock (issues)
+                issues.Add(new MobileStatusIssue(component, code, message));
             return fallback;
         }
     }
