@@ -39,7 +39,8 @@ public sealed class PageBuilderFragmentController(PageDocumentValidator validato
         await using var host = await EnterSurfaceScopeAsync(surface, key, cancellationToken);
         // Fragments are always rendered as preview in edit mode, whatever the query says.
         var context = new PageBuilderRenderContext(IsPreview: true, IsEditMode: true);
-        return View("Fragment", new PageDocumentRenderModel(normalized.Value, context));
+        await View("Fragment", new PageDocumentRenderModel(normalized.Value, context)).ExecuteResultAsync(ControllerContext);
+        return new EmptyResult();
     }
 
     /// <summary>صفحه\u200Cساز ● ورود به محدوده پیش\u200Cنمایش سطح جعبه\u200Cابزار ابزارک داده\u200Cای.</summary>
