@@ -116,6 +116,7 @@ internal static class PageBuilderCssClassBuilder
         // Values must be integers from 1 to 12. Anything else, such as 0, 13 or 6.5, is skipped
         // for that breakpoint.
         if (width.TryGetProperty(property, out var value)
+            && value.ValueKind == JsonValueKind.Number
             && value.TryGetInt32(out var columns)
             && columns >= 1
             && columns <= 12)
