@@ -126,13 +126,13 @@ internal static class PageBuilderEffects
             : null;
 
     private static int? GetInt(JsonElement source, string name) =>
-        source.TryGetProperty(name, out var value) && value.TryGetInt32(out var result) ? result : null;
+        source.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var result) ? result : null;
 
     /// <summary>
     /// Integer-valued JSON numbers also pass, so 1 is read as 1.0.
     /// </summary>
     private static double? GetDouble(JsonElement source, string name) =>
-        source.TryGetProperty(name, out var value) && value.TryGetDouble(out var result) ? result : null;
+        source.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var result) ? result : null;
 
     private static bool? GetBoolean(JsonElement source, string name) =>
         source.TryGetProperty(name, out var value) && value.ValueKind is JsonValueKind.True or JsonValueKind.False
