@@ -50,7 +50,7 @@ internal sealed class PluginDeletionService : IHostedService
             {
                 continue;
             }
-            string pluginId;
+            var pluginId = string.Empty;
             try
             {
                 // The marker holds the plugin id. It is read before the delete because the delete
@@ -63,6 +63,18 @@ internal sealed class PluginDeletionService : IHostedService
             {
                 // Still locked or not permitted; retried on the next start.
                 _logger.LogWarning(exception, "Could not delete plugin directory '{Directory}'; will retry next start.", directory);
+                // The delete may have removed the marker before failing, so it is written back.
+                if (Directory.Exists(directory) && !File.Exists(marker))
+                {
+                    try
+                    {
+                        File.WriteAllText(marker, pluginId);
+                    }
+                    catch (Exception markerException) when (markerException is IOException or UnauthorizedAccessException)
+                    {
+                        _logger.LogWarning(markerException, "Could not restore the delete marker in '{Directory}'.", directory);
+                    }
+                }
                 continue;
             }
 
