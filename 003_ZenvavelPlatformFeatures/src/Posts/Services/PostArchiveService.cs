@@ -344,7 +344,7 @@ public sealed class PostArchiveService(
                 PostType = row.PostType,
                 PostTypeDisplayName = descriptor.SingularDisplayName,
                 Title = row.Title,
-                Url = $"/{descriptor.RoutePrefix}/{row.Slug}",
+                Url = ContentPath(culture, $"/{descriptor.RoutePrefix}/{row.Slug}"),
                 ExcerptHtml = isProtected ? null : row.Excerpt,
                 AuthorDisplayName = authorName,
                 AuthorUrl = authorUrl,
