@@ -339,9 +339,11 @@ public sealed partial class PostCommentService(
         UserDirectoryEntry? directoryEntry = null;
         // A signed-in user is looked up in the first registered user directory, if any. Guests are
         // rejected here when guest comments are disabled.
-        if (currentUser.UserId is { } id && _users is not null)
+        if (currentUser.UserId is { } id)
         {
-            directoryEntry = await _users.FindAsync(id, cancellationToken).ConfigureAwait(false);
+            directoryEntry = _users is null
+                ? null
+                : await _users.FindAsync(id, cancellationToken).ConfigureAwait(false);
         }
         else if (!settings.AllowGuestComments)
         {
