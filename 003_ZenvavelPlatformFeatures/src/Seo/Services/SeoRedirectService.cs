@@ -190,8 +190,8 @@ public sealed class SeoRedirectService
                 new Error("seo.redirect_limit", "تعداد تغییر مسیرها از ظرفیت بررسی امن عبور کرده است."));
         }
 
-        Dictionary<string, string> graph = allRules.ToDictionary(
-            rule => rule.FromPath, rule => rule.ToPath, StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> graph = allRules.GroupBy(rule => rule.FromPath, StringComparer.OrdinalIgnoreCase).ToDictionary(
+            group => group.Key, group => group.First().ToPath, StringComparer.OrdinalIgnoreCase);
         HashSet<string> seen = new(StringComparer.OrdinalIgnoreCase) { from };
         string current = to;
         // Follows the chain from the new target. The source is seeded into seen, so reaching it
