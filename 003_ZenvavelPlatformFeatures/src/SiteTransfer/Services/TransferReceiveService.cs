@@ -206,9 +206,12 @@ public sealed class TransferReceiveService(
         var scratch = Scratch(sessionId);
         scratch.Directory?.Create();
         await using (var file = new FileStream(
-            scratch.FullName, FileMode.Append, FileAccess.Write, FileShare.None,
+            scratch.FullName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None,
             131072, useAsync: true))
         {
+            // Bytes written past the held count by an earlier attempt that did not save are cut off.
+            file.SetLength(session.ReceivedBytes);
+            file.Position = session.ReceivedBytes;
             await file.WriteAsync(body, cancellationToken).ConfigureAwait(false);
             await file.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
