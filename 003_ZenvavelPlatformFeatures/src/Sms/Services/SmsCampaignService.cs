@@ -103,6 +103,10 @@ public sealed class SmsCampaignService(
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             logger.LogError(exception, "Preparing SMS campaign {CampaignId} failed.", campaign.Id);
+            foreach (var entry in dbContext.ChangeTracker.Entries<SmsMessage>().Where(entry => entry.State == EntityState.Added).ToList())
+            {
+                entry.State = EntityState.Detached;
+            }
             campaign.Status = SmsCampaignStatus.Failed;
             campaign.ErrorMessage = SmsProviderConfigService.Truncate(exception.Message, 1000);
             campaign.CompletedOnUtc = clock.UtcNow;
