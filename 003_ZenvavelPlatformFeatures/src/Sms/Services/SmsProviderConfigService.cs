@@ -86,6 +86,7 @@ public sealed class SmsProviderConfigService(
 			input = input with { IsDefault = input.IsDefault || !await AnyAsync(cancellationToken).ConfigureAwait(false) };
 		}
 		config.Name = input.Name.Trim();
+		config.ProviderId = provider.Descriptor.Id;
 		config.IsEnabled = input.IsEnabled;
 		config.Priority = input.Priority;
 		// A negative daily limit is stored as 0.
