@@ -115,7 +115,7 @@ public static class SmsRecipientFileReader
             // Header names are compared without case, and underscores count as spaces. If no
             // header matches, column 0 is treated as the recipient column.
             var header = headers[index].Trim().ToLowerInvariant().Replace('_', ' ');
-            if (RecipientHeaders.Contains(header, StringComparer.OrdinalIgnoreCase))
+            if (RecipientHeaders.Contains(header, StringComparer.OrdinalIgnoreCase) || RecipientHeaders.Contains(header.Replace(" ", string.Empty), StringComparer.OrdinalIgnoreCase))
             {
                 return index;
             }
