@@ -50,7 +50,7 @@ internal sealed class TaxonomyRegistrar : IFeatureRegistrar
             "category",
             "term:category",
             "دسته‌ها",
-            "category",
+            "/category",
             40));
 
         zenvavel.Services.AddScoped<IMenuItemSourceProvider>(provider => new TermMenuItemSourceProvider(
@@ -59,7 +59,7 @@ internal sealed class TaxonomyRegistrar : IFeatureRegistrar
             "tag",
             "term:tag",
             "برچسب‌ها",
-            "tag",
+            "/tag",
             50));
     }
 }
