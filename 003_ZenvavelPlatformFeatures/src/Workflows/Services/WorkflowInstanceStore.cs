@@ -208,6 +208,18 @@ internal sealed class WorkflowInstanceStore : IWorkflowExecutionStore, IWorkflow
         }
         catch (DbUpdateConcurrencyException)
         {
+            // Detaching drops the rejected run edits, journal rows and outbox rows, so a later save
+            // on this context does not retry them.
+            _db.Entry(row).State = EntityState.Detached;
+            foreach (var pending in _db.ChangeTracker.Entries()
+                .Where(e => e.State == EntityState.Added
+                    && (e.Entity is WorkflowRunEntry j && j.WorkflowRunId == instance.Id
+                        || e.Entity is WorkflowEffectOutbox o && o.WorkflowRunId == instance.Id))
+                .ToList())
+            {
+                pending.State = EntityState.Detached;
+            }
+
             _logger.LogInformation("Workflow run {InstanceId} lost its execution lease before commit.", instance.Id);
             return null;
         }
@@ -263,6 +275,9 @@ internal sealed class WorkflowInstanceStore : IWorkflowExecutionStore, IWorkflow
         }
         catch (DbUpdateConcurrencyException)
         {
+            // Detaching drops the rejected edits, so a later save on this context does not retry
+            // them.
+            _db.Entry(row).State = EntityState.Detached;
             _logger.LogInformation("Workflow run {InstanceId} was advanced concurrently; this burst was discarded.", instance.Id);
             return null;
         }
