@@ -70,6 +70,25 @@ public sealed class UploadsAndRealtimeTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_purge_while_an_append_rewrites_the_session_keeps_the_upload()
+    {
+        using var scope = _app.Services.CreateScope();
+        var uploads = scope.ServiceProvider.GetRequiredService<IChunkedUploadStore>();
+        var request = new ChunkedUploadRequest { Container = "docs", FileName = "a.txt", ContentType = "text/plain", TotalSizeBytes = 5, OwnerKey = "u1", AllowedContentTypes = ["text/plain"] };
+        var id = (await uploads.BeginAsync(request)).Value.Id;
+        await uploads.AppendAsync(id, "u1", 0, Bytes("hel"));
+
+        // An append holds session.json open on its own while it writes the renewed expiry.
+        var meta = Directory.GetFiles(Path.Combine(_root, "_uploads"), "session.json", SearchOption.AllDirectories).Single();
+        await using (new FileStream(meta, FileMode.Open, FileAccess.Write, FileShare.None))
+        {
+            Assert.Equal(0, await uploads.PurgeExpiredAsync());
+        }
+
+        Assert.Equal(3, (await uploads.GetAsync(id, "u1")).Value.ReceivedBytes);
+    }
+
+    [Fact]
     public async Task The_hub_joins_a_channel_only_for_a_signed_in_user_its_single_realm_owner_grants()
     {
         using var scope = _app.Services.CreateScope();
