@@ -58,6 +58,9 @@ public sealed class WebHostTests : IAsyncLifetime
             using var probe = await _client.GetAsync("/alive");
             Assert.Equal(HttpStatusCode.OK, probe.StatusCode);
 
+            using var asset = await _client.GetAsync("/_content/Framework.Web/js/zenvavel-otp.js");
+            Assert.NotEqual(HttpStatusCode.ServiceUnavailable, asset.StatusCode);
+
             using var request = new HttpRequestMessage(HttpMethod.Get, "/about");
             request.Headers.Add("Cookie", "__zenvavel_maintenance=" + pass);
             using var operatorAnswer = await _client.SendAsync(request);
