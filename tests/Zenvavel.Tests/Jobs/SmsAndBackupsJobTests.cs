@@ -10,6 +10,7 @@ using Zenvavel.Framework.Core.Sms;
 using Zenvavel.Framework.Core.Storage;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Backups.Domain;
+using Zenvavel.Platform.Features.Backups.Services;
 using Zenvavel.Platform.Features.Sms.Domain;
 using Zenvavel.Platform.Features.Sms.Services;
 
@@ -103,6 +104,27 @@ public sealed class SmsAndBackupsJobTests
         Directory.Delete(folder, recursive: true);
     }
 
+    [Fact]
+    public async Task A_scheduled_backup_cancelled_while_it_runs_leaves_no_run_in_progress()
+    {
+        var source = new SlowSource();
+        await using var platform = new PlatformServices(services => services.AddSingleton<IBackupSourceProvider>(source));
+        await using var scope = platform.Scope();
+        var db = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
+        var schedule = new BackupSchedule { Name = "nightly", Segments = "slow" };
+        db.Add(schedule);
+        await db.SaveChangesAsync();
+
+        using var cancel = new CancellationTokenSource();
+        var job = ActivatorUtilities.CreateInstance<BackupScheduleJob>(scope.ServiceProvider);
+        var run = job.ExecuteAsync(new BackupScheduleJobArgs(schedule.Id), null!, cancel.Token);
+        await source.Capturing.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await cancel.CancelAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+
+        Assert.False(scope.ServiceProvider.GetRequiredService<BackupRunState>().IsRunning);
+    }
+
     private static async Task<Guid> SaveGatewayAsync(Browser browser, string provider, Dictionary<string, string> values)
     {
         values["name"] = provider;
@@ -171,6 +193,34 @@ public sealed class SmsAndBackupsJobTests
             process.Kill();
             process.Dispose();
         }
+    }
+
+    /// <summary>A plugin's backup source whose capture takes until the run is cancelled.</summary>
+    private sealed class SlowSource : IBackupSource, IBackupSourceProvider
+    {
+        public TaskCompletionSource Capturing { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public BackupSourceDescriptor Descriptor { get; } = new() { Id = "slow", Title = "Slow" };
+
+        public IEnumerable<IBackupSource> GetSources() => [this];
+
+        public Task<Result> CheckAvailabilityAsync(CancellationToken cancellationToken) => Task.FromResult(Result.Success());
+
+        public Task<BackupSourceEstimate> EstimateAsync(IReadOnlyDictionary<string, string?> options, CancellationToken cancellationToken)
+            => Task.FromResult(BackupSourceEstimate.Unknown);
+
+        public Task<IReadOnlyList<BackupSelectableItem>> GetSelectableItemsAsync(CancellationToken cancellationToken)
+            => Task.FromResult<IReadOnlyList<BackupSelectableItem>>([]);
+
+        public async Task<Result> CaptureAsync(IBackupWriteContext context, CancellationToken cancellationToken)
+        {
+            Capturing.TrySetResult();
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            return Result.Success();
+        }
+
+        public Task<Result> RestoreAsync(IBackupReadContext context, CancellationToken cancellationToken)
+            => throw new NotSupportedException();
     }
 
     /// <summary>A plugin's backup destination: a folder on this machine.</summary>
