@@ -1,7 +1,9 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Zenvavel.Framework.Core.Assets;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.PageBuilder.Services;
 using Zenvavel.Platform.Features.Pages.Domain;
@@ -46,5 +48,17 @@ public sealed class PublicAssetsJobTests
         using var manifest = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Zenvavel.Host.staticwebassets.endpoints.json")));
         var served = manifest.RootElement.GetProperty("Endpoints").EnumerateArray().Select(endpoint => endpoint.GetProperty("Route").GetString()!).ToHashSet();
         Assert.Superset(linked.Append("_content/Platform/velzon/fonts/remixicon.woff2").Append("_content/Platform/velzon/fonts/vazirmatn/vazirmatn-400.woff2").ToHashSet(), served);
+    }
+
+    [Fact]
+    public async Task Asset_addresses_on_a_site_under_a_path_base_start_with_that_base()
+    {
+        await using var platform = new PlatformServices();
+        await using var scope = platform.Scope();
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.Request.PathBase = "/site";
+
+        var url = scope.ServiceProvider.GetRequiredService<IAssetUrlResolver>().Url("platform:css/zenvavel-widgets.css");
+
+        Assert.StartsWith("/site/_content/Platform/css/zenvavel-widgets.css", url);
     }
 }
