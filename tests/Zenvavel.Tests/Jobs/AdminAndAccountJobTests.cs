@@ -3,12 +3,14 @@ using System.Reflection;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Jobs;
 using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Framework.Infrastructure.Messaging;
 using Zenvavel.Platform.Features.Notifications;
 using Zenvavel.Platform.Features.Identity;
+using Zenvavel.Platform.Features.Identity.Domain;
 using Zenvavel.Platform.Features.Identity.Models;
 using Zenvavel.Platform.Features.Identity.Services;
 
@@ -123,6 +125,26 @@ public sealed class AdminAndAccountJobTests
 
         using var allowed = new Browser(platform);
         Assert.DoesNotContain("registration-pending", await allowed.SignInAsync("09121234567"));
+    }
+
+    [Fact]
+    public async Task A_wrong_password_for_an_account_awaiting_confirmation_is_refused_like_any_other()
+    {
+        await using var platform = new PlatformServices();
+        await using (var scope = platform.Scope())
+        {
+            Assert.True((await scope.ServiceProvider.GetRequiredService<ISettingsService>().SaveAsync(new RegistrationConfirmationSettings { Mode = RegistrationConfirmationMode.Required })).IsSuccess);
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>().CreateAsync(new AppUser { UserName = "sara", IsActive = true }, "Passw0rd!Strong")).Succeeded);
+        }
+
+        using var guesser = new Browser(platform);
+        using (var refused = await guesser.PostFormAsync("/admin/account/login", new() { ["UserName"] = "sara", ["Password"] = "Wrong!Passw0rd" }))
+        {
+            Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+        }
+
+        using var owner = new Browser(platform);
+        Assert.StartsWith("/admin/account/registration-pending", await owner.SignInAsync("sara"));
     }
 
     [Fact]
