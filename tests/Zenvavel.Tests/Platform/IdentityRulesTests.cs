@@ -1,11 +1,14 @@
+using System.Reflection;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Zenvavel.Framework.Core.Abstractions;
 using Zenvavel.Framework.Core.Common;
 using Zenvavel.Framework.Core.Jobs;
+using Zenvavel.Framework.Core.Security.Registration;
 using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Framework.Core.Theming;
+using Zenvavel.Framework.Infrastructure.Messaging;
 using Zenvavel.Platform.Content.Services;
 using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Identity;
@@ -107,6 +110,26 @@ public sealed class IdentityRulesTests
 
         settings.Registration.Mode = RegistrationConfirmationMode.Optional;
         Assert.True(await gate.IsConfirmedAsync(null!, unconfirmed));
+    }
+
+    [Fact]
+    public async Task The_registration_mail_subject_names_the_site_as_plain_text()
+    {
+        var jobs = DispatchProxy.Create<IJobService, Jobs.PlatformServicesJobTests.JobStore>();
+        var sender = new EmailRegistrationConfirmationSender(jobs, new Settings(), []);
+
+        Assert.True((await sender.SendAsync(new RegistrationConfirmationMessage
+        {
+            UserId = Guid.NewGuid(),
+            Destination = "sara@example.test",
+            DisplayName = "سارا",
+            SiteName = "فروشگاه گل",
+            ConfirmationUrl = "https://example.test/confirm?t=1",
+            ExpiresInMinutes = 60,
+        })).IsSuccess);
+
+        var mail = (SendEmailJobArgs)Assert.Single(((Jobs.PlatformServicesJobTests.JobStore)(object)jobs).Calls).Args[0]!;
+        Assert.Equal("تأیید ثبت‌نام در فروشگاه گل", mail.Subject);
     }
 
     private sealed class FixedClock(DateTimeOffset now) : IClock
