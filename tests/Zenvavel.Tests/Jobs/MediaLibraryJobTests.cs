@@ -73,6 +73,25 @@ public sealed class MediaLibraryJobTests
         Assert.Equal(HttpStatusCode.OK, (await browser.Client.GetAsync("/media/library/kept.png")).StatusCode);
     }
 
+    [Fact]
+    public async Task A_file_put_two_folders_deep_on_disk_gets_both_folders_nested_in_the_library()
+    {
+        await using var platform = new PlatformServices();
+        await using var scope = platform.Scope();
+        var synchronizer = scope.ServiceProvider.GetRequiredService<MediaLibrarySynchronizer>();
+        Directory.CreateDirectory(Path.Combine(synchronizer.RootPath, "events", "2024"));
+        await File.WriteAllBytesAsync(Path.Combine(synchronizer.RootPath, "events", "2024", "hall.png"), Png(5, 5));
+
+        await synchronizer.ReconcileAsync();
+
+        var db = scope.ServiceProvider.GetRequiredService<PlatformDbContext>();
+        var folders = await db.Set<MediaFolder>().ToDictionaryAsync(folder => folder.Id);
+        var year = Assert.Single(folders.Values, folder => folder.Name == "2024");
+        Assert.NotNull(year.ParentId);
+        Assert.Equal(("events", "events"), (folders[year.ParentId.Value].Name, folders[year.ParentId.Value].StoragePath));
+        Assert.Equal(year.Id, (await db.Set<MediaFile>().SingleAsync()).FolderId);
+    }
+
     /// <summary>Posts one connector command as the page's script does, with the page's antiforgery token.</summary>
     private static async Task<JsonElement> Command(Browser browser, string token, Dictionary<string, string> fields, params (string Name, byte[] Content)[] files)
     {
