@@ -46,6 +46,32 @@ public sealed class MenusAndFormsJobTests
     }
 
     [Fact]
+    public async Task Page_links_saved_with_differing_source_type_case_all_resolve_in_the_menu_and_its_builder()
+    {
+        await using var platform = new PlatformServices();
+        var admin = await platform.SignInAsync("admin", "SuperAdmin");
+        await using var scope = platform.Scope(admin);
+        var pages = scope.ServiceProvider.GetRequiredService<PageService>();
+        var about = await pages.CreateAsync(new PageEditorModel { Title = "About", Slug = "about", Body = "<p>x</p>" }, PageSaveIntents.Publish);
+        var contact = await pages.CreateAsync(new PageEditorModel { Title = "Contact", Slug = "contact", Body = "<p>x</p>" }, PageSaveIntents.Publish);
+        var menus = scope.ServiceProvider.GetRequiredService<MenuAdminService>();
+        var menu = await menus.CreateMenuAsync(new MenuCreateModel { Name = "Main", SystemName = "main" });
+
+        var saved = await menus.SaveTreeAsync(menu.Value, null, new MenuTreeSaveRequest
+        {
+            Items =
+            [
+                new MenuTreeNodeInput { SourceType = "page", ObjectId = about.Value, Label = "About us" },
+                new MenuTreeNodeInput { SourceType = "Page", ObjectId = contact.Value, Label = "Write to us" },
+            ],
+        });
+
+        Assert.Equal(["/about", "/contact"], saved.Value.Select(node => node.Url));
+        var tree = await scope.ServiceProvider.GetRequiredService<MenuRenderService>().GetBySystemNameAsync("main");
+        Assert.Equal([("About us", "/about"), ("Write to us", "/contact")], tree.Select(node => (node.Label, node.Url)));
+    }
+
+    [Fact]
     public async Task A_form_takes_a_valid_submission_refuses_missing_or_malformed_answers_and_exports_them_as_safe_csv()
     {
         await using var platform = new PlatformServices();
