@@ -34,5 +34,10 @@ public sealed class WidgetsJobTests
 
         var heading = await RenderAsync(new { id = "h1", type = "widget", widget = "heading", settings = new { text = "Our prices", level = "h3" } });
         Assert.Matches("<h3[^>]*>[^<]*Our prices", heading);
+
+        // Widths and effect values written as text are left out: the column fills the row and keeps its valid delay.
+        var column = await RenderAsync(new { id = "c1", type = "column", settings = new { width = new { md = "6" } }, effects = new { duration = "500", delay = 100, parallaxSpeed = "fast" } });
+        Assert.Contains("zenvavel-column col-12", column);
+        Assert.Contains("data-zv-delay=\"100\"", column);
     }
 }
