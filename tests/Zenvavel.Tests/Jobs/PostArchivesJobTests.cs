@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Platform.Data;
@@ -67,6 +68,25 @@ public sealed class PostArchivesJobTests
             Assert.Contains("Comet news", feed);
             Assert.DoesNotContain("Blog note", feed);
         }
+    }
+
+    [Fact]
+    public async Task A_post_listed_in_another_language_archive_links_to_its_page_in_that_language()
+    {
+        await using var platform = new PlatformServices();
+        var admin = await platform.SignInAsync("writer", "SuperAdmin");
+        await using (var scope = platform.Scope(admin))
+        {
+            Assert.True((await scope.ServiceProvider.GetRequiredService<PostEditorService>().CreateAsync(new PostEditorModel
+            {
+                Title = "Moon landing", Slug = "moon-landing", Body = "<p>x</p>", EditCulture = "en-US",
+            }, PostSaveIntents.Publish)).IsSuccess);
+        }
+
+        var archive = await GetAsync(platform, "/en-US/posts");
+        var link = Regex.Match(archive, "<h2><a href=\"([^\"]+)\">Moon landing</a></h2>");
+        Assert.True(link.Success, archive);
+        Assert.Contains("Moon landing", await GetAsync(platform, WebUtility.HtmlDecode(link.Groups[1].Value)));
     }
 
     private static async Task<string> GetAsync(PlatformServices platform, string path)
