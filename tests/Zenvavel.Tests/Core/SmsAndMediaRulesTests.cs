@@ -3,6 +3,7 @@ using Zenvavel.Framework.Core.Media;
 using Zenvavel.Framework.Core.Media.Player;
 using Zenvavel.Framework.Core.Settings;
 using Zenvavel.Framework.Core.Sms;
+using Zenvavel.Platform.Features.Sms.Services;
 
 namespace Zenvavel.Tests.Core;
 
@@ -43,6 +44,17 @@ public sealed class SmsAndMediaRulesTests
         Assert.Equal(["abc"], rejected);
         Assert.Equal("+447700900123", SmsPhoneNumbers.ParseList("+44 7700 900123", out _)[0].National);
         Assert.Equal("+989******567", SmsPhoneNumbers.Mask("+989121234567"));
+    }
+
+    [Fact]
+    public void A_recipient_file_whose_number_column_is_headed_in_two_words_sends_to_that_column()
+    {
+        var read = SmsRecipientFileReader.Read(new MemoryStream("Name,Mobile Number\nAli,09121234567\n"u8.ToArray()), "list.csv");
+
+        Assert.True(read.IsSuccess);
+        var row = Assert.Single(read.Value.Rows);
+        Assert.Equal("09121234567", row.Recipient);
+        Assert.Equal([new SmsParameterValue("Name", "Ali")], row.Parameters);
     }
 
     [Fact]
