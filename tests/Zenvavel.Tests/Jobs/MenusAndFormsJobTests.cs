@@ -1,11 +1,16 @@
 using System.Text;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Zenvavel.Platform.Data;
 using Zenvavel.Platform.Features.Forms.Models;
 using Zenvavel.Platform.Features.Forms.Services;
 using Zenvavel.Platform.Features.Menus.Models;
 using Zenvavel.Platform.Features.Menus.Services;
 using Zenvavel.Platform.Features.Pages.Models;
 using Zenvavel.Platform.Features.Pages.Services;
+using Zenvavel.Platform.Features.Taxonomy.Domain;
+using Zenvavel.Platform.Features.Taxonomy.Models;
+using Zenvavel.Platform.Features.Taxonomy.Services;
 
 namespace Zenvavel.Tests.Jobs;
 
@@ -69,6 +74,26 @@ public sealed class MenusAndFormsJobTests
         Assert.Equal(["/about", "/contact"], saved.Value.Select(node => node.Url));
         var tree = await scope.ServiceProvider.GetRequiredService<MenuRenderService>().GetBySystemNameAsync("main");
         Assert.Equal([("About us", "/about"), ("Write to us", "/contact")], tree.Select(node => (node.Label, node.Url)));
+    }
+
+    [Fact]
+    public async Task A_menu_item_that_points_at_a_category_links_to_the_site_rooted_category_page()
+    {
+        await using var platform = new PlatformServices();
+        var admin = await platform.SignInAsync("admin", "SuperAdmin");
+        await using var scope = platform.Scope(admin);
+        Assert.True((await scope.ServiceProvider.GetRequiredService<TermAdminService>().CreateAsync("category", new TermEditModel { Name = "Books", Slug = "books" })).IsSuccess);
+        var books = await scope.ServiceProvider.GetRequiredService<PlatformDbContext>().Set<TermTranslation>()
+            .Where(translation => translation.Slug == "books").Select(translation => translation.TermId).SingleAsync();
+        var menus = scope.ServiceProvider.GetRequiredService<MenuAdminService>();
+        var menu = await menus.CreateMenuAsync(new MenuCreateModel { Name = "Main", SystemName = "main" });
+        Assert.True((await menus.SaveTreeAsync(menu.Value, null, new MenuTreeSaveRequest
+        {
+            Items = [new MenuTreeNodeInput { SourceType = "term:category", ObjectId = books, Label = "Books" }],
+        })).IsSuccess);
+
+        var item = Assert.Single(await scope.ServiceProvider.GetRequiredService<MenuRenderService>().GetBySystemNameAsync("main"));
+        Assert.Equal(("Books", "/category/books"), (item.Label, item.Url));
     }
 
     [Fact]
