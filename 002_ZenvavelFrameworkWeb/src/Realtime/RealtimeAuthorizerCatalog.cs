@@ -7,7 +7,7 @@ namespace Zenvavel.Framework.Web.Realtime;
 
 /// <summary>The registered authorizers, indexed by prefix.</summary>
 /// <remarks>
-/// A prefix is owned by exactly ONE authorizer (plan 6.2.a). Two authorizers claiming the same segment
+/// A prefix is owned by exactly ONE authorizer. Two authorizers claiming the same segment
 /// is resolved by neither: that segment is refused outright, which makes the conflict visible instead
 /// of letting registration order pick a winner. The startup validator already turned this into a
 /// deployment failure when the container could build the set; this catalog is what runs when it cannot.

@@ -8,7 +8,7 @@ namespace Zenvavel.Framework.Web.Realtime;
 
 /// <summary>Fails deployment when two modules claim the same realtime channel prefix.</summary>
 /// <remarks>
-/// Plan item 6.2.a requires this to be a hard startup failure, and it must not wait for a connection.
+/// A duplicate is a hard startup failure, and the check must not wait for a connection.
 /// Enumeration is what surfaces the duplicate, so it is forced here rather than left to the first
 /// request that happens to resolve the services.
 /// </remarks>

@@ -1,6 +1,6 @@
 namespace Zenvavel.Framework.Web.Realtime;
 
-/// <summary>What the server remembers about one connection, for its whole life (plan 6.2.a).</summary>
+/// <summary>What the server remembers about one connection, for its whole life.</summary>
 /// <remarks>
 /// Holds the channels the connection has joined and how often it has been refused, so both survive
 /// between hub calls on the same connection.

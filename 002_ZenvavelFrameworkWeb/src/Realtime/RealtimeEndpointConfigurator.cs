@@ -8,7 +8,7 @@ using Microsoft.Extensions.Options;
 
 namespace Zenvavel.Framework.Web.Realtime;
 
-/// <summary>Maps <see cref="ZenvavelHub"/> at the configured path (plan Phase 6).</summary>
+/// <summary>Maps <see cref="ZenvavelHub"/> at the configured path.</summary>
 internal sealed class RealtimeEndpointConfigurator : IEndpointConfigurator
 {
     private readonly IOptions<RealtimeOptions> _options;
