@@ -81,7 +81,7 @@ public sealed class GuideServiceClient(
 
             // A 304 is a success with no Content. The caller keeps its cached copy and gets the
             // ETag back.
-            if (response.StatusCode == (HttpStatusCode)StatusCodes.NotModified)
+            if (response.StatusCode == HttpStatusCode.NotModified)
             {
                 var cached = new GuideAssetStream
                 {
@@ -249,10 +249,5 @@ public sealed class GuideServiceClient(
             // No readable body: the caller falls back to the generic denial.
             return null;
         }
-    }
-
-    private static class StatusCodes
-    {
-        public const int NotModified = 304;
     }
 }
