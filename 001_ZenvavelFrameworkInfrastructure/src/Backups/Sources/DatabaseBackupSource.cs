@@ -82,14 +82,14 @@ public sealed class DatabaseBackupSource : IBackupSource
     /// </summary>
     public async Task<Result> CheckAvailabilityAsync(CancellationToken cancellationToken)
     {
-        string? text = ConnectionString;
-        if (text == null)
+        string? connectionString = ConnectionString;
+        if (connectionString == null)
         {
             return Result.Failure(new Error("backup.source_unavailable", "سایت به پایگاه‌داده متصل نیست."));
         }
         try
         {
-            SqlConnection connection = await SqlServerSchemaReader.OpenAsync(text, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            SqlConnection connection = await SqlServerSchemaReader.OpenAsync(connectionString, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             try
             {
                 return Result.Success();
@@ -102,32 +102,32 @@ public sealed class DatabaseBackupSource : IBackupSource
                 }
             }
         }
-        catch (Exception value) when (value is SqlException || value is InvalidOperationException)
+        catch (Exception exception) when (exception is SqlException || exception is InvalidOperationException)
         {
-            return Result.Failure(new Error("backup.source_unavailable", "اتصال به پایگاه‌داده برقرار نشد: " + value.Message));
+            return Result.Failure(new Error("backup.source_unavailable", "اتصال به پایگاه‌داده برقرار نشد: " + exception.Message));
         }
     }
     public async Task<BackupSourceEstimate> EstimateAsync(IReadOnlyDictionary<string, string?> options, CancellationToken cancellationToken)
     {
-        string? text = ConnectionString;
-        if (text == null)
+        string? connectionString = ConnectionString;
+        if (connectionString == null)
         {
             return BackupSourceEstimate.Unknown;
         }
         try
         {
-            IReadOnlyList<BackupTable> readOnlyList = SqlServerDatabaseDumper.SelectTables(await _schemaReader.ReadAsync(text, cancellationToken).ConfigureAwait(continueOnCapturedContext: false), ReadTables(options), ExcludedTables(options));
-            long num = readOnlyList.Sum((BackupTable table) => table.EstimatedRows);
-            long num2 = readOnlyList.Sum((BackupTable table) => table.EstimatedBytes);
-            string text2 = ((num2 > 0) ? $"{readOnlyList.Count:N0} جدول، حدود {num:N0} ردیف، {FormatSize(num2)}" : $"{readOnlyList.Count:N0} جدول، حدود {num:N0} ردیف");
-            IReadOnlyList<string> readOnlyList2 = ExcludedTables(options);
-            if (readOnlyList2.Count > 0)
+            IReadOnlyList<BackupTable> tables = SqlServerDatabaseDumper.SelectTables(await _schemaReader.ReadAsync(connectionString, cancellationToken).ConfigureAwait(continueOnCapturedContext: false), ReadTables(options), ExcludedTables(options));
+            long rows = tables.Sum((BackupTable table) => table.EstimatedRows);
+            long bytes = tables.Sum((BackupTable table) => table.EstimatedBytes);
+            string summary = ((bytes > 0) ? $"{tables.Count:N0} جدول، حدود {rows:N0} ردیف، {FormatSize(bytes)}" : $"{tables.Count:N0} جدول، حدود {rows:N0} ردیف");
+            IReadOnlyList<string> excludedTables = ExcludedTables(options);
+            if (excludedTables.Count > 0)
             {
-                text2 += $" (بدون {readOnlyList2.Count:N0} جدول گزارش)";
+                summary += $" (بدون {excludedTables.Count:N0} جدول گزارش)";
             }
             // When the schema gives no byte size, the estimate assumes 512 bytes per row: 10,000
             // rows give 5,120,000 bytes.
-            return new BackupSourceEstimate(num, (num2 > 0) ? num2 : (num * 512), text2);
+            return new BackupSourceEstimate(rows, (bytes > 0) ? bytes : (rows * 512), summary);
         }
         catch (Exception exception) when (exception is SqlException || exception is NotSupportedException)
         {
@@ -150,46 +150,46 @@ public sealed class DatabaseBackupSource : IBackupSource
     public async Task<Result> CaptureAsync(IBackupWriteContext context, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(context, "context");
-        string? text = ConnectionString;
-        if (text == null)
+        string? connectionString = ConnectionString;
+        if (connectionString == null)
         {
             return Result.Failure(new Error("backup.source_unavailable", "سایت به پایگاه‌داده متصل نیست."));
         }
         DatabaseBackupFormat databaseBackupFormat = ReadFormat(context.Options);
-        IReadOnlyList<string> value = ExcludedTables(context.Options);
+        IReadOnlyList<string> excludedTables = ExcludedTables(context.Options);
         DatabaseDumpOptions databaseDumpOptions = new DatabaseDumpOptions
         {
             Tables = ReadTables(context.Options),
-            ExcludedTables = value
+            ExcludedTables = excludedTables
         };
         // The format is recorded up front because restore and restore planning read it from
         // metadata, not from options. The schema is written only when a custom schema is set, and
         // its absence later means dbo.
         context.SetMetadata("format", databaseBackupFormat.ToString());
-        string? text2 = CustomSchema;
-        if (text2 != null)
+        string? schema = CustomSchema;
+        if (schema != null)
         {
-            context.SetMetadata("schema", text2);
+            context.SetMetadata("schema", schema);
         }
-        if (value.Count > 0)
+        if (excludedTables.Count > 0)
         {
-            context.SetMetadata("excludedLogTables", string.Join(", ", value));
+            context.SetMetadata("excludedLogTables", string.Join(", ", excludedTables));
         }
         // Native capture ignores the table selection and log exclusions. Only the logical formats
         // use databaseDumpOptions.
         Result result = databaseBackupFormat switch
         {
-            DatabaseBackupFormat.Script => await CaptureLogicalAsync(context, text, databaseDumpOptions, "database.sql", script: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
-            DatabaseBackupFormat.Native => await CaptureNativeAsync(context, text, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
-            _ => await CaptureLogicalAsync(context, text, databaseDumpOptions, "database.pbd", script: false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+            DatabaseBackupFormat.Script => await CaptureLogicalAsync(context, connectionString, databaseDumpOptions, "database.sql", script: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+            DatabaseBackupFormat.Native => await CaptureNativeAsync(context, connectionString, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+            _ => await CaptureLogicalAsync(context, connectionString, databaseDumpOptions, "database.pbd", script: false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
         };
         return result;
     }
     public async Task<Result> RestoreAsync(IBackupReadContext context, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(context, "context");
-        string? text = ConnectionString;
-        if (text == null)
+        string? connectionString = ConnectionString;
+        if (connectionString == null)
         {
             return Result.Failure(new Error("backup.source_unavailable", "سایت به پایگاه‌داده متصل نیست."));
         }
@@ -197,8 +197,8 @@ public sealed class DatabaseBackupSource : IBackupSource
         // was captured whatever the format option is now. A missing or unparseable format means
         // the default table dump.
         DatabaseBackupFormat format = ReadFormat(context.Metadata);
-        string text2 = context.Metadata.GetValueOrDefault("entry") ?? DefaultEntry(format);
-        if (!context.HasEntry(text2))
+        string entry = context.Metadata.GetValueOrDefault("entry") ?? DefaultEntry(format);
+        if (!context.HasEntry(entry))
         {
             return Result.Failure(new Error("backup.entry_missing", "دادهٔ پایگاه‌داده در این بستهٔ پشتیبان پیدا نشد."));
         }
@@ -208,10 +208,10 @@ public sealed class DatabaseBackupSource : IBackupSource
             case DatabaseBackupFormat.Script:
                 return Result.Failure(new Error("backup.restore_unsupported", "این پشتیبان به قالب اسکریپت SQL گرفته شده و فقط به‌صورت دستی (با SSMS یا ابزار هاست) قابل بازیابی است. برای بازیابی از پنل، قالب پیش‌فرض را انتخاب کنید."));
             case DatabaseBackupFormat.Native:
-                return await RestoreNativeAsync(context, text, text2, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                return await RestoreNativeAsync(context, connectionString, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             default:
             {
-                Stream stream = await context.OpenReadAsync(text2, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                Stream stream = await context.OpenReadAsync(entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 try
                 {
                     // The transaction mode comes from this restore's options, not from the backup.
@@ -227,7 +227,7 @@ public sealed class DatabaseBackupSource : IBackupSource
                     {
                         context.Progress.Log("بازیابی در حالت «هر جدول جداگانه» اجرا می‌شود: فضای لاگ کمتری لازم است، اما شکست وسط کار با برگشت خودکار جبران نمی‌شود.");
                     }
-                    Result<DatabaseRestoreReport> result = await _restorer.RestoreAsync(stream, text, databaseRestoreOptions, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                    Result<DatabaseRestoreReport> result = await _restorer.RestoreAsync(stream, connectionString, databaseRestoreOptions, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                     if (result.IsFailure)
                     {
                         return Result.Failure(((Result)result).Error);
@@ -252,8 +252,8 @@ public sealed class DatabaseBackupSource : IBackupSource
     public async Task<Result<DatabaseRestorePlan>> PlanRestoreAsync(IBackupReadContext context, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(context, "context");
-        string? text = ConnectionString;
-        if (text == null)
+        string? connectionString = ConnectionString;
+        if (connectionString == null)
         {
             return Result.Failure<DatabaseRestorePlan>(new Error("backup.source_unavailable", "سایت به پایگاه‌داده متصل نیست."));
         }
@@ -268,7 +268,7 @@ public sealed class DatabaseBackupSource : IBackupSource
         Stream stream = await context.OpenReadAsync(entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         try
         {
-            return await _restorer.PlanAsync(stream, text, new DatabaseRestoreOptions
+            return await _restorer.PlanAsync(stream, connectionString, new DatabaseRestoreOptions
             {
                 SchemaMap = BuildSchemaMap(context.Metadata)
             }, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -293,32 +293,32 @@ public sealed class DatabaseBackupSource : IBackupSource
             }
             // Metadata beyond format, schema and exclusions is written only after a successful
             // dump. Each migration gets its own key, "migration.<name>".
-            DatabaseDumpReport value = result.Value;
-            context.SetItemCount(value.RowCount);
+            DatabaseDumpReport report = result.Value;
+            context.SetItemCount(report.RowCount);
             context.SetMetadata("entry", entry);
-            context.SetMetadata("database", value.DatabaseName);
-            context.SetMetadata("rows", value.RowCount.ToString(CultureInfo.InvariantCulture));
-            context.SetMetadata("tables", value.TableCount.ToString(CultureInfo.InvariantCulture));
-            context.SetMetadata("snapshotConsistent", value.SnapshotConsistent ? "true" : "false");
-            foreach ((string name, string text) in value.Migrations)
+            context.SetMetadata("database", report.DatabaseName);
+            context.SetMetadata("rows", report.RowCount.ToString(CultureInfo.InvariantCulture));
+            context.SetMetadata("tables", report.TableCount.ToString(CultureInfo.InvariantCulture));
+            context.SetMetadata("snapshotConsistent", report.SnapshotConsistent ? "true" : "false");
+            foreach ((string name, string version) in report.Migrations)
             {
-                context.SetMetadata("migration." + name, text);
+                context.SetMetadata("migration." + name, version);
             }
-            if (!value.SnapshotConsistent)
+            if (!report.SnapshotConsistent)
             {
                 context.Progress.Log("این پایگاه‌داده از snapshot isolation پشتیبانی نمی‌کند؛ پشتیبان در سطح هر جدول سازگار است اما یک لحظهٔ واحد از کل پایگاه‌داده نیست.");
             }
-            if (value.UnsupportedColumns.Count > 0)
+            if (report.UnsupportedColumns.Count > 0)
             {
-                context.SetMetadata("skippedColumns", string.Join(", ", value.UnsupportedColumns));
+                context.SetMetadata("skippedColumns", string.Join(", ", report.UnsupportedColumns));
                 // Names at most ten columns. With 12 skipped columns the message lists ten and
                 // ends with " و …". The full list goes to the metadata and the logger.
-                context.Progress.Log(string.Concat($"{value.UnsupportedColumns.Count:N0} ستون با نوع دادهٔ غیرقابل‌حمل در بسته ذخیره نشد: ", string.Join("، ", value.UnsupportedColumns.Take(10)), (value.UnsupportedColumns.Count > 10) ? " و …" : string.Empty));
+                context.Progress.Log(string.Concat($"{report.UnsupportedColumns.Count:N0} ستون با نوع دادهٔ غیرقابل‌حمل در بسته ذخیره نشد: ", string.Join("، ", report.UnsupportedColumns.Take(10)), (report.UnsupportedColumns.Count > 10) ? " و …" : string.Empty));
                 ILogger<DatabaseBackupSource> logger = _logger;
                 LoggerExtensions.LogWarning(logger, "The database dump excluded {Count} columns with no portable encoding: {Columns}.", new object[2]
                 {
-                    value.UnsupportedColumns.Count,
-                    string.Join(", ", value.UnsupportedColumns)
+                    report.UnsupportedColumns.Count,
+                    string.Join(", ", report.UnsupportedColumns)
                 });
             }
             return Result.Success();
@@ -480,11 +480,11 @@ public sealed class DatabaseBackupSource : IBackupSource
     private Dictionary<string, string>? BuildSchemaMap(IReadOnlyDictionary<string, string?> metadata)
     {
         Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        string valueOrDefault = metadata.GetValueOrDefault("schema") ?? "dbo";
-        string text = CustomSchema ?? "dbo";
-        if (!string.Equals(valueOrDefault, text, StringComparison.OrdinalIgnoreCase))
+        string sourceSchema = metadata.GetValueOrDefault("schema") ?? "dbo";
+        string targetSchema = CustomSchema ?? "dbo";
+        if (!string.Equals(sourceSchema, targetSchema, StringComparison.OrdinalIgnoreCase))
         {
-            dictionary[valueOrDefault] = text;
+            dictionary[sourceSchema] = targetSchema;
         }
         return dictionary;
     }
