@@ -131,8 +131,7 @@ public sealed class DatabaseBackupSource : IBackupSource
         }
         catch (Exception exception) when (exception is SqlException || exception is NotSupportedException)
         {
-            ILogger<DatabaseBackupSource> logger = _logger;
-            LoggerExtensions.LogWarning(logger, exception, "The database estimate could not be produced.", Array.Empty<object>());
+            LoggerExtensions.LogWarning(_logger, exception, "The database estimate could not be produced.", Array.Empty<object>());
             return BackupSourceEstimate.Unknown;
         }
     }
@@ -177,13 +176,12 @@ public sealed class DatabaseBackupSource : IBackupSource
         }
         // Native capture ignores the table selection and log exclusions. Only the logical formats
         // use databaseDumpOptions.
-        Result result = databaseBackupFormat switch
+        return databaseBackupFormat switch
         {
             DatabaseBackupFormat.Script => await CaptureLogicalAsync(context, connectionString, databaseDumpOptions, "database.sql", script: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
             DatabaseBackupFormat.Native => await CaptureNativeAsync(context, connectionString, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
             _ => await CaptureLogicalAsync(context, connectionString, databaseDumpOptions, "database.pbd", script: false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
         };
-        return result;
     }
     public async Task<Result> RestoreAsync(IBackupReadContext context, CancellationToken cancellationToken)
     {
@@ -314,8 +312,7 @@ public sealed class DatabaseBackupSource : IBackupSource
                 // Names at most ten columns. With 12 skipped columns the message lists ten and
                 // ends with " و …". The full list goes to the metadata and the logger.
                 context.Progress.Log(string.Concat($"{report.UnsupportedColumns.Count:N0} ستون با نوع دادهٔ غیرقابل‌حمل در بسته ذخیره نشد: ", string.Join("، ", report.UnsupportedColumns.Take(10)), (report.UnsupportedColumns.Count > 10) ? " و …" : string.Empty));
-                ILogger<DatabaseBackupSource> logger = _logger;
-                LoggerExtensions.LogWarning(logger, "The database dump excluded {Count} columns with no portable encoding: {Columns}.", new object[2]
+                LoggerExtensions.LogWarning(_logger, "The database dump excluded {Count} columns with no portable encoding: {Columns}.", new object[2]
                 {
                     report.UnsupportedColumns.Count,
                     string.Join(", ", report.UnsupportedColumns)
@@ -362,8 +359,7 @@ public sealed class DatabaseBackupSource : IBackupSource
             }
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
             {
-                ILogger<DatabaseBackupSource> logger = _logger;
-                LoggerExtensions.LogWarning(logger, "The temporary native backup file could not be deleted: {Error}", new object[1] { exception.Message });
+                LoggerExtensions.LogWarning(_logger, "The temporary native backup file could not be deleted: {Error}", new object[1] { exception.Message });
             }
         }
     }
@@ -413,8 +409,7 @@ public sealed class DatabaseBackupSource : IBackupSource
             }
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
             {
-                ILogger<DatabaseBackupSource> logger = _logger;
-                LoggerExtensions.LogWarning(logger, "The staged native backup could not be deleted: {Error}", new object[1] { exception.Message });
+                LoggerExtensions.LogWarning(_logger, "The staged native backup could not be deleted: {Error}", new object[1] { exception.Message });
             }
         }
     }
@@ -440,11 +435,9 @@ public sealed class DatabaseBackupSource : IBackupSource
     {
         if (!values.TryGetValue("tables", out var value) || string.IsNullOrWhiteSpace(value))
         {
-            IReadOnlyList<string> readOnlyList = Array.Empty<string>();
-            return readOnlyList;
+            return Array.Empty<string>();
         }
-        IReadOnlyList<string> readOnlyList2 = [.. value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
-        return readOnlyList2;
+        return [.. value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
     }
     /// <summary>
     /// Log tables are excluded only when "excludeLogs" parses as a bool and is true. "True" counts,
