@@ -228,7 +228,7 @@ public sealed class DatabaseBackupSource : IBackupSource
                     Result<DatabaseRestoreReport> result = await _restorer.RestoreAsync(stream, connectionString, databaseRestoreOptions, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                     if (result.IsFailure)
                     {
-                        return Result.Failure(((Result)result).Error);
+                        return Result.Failure(result.Error);
                     }
                     foreach (string warning in result.Value.Warnings)
                     {
@@ -287,7 +287,7 @@ public sealed class DatabaseBackupSource : IBackupSource
             Result<DatabaseDumpReport> result = (script ? (await _dumper.DumpScriptAsync(connectionString, stream, options, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)) : (await _dumper.DumpAsync(connectionString, stream, options, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)));
             if (result.IsFailure)
             {
-                return Result.Failure(((Result)result).Error);
+                return Result.Failure(result.Error);
             }
             // Metadata beyond format, schema and exclusions is written only after a successful
             // dump. Each migration gets its own key, "migration.<name>".
@@ -334,7 +334,7 @@ public sealed class DatabaseBackupSource : IBackupSource
         Result<string> produced = await _dumper.BackupToDiskAsync(connectionString, tempDirectory, context.Progress, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         if (produced.IsFailure)
         {
-            return Result.Failure(((Result)produced).Error);
+            return Result.Failure(produced.Error);
         }
         // Nothing exists to delete when the backup step fails, because that returns before this
         // try. From here on, the produced file is removed even if adding it to the package fails
@@ -455,7 +455,7 @@ public sealed class DatabaseBackupSource : IBackupSource
     /// Uses binary thresholds and one optional decimal in the current culture. 1,572,864 bytes
     /// shows as 1.5 MB and 1,073,741,824 as 1 GB. 1023 stays in bytes.
     /// </summary>
-    private static string FormatSize(long bytes) => ((bytes >= 1048576) ? ((bytes >= 1073741824) ? $"{(double)bytes / 1073741824.0:0.#} گیگابایت" : $"{(double)bytes / 1048576.0:0.#} مگابایت") : ((bytes >= 1024) ? $"{(double)bytes / 1024.0:0.#} کیلوبایت" : $"{bytes} بایت"));
+    private static string FormatSize(long bytes) => ((bytes >= 1048576) ? ((bytes >= 1073741824) ? $"{bytes / 1073741824.0:0.#} گیگابایت" : $"{bytes / 1048576.0:0.#} مگابایت") : ((bytes >= 1024) ? $"{bytes / 1024.0:0.#} کیلوبایت" : $"{bytes} بایت"));
     private static DatabaseRestoreTransactionMode ReadTransactionMode(IReadOnlyDictionary<string, string?> values)
     {
         if (!values.TryGetValue("restoreTransaction", out var value) || !Enum.TryParse<DatabaseRestoreTransactionMode>(value, ignoreCase: true, out var result))
