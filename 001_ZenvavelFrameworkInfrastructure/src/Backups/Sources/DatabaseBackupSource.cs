@@ -24,7 +24,7 @@ public sealed class DatabaseBackupSource : IBackupSource
     private LocalBackupStore _store;
     private IOptions<BackupOptions> _backupOptions;
     private ILogger<DatabaseBackupSource> _logger;
-    private const string NativeEntry = "database.pbd";
+    private const string DumpEntry = "database.pbd";
     private const string ScriptEntry = "database.sql";
     private const string NativeBackupEntry = "database.bak";
     private const string FormatKey = "format";
