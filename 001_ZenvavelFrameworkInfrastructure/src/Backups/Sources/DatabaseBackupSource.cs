@@ -164,23 +164,23 @@ public sealed class DatabaseBackupSource : IBackupSource
         // The format is recorded up front because restore and restore planning read it from
         // metadata, not from options. The schema is written only when a custom schema is set, and
         // its absence later means dbo.
-        context.SetMetadata("format", databaseBackupFormat.ToString());
+        context.SetMetadata(FormatKey, databaseBackupFormat.ToString());
         string? schema = CustomSchema;
         if (schema != null)
         {
-            context.SetMetadata("schema", schema);
+            context.SetMetadata(SchemaKey, schema);
         }
         if (excludedTables.Count > 0)
         {
-            context.SetMetadata("excludedLogTables", string.Join(", ", excludedTables));
+            context.SetMetadata(ExcludedLogsKey, string.Join(", ", excludedTables));
         }
         // Native capture ignores the table selection and log exclusions. Only the logical formats
         // use databaseDumpOptions.
         return databaseBackupFormat switch
         {
-            DatabaseBackupFormat.Script => await CaptureLogicalAsync(context, connectionString, databaseDumpOptions, "database.sql", script: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+            DatabaseBackupFormat.Script => await CaptureLogicalAsync(context, connectionString, databaseDumpOptions, ScriptEntry, script: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
             DatabaseBackupFormat.Native => await CaptureNativeAsync(context, connectionString, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
-            _ => await CaptureLogicalAsync(context, connectionString, databaseDumpOptions, "database.pbd", script: false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
+            _ => await CaptureLogicalAsync(context, connectionString, databaseDumpOptions, DumpEntry, script: false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false),
         };
     }
     public async Task<Result> RestoreAsync(IBackupReadContext context, CancellationToken cancellationToken)
@@ -195,7 +195,7 @@ public sealed class DatabaseBackupSource : IBackupSource
         // was captured whatever the format option is now. A missing or unparseable format means
         // the default table dump.
         DatabaseBackupFormat format = ReadFormat(context.Metadata);
-        string entry = context.Metadata.GetValueOrDefault("entry") ?? DefaultEntry(format);
+        string entry = context.Metadata.GetValueOrDefault(EntryKey) ?? DefaultEntry(format);
         if (!context.HasEntry(entry))
         {
             return Result.Failure(new Error("backup.entry_missing", "دادهٔ پایگاه‌داده در این بستهٔ پشتیبان پیدا نشد."));
@@ -262,7 +262,7 @@ public sealed class DatabaseBackupSource : IBackupSource
             return Result.Failure<DatabaseRestorePlan>(new Error("backup.plan_unavailable", "پیش‌بررسی فقط برای قالب پیش‌فرض پشتیبان در دسترس است."));
         }
         // Matches DefaultEntry for the default format.
-        string entry = context.Metadata.GetValueOrDefault("entry") ?? "database.pbd";
+        string entry = context.Metadata.GetValueOrDefault(EntryKey) ?? DumpEntry;
         Stream stream = await context.OpenReadAsync(entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         try
         {
@@ -293,11 +293,11 @@ public sealed class DatabaseBackupSource : IBackupSource
             // dump. Each migration gets its own key, "migration.<name>".
             DatabaseDumpReport report = result.Value;
             context.SetItemCount(report.RowCount);
-            context.SetMetadata("entry", entry);
-            context.SetMetadata("database", report.DatabaseName);
-            context.SetMetadata("rows", report.RowCount.ToString(CultureInfo.InvariantCulture));
-            context.SetMetadata("tables", report.TableCount.ToString(CultureInfo.InvariantCulture));
-            context.SetMetadata("snapshotConsistent", report.SnapshotConsistent ? "true" : "false");
+            context.SetMetadata(EntryKey, entry);
+            context.SetMetadata(DatabaseKey, report.DatabaseName);
+            context.SetMetadata(RowsKey, report.RowCount.ToString(CultureInfo.InvariantCulture));
+            context.SetMetadata(TablesKey, report.TableCount.ToString(CultureInfo.InvariantCulture));
+            context.SetMetadata(ConsistentKey, report.SnapshotConsistent ? "true" : "false");
             foreach ((string name, string version) in report.Migrations)
             {
                 context.SetMetadata("migration." + name, version);
@@ -308,7 +308,7 @@ public sealed class DatabaseBackupSource : IBackupSource
             }
             if (report.UnsupportedColumns.Count > 0)
             {
-                context.SetMetadata("skippedColumns", string.Join(", ", report.UnsupportedColumns));
+                context.SetMetadata(SkippedColumnsKey, string.Join(", ", report.UnsupportedColumns));
                 // Names at most ten columns. With 12 skipped columns the message lists ten and
                 // ends with " و …". The full list goes to the metadata and the logger.
                 context.Progress.Log(string.Concat($"{report.UnsupportedColumns.Count:N0} ستون با نوع دادهٔ غیرقابل‌حمل در بسته ذخیره نشد: ", string.Join("، ", report.UnsupportedColumns.Take(10)), (report.UnsupportedColumns.Count > 10) ? " و …" : string.Empty));
@@ -341,11 +341,11 @@ public sealed class DatabaseBackupSource : IBackupSource
         // or is cancelled.
         try
         {
-            await context.AddFileAsync("database.bak", produced.Value, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            context.SetMetadata("entry", "database.bak");
+            await context.AddFileAsync(NativeBackupEntry, produced.Value, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            context.SetMetadata(EntryKey, NativeBackupEntry);
             // For a native backup, the recorded database name is the produced file's name without
             // its extension.
-            context.SetMetadata("database", Path.GetFileNameWithoutExtension(produced.Value));
+            context.SetMetadata(DatabaseKey, Path.GetFileNameWithoutExtension(produced.Value));
             context.SetItemCount(1L);
             return Result.Success();
         }
@@ -415,13 +415,13 @@ public sealed class DatabaseBackupSource : IBackupSource
     }
     private static string DefaultEntry(DatabaseBackupFormat format) => format switch
     {
-        DatabaseBackupFormat.Script => "database.sql", 
-        DatabaseBackupFormat.Native => "database.bak", 
-        _ => "database.pbd", 
+        DatabaseBackupFormat.Script => ScriptEntry, 
+        DatabaseBackupFormat.Native => NativeBackupEntry, 
+        _ => DumpEntry, 
     };
     private static DatabaseBackupFormat ReadFormat(IReadOnlyDictionary<string, string?> values)
     {
-        if (!values.TryGetValue("format", out var value) || !Enum.TryParse<DatabaseBackupFormat>(value, ignoreCase: true, out var result))
+        if (!values.TryGetValue(FormatKey, out var value) || !Enum.TryParse<DatabaseBackupFormat>(value, ignoreCase: true, out var result))
         {
             return DatabaseBackupFormat.SqlCopy;
         }
@@ -473,7 +473,7 @@ public sealed class DatabaseBackupSource : IBackupSource
     private Dictionary<string, string>? BuildSchemaMap(IReadOnlyDictionary<string, string?> metadata)
     {
         Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        string sourceSchema = metadata.GetValueOrDefault("schema") ?? "dbo";
+        string sourceSchema = metadata.GetValueOrDefault(SchemaKey) ?? "dbo";
         string targetSchema = CustomSchema ?? "dbo";
         if (!string.Equals(sourceSchema, targetSchema, StringComparison.OrdinalIgnoreCase))
         {
