@@ -163,7 +163,7 @@ public static class SmsPhoneNumbers
             if (char.IsDigit(character))
             {
                 // Persian (۰-۹) and Arabic-Indic digits read as their ASCII values.
-                builder.Append((char)('0' + (int)CharUnicodeInfo.GetDecimalDigitValue(character)));
+                builder.Append((char)('0' + CharUnicodeInfo.GetDecimalDigitValue(character)));
             }
             else if (!(char.IsWhiteSpace(character) || character is '-' or '.' or '(' or ')' or '\u200C'))
             {

@@ -249,7 +249,7 @@ public sealed class SqlServerDatabaseRestorer(
             Result<DatabaseRestorePlan> planResult = BuildPlan(reader, snapshot, options);
             if (!planResult.IsSuccess)
             {
-                return Result.Failure<DatabaseRestoreReport>((Error)planResult.Error!);
+                return Result.Failure<DatabaseRestoreReport>(planResult.Error);
             }
 
             DatabaseRestorePlan plan = planResult.Value!;
