@@ -22,7 +22,7 @@ namespace Zenvavel.Framework.Web.Ui;
 [HtmlTargetElement("source", Attributes = "[src^=/]")]
 [HtmlTargetElement("video", Attributes = "[src^=/]")]
 [HtmlTargetElement("audio", Attributes = "[src^=/]")]
-[HtmlTargetElement("*", Attributes = "zenvavel-site-local")]
+[HtmlTargetElement("*", Attributes = OptOutAttributeName)]
 public sealed class SiteLocalUrlTagHelper : TagHelper
 {
     /// <summary>
@@ -48,7 +48,7 @@ public sealed class SiteLocalUrlTagHelper : TagHelper
     /// When true, root-relative static/navigation URL attributes are prefixed with the
     /// current <see cref="Microsoft.AspNetCore.Http.HttpRequest.PathBase"/>.
     /// </summary>
-    [HtmlAttributeName("zenvavel-site-local")]
+    [HtmlAttributeName(OptOutAttributeName)]
     public bool SiteLocal { get; set; } = true;
 
     /// <inheritdoc />
