@@ -94,24 +94,24 @@ public static class WorkflowExpression
     public static bool Evaluate(string? left, WorkflowComparison comparison, string? right, WorkflowVariables variables)
     {
         ArgumentNullException.ThrowIfNull(variables);
-        var left_ = Value(left, variables);
-        var right_ = Value(right, variables);
+        var leftValue = Value(left, variables);
+        var rightValue = Value(right, variables);
         // Equals and NotEquals ignore case, and null equals only null. Contains is false when
         // either side is missing. IsEmpty, IsTrue and their opposites read only the left side, and
         // an unknown comparison is false.
         return comparison switch
         {
-            WorkflowComparison.Equals => string.Equals(left_, right_, StringComparison.OrdinalIgnoreCase),
-            WorkflowComparison.NotEquals => !string.Equals(left_, right_, StringComparison.OrdinalIgnoreCase),
-            WorkflowComparison.Contains => left_ is not null && right_ is not null && left_.Contains(right_, StringComparison.OrdinalIgnoreCase),
-            WorkflowComparison.IsEmpty => string.IsNullOrWhiteSpace(left_),
-            WorkflowComparison.IsNotEmpty => !string.IsNullOrWhiteSpace(left_),
-            WorkflowComparison.IsTrue => IsTruthy(left_),
-            WorkflowComparison.IsFalse => !IsTruthy(left_),
-            WorkflowComparison.GreaterThan => Compare(left_, right_) > 0,
-            WorkflowComparison.GreaterOrEqual => Compare(left_, right_) >= 0,
-            WorkflowComparison.LessThan => Compare(left_, right_) < 0,
-            WorkflowComparison.LessOrEqual => Compare(left_, right_) <= 0,
+            WorkflowComparison.Equals => string.Equals(leftValue, rightValue, StringComparison.OrdinalIgnoreCase),
+            WorkflowComparison.NotEquals => !string.Equals(leftValue, rightValue, StringComparison.OrdinalIgnoreCase),
+            WorkflowComparison.Contains => leftValue is not null && rightValue is not null && leftValue.Contains(rightValue, StringComparison.OrdinalIgnoreCase),
+            WorkflowComparison.IsEmpty => string.IsNullOrWhiteSpace(leftValue),
+            WorkflowComparison.IsNotEmpty => !string.IsNullOrWhiteSpace(leftValue),
+            WorkflowComparison.IsTrue => IsTruthy(leftValue),
+            WorkflowComparison.IsFalse => !IsTruthy(leftValue),
+            WorkflowComparison.GreaterThan => Compare(leftValue, rightValue) > 0,
+            WorkflowComparison.GreaterOrEqual => Compare(leftValue, rightValue) >= 0,
+            WorkflowComparison.LessThan => Compare(leftValue, rightValue) < 0,
+            WorkflowComparison.LessOrEqual => Compare(leftValue, rightValue) <= 0,
             _ => false,
         };
     }
