@@ -1,57 +1,62 @@
-using System.ComponentModel.DataAnnotations;
-using Zenvavel.Framework.Core.Widgets;
 using Microsoft.AspNetCore.Mvc;
+using Zenvavel.Framework.Core.Widgets;
 
 namespace Zenvavel.Platform.Features.Widgets.Catalog.TaxonomyList;
 
-/// <summary>Settings of the taxonomy term list widget.</summary>
-public sealed class TaxonomyListSettings : IWidgetCacheTags
+public sealed record TaxonomyListViewModel(
+    TaxonomyListSettings Settings,
+    IReadOnlyList<TaxonomyListItem> Items,
+    int MaxCount);
+
+[ViewComponent(Name = "taxonomy-list")]
+[Widget("taxonomyList", DisplayName = "دسته‌ها و برچسب‌ها", Category = "content", Icon = "ri-price-tag-3-line", SettingsType = typeof(TaxonomyListSettings), IsCacheable = true, CacheDurationSeconds = 300)]
+public sealed class TaxonomyListViewComponent(IEnumerable<IWidgetPostProvider> providers) : ViewComponent
 {
-    /// <summary>
-    /// The taxonomy value feeds the cache tag, so the choices here decide which "taxonomy:" tags
-    /// can exist.
-    /// </summary>
-    [RegularExpression("^(category|tag)$")]
-    [Display(Name = "طبقه‌بندی")]
-    [WidgetField(WidgetFieldKind.Select, Order = 10, Options = "category:دسته‌ها|tag:برچسب‌ها")]
-    public string Taxonomy { get; set; } = "category";
+    public async Task<IViewComponentResult> InvokeAsync(TaxonomyListSettings settings)
+    {
+        // Only the first registered provider is used; with none registered the widget renders with
+        // no terms rather than failing.
+        var provider = providers.FirstOrDefault();
+        var terms = provider is null
+            ? Array.Empty<WidgetTaxonomyTerm>()
+            : await provider.GetTermsAsync(settings.Taxonomy, null, 200);
+        var filtered = terms
+            .Where(term => !settings.HideEmpty || term.PostCount > 0)
+            .ToList();
+        // The tree layout applies only to categories; any other taxonomy falls back to the flat
+        // ordered list even when "tree" is chosen.
+        var items = settings.Layout == "tree" && settings.Taxonomy == "category"
+            ? FlattenTree(filtered, settings.Count)
+            : Order(filtered, settings).Take(Math.Clamp(settings.Count, 1, 200)).Select(term => new TaxonomyListItem(term, 0)).ToArray();
+        // MaxCount is taken over all filtered terms, not just the shown ones, so bar widths stay
+        // comparable; an empty list gives 0.
+        return View(new TaxonomyListViewModel(settings, items, filtered.Count == 0 ? 0 : filtered.Max(term => term.PostCount)));
+    }
 
-    [RegularExpression("^(list|chips|cloud|tree)$")]
-    [Display(Name = "نمایش")]
-    [WidgetField(WidgetFieldKind.Select, Order = 20, Options = "list:فهرست|chips:نشان‌ها|cloud:ابر برچسب|tree:درختی")]
-    public string Layout { get; set; } = "list";
+    private static IEnumerable<WidgetTaxonomyTerm> Order(IEnumerable<WidgetTaxonomyTerm> terms, TaxonomyListSettings settings)
+        => settings.OrderBy == "count"
+            ? settings.Descending ? terms.OrderByDescending(term => term.PostCount).ThenBy(term => term.Name) : terms.OrderBy(term => term.PostCount).ThenBy(term => term.Name)
+            : settings.Descending ? terms.OrderByDescending(term => term.Name) : terms.OrderBy(term => term.Name);
 
-    [RegularExpression("^(name|count)$")]
-    [Display(Name = "مرتب‌سازی")]
-    [WidgetField(WidgetFieldKind.Select, Order = 30, Options = "name:نام|count:تعداد مطلب")]
-    public string OrderBy { get; set; } = "name";
-
-    [Display(Name = "ترتیب نزولی")]
-    [WidgetField(WidgetFieldKind.Boolean, Order = 40)]
-    public bool Descending { get; set; }
-
-    /// <summary>
-    /// Caps how many terms are shown, between 1 and 200; the default of 30 applies when unset.
-    /// </summary>
-    [Range(1, 200)]
-    [Display(Name = "حداکثر تعداد")]
-    [WidgetField(WidgetFieldKind.Number, Order = 50)]
-    public int Count { get; set; } = 30;
-
-    [Display(Name = "پنهان‌کردن موارد خالی")]
-    [WidgetField(WidgetFieldKind.Boolean, Order = 60)]
-    public bool HideEmpty { get; set; } = true;
-
-    [Display(Name = "نمایش تعداد مطالب")]
-    [WidgetField(WidgetFieldKind.Boolean, Order = 70)]
-    public bool ShowCount { get; set; } = true;
-
-    /// <summary>
-    /// "posts:all" is included because post counts per term change whenever any post changes, not
-    /// only when terms do; e.g. tag settings produce "posts:all" and "taxonomy:tag".
-    /// </summary>
-    public IReadOnlyList<string> GetCacheTags() => ["posts:all", "taxonomy:" + Taxonomy];
+    private static IReadOnlyList<TaxonomyListItem> FlattenTree(IReadOnlyList<WidgetTaxonomyTerm> terms, int count)
+    {
+        var result = new List<TaxonomyListItem>();
+        var ids = terms.Select(term => term.Id).ToHashSet();
+        // Terms whose parent is missing from the fetched set are treated as roots under
+        // Guid.Empty, so a child is never dropped because its parent was filtered out or cut off.
+        var children = terms.ToLookup(term => term.ParentId is { } parent && ids.Contains(parent) ? parent : Guid.Empty);
+        void Add(Guid parent, int depth)
+        {
+            foreach (var term in children[parent].OrderBy(item => item.Name))
+            {
+                // The cap counts all nodes across depths, so a deep first branch can use up the
+                // limit before later roots appear; Count is clamped to 1..200.
+                if (result.Count >= Math.Clamp(count, 1, 200)) return;
+                result.Add(new TaxonomyListItem(term, depth));
+                Add(term.Id, depth + 1);
+            }
+        }
+        Add(Guid.Empty, 0);
+        return result;
+    }
 }
-
-/// <summary>One row of the list; Depth only matters for the tree layout.</summary>
-public sealed record TaxonomyListItem(WidgetTaxonomyTerm Term, int Depth);
