@@ -114,9 +114,7 @@ public sealed class ReportsApiController(AuditQueryService audit, SystemLogQuery
             counts,
             categories);
 
-        // Page size 50 is written here and not read from the query or service, so it must match
-        // what GetPageAsync actually returns per page.
-        return ApiOk(result, new ApiPageInfo(query.Page, 50, total));
+        return ApiOk(result, new ApiPageInfo(query.Page, SystemLogQueryService.PageSize, total));
     }
 
     // ─── لاگ فعالیت ───────────────────────────────────────────────────────

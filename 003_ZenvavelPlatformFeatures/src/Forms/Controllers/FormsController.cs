@@ -65,7 +65,7 @@ public sealed class FormsController(
     {
         Form = new FormEditModel(),
         Fields = StarterFields(),
-        MaxFields = 80,
+        MaxFields = FormSchemaValidator.MaxFields,
     });
 
     [HttpGet("{id:guid}")]

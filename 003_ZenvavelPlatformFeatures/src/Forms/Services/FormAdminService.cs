@@ -90,7 +90,7 @@ public sealed class FormAdminService(
             Form = form.Settings,
             Fields = FormSchemaValidator.Deserialize(form.FieldsJson),
             SubmissionCount = form.SubmissionCount,
-            MaxFields = 80,
+            MaxFields = FormSchemaValidator.MaxFields,
             ProvisionedNote = descriptor?.Description,
             IsProvisioned = descriptor is not null,
         };

@@ -20,9 +20,9 @@ public sealed class PageAutosaveInput
     public string? Slug { get; set; }
 
     /// <summary>
-    /// Must match PageEditorModel.MaxBodyChars so autosave accepts the same bodies as a full save.
+    /// PageEditorModel.MaxBodyChars, so autosave accepts the same bodies as a full save.
     /// </summary>
-    [ComponentModel::DataAnnotations.StringLength(2_000_000)]
+    [ComponentModel::DataAnnotations.StringLength(PageEditorModel.MaxBodyChars)]
     public string? Body { get; set; }
 
     /// <summary>

@@ -10,6 +10,6 @@ public sealed class PageCustomFieldModel
     [StringLength(128)]
     public string? Key { get; set; }
 
-    [StringLength(16000)]
+    [StringLength(PageEditorModel.MaxCustomFieldValueChars)]
     public string? Value { get; set; }
 }

@@ -18,8 +18,7 @@ public sealed record PageAutosaveNotice(
 public sealed class PageEditorModel
 {
     /// <summary>
-    /// Shared cap for Body; PageAutosaveInput repeats 2,000,000 as a literal, so both must change
-    /// together.
+    /// Shared cap for Body; PageAutosaveInput's Body uses it too.
     /// </summary>
     public const int MaxBodyChars = 2_000_000;
 

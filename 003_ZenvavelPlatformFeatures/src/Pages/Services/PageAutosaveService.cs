@@ -53,7 +53,7 @@ public sealed class PageAutosaveService
 
         // Rejected before any database work; the later Take(50) only matters after blank keys are
         // dropped, so it never drops a field that passed this check.
-        if (input.CustomFields.Count > 50)
+        if (input.CustomFields.Count > PageEditorModel.MaxCustomFields)
         {
             return Result.Failure<PageAutosaveResult>(
                 new Error("page.autosave_limits", "تعداد فیلدهای نسخهٔ خودکار بیش از حد مجاز است."));
@@ -99,7 +99,7 @@ public sealed class PageAutosaveService
             seo.Value,
             input.CustomFields
                 .Where(item => !string.IsNullOrWhiteSpace(item.Key))
-                .Take(50)
+                .Take(PageEditorModel.MaxCustomFields)
                 .Select(item => new PageCustomFieldModel
                 {
                     Key = item.Key.Trim(),

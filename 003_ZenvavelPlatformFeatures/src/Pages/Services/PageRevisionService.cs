@@ -280,7 +280,7 @@ public sealed class PageRevisionService(
         // Keeps at most 50 fields, and only the first field for each key. Keys are cut to 128
         // characters and compared ignoring case. For example, two 200-character keys that share
         // their first 128 characters count as one key.
-        foreach (var field in fields.Take(50).DistinctBy(field =>
+        foreach (var field in fields.Take(PageEditorModel.MaxCustomFields).DistinctBy(field =>
             field.Key[..Math.Min(field.Key.Length, 128)], StringComparer.OrdinalIgnoreCase))
         {
             var key = field.Key[..Math.Min(field.Key.Length, 128)];

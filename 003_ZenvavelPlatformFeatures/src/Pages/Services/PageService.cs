@@ -672,7 +672,7 @@ public sealed class PageService(
         var body = sanitizer.Sanitize(input.Body);
         // The limit is checked on the sanitized output, not the raw input. Input over 2,000,000
         // characters can still pass if sanitizing shrinks it.
-        if (body?.Length > 2_000_000)
+        if (body?.Length > PageEditorModel.MaxBodyChars)
         {
             return Result.Failure<NormalizedPageInput>(new Error("page.body_too_long", "حجم محتوای برگه بیش از حد مجاز است."));
         }
@@ -800,7 +800,7 @@ public sealed class PageService(
         var rows = fields
             .Where(field => field is not null && (!string.IsNullOrWhiteSpace(field.Key) || !string.IsNullOrWhiteSpace(field.Value)))
             .ToList();
-        if (rows.Count > 50)
+        if (rows.Count > PageEditorModel.MaxCustomFields)
         {
             return Result.Failure<IReadOnlyList<NormalizedCustomField>>(
                 new Error("page.custom_fields_limit", "حداکثر ۵۰ فیلد سفارشی مجاز است."));
@@ -832,7 +832,7 @@ public sealed class PageService(
             }
 
             var value = row.Value?.Trim() ?? string.Empty;
-            if (value.Length > 16_000)
+            if (value.Length > PageEditorModel.MaxCustomFieldValueChars)
             {
                 return Result.Failure<IReadOnlyList<NormalizedCustomField>>(
                     new Error("page.custom_field_value_too_long", $"مقدار فیلد «{key}» بیش از حد طولانی است."));

@@ -29,7 +29,7 @@ public sealed class PostAutosaveService(PlatformDbContext dbContext, IContentAut
 
         // These limits are checked on raw input before blank entries are filtered, so blank custom
         // fields and taxonomies still count toward the caps.
-        if ((input.CustomFields.Count > 50) || (input.Taxonomies.Count > 16) || input.Taxonomies.Sum(item => item.SelectedTermIds.Count) > 500)
+        if ((input.CustomFields.Count > PostEditorModel.MaxCustomFields) || (input.Taxonomies.Count > 16) || input.Taxonomies.Sum(item => item.SelectedTermIds.Count) > 500)
         {
             return Result.Failure<PostAutosaveResult>(new Error("post.autosave_limits", "تعداد فیلدها یا دسته\u200Cبندی\u200Cهای نسخهٔ خودکار بیش از حد مجاز است."));
         }
@@ -71,7 +71,7 @@ public sealed class PostAutosaveService(PlatformDbContext dbContext, IContentAut
             sanitizer.Sanitize(input.Body),
             sanitizer.Sanitize(input.Excerpt),
             seo.Value!,
-            input.CustomFields.Where(item => !string.IsNullOrWhiteSpace(item.Key)).Take(50).Select(item => new PostCustomFieldModel { Key = item.Key.Trim(), Value = item.Value }).ToList(),
+            input.CustomFields.Where(item => !string.IsNullOrWhiteSpace(item.Key)).Take(PostEditorModel.MaxCustomFields).Select(item => new PostCustomFieldModel { Key = item.Key.Trim(), Value = item.Value }).ToList(),
             input.Taxonomies.Where(item => !string.IsNullOrWhiteSpace(item.SystemName)).Select(item => new AutosaveTaxonomy(item.SystemName.Trim(), item.SelectedTermIds.Where(id => id != Guid.Empty).Distinct().ToList(), item.NewTerms, item.NewTermParentId)).ToList());
 
         var json = JsonSerializer.Serialize(snapshot, JsonOptions);

@@ -540,7 +540,7 @@ public sealed class PostEditorService(
         var body = descriptor.Supports(PostTypeFeatures.Content) ? sanitizer.Sanitize(input.Body) : null;
         // Length is measured after sanitizing, so markup removed by the sanitizer does not count
         // toward the 2,000,000 limit.
-        if (body?.Length > 2_000_000) return Result.Failure<NormalizedPostInput>(new Error("post.body_too_long", "حجم محتوای مطلب بیش از حد مجاز است."));
+        if (body?.Length > PostEditorModel.MaxBodyChars) return Result.Failure<NormalizedPostInput>(new Error("post.body_too_long", "حجم محتوای مطلب بیش از حد مجاز است."));
         var excerpt = descriptor.Supports(PostTypeFeatures.Excerpt) ? sanitizer.Sanitize(input.Excerpt) : null;
         if (excerpt?.Length > 4000) return Result.Failure<NormalizedPostInput>(new Error("post.excerpt_too_long", "چکیده نباید بیشتر از ۴۰۰۰ نویسه باشد."));
         var format = descriptor.Supports(PostTypeFeatures.Format)
@@ -740,7 +740,7 @@ public sealed class PostEditorService(
         // Rows with both key and value blank are ignored before the 50-field cap, so empty editor
         // rows never count or fail validation.
         var submitted = fields.Where(field => field is not null && (!string.IsNullOrWhiteSpace(field.Key) || !string.IsNullOrWhiteSpace(field.Value))).ToList();
-        if (submitted.Count > 50)
+        if (submitted.Count > PostEditorModel.MaxCustomFields)
         {
             return Result.Failure<IReadOnlyList<NormalizedCustomField>>(new Error("post.custom_fields_limit", "حداکثر ۵۰ فیلد سفارشی مجاز است."));
         }
@@ -765,7 +765,7 @@ public sealed class PostEditorService(
             }
 
             var value = field.Value?.Trim() ?? string.Empty;
-            if (value.Length > 16_000)
+            if (value.Length > PostEditorModel.MaxCustomFieldValueChars)
             {
                 return Result.Failure<IReadOnlyList<NormalizedCustomField>>(new Error("post.custom_field_value_too_long", "مقدار فیلد «" + key + "» بیش از حد طولانی است."));
             }

@@ -365,7 +365,7 @@ public sealed class PostRevisionService(
             .ToList();
         // Caps restored fields at 50 and truncates keys to 128 characters; keys that become equal
         // after truncation, ignoring case, keep only the first occurrence.
-        foreach (var field in fields.Take(50).DistinctBy(
+        foreach (var field in fields.Take(PostEditorModel.MaxCustomFields).DistinctBy(
                      item => item.Key[..Math.Min(item.Key.Length, 128)],
                      StringComparer.OrdinalIgnoreCase))
         {

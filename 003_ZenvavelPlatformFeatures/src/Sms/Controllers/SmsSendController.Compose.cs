@@ -27,7 +27,7 @@ public sealed partial class SmsSendController
             IsEnabled = settingsResult.IsEnabled,
             TestMode = settingsResult.TestMode,
             AllowFreeText = settingsResult.AllowFreeTextSend,
-            MaxRecipients = 50_000,
+            MaxRecipients = SmsCampaignService.MaxRecipients,
             BulkBatchSize = settingsResult.BulkBatchSize,
             Segments = segments,
             Templates = templates.All.Select(descriptor => new SmsSendTemplateOption
