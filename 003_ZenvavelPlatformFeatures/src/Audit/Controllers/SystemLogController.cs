@@ -81,7 +81,7 @@ public sealed class SystemLogController : Controller
         // Skips the page query when nothing matches or the page is past the end; with 50 rows per
         // page, page 3 of 120 rows starts at 100 and is fetched, page 4 starts at 150 and is not.
         var items = total == 0 || (query.Page - 1) * SystemLogQueryService.PageSize >= total
-            ? (IReadOnlyList<SystemLogListItem>)[]
+            ? []
             : await _logs.GetPageAsync(query, total, cancellationToken).ConfigureAwait(false);
 
         var categories = await _logs.GetCategoriesAsync(cancellationToken).ConfigureAwait(false);

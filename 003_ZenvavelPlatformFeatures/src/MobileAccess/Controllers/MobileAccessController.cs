@@ -214,10 +214,10 @@ public sealed class MobileAccessController(
         var pairing = _services.GetService(typeof(MobilePairingService)) as MobilePairingService;
         var deviceService = _services.GetService(typeof(MobileDeviceService)) as MobileDeviceService;
         var codes = pairing is null
-            ? (IReadOnlyList<Domain.MobilePairingCode>)[]
+            ? []
             : await pairing.ListPendingAsync(cancellationToken).ConfigureAwait(false);
         var devices = deviceService is null
-            ? (IReadOnlyList<Domain.MobileDevice>)[]
+            ? []
             : await deviceService.ListAsync(cancellationToken).ConfigureAwait(false);
 
         // Names are looked up once for every distinct user referenced by a pending code or a

@@ -188,7 +188,7 @@ public sealed class PostContentService
         // Posts without a publish date, and all previews, get no neighbours, since ordering
         // depends on that date.
         var navigation = preview || !post.PublishedOnUtc.HasValue
-            ? (Previous: (PostPublicNavigationItem?)null, Next: (PostPublicNavigationItem?)null)
+            ? (Previous: null, Next: null)
             : await GetNavigationAsync(postId, descriptor, post.PublishedOnUtc.Value, culture,
                 isPrivate && auditedRead, cancellationToken).ConfigureAwait(false);
         var publicAuthorName = author?.UserName;
