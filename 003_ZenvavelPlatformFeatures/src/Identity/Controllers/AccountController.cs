@@ -372,8 +372,7 @@ public sealed class AccountController : Controller
         // Only the success outcome reaches this point, so User is expected to be set. Any new
         // outcome must be handled in the switch above.
         var user = result.User!;
-        var destination = await SignInDestinationAsync(user, input.ReturnUrl);
-        var returnUrl = destination;
+        var returnUrl = await SignInDestinationAsync(user, input.ReturnUrl);
 
         // A self-registered user signs in with a session cookie only, never a persistent one.
         var outcome = await _twoFactorSignIns.SignInAfterPrimaryAsync(

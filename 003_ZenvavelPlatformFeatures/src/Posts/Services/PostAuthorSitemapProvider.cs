@@ -116,15 +116,13 @@ internal sealed class PostAuthorSitemapProvider(
                 language => new SitemapAlternate(language.Code, cultureContext.BuildContentPath(language.Code, slug))));
             // Every language variant of one author shares this same alternates list, so each URL
             // advertises all of its sibling languages.
-            var memoizedAlternates = alternates;
-
             nodes.AddRange(cultureContext.Languages.Select(
                 language => new SitemapNode(
                     cultureContext.BuildContentPath(language.Code, slug),
                     row.ModifiedOnUtc,
                     SitemapChangeFrequency.Monthly,
                     0.4,
-                    memoizedAlternates)));
+                    alternates)));
         }
 
         // Skip/Take apply at the expanded-URL level (one row per culture per author).
