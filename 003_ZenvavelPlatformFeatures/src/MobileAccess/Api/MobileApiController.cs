@@ -65,7 +65,7 @@ public sealed class MobileApiController(
             TimeSpan.FromSeconds(options.ProofSkewSeconds),
             clock.UtcNow,
             MobilePairingService.Hash(request.Code),
-            out var bound);
+            out _);
         if (proof is not null)
         {
             return Refuse(StatusCodes.Status401Unauthorized, "device_proof_required", MobileProofMessages.Describe(proof.Value));
