@@ -9,7 +9,7 @@ namespace Zenvavel.Platform.Features.Forms.Services;
 public sealed class FormRegionService
 {
     /// <summary>Source id of Iran in the geography catalog.</summary>
-    private const int IranUnifiedRevision = 87;
+    private const int IranSourceId = 87;
 
     private readonly IGeographyService geography;
 
@@ -21,7 +21,7 @@ public sealed class FormRegionService
     /// <summary>Iran's province names; empty when the catalog has no Iran rows yet.</summary>
     public async Task<IReadOnlyList<string>> GetProvincesAsync(CancellationToken cancellationToken = default)
     {
-        var iran = await geography.GetBySourceIdAsync(IranUnifiedRevision, cancellationToken).ConfigureAwait(false);
+        var iran = await geography.GetBySourceIdAsync(IranSourceId, cancellationToken).ConfigureAwait(false);
         // The Iran row may be absent until the catalog is populated; callers get an empty list,
         // not an exception.
         if (iran is null)
@@ -84,7 +84,7 @@ public sealed class FormRegionService
         }
 
         // The Iran row and its provinces are fetched again on every call; nothing is cached here.
-        var iran = await geography.GetBySourceIdAsync(IranUnifiedRevision, cancellationToken).ConfigureAwait(false);
+        var iran = await geography.GetBySourceIdAsync(IranSourceId, cancellationToken).ConfigureAwait(false);
         if (iran is null)
         {
             return null;
