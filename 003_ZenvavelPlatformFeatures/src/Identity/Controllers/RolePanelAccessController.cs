@@ -12,7 +12,7 @@ namespace Zenvavel.Platform.Features.Identity.Controllers;
 [Route("admin/roles/panel-access")]
 [RequirePermission("identity.roles.manage")]
 public sealed class RolePanelAccessController(
-    RolePanelAccessService surface,
+    RolePanelAccessService panelAccess,
     RoleAdminService roles,
     IActivityLogger activity) : Controller
 {
@@ -21,7 +21,7 @@ public sealed class RolePanelAccessController(
     public async Task<IActionResult> Index(Guid? roleId, string? panel, CancellationToken cancellationToken)
     {
         // A null model (unknown role or panel) becomes 404 rather than an empty editor.
-        var model = await surface.BuildAsync(roleId, panel, cancellationToken).ConfigureAwait(false);
+        var model = await panelAccess.BuildAsync(roleId, panel, cancellationToken).ConfigureAwait(false);
         return model is null ? NotFound() : View(model);
     }
 
@@ -31,7 +31,7 @@ public sealed class RolePanelAccessController(
     {
         // The scope is recomputed here rather than carried in a hidden field: a form can be forged, so the only thing
         // it gets to choose is which of *this panel's* permissions to hold.
-        var scope = surface.ScopeFor(panel);
+        var scope = panelAccess.ScopeFor(panel);
 
         // A missing "granted" field means the form unchecked everything, so it is sent as an empty
         // set and clears every grant in this panel's scope; grants outside the scope are left to
