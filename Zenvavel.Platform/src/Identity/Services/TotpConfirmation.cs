@@ -1,6 +1,6 @@
 namespace Zenvavel.Platform.Features.Identity.Services;
 
-/// <summary>Hasil konfirmasi TOTP beserta raw recovery codes.</summary>
+/// <summary>The result of confirming a TOTP code, with the raw recovery codes.</summary>
 internal sealed record TotpConfirmation(TotpConfirmationFailure Failure, IReadOnlyList<string> RecoveryCodes)
 {
     /// <summary>
