@@ -30,9 +30,6 @@ public sealed class BackupScheduleJob(
     /// <summary>How many times a run is postponed for a busy site before this window is given up.</summary>
     private const int MaxDeferrals = 6;
 
-    /// <summary>Whether the run state has already been completed or failed by this run.</summary>
-    private bool runSettled;
-
     /// <inheritdoc />
     public async Task ExecuteAsync(BackupScheduleJobArgs args, IJobContext context, CancellationToken cancellationToken)
     {
@@ -68,13 +65,13 @@ public sealed class BackupScheduleJob(
 
         // From here on the hold is released on every path, including the deliberate throw when the
         // archive fails.
-        runSettled = false;
         try
         {
             await RunAsync(schedule, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception exception) when (!runSettled)
+        catch (Exception exception) when (state.IsRunning)
         {
+            // A run that ended in neither Complete nor Fail (a throw or a cancel) is failed here.
             state.Fail("پشتیبان زمان‌بندی‌شدهٔ «" + schedule.Name + "» ناموفق بود: " + exception.Message);
             throw;
         }
@@ -118,7 +115,6 @@ public sealed class BackupScheduleJob(
             var removed = await schedules.ApplyRetentionAsync(schedule, cancellationToken).ConfigureAwait(false);
             logger.LogInformation("Backup schedule '{Name}' produced an archive ({Removed} old archives swept).", schedule.Name, removed);
             state.Complete("پشتیبان زمان‌بندی‌شدهٔ «" + schedule.Name + "» ساخته شد.");
-            runSettled = true;
             return;
         }
 
@@ -132,7 +128,6 @@ public sealed class BackupScheduleJob(
 
         await SaveAsync(cancellationToken).ConfigureAwait(false);
         state.Fail("پشتیبان زمان‌بندی‌شدهٔ «" + schedule.Name + "» ناموفق بود: " + created.Error.Message);
-        runSettled = true;
 
         // After the counters are saved — notifying is the least important step.
         await schedules.NotifyFailureAsync(schedule, created.Error.Message, cancellationToken).ConfigureAwait(false);
