@@ -103,12 +103,8 @@ internal sealed class FileSystemFileStorage : IFileStorage
         var fullPath = Path.GetFullPath(Path.Combine(rootPath, container, fileName));
 
         // The separator is appended so that a sibling such as "/data/site2" does not pass as
-        // inside "/data/site", and the root itself is rejected. The comparison ignores case only on
-        // platforms whose file systems are case-insensitive by default.
-        var comparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
-            ? StringComparison.OrdinalIgnoreCase
-            : StringComparison.Ordinal;
-        if (!fullPath.StartsWith(rootPath + Path.DirectorySeparatorChar, comparison))
+        // inside "/data/site", and the root itself is rejected.
+        if (!fullPath.StartsWith(rootPath + Path.DirectorySeparatorChar, FileSystemStorageRoots.PathComparison))
         {
             throw new ArgumentException("The resolved path escapes the storage root.");
         }

@@ -5,6 +5,14 @@ namespace Zenvavel.Framework.Infrastructure.Storage;
 /// </summary>
 public static class FileSystemStorageRoots
 {
+    /// <summary>
+    /// How a path is compared with a root: ignoring letter case only on platforms whose file systems are
+    /// case-insensitive by default.
+    /// </summary>
+    public static readonly StringComparison PathComparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+        ? StringComparison.OrdinalIgnoreCase
+        : StringComparison.Ordinal;
+
     /// <summary>Absolute path of the installation storage root (from <see cref="FileSystemStorageOptions.RootPath"/>).</summary>
     public static string InstallationRoot(this FileSystemStorageOptions options)
     {

@@ -15,11 +15,6 @@ internal sealed class LocalFileStorageProvider(IOptions<FileSystemStorageOptions
 
     private const string SubFolderKey = "subFolder";
 
-    /// <summary>Paths differ by letter case only on file systems that are case-sensitive by default.</summary>
-    private static readonly StringComparison PathComparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
-        ? StringComparison.OrdinalIgnoreCase
-        : StringComparison.Ordinal;
-
     private readonly IOptions<FileSystemStorageOptions> _options = options;
     private readonly IStorageRootResolver _roots = roots;
 
@@ -156,8 +151,8 @@ internal sealed class LocalFileStorageProvider(IOptions<FileSystemStorageOptions
         var full = Path.GetFullPath(Path.Combine(siteRoot, subFolder));
         var baseRoot = Path.GetFullPath(siteRoot).TrimEnd(Path.DirectorySeparatorChar);
 
-        if (!full.TrimEnd(Path.DirectorySeparatorChar).Equals(baseRoot, PathComparison)
-            && !full.StartsWith(baseRoot + Path.DirectorySeparatorChar, PathComparison))
+        if (!full.TrimEnd(Path.DirectorySeparatorChar).Equals(baseRoot, FileSystemStorageRoots.PathComparison)
+            && !full.StartsWith(baseRoot + Path.DirectorySeparatorChar, FileSystemStorageRoots.PathComparison))
             throw new InvalidOperationException("The sub-folder must stay inside the site storage folder.");
 
         return full;
@@ -185,7 +180,7 @@ internal sealed class LocalFileStorageProvider(IOptions<FileSystemStorageOptions
 
         // GetFullPath collapses `..`; the separator guards against a sibling folder that merely
         // shares the prefix (root `…\Files` vs `…\Files2`).
-        if (!candidate.StartsWith(root + Path.DirectorySeparatorChar, PathComparison))
+        if (!candidate.StartsWith(root + Path.DirectorySeparatorChar, FileSystemStorageRoots.PathComparison))
             return false;
 
         fullPath = candidate;
