@@ -306,18 +306,23 @@ public static class ZenvavelWebExtensions
 
     /// <summary>
     /// The output-cache policies the public controllers name; the controllers themselves decide per
-    /// response whether it may be stored and which tags evict it.
+    /// response whether it may be stored and which tags evict it. Each varies by the request's UI
+    /// culture (set from the path by the content-culture middleware) here, because the cache key is
+    /// built before the controller runs: a vary the controller sets comes too late for the key.
     /// </summary>
     private static void AddOutputCaching(IServiceCollection services)
     {
         services.AddOutputCache(options =>
         {
-            options.AddPolicy("ZenvavelPublicContent", policy => policy.Expire(TimeSpan.FromMinutes(10)));
-            options.AddPolicy("ZenvavelPostArchive", policy => policy.Expire(TimeSpan.FromMinutes(10)));
-            options.AddPolicy("ZenvavelFeed", policy => policy.Expire(TimeSpan.FromMinutes(15)));
-            options.AddPolicy("ZenvavelSeo", policy => policy.Expire(TimeSpan.FromHours(1)));
+            options.AddPolicy("ZenvavelPublicContent", policy => policy.Expire(TimeSpan.FromMinutes(10)).VaryByValue(ByCulture));
+            options.AddPolicy("ZenvavelPostArchive", policy => policy.Expire(TimeSpan.FromMinutes(10)).VaryByValue(ByCulture));
+            options.AddPolicy("ZenvavelFeed", policy => policy.Expire(TimeSpan.FromMinutes(15)).VaryByValue(ByCulture));
+            options.AddPolicy("ZenvavelSeo", policy => policy.Expire(TimeSpan.FromHours(1)).VaryByValue(ByCulture));
         });
     }
+
+    private static KeyValuePair<string, string> ByCulture(HttpContext context) =>
+        new("culture", System.Globalization.CultureInfo.CurrentUICulture.Name);
 
     private static void AddWebServices(IServiceCollection services)
     {

@@ -3,6 +3,8 @@ using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Platform.Data;
+using Zenvavel.Platform.Features.Localization.Domain;
+using Zenvavel.Platform.Features.Localization.Services;
 using Zenvavel.Platform.Features.Pages.Models;
 using Zenvavel.Platform.Features.Pages.Services;
 using Zenvavel.Platform.Features.Posts.Domain;
@@ -120,5 +122,27 @@ public sealed class PostsTaxonomyAndSeoJobTests
         using var moved = await platform.Client.GetAsync("/old-about");
         Assert.Equal(HttpStatusCode.MovedPermanently, moved.StatusCode);
         Assert.Equal("/about", moved.Headers.Location?.OriginalString);
+    }
+
+    [Fact]
+    public async Task A_cached_sitemap_is_kept_per_culture_so_a_new_default_language_gets_its_own_urls()
+    {
+        await using var platform = new PlatformServices();
+        var admin = await platform.SignInAsync("admin", "SuperAdmin");
+        using var visitor = new Browser(platform);
+        // A response that hands out the visitor cookie is not cached; later ones are.
+        await visitor.GetStringAsync("/robots.txt");
+        Assert.Contains("/en-US/posts</loc>", await visitor.GetStringAsync("/sitemaps/post-archives-1.xml"));
+
+        await using (var scope = platform.Scope(admin))
+        {
+            var english = await scope.ServiceProvider.GetRequiredService<PlatformDbContext>().Set<Language>()
+                .Where(language => language.Code == "en-US").Select(language => language.Id).SingleAsync();
+            Assert.True((await scope.ServiceProvider.GetRequiredService<LanguageService>().SetDefaultAsync(english)).IsSuccess);
+        }
+
+        var listed = await visitor.GetStringAsync("/sitemaps/post-archives-1.xml");
+        Assert.Contains("/fa-IR/posts</loc>", listed);
+        Assert.DoesNotContain("/en-US/posts</loc>", listed);
     }
 }

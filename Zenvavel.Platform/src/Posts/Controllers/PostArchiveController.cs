@@ -202,7 +202,8 @@ public sealed class PostArchiveController : Controller
             return;
         }
 
-        // Varying by culture keeps pages in different languages from sharing one cache entry.
+        // The policy already varies the cache key by culture before the action runs, which keeps
+        // pages in different languages from sharing one cache entry; this names the same culture.
         cacheFeature.Context.CacheVaryByRules.VaryByValues["culture"] =
             _cultureContext.CurrentCulture;
         // Tags let writers evict these pages when any post, SEO settings or site metadata change;

@@ -86,8 +86,8 @@ public sealed class PostFeedController : Controller
         var cacheFeature = HttpContext.Features.Get<IOutputCacheFeature>();
         if (cacheFeature is not null)
         {
-            // Varying on culture keeps one language's cached feed from being served for another
-            // language.
+            // The policy already varies the cache key on culture before the action runs, which keeps
+            // one language's cached feed from being served for another; this names the same culture.
             cacheFeature.Context.CacheVaryByRules.VaryByValues["culture"] = _cultureContext.CurrentCulture;
             cacheFeature.Context.Tags.Add("posts:all");
             cacheFeature.Context.Tags.Add("site:metadata");

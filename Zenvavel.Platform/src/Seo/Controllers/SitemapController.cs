@@ -7,8 +7,9 @@ using Zenvavel.Framework.Web.Seo;
 namespace Zenvavel.Platform.Features.Seo.Controllers;
 
 /// <summary>
-/// Responses are tagged and varied by UI culture in ConfigureOutputCache; every 404 path turns off
-/// cache storage so a missing sitemap isn't cached.
+/// Responses are tagged in ConfigureOutputCache and varied by UI culture by the ZenvavelSeo policy,
+/// where the cache key is built; every 404 path turns off cache storage so a missing sitemap isn't
+/// cached.
 /// </summary>
 [OutputCache(PolicyName = "ZenvavelSeo")]
 public sealed class SitemapController : Controller

@@ -208,7 +208,8 @@ public sealed class ContentController : Controller
             return;
         }
 
-        // Varying by culture keeps separate cache entries per language for the same path.
+        // The policy already varies the cache key by culture before the action runs (separate
+        // entries per language for the same path); this names the same culture.
         feature.Context.CacheVaryByRules.VaryByValues["culture"] =
             _cultureContext.CurrentCulture;
         // Tags let content edits evict exactly the cached pages that depend on them.
