@@ -102,21 +102,22 @@ public static class BackupFileSetScanner
 		List<BackupFileEntry> files,
 		List<string> subdirectories)
 	{
-		// AttributesToSkip of None replaces the default that skips hidden and system entries, so
-		// those are backed up too. Inaccessible entries are still passed over silently.
-		var enumeration = new FileSystemEnumerable<BackupFileEntry>(
-			directory,
-			Transform,
-			new EnumerationOptions
-			{
-				RecurseSubdirectories = false,
-				IgnoreInaccessible = true,
-				AttributesToSkip = FileAttributes.None,
-				ReturnSpecialDirectories = false,
-			});
-
 		try
 		{
+			// AttributesToSkip of None replaces the default that skips hidden and system entries, so
+			// those are backed up too. Inaccessible entries are still passed over silently. The
+			// constructor already opens the directory, so one gone since it was queued fails here.
+			var enumeration = new FileSystemEnumerable<BackupFileEntry>(
+				directory,
+				Transform,
+				new EnumerationOptions
+				{
+					RecurseSubdirectories = false,
+					IgnoreInaccessible = true,
+					AttributesToSkip = FileAttributes.None,
+					ReturnSpecialDirectories = false,
+				});
+
 			foreach (var entry in enumeration)
 			{
 				// The transform declines several kinds of entry; see that method's own

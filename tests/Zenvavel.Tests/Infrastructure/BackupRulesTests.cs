@@ -88,6 +88,30 @@ public class BackupRulesTests
         Assert.False(snapshot.CanTruncate(posts));
     }
 
+    [Fact]
+    public void A_queued_folder_removed_during_the_scan_is_skipped_and_the_scan_goes_on()
+    {
+        var root = Directory.CreateTempSubdirectory("zenvavel-scan-").FullName;
+        File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+        foreach (var folder in new[] { "one", "two" })
+        {
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, folder)).FullName, "b.txt"), "b");
+        }
+
+        var seen = new List<string>();
+        foreach (var entry in BackupFileSetScanner.Enumerate(new BackupFileSetOptions { Root = root }))
+        {
+            seen.Add(entry.RelativePath);
+            if (entry.RelativePath == "a.txt")
+            {
+                Directory.Delete(Path.Combine(root, "one"), recursive: true);
+            }
+        }
+
+        Directory.Delete(root, recursive: true);
+        Assert.Equal(["a.txt", "two/b.txt"], seen);
+    }
+
     private static byte[] Encrypt(BackupCipherKey key, byte[] plain)
     {
         using var output = new MemoryStream();
