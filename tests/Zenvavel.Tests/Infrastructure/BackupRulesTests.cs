@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using Zenvavel.Framework.Core.Backups;
 using Zenvavel.Framework.Infrastructure.Backups;
 using Zenvavel.Framework.Infrastructure.Backups.Database;
 using Zenvavel.Framework.Infrastructure.Backups.Storage;
@@ -111,6 +113,43 @@ public class BackupRulesTests
         Directory.Delete(root, recursive: true);
         Assert.Equal(["a.txt", "two/b.txt"], seen);
     }
+
+    [Theory]
+    [InlineData("host", "not a key", null)]
+    [InlineData("host", EncryptedKey, "wrong")]
+    [InlineData("host", EncryptedKey, null)]
+    [InlineData("port", null, "secret")]
+    public async Task Sftp_settings_that_cannot_make_a_client_give_a_failure_result(string given, string? privateKey, string? password)
+    {
+        var provider = new SftpBackupStorageProvider(NullLogger<SftpBackupStorageProvider>.Instance);
+        var settings = new BackupStorageSettings(new Dictionary<string, string?>
+        {
+            [given] = "backup.example", ["username"] = "keeper", ["privateKey"] = privateKey, ["password"] = password, ["folder"] = "site",
+        });
+
+        var tested = await provider.TestAsync(settings, CancellationToken.None);
+        Assert.Equal("backup.remote_failed", tested.Error.Code);
+        Assert.Equal("backup.remote_failed", (await provider.OpenReadAsync(settings, "/site/a.pbz", CancellationToken.None)).Error.Code);
+    }
+
+    [Fact]
+    public async Task An_ftp_destination_without_its_host_gives_a_failure_result_on_read()
+    {
+        var provider = new FtpBackupStorageProvider(NullLogger<FtpBackupStorageProvider>.Instance);
+        var settings = new BackupStorageSettings(new Dictionary<string, string?> { ["username"] = "keeper", ["folder"] = "site" });
+        Assert.Equal("backup.remote_failed", (await provider.OpenReadAsync(settings, "/site/a.pbz", CancellationToken.None)).Error.Code);
+    }
+
+    private const string EncryptedKey = """
+        -----BEGIN EC PRIVATE KEY-----
+        Proc-Type: 4,ENCRYPTED
+        DEK-Info: AES-128-CBC,D3D8DB27D20F932D165ADC040895AABC
+
+        TfTh009tnXIEfwqYfNcoqhbT/6SecJeHtxet+rRyl2mxhIdiiPqVxcfM8IRWxCkO
+        QYhTeQQtNWLWmKRtTRlyCnkdZEAsuU/8+KuuYElUgSqCzEadmKCm9M/kq0urS5Ke
+        I8Lgt6nOtb7GNHq5012syBy9IcdaZaWQPmgzH/cRQsg=
+        -----END EC PRIVATE KEY-----
+        """;
 
     private static byte[] Encrypt(BackupCipherKey key, byte[] plain)
     {

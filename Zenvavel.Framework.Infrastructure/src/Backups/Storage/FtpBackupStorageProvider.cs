@@ -90,16 +90,18 @@ internal sealed class FtpBackupStorageProvider : IBackupStorageProvider
             return Result.Failure<Stream>(BadReference());
 
         // On success the client belongs to the returned stream; every failure path disposes it.
-        var client = Create(settings);
+        AsyncFtpClient? client = null;
         try
         {
+            client = Create(settings);
             await client.Connect(cancellationToken).ConfigureAwait(false);
             var inner = await client.OpenRead(reference, FtpDataType.Binary, token: cancellationToken).ConfigureAwait(false);
             return Result.Success<Stream>(new OwningStream(inner, client));
         }
         catch (Exception ex) when (IsTransport(ex))
         {
-            await client.DisposeAsync().ConfigureAwait(false);
+            if (client is not null)
+                await client.DisposeAsync().ConfigureAwait(false);
             _logger.LogError(ex, "Reading {Reference} over FTP failed.", reference);
             return Result.Failure<Stream>(new Error("backup.remote_failed", Describe(ex)));
         }

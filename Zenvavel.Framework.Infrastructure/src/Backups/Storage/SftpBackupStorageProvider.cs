@@ -87,9 +87,10 @@ internal sealed class SftpBackupStorageProvider : IBackupStorageProvider
 
         return Task.Run<Result<Stream>>(() =>
         {
-            var client = Create(settings);
+            SftpClient? client = null;
             try
             {
+                client = Create(settings);
                 client.Connect();
                 // کلاینتی که استریم در آن باز می‌شود تا خواندن کامل فایل نگه‌ داشته می‌شود و با بسته شدن استریم
                 // بسته می‌گردد.
@@ -97,7 +98,7 @@ internal sealed class SftpBackupStorageProvider : IBackupStorageProvider
             }
             catch (Exception ex) when (IsTransport(ex))
             {
-                client.Dispose();
+                client?.Dispose();
                 _logger.LogError(ex, "Reading {Reference} over SFTP failed.", reference);
                 return Result.Failure<Stream>(new Error("backup.remote_failed", Describe(ex)));
             }
@@ -178,9 +179,9 @@ internal sealed class SftpBackupStorageProvider : IBackupStorageProvider
     private Task<Result<T>> RunAsync<T>(BackupStorageSettings settings, Func<SftpClient, string, Result<T>> operation, CancellationToken cancellationToken)
         => Task.Run<Result<T>>(() =>
         {
-            using var client = Create(settings);
             try
             {
+                using var client = Create(settings);
                 client.Connect();
                 return operation(client, settings.Text(FolderKey));
             }
@@ -194,9 +195,9 @@ internal sealed class SftpBackupStorageProvider : IBackupStorageProvider
     private Task<Result> RunAsync(BackupStorageSettings settings, Func<SftpClient, string, Result> operation, CancellationToken cancellationToken)
         => Task.Run<Result>(() =>
         {
-            using var client = Create(settings);
             try
             {
+                using var client = Create(settings);
                 client.Connect();
                 return operation(client, settings.Text(FolderKey));
             }
@@ -207,10 +208,11 @@ internal sealed class SftpBackupStorageProvider : IBackupStorageProvider
             }
         }, cancellationToken);
 
-    /// <summary>فقط خطاهای انتقال پوشش داده می‌شوند؛ خطاهای کد یا ورودی باگ‌اند و باید بالا بیایند.</summary>
+    /// <summary>فقط خطاهای انتقال و تنظیمات مقصد (فیلد ناقص، کلید یا رمز کلید نادرست) پوشش داده می‌شوند؛ خطاهای کد باگ‌اند و باید بالا بیایند.</summary>
     private static bool IsTransport(Exception ex)
         => ex is SshException or IOException or System.Net.Sockets.SocketException
-            or InvalidOperationException or ArgumentException or UnauthorizedAccessException;
+            or InvalidOperationException or ArgumentException or UnauthorizedAccessException
+            or System.Security.Cryptography.CryptographicException;
 
     private static string Describe(Exception ex) => ex switch
     {
@@ -218,7 +220,7 @@ internal sealed class SftpBackupStorageProvider : IBackupStorageProvider
         SshConnectionException or System.Net.Sockets.SocketException => "اتصال به سرور SFTP برقرار نشد. آدرس، پورت و دسترسی شبکه را بررسی کنید.",
         SftpPermissionDeniedException => "دسترسی نوشتن در مسیر مقصد وجود ندارد.",
         SftpPathNotFoundException => "مسیر مقصد روی سرور پیدا نشد.",
-        ArgumentException => "کلید خصوصی خوانده نشد؛ قالب یا رمز آن را بررسی کنید.",
+        ArgumentException or System.Security.Cryptography.CryptographicException => "کلید خصوصی خوانده نشد؛ قالب یا رمز آن را بررسی کنید.",
         _ => "خطای SFTP: " + ex.Message
     };
 }
