@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using Zenvavel.Framework.Core.Security;
@@ -72,6 +73,33 @@ public sealed class IdentityJobTests
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(platform, "/api/auth/refresh", new { refreshToken = spent })).Status);
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(platform, "/api/auth/refresh", new { refreshToken = second.GetProperty("refreshToken").GetString() })).Status);
+    }
+
+    [Fact]
+    public async Task A_staged_two_factor_sign_in_keeps_an_app_relative_return_url_only_while_it_stays_on_the_site()
+    {
+        await using var platform = new PlatformServices();
+        await platform.SignInAsync("sara");
+        foreach (var (requested, kept) in new[] { ("~/my/orders", "~/my/orders"), ("~//example.com/my", "/admin"), ("~/\\example.com/my", "/admin") })
+        {
+            string pending;
+            await using (var scope = platform.Scope())
+            {
+                var users = scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
+                var user = await users.FindByNameAsync("sara");
+                Assert.True((await users.SetTwoFactorEnabledAsync(user!, true)).Succeeded);
+                Assert.Equal(CoordinatedSignInOutcome.RequiresEnrollment, await scope.ServiceProvider
+                    .GetRequiredService<ITwoFactorSignInCoordinator>().SignInAfterPrimaryAsync(user!, false, "password", requested));
+                pending = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.Response.Headers.SetCookie
+                    .Select(cookie => cookie!.Split(';')[0]).Single(cookie => cookie.StartsWith("zenvavel.two-factor.pending=", StringComparison.Ordinal));
+            }
+
+            await using (var scope = platform.Scope())
+            {
+                scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.Request.Headers.Cookie = pending;
+                Assert.Equal(kept, (await scope.ServiceProvider.GetRequiredService<ITwoFactorSignInCoordinator>().GetPendingAsync())?.ReturnUrl);
+            }
+        }
     }
 
     private static async Task<(HttpStatusCode Status, JsonElement Data)> PostAsync(PlatformServices platform, string path, object body)

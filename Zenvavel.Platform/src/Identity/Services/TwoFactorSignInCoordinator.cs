@@ -294,9 +294,10 @@ internal sealed class TwoFactorSignInCoordinator : ITwoFactorSignInCoordinator
             return returnUrl;
         }
 
-        // App-relative "~/" paths are returned unchanged; anything else, including absolute URLs,
-        // falls back to the admin root.
-        if (returnUrl is ['~', '/', ..])
+        // App-relative "~/" paths are returned unchanged, except "~//host" and "~/\host", which
+        // become the same links to another host once "~" is resolved; anything else, including
+        // absolute URLs, falls back to the admin root.
+        if (returnUrl is ['~', '/', ..] && (returnUrl.Length == 2 || returnUrl[2] is not '/' and not '\\'))
         {
             return returnUrl;
         }
