@@ -71,6 +71,7 @@ public sealed class AdminAndAccountJobTests
         {
             Assert.Equal(HttpStatusCode.OK, confirmed.StatusCode);
             Assert.Contains("کدهای بازیابی", await confirmed.Content.ReadAsStringAsync());
+            Assert.DoesNotContain("expires=", Assert.Single(confirmed.Headers.GetValues("Set-Cookie"), cookie => cookie.StartsWith("zenvavel.auth=")), StringComparison.OrdinalIgnoreCase);
         }
 
         using var again = new Browser(platform);

@@ -351,7 +351,7 @@ public sealed class ProfileSecurityController : Controller {
                return View("Challenge", input);
             }
 
-            // The session is reissued without "remember me" once the factor has been removed.
+            // The session is reissued, as persistent as it was, once the factor has been removed.
             await signInCoordinator.ReissueCurrentSessionAsync(user, multiFactor: false).ConfigureAwait(false);
             await activityLogger.LogAsync("user.two_factor.disabled", "User", user.Id.ToString()).ConfigureAwait(false);
             TempData["Success"] = "ورود دومرحله\u200Cای غیرفعال شد و همهٔ کدهای بازیابی آن باطل شدند.";
